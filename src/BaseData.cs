@@ -1044,7 +1044,7 @@ public class UserDataObject
 
             var ShopItem = ClientData.instance.GetShopContent(ShopItemType.Skill, skillID.Key);
 
-            if(ShopItem == null || ShopItem.currency != ShopCurrencyType.COIN)
+            if(ShopItem == null || ShopItem.currency != GameCurrency.Gold)
                 delSkillKeys.Add(skillID.Key);
 
         }

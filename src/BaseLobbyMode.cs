@@ -881,7 +881,7 @@ public class BaseLobbyMode : MonoBehaviour {
         UIFrameManager.CloseURL(windowURL);
     }
 
-    public void OpenMsg(string title, string msg, MessagePage.Callback ok) {
+    public void OpenMsg(string title, string msg, MessagePage.Callback ok = null) {
         Debug.Log("OpenMsg" + title + ":" + msg);
         msgBox.Setup(title, msg, ok);
     }

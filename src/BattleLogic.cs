@@ -1089,7 +1089,7 @@ public class BattleLogic
                 // 29 give 60/30 = 2, so 0.30; with MaxHP 200 that is 60 per tick, negative for a
                 // debuff. The +1 keeps the divisor above zero.
                 float regenCof = Mathf.Min(0.15f * Mathf.Max(getReduceBonus(A.MagicPower, true) / bDamResist, 1f), 0.45f);
-                hpEff = (int)(B.MaxHP * regenCof * (Buff.GetEffType(buffId) == Buff.Effect.Buff ? 1 : -1));
+                hpEff = (int)(B.MaxHP * regenCof * (Buff.GetEffType(buffId) == Buff.EffectType.buff ? 1 : -1));
                 break;
             }
             case Buff.Type.ModifyProperty:

@@ -26,7 +26,7 @@ public class Caption {
 	/// Replaces single-digit placeholders such as {0} with paramList entries; "Hi {1}" with
 	/// ["a","b"] gives "Hi b". An index beyond paramList throws.
 	/// </summary>
-	public static string Get(string input, string[] paramList) {
+	public static string Get(string input, params string[] paramList) {
 		string output = LanguageLoader.GetInstance().GetCaption(input);
 
 		output = Regex.Replace(output, @"\{\d\}",

@@ -400,6 +400,8 @@ public class ClientData
 		public Dictionary<string, bool> homeButtonSwitch { get; set; }
 	}
 
+	public enum EQUIP_SORTING_KEY { Seniority, ID, UnitElem }
+
 	public class ShopItem
 	{
 		public ShopItem ()

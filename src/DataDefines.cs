@@ -128,9 +128,9 @@ public class QuestCondition
     {
         SceneController controller = SceneController.GetInstance();
 
-        if (type == QuestConditionType.DestroyAll)
+        if (type == QuestConditionType.WipeEnemyInTurns)
         {
-            if (controller.CountUnitsOfTeam(Unit.Team.Enemy) > 0)
+            if (controller.CountUnitsOfTeam(Unit.Faction.Enemy) > 0)
             {
                 int turnCount = controller.gameState.TurnCount;
                 // Fails only once the turn count passes cond[0]; with cond[0] = 5, turn 5 is still
@@ -196,7 +196,7 @@ public class QuestCondition
             {
                 Unit unit = controller.GetUnit(points[i]);
                 // Only a non-player-team unit on a spot fails it; empty spots still count as held.
-                if ((unit && unit.Team != Unit.Team.Player))
+                if ((unit && unit.GetFaction() != Unit.Faction.Player))
                     return QuestStatusType.Failed;
             }
 
@@ -234,7 +234,7 @@ public class QuestCondition
 
         // Checked after the win override, so losing every player unit fails even when no enemies
         // remain.
-        if (controller.CountUnitsOfTeam(Unit.Team.Player) <= 0)   // If ALL players are dead
+        if (controller.CountUnitsOfTeam(Unit.Faction.Player) <= 0)   // If ALL players are dead
             statusType = QuestStatusType.Failed;   // GAME FAILED
 
         GameState gs = controller.gameState;

@@ -422,7 +422,7 @@ public class DeployPage : UIFramePage
 			{
 				// Only gold-priced skills add to the cost; items priced in other currencies or
 				// missing from the shop add nothing.
-				if (item.currency == ClientData.ShopItem.Currency.GOLD)
+				if (item.currency == GameCurrency.Gold)
 					supTotalCost += item.price * it.Value;
 			}
 		}

@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using MiniJSON;
 
 /// <summary>
 /// Card for one friend or pending invitation; IsInvitation chooses which button pair is shown.

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using LitJson;
 using Holoville.HOTween;
-using Facebook;
 
 public class InitMode : MonoBehaviour
 {

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Holoville.HOTween;
 
-using K8Lib;
 /// <summary>
 /// Lobby panel that switches between owned items, owned skills, the shop and the karma shop. It
 /// also hosts a floating skill list for items 3 to 8.

@@ -822,7 +822,7 @@ public class LobbyMode : MonoBehaviour
         UICamera.gameObject.SetActive(false);
 		
         UIGacha UIGachaObject = GachaUI.GetComponent<UIGacha>();
-        if (lrd.type == (int)ObjectType.UNIT) {
+        if (lrd.type == (int)ObjectType.Unit) {
             // A unit counts as joined if it was already in the library before the draw. For other
             // prize types the previous value stays.
             UIGachaObject.wasJoined = this.oldUnitLibrary.Exists(delegate (UnitLibraryObj unit){
@@ -1072,7 +1072,7 @@ public class LobbyMode : MonoBehaviour
         this.LobbyGoNextStageButton.isEnabled = setEnable;
     }
 
-    public void CloseMsgBox(GameObject go) {
+    public void CloseMsgBox(GameObject go = null) {
         instance.MainCamera.FreezeScene(false);
         FlyingIconObject.ParentLayer.SetActive(true);
         ControlGoUIButton(true);

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using Facebook;
 public class LogoAni:MonoBehaviour
 {
 	public UITexture bg;

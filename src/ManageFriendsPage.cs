@@ -1,10 +1,8 @@
 using UnityEngine;
-using Telvino;
 using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using Holoville.HOTween;
-using Network;
 
 public class ManageFriendsPage : UIFramePage {
 

@@ -32,7 +32,7 @@ public class MessageBox : MonoBehaviour {
         }
     }
     
-    public void Show(string title, string msg, Callback ok, bool isCancel = false){
+    public void Show(string title, string msg, Callback ok = null, bool isCancel = false){
         showing = true;
 		UIPanel p = Panel;
 		

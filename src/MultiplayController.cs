@@ -202,7 +202,7 @@ public class MultiplayController : MonoBehaviour {
 
 	public bool IsPlayerTurn()
 	{
-		return sc.gameState.CurrentTurn == GameState.Turn.PlayerTurn;
+		return sc.gameState.CurrentTurn == (int)GameState.Turn.Player;
 	}
 	
 	public bool IsHosting()
@@ -838,7 +838,7 @@ public class MultiplayController : MonoBehaviour {
 			if (cmdIdx >= cmdQueue.Count)
 			{
 				// exec ai only when I have the token
-				if (!IsMyTurn() || sc.gameState.CurrentTurn != GameState.Turn.PlayerTurn)
+				if (!IsMyTurn() || sc.gameState.CurrentTurn != (int)GameState.Turn.Player)
 				{
 					StageMode.instance.TimeBoard.Close();
 					yield return null;
@@ -928,7 +928,7 @@ public class MultiplayController : MonoBehaviour {
 			}
 
 			// after receive token, check cmds from or to YOU!
-			if (cmdQueue[cmdIdx].to != cmdQueue[cmdIdx].from && sc.gameState.CurrentTurn == GameState.Turn.PlayerTurn)
+			if (cmdQueue[cmdIdx].to != cmdQueue[cmdIdx].from && sc.gameState.CurrentTurn == (int)GameState.Turn.Player)
 			{
 				if (IsMyTurn())
 				{

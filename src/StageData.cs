@@ -76,7 +76,7 @@ public class LiveTactics
         // 恢復BGM的狀態。
         if (string.IsNullOrEmpty (QuestPassData.BGM)) {
             int playerTurn = SceneController.GetInstance ().gameState.CurrentTurn;
-            if (Unit.ConvertToFaction (playerTurn) != Faction.Player) {
+            if (Unit.ConvertToFaction (playerTurn) != Unit.Faction.Player) {
                 MusicManager.play ("BGM/SystemStage/enemy", 1f, 1f);
             } else {
                 MusicManager.play ("BGM/SystemStage/ally", 1f, 1f);
@@ -225,7 +225,7 @@ public class UnitSaveData
     public bool isProp = false;
     public float height;
     public bool isBorrowed = false;
-    public int aiType = (int) AI.AIType.PLAYER_DEFENSE; // 為PLAYER_DEFENSE，防止錯誤，此種狀態最安全
+    public int aiType = (int) AI.AIType.Passive; // 為Passive，防止錯誤，此種狀態最安全
 
     //Let last this two var for save backward compatibility
     public bool aiRandom = false;
@@ -333,12 +333,12 @@ public class UnitSaveData
         buffs = new List<EquippedBuff>();
         isDead = false;
         isProp = false;
-        aiType = (int) AI.AIType.PLAYER_DEFENSE;
+        aiType = (int) AI.AIType.Passive;
         aiRandom = false;
         isBorrowed = false;
 
         // Skills are added only for player-team units whose user unit record exists.
-        if (udo != null && UO != null && team == (int)Faction.Player)
+        if (udo != null && UO != null && team == (int)Unit.Faction.Player)
         {
             for (int i = 0; i < UDO.fixedSkill.Count; i++)
             {

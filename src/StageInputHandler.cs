@@ -463,7 +463,7 @@ public class StageInputHandler : MonoBehaviour
 
             // Only our own unit, on the player turn, owned by this client in co-op, on our turn,
             // gets the interactive state; anything else is just inspected.
-            if (unit.Team == (int)GameState.Turn.PLAYER && sceneCtrl.gameState.CurrentTurn == GameState.Turn.PLAYER && unit.IsOwnUnitInCoOp() && sceneCtrl.IsMyTurn())
+            if (unit.Team == (int)GameState.Turn.Player && sceneCtrl.gameState.CurrentTurn == (int)GameState.Turn.Player && unit.IsOwnUnitInCoOp() && sceneCtrl.IsMyTurn())
             {
                 // Active state
                 ChangeState<FocusTeamMemberState>();

@@ -122,7 +122,7 @@ public class FocusTeamMemberState : SKState<StageInputHandler>
 
         BattleThumbnail.SetGlow(focusedUnit, true);
 
-        TacticsBase ts = sc.AliveTactics;
+        LiveTactics ts = sc.AliveTactics;
         // A singing unit gets a move range of 0, so it can only stay.
         bool isSinging = ts.isSinging && (ts.UseUnit == focusedUnit);
 
@@ -149,7 +149,7 @@ public class FocusTeamMemberState : SKState<StageInputHandler>
 
             // Prefer fixed skill, ex: bow
             UnitDataObject unitData = ClientData.GetUnitData(focusedUnit.UnitID);
-            for (int i = 0; i < focusedUnit.Skills.Length; i++)
+            for (int i = 0; i < focusedUnit.Skills.Count; i++)
             {
                 Unit.EquipSkill equippedSkill = focusedUnit.Skills[i];
 

@@ -159,7 +159,7 @@ public class StuffsCard : MonoBehaviour
         selector.SetSelect(isSelect);
     }
 
-    public void Setup(int id, StuffCardType type, bool typeSmall)
+    public void Setup(int id, StuffCardType type, bool typeSmall = false)
     {
         skillID = id;
         sType = type;

@@ -186,7 +186,7 @@ public class SwitchContentPage : UIFramePage
 		// last id is shown with the panel hidden.
 		for(int i = 0; i < 10; i++ )
 		{
-			if( type == ListType.Team )
+			if( type == ListType.Teammate )
 			{
 				// The team list is checked non-empty above, but units and unitsLibrary are not.
 				idx = Random.Range(0, ClientData.instance.UserData.GetTeamList().Count );

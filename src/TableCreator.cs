@@ -69,7 +69,7 @@ public class TableCreator : MonoBehaviour
 			return false;
 
         GameState gs = SceneController.GetInstance().gameState;
-		if (gs.CurrentTurn != GameState.Turn.PLAYER)
+		if (gs.CurrentTurn != (int)GameState.Turn.Player)
 			return false;
 		
 		if (gs.CurrentState == GameState.State.SelectUnit

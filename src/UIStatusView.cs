@@ -390,7 +390,7 @@ public class UIStatusView : UIView {
           return i;
         }
       }
-    } else if (status == CharPool.Char_Buddy) {
+    } else if (status == CharPool.Team) {
       var buddies = ClientData.instance.UserData.GetTeamList();
       for (int i = 0; i < buddies.Count; ++i) {
         if (buddies[i] == ID) {
@@ -423,7 +423,7 @@ public class UIStatusView : UIView {
         AssetManager.GetInstance().ReleaseLoadedUnitAssetBundle(ClientData.instance.UserData.unitsLibrary[GetCurrentIndex()].id);
       }
       SetUnitID(ClientData.instance.UserData.unitsLibrary[idx].id, status);
-    } else if (status == CharPool.Char_Buddy) {
+    } else if (status == CharPool.Team) {
       idx = MiscUtilities.WrapInt(idx+1, ClientData.instance.UserData.GetTeamList().Count, 0);
       var buddies = ClientData.instance.UserData.GetTeamList();
       if (idx != GetCurrentIndex()) {
@@ -453,7 +453,7 @@ public class UIStatusView : UIView {
         AssetManager.GetInstance().ReleaseLoadedUnitAssetBundle(ClientData.instance.UserData.unitsLibrary[GetCurrentIndex()].id);
       }
       SetUnitID(ClientData.instance.UserData.unitsLibrary[idx].id, status);
-    } else if (status == CharPool.Char_Buddy) {
+    } else if (status == CharPool.Team) {
       var buddies = ClientData.instance.UserData.GetTeamList();
       idx = MiscUtilities.WrapInt(idx-1, buddies.Count, 0);
       if (idx != GetCurrentIndex()) {

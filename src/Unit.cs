@@ -378,7 +378,7 @@ public class Unit : MonoBehaviour
 
 			for (int i = 0; i < buffs.Count; ++i)
 			{
-				if (buffs[i].type == Buff.Type.Normal &&
+				if (buffs[i].type == Buff.Type.ModifyProperty &&
 					buffs[i].affectedProperty == Property.MagicPower)
 				{
 					val = CalcBuffProp(val, buffs[i].propertyMultiplier, buffs[i].propertyAdder);
@@ -427,7 +427,7 @@ public class Unit : MonoBehaviour
 
 			for (int i = 0; i < buffs.Count; ++i)
 			{
-				if (buffs[i].type == Buff.Type.Normal &&
+				if (buffs[i].type == Buff.Type.ModifyProperty &&
 					buffs[i].affectedProperty == Property.MOV)
 				{
 					val = CalcBuffProp(val, buffs[i].propertyMultiplier, buffs[i].propertyAdder);
@@ -457,7 +457,7 @@ public class Unit : MonoBehaviour
 
 			for (int i = 0; i < buffs.Count; ++i)
 			{
-				if (buffs[i].type == Buff.Type.Normal &&
+				if (buffs[i].type == Buff.Type.ModifyProperty &&
 					buffs[i].affectedProperty == Property.Attack)
 				{
 					val = CalcBuffProp(val, buffs[i].propertyMultiplier, buffs[i].propertyAdder);
@@ -505,7 +505,7 @@ public class Unit : MonoBehaviour
 
 			for (int i = 0; i < buffs.Count; ++i)
 			{
-				if (buffs[i].type == Buff.Type.Normal &&
+				if (buffs[i].type == Buff.Type.ModifyProperty &&
 					buffs[i].affectedProperty == Property.Deffence)
 				{
 					val = CalcBuffProp(val, buffs[i].propertyMultiplier, buffs[i].propertyAdder);
@@ -552,7 +552,7 @@ public class Unit : MonoBehaviour
 
 			for (int i = 0; i < buffs.Count; ++i)
 			{
-				if (buffs[i].type == Buff.Type.Normal &&
+				if (buffs[i].type == Buff.Type.ModifyProperty &&
 					buffs[i].affectedProperty == Property.HitRate)
 				{
 					val = CalcBuffProp(val, buffs[i].propertyMultiplier, buffs[i].propertyAdder);
@@ -582,7 +582,7 @@ public class Unit : MonoBehaviour
 
 			for (int i = 0; i < buffs.Count; ++i)
 			{
-				if (buffs[i].type == Buff.Type.Normal &&
+				if (buffs[i].type == Buff.Type.ModifyProperty &&
 					buffs[i].affectedProperty == Property.Dodge)
 				{
 					val = CalcBuffProp(val, buffs[i].propertyMultiplier, buffs[i].propertyAdder);
@@ -612,7 +612,7 @@ public class Unit : MonoBehaviour
 
 			for (int i = 0; i < buffs.Count; ++i)
 			{
-				if (buffs[i].type == Buff.Type.Normal &&
+				if (buffs[i].type == Buff.Type.ModifyProperty &&
 					buffs[i].affectedProperty == Property.Critical)
 				{
 					val = CalcBuffProp(val, buffs[i].propertyMultiplier, buffs[i].propertyAdder);
@@ -642,7 +642,7 @@ public class Unit : MonoBehaviour
 
 			for (int i = 0; i < buffs.Count; ++i)
 			{
-				if (buffs[i].type == Buff.Type.Normal &&
+				if (buffs[i].type == Buff.Type.ModifyProperty &&
 					buffs[i].affectedProperty == Property.Block)
 				{
 					val = CalcBuffProp(val, buffs[i].propertyMultiplier, buffs[i].propertyAdder);
@@ -672,7 +672,7 @@ public class Unit : MonoBehaviour
 
 			for (int i = 0; i < buffs.Count; ++i)
 			{
-				if (buffs[i].type == Buff.Type.Normal &&
+				if (buffs[i].type == Buff.Type.ModifyProperty &&
 					buffs[i].affectedProperty == Property.Counter)
 				{
 					val = CalcBuffProp(val, buffs[i].propertyMultiplier, buffs[i].propertyAdder);
@@ -926,7 +926,7 @@ public class Unit : MonoBehaviour
 				var type = Buff.GetType(buffID);
 				if (Buff.GetMaxStackCount(buffID) == 1)
 				{
-					if (type == Buff.Type.Normal)
+					if (type == Buff.Type.ModifyProperty)
 					{
 						continue;
 					}
@@ -1001,7 +1001,7 @@ public class Unit : MonoBehaviour
 		{
 			var arOffset = TempBuffIDList[i];
 
-			if (Buff.protoBuffs[arOffset].type == Buff.Type.Normal &&
+			if (Buff.protoBuffs[arOffset].type == Buff.Type.ModifyProperty &&
 				Buff.protoBuffs[arOffset].affectedProperty == Application)
 			{
 				// Song multipliers are percentages, unlike CalcBuffProp's plain ratio: 20 * 150 /

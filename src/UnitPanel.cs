@@ -51,7 +51,7 @@ public class UnitPanel : MonoBehaviour {
 		// Without an Owner, Start leaves the labels as they are, and the next LateUpdate destroys
 		// the panel.
 		if (Owner != null) {
-			if (Owner.GetFaction() != Faction.Ally) {
+			if (Owner.GetFaction() != Unit.Faction.Player) {
 				// Enemy Bar
 				Bar.color = new Color (0.7f, 0.13f, 0.13f);
 			}
