@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using Holoville.HOTween;
-using Holoville.HOTween.Core;
 
 /// <summary>
 /// One scripted line: speaker, text and portrait, or a command when command is set.

@@ -3,7 +3,6 @@
 using System.Collections;
 
 using Holoville.HOTween;
-using Holoville.HOTween.Core;
 
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Holoville.HOTween;
-using Holoville.HOTween.Core;
 public class UIThinkingTime : MonoBehaviour {
     public UILabel label;
     public UILabel TimeLabelSec;

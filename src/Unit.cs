@@ -6,7 +6,6 @@ using System.Linq;
 using CodeStage.AntiCheat.ObscuredTypes;
 using Holoville.HOTween;
 using Holoville.HOTween.Plugins;
-using Holoville.HOTween.Core;
 
 [RequireComponent (typeof(Rigidbody))]
 public class Unit : MonoBehaviour

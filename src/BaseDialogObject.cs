@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+public class BaseDialogObject
+{
+	public List<string> gossip;
+}

@@ -1,0 +1,35 @@
+// Stand-in for NGUI's UICamera (event statics) and NGUITools helpers.
+using UnityEngine;
+
+public class UICamera : MonoBehaviour
+{
+	public enum ControlScheme { Mouse, Touch, Controller }
+
+	public class MouseOrTouch
+	{
+		public Vector2 totalDelta;
+	}
+
+	public static Camera currentCamera;
+	public static ControlScheme currentScheme = ControlScheme.Mouse;
+	public static MouseOrTouch currentTouch;
+	public static GameObject hoveredObject;
+
+	public static bool IsHighlighted(GameObject go) { return hoveredObject == go; }
+}
+
+public static class NGUITools
+{
+	public static GameObject AddChild(GameObject parent, GameObject prefab)
+	{
+		GameObject go = prefab != null ? Object.Instantiate(prefab) : new GameObject();
+		Transform t = go.transform;
+		t.parent = parent.transform;
+		t.localPosition = Vector3.zero;
+		t.localRotation = Quaternion.identity;
+		t.localScale = Vector3.one;
+		return go;
+	}
+
+	public static void SetActive(GameObject go, bool state) { go.SetActive(state); }
+}
