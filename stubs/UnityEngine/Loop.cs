@@ -34,7 +34,6 @@ namespace UnityEngine
 	public class AsyncOperation : YieldInstruction
 	{
 		public bool isDone { get { return true; } }
-		public float progress { get { return 1f; } }
 	}
 
 	public static class Time
@@ -99,12 +98,10 @@ namespace UnityEngine
 			foreach (Coroutine c in routines.ToArray())
 				if (!c.done && Ready(c, true))
 					Step(c);
-			foreach (KeyValuePair<Object, float> d in destroyQueue.ToArray())
-				if (d.Value <= Time.time)
-				{
-					destroyQueue.Remove(d);
-					DestroyNow(d.Key);
-				}
+			KeyValuePair<Object, float>[] due = destroyQueue.Where(d => d.Value <= Time.time).ToArray();
+			destroyQueue.RemoveAll(d => d.Value <= Time.time);
+			foreach (KeyValuePair<Object, float> d in due)
+				DestroyNow(d.Key);
 			KeyValuePair<object, bool>[] levels = levelQueue.ToArray();
 			levelQueue.Clear();
 			foreach (KeyValuePair<object, bool> l in levels)
@@ -146,6 +143,7 @@ namespace UnityEngine
 			sceneBuilds.Clear();
 			Time.now = 0;
 			Time.frames = 0;
+			makingTemplates = 0;
 			QuitRequested = false;
 			MousePosition = Vector3.zero;
 			MouseButtons = new bool[3];
@@ -515,7 +513,7 @@ namespace UnityEngine
 					n[Remap(e.Key, map, depth + 1)] = Remap(e.Value, map, depth + 1);
 				return n;
 			}
-			if (t.IsClass && t.IsSerializable && !(v is Delegate) && t.Assembly != typeof(object).Assembly)
+			if (t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !(v is Delegate) && t.Assembly != typeof(object).Assembly)
 			{
 				object n = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
 				CopyFields(v, n, map, depth + 1);

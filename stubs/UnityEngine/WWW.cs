@@ -65,7 +65,8 @@ namespace UnityEngine
 			}
 		}
 
-		public bool isDone { get { return task.IsCompleted; } }
+		// The clock is simulated, so a frame waits for the reply rather than letting game time outrun it.
+		public bool isDone { get { task.Wait(30000); return task.IsCompleted; } }
 		public string error { get { return isDone ? mError : null; } }
 		public byte[] bytes { get { return isDone ? data : new byte[0]; } }
 		public string text { get { return Encoding.UTF8.GetString(bytes); } }
