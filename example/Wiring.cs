@@ -85,6 +85,8 @@ public class SceneBuilder
 	{
 		Type t = f.FieldType;
 		object current = f.GetValue(owner);
+		if (current != null && Plain(t))
+			Fill(current);
 		if (current is Object ? (Object)current : current != null)
 			return null;
 		if (t == typeof(string))
@@ -118,9 +120,30 @@ public class SceneBuilder
 				return null;
 			return Made(Child(owner, f.Name).gameObject.AddComponent(t), depth + 1, null);
 		}
-		if (!t.IsValueType && !t.IsAbstract && t.IsSerializable && t.GetConstructor(Type.EmptyTypes) != null && !typeof(IEnumerable).IsAssignableFrom(t) && !typeof(Delegate).IsAssignableFrom(t))
-			return Activator.CreateInstance(t);
+		if (Plain(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
+			return Fill(Activator.CreateInstance(t));
 		return null;
+	}
+
+	// a [Serializable] class: Unity fills its strings and collections too
+	static bool Plain(Type t)
+	{
+		return !t.IsValueType && t.IsSerializable && t != typeof(string) && !typeof(Object).IsAssignableFrom(t) && !typeof(IEnumerable).IsAssignableFrom(t) && !typeof(Delegate).IsAssignableFrom(t);
+	}
+
+	static object Fill(object o)
+	{
+		foreach (FieldInfo f in o.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+			if (f.GetValue(o) == null)
+			{
+				if (f.FieldType == typeof(string))
+					f.SetValue(o, "");
+				else if (f.FieldType.IsArray)
+					f.SetValue(o, Array.CreateInstance(f.FieldType.GetElementType(), 0));
+				else if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))
+					f.SetValue(o, Activator.CreateInstance(f.FieldType));
+			}
+		return o;
 	}
 
 	static bool Singleton(Type t)

@@ -1,0 +1,62 @@
+// Runs the game as the start does: the engine stand-in's frame loop with the start's scene table, and
+// the game server stand-in on a free loopback port with a fresh copy of its seed.
+extern alias server;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public sealed class Play : IDisposable
+{
+	public readonly string Dir = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+	public readonly int Port;
+	public readonly List<string> Errors = new List<string>();
+	IDisposable server;
+
+	public Play(bool withServer = true)
+	{
+		Host.Reset();
+		Directory.CreateDirectory(Dir);
+		Host.PersistentDataPath = Dir;
+		typeof(ClientData).GetField("_instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+		ServerUtil.session = new ServerUtil.Session();
+		Scenes.Register();
+		Application.RegisterLogCallback((text, stack, type) => {
+			if (type == LogType.Error || type == LogType.Exception)
+				Errors.Add(text);
+		});
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		Port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		SystemConfig.instance.global["game_server_port"] = Port.ToString();
+		if (withServer)
+			server = server::GameServer.GameServerHost.Start(Port, Path.Combine(Dir, "state.json"));
+	}
+
+	// a typed line of the start: call, press, type, show, wait
+	public string Do(string line) { string r = Program.Command(line); Host.Frame(); return r; }
+
+	public void Wait(float seconds) { Host.RunFrames(Mathf.CeilToInt(seconds / Host.FrameTime)); }
+
+	public bool Until(Func<bool> done, float seconds = 60) { return Host.RunUntil(done, Mathf.CeilToInt(seconds / Host.FrameTime)); }
+
+	public T Find<T>() where T : Component { return Program.Active<T>().FirstOrDefault(); }
+
+	public static bool Shows(string text) { return Program.Active<UILabel>().Any(l => l.text != null && l.text.Contains(text)); }
+
+	public void NoErrors() { Assert.True(Errors.Count == 0, string.Join("\n", Errors)); }
+
+	public void Dispose()
+	{
+		if (server != null)
+			server.Dispose();
+		Host.Reset();
+	}
+}
