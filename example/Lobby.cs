@@ -1,5 +1,5 @@
 // The "UISystem" lobby scene: the UIFrameManager's pages, each with the URL that the code routes to it.
-// The page lists live beside the jobs that use them (LobbyCore, LobbyUnits, LobbyShop).
+// The page lists live beside the jobs that use them (LobbyCore, LobbyUnits, LobbyShop, LobbyQuest, LobbyRaid).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +12,7 @@ public static class Lobby
 	public static void Build(SceneBuilder b)
 	{
 		UIFrameManager manager = b.Find<UIFrameManager>();
-		foreach (KeyValuePair<string, Type> p in LobbyCore.Pages.Concat(LobbyUnits.Pages).Concat(LobbyShop.Pages))
+		foreach (KeyValuePair<string, Type> p in LobbyCore.Pages.Concat(LobbyUnits.Pages).Concat(LobbyShop.Pages).Concat(LobbyQuest.Pages).Concat(LobbyRaid.Pages))
 		{
 			UIFramePage page = (UIFramePage)typeof(SceneBuilder).GetMethod("AddUnder").MakeGenericMethod(p.Value)
 				.Invoke(b, new object[] { manager, p.Key.Trim('/').Replace("/", "_") });
@@ -23,6 +23,8 @@ public static class Lobby
 			LobbyCore.Wired(b);
 			LobbyUnits.Wired(b);
 			LobbyShop.Wired(b);
+			LobbyQuest.Wired(b);
+			LobbyRaid.Wired(b);
 		});
 	}
 }

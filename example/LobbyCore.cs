@@ -15,16 +15,16 @@ public static class LobbyCore
 		Lobby.P("/window/", typeof(WindowPage)),
 		Lobby.P("/dailyrewardpage/", typeof(DailyRewardPage)),
 		Lobby.P("/sortingpage/", typeof(UISortingPage)),
-		Lobby.P("/supplyskillspage/", typeof(SupplySkillsPage)),
-		Lobby.P("/gachacontentpage/", typeof(GachaContentPage)),
-		Lobby.P("/questpage/", typeof(TabPage)),
-		Lobby.P("/questInfo/", typeof(QuestInfoPage)),
-		Lobby.P("/rewardinfopage/", typeof(RewardInfoPage)),
 		Lobby.P("/backpackpage/", typeof(BackpackPage)),
-		Lobby.P("/unitdetailpage/", typeof(UnitDetailPage)),
-		Lobby.P("/equipskillpage/", typeof(EquipSkillPage)),
-		Lobby.P("/raidwaitingpage/", typeof(RaidWaitingPage)),
 	};
+
+	// prefab paths whose component is not named by their last segment
+	public static void Register()
+	{
+	}
+
+	// the legacy 3D lobby "Base"
+	public static void Base() { Scenes.Build(typeof(LobbyMode), typeof(ButtonSFX)); }
 
 	// after the fields are wired, before the scene wakes
 	public static void Wired(SceneBuilder b)
