@@ -92,7 +92,7 @@ public class SceneBuilder
 		if (t == typeof(string))
 			return "";
 		if (t.IsArray)
-			return Array.CreateInstance(t.GetElementType(), 0);
+			return t.GetArrayRank() == 1 ? Array.CreateInstance(t.GetElementType(), 0) : null;
 		if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
 			return Activator.CreateInstance(t);
 		if (f.IsDefined(typeof(HideInInspector), true) || depth >= MaxDepth)
@@ -100,7 +100,7 @@ public class SceneBuilder
 		if (t == typeof(GameObject))
 		{
 			if (f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0)
-				return Prefabs.Template(f.Name, Prefabs.TypeFor(f.Name));
+				return Prefabs.Template(f.Name, Prefabs.ForField(owner.GetType(), f.Name));
 			return Child(owner, f.Name).gameObject;
 		}
 		if (t == typeof(Transform))
@@ -165,9 +165,15 @@ public class SceneBuilder
 // holding the game's component that the path or field names.
 public static class Prefabs
 {
-	// Paths whose component is not named by their last segment.
+	// Paths, or prefab fields as "Class.field", whose component is not named by their last segment.
 	public static readonly Dictionary<string, Type> ByPath = new Dictionary<string, Type>();
 	static readonly Dictionary<string, Func<GameObject>> pending = new Dictionary<string, Func<GameObject>>();
+
+	public static Type ForField(Type owner, string field)
+	{
+		Type t;
+		return ByPath.TryGetValue(owner.Name + "." + field, out t) ? t : TypeFor(field);
+	}
 
 	public static Type TypeFor(string name)
 	{
@@ -199,14 +205,24 @@ public static class Prefabs
 		return (GameObject)Resources.Load(key, typeof(GameObject));
 	}
 
+	static readonly HashSet<Type> building = new HashSet<Type>();
+
+	// a prefab that names itself (a card holding its own card prefab) gets a blank template inside
 	static GameObject Build(string name, Type component)
 	{
-		if (component == null)
+		if (component == null || !building.Add(component))
 			return new GameObject(name);
-		SceneBuilder b = new SceneBuilder(true);
-		GameObject go = b.Add(component, name).gameObject;
-		b.Done();
-		return go;
+		try
+		{
+			SceneBuilder b = new SceneBuilder(true);
+			GameObject go = b.Add(component, name).gameObject;
+			b.Done();
+			return go;
+		}
+		finally
+		{
+			building.Remove(component);
+		}
 	}
 
 	public static Object Provide(string path, Type type)

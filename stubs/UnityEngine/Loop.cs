@@ -88,6 +88,7 @@ namespace UnityEngine
 					mb.started = true;
 					Call(mb, FindMethod(mb.GetType(), "Start", false), null);
 				}
+			Each("FixedUpdate");
 			Each("Update");
 			tick++;
 			foreach (Coroutine c in routines.ToArray())
