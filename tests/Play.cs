@@ -27,10 +27,11 @@ public sealed class Play : IDisposable
 		typeof(ClientData).GetField("_instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
 		ServerUtil.session = new ServerUtil.Session();
 		Scenes.Register();
-		Application.RegisterLogCallback((text, stack, type) => {
+		typeof(AssetManager).GetField("instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+		Host.Log = (text, stack, type) => {
 			if (type == LogType.Error || type == LogType.Exception)
 				Errors.Add(text);
-		});
+		};
 		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
 		l.Start();
 		Port = ((IPEndPoint)l.LocalEndpoint).Port;

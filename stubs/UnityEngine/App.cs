@@ -49,6 +49,8 @@ namespace UnityEngine
 			Console.WriteLine("[" + type + "] " + text + (stack != null && type == LogType.Exception ? "\n" + stack : ""));
 			if (Application.logCallback != null)
 				Application.logCallback(text, stack ?? "", type);
+			if (Host.Log != null)
+				Host.Log(text, stack ?? "", type);
 		}
 	}
 

@@ -53,6 +53,8 @@ namespace UnityEngine
 		public static string ResourcesRoot = Path.Combine(AppContext.BaseDirectory, "Resources");
 		public static string PersistentDataPath = Path.Combine(Directory.GetCurrentDirectory(), "persistent");
 		public static Func<string, Type, Object> PrefabProvider;
+		// the host's own view of the log, beside the one callback the game may register
+		public static Application.LogCallback Log;
 		public static Vector3 MousePosition;
 		public static bool[] MouseButtons = new bool[3];
 
@@ -177,6 +179,13 @@ namespace UnityEngine
 			catch (Exception e)
 			{
 				Debug.LogError(e);
+			}
+			// an additive level that the new scene asks for as it wakes is there before its first frame
+			for (int k; !additive && (k = levelQueue.FindIndex(l => l.Value)) >= 0; )
+			{
+				object next = levelQueue[k].Key;
+				levelQueue.RemoveAt(k);
+				Load(next, true);
 			}
 		}
 
