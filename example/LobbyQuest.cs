@@ -1,13 +1,20 @@
 // Lobby pages and their editor settings for the Quest jobs.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 public static class LobbyQuest
 {
+	// the quest tab page routes to "/main" + "section/", "stage/", "deploy/"
 	public static readonly KeyValuePair<string, Type>[] Pages = {
 		Lobby.P("/questpage/", typeof(TabPage)),
+		Lobby.P("/mainsection/", typeof(QuestSectionPage)),
+		Lobby.P("/mainstage/", typeof(QuestStagePage)),
+		Lobby.P("/maindeploy/", typeof(DeployPage)),
 		Lobby.P("/questInfo/", typeof(QuestInfoPage)),
+		Lobby.P("/selectallypage/", typeof(SelectAllyPage)),
 		Lobby.P("/rewardinfopage/", typeof(RewardInfoPage)),
 		Lobby.P("/supplyskillspage/", typeof(SupplySkillsPage)),
 	};
@@ -20,5 +27,62 @@ public static class LobbyQuest
 	// after the fields are wired, before the scene wakes
 	public static void Wired(SceneBuilder b)
 	{
+		TabPage quest = Page<TabPage>(b, "/questpage/");
+		QuestSectionPage section = Page<QuestSectionPage>(b, "/mainsection/");
+		QuestStagePage stage = Page<QuestStagePage>(b, "/mainstage/");
+		DeployPage deploy = Page<DeployPage>(b, "/maindeploy/");
+		quest.ActiveTab = null;
+		quest.AllTabs = new List<UIFramePage> { section };
+
+		section.questTab = QuestPanel.QuestTab.MAIN;
+		section.CardPrefab = Prefabs.Template("QuestSectionCard", typeof(QuestSectionCard));
+		section.CardPrefab.GetComponent<QuestSectionCard>().myButton.goURL = stage.URL;
+
+		stage.CardPrefab = Prefabs.Template("QuestStageCard", typeof(QuestStageCard));
+		QuestStageCard card = stage.CardPrefab.GetComponent<QuestStageCard>();
+		card.DiffSprite = new List<UISprite> { Child<UISprite>(card), Child<UISprite>(card) };
+		stage.goStageButton.goURL = deploy.URL;
+		stage.goStageButton.location = stage;
+		// set at run time from the cards
+		Object.DestroyImmediate(stage.ActiveStageCard.gameObject);
+
+		ShareTeamListPage team = deploy.Teammates;
+		team.parent = deploy.gameObject;
+		team.card = Enumerable.Range(0, 4).Select(i => Card(team.GridUI)).ToArray();
+		Card(team.AllyPanel);
+		team.allyButton.goURL = "/selectallypage/";
+		deploy.TeamSwitcher.switchTeam = team;
+		deploy.TeamSwitcher.TabSprite = Enumerable.Range(0, 5).Select(i => Child<UISprite>(deploy.TeamSwitcher)).ToArray();
+
+		QuestInfoPage info = Page<QuestInfoPage>(b, "/questInfo/");
+		MapCellObject cell = info.mapCellObjPrefab.GetComponent<MapCellObject>();
+		cell.cellPrefab = Child<UISprite>(cell).gameObject;
+		cell.spriteNameList = new List<string> { "cell_move", "cell_enemy", "cell_player", "cell_neutral", "cell_block" };
+		info.teammatesList = Enumerable.Range(0, 5).Select(i => Card(info.teammatesGrid)).ToList();
+
+		SelectAllyPage ally = Page<SelectAllyPage>(b, "/selectallypage/");
+		ally.goBackButton.goURL = deploy.URL;
+		ally.goBackButton.location = ally;
+		ally.customCard = Prefabs.Template("UnitsCard", typeof(UnitsCard));
+		ally.SwitchTab.TabSprite = Enumerable.Range(0, 5).Select(i => Child<UISprite>(ally.SwitchTab)).ToArray();
+	}
+
+	static T Page<T>(SceneBuilder b, string url) where T : UIFramePage
+	{
+		return b.All<T>().First(p => p.URL == url);
+	}
+
+	static T Child<T>(Component parent) where T : Component
+	{
+		GameObject go = new GameObject(typeof(T).Name);
+		go.transform.parent = parent.transform;
+		return go.AddComponent<T>();
+	}
+
+	static UnitsCard Card(Component parent)
+	{
+		GameObject go = (GameObject)Object.Instantiate(Prefabs.Template("UnitsCard", typeof(UnitsCard)));
+		go.transform.parent = parent.transform;
+		return go.GetComponent<UnitsCard>();
 	}
 }

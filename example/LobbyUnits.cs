@@ -1,18 +1,39 @@
 // Lobby pages and their editor settings for the Units jobs.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 public static class LobbyUnits
 {
+	// the team tab page holds the team editor and the unit list; the unit pages share one right-hand view
 	public static readonly KeyValuePair<string, Type>[] Pages = {
+		Lobby.P("/teampage/", typeof(TabPage)),
+		Lobby.P("/editteampage/", typeof(EditTeamPage)),
+		Lobby.P("/teamunitlistpage/", typeof(TeamUnitListPage)),
+		Lobby.P("/changeteammatepage/", typeof(SelectListPage)),
+		Lobby.P("/unitslistpage/", typeof(SelectListPage)),
+		Lobby.P("/lockedunitspage/", typeof(SelectListPage)),
+		Lobby.P("/dismissunitpage/", typeof(SelectListPage)),
+		Lobby.P("/useexpbookpage/", typeof(SelectListPage)),
+		Lobby.P("/teamrightpage/", typeof(SwitchContentPage)),
 		Lobby.P("/unitdetailpage/", typeof(UnitDetailPage)),
+		Lobby.P("/forteam/", typeof(TabPage)),
+		Lobby.P("/forlibrary/", typeof(TabPage)),
+		Lobby.P("/unitdetailstatus/", typeof(UIFramePage)),
+		Lobby.P("/unitupgradepage/", typeof(UpgradePage)),
+		Lobby.P("/expbookupgradepage/", typeof(UpgradePage)),
+		Lobby.P("/skillupgradepage/", typeof(UpgradePage)),
+		Lobby.P("/transferpage/", typeof(TransferPage)),
 		Lobby.P("/equipskillpage/", typeof(EquipSkillPage)),
+		Lobby.P("/spellpage/", typeof(SpellPage)),
 	};
 
 	// prefab paths whose component is not named by their last segment
 	public static void Register()
 	{
+		Prefabs.ByPath["UI/Prefab/NewUI/UnitCard"] = typeof(UnitsCard);
 	}
 
 	// "Team" / "State/Team"
@@ -21,5 +42,86 @@ public static class LobbyUnits
 	// after the fields are wired, before the scene wakes
 	public static void Wired(SceneBuilder b)
 	{
+		// the pool of unit cards that the unit lists share
+		b.Find<BaseLobbyMode>().PreloadTrans.gameObject.AddComponent<UIGrid>();
+		SwitchContentPage right = Page<SwitchContentPage>(b, "/teamrightpage/");
+		right.targetURL = new[] { "/team/" };
+		right.targetContent = new[] { new GameObject("team") };
+		right.targetContent[0].transform.parent = right.transform;
+		right.StatusBase = Made<Portraits>(right).gameObject;
+
+		EditTeamPage edit = Page<EditTeamPage>(b, "/editteampage/");
+		TeamUnitListPage units = Page<TeamUnitListPage>(b, "/teamunitlistpage/");
+		foreach (TabPage tab in new[] { "/teampage/", "/forteam/", "/forlibrary/" }.Select(u => Page<TabPage>(b, u)))
+			tab.ActiveTab = null;
+		Page<TabPage>(b, "/teampage/").AllTabs = new List<UIFramePage> { edit, units };
+		edit.RightPage = units.RightPage = right;
+		edit.UnitListPage = Page<SelectListPage>(b, "/changeteammatepage/");
+		units.listPage = Page<SelectListPage>(b, "/unitslistpage/");
+		ShareTeamListPage team = edit.Teammates;
+		team.parent = edit.gameObject;
+		team.card = Enumerable.Range(0, 5).Select(i => Made<UnitsCard>(team.GridUI)).ToArray();
+		foreach (UnitsCard c in team.card)
+			c.parent = edit;
+		edit.TeamSwitcher.switchTeam = team;
+		edit.TeamSwitcher.TabSprite = Enumerable.Range(0, 5).Select(i => Made<UISprite>(edit.TeamSwitcher)).ToArray();
+
+		foreach (SelectListPage list in b.All<SelectListPage>().Where(p => p.URL != ""))
+		{
+			list.RightPage = right;
+			list.CardPrefab = Prefabs.Template("UnitsCard", typeof(UnitsCard));
+			list.backButton.goURL = list == edit.UnitListPage ? edit.URL : units.URL;
+			list.backButton.location = list;
+			list.multipleChecked = list.URL == "/lockedunitspage/" || list.URL == "/dismissunitpage/";
+			list.cardBehavior.goURL = "/unitdetailpage/forteam/";
+			list.cardBehavior.location = list;
+		}
+
+		UnitDetailPage detail = Page<UnitDetailPage>(b, "/unitdetailpage/");
+		detail.teamTabpage = Page<TabPage>(b, "/forteam/");
+		detail.libTabPage = Page<TabPage>(b, "/forlibrary/");
+		detail.BackTeamButton.goURL = units.URL;
+		detail.GoEquipSkillBtn.goURL = "/equipskillpage/fixedunit/";
+		detail.GoEquipSkillBtn.location = detail;
+
+		foreach (UpgradePage up in b.All<UpgradePage>().Where(p => p.URL != ""))
+		{
+			up.MaterialCardPrefab = Prefabs.Template("UpgradeCard", typeof(UpgradeCard));
+			up.MaterialCardPrefab.GetComponent<UpgradeCard>().parent = up;
+			up.backStatus = up.URL == "/unitupgradepage/" ? detail.unit : null;
+		}
+
+		TransferPage transfer = Page<TransferPage>(b, "/transferpage/");
+		transfer.backStatus = detail.unit;
+		transfer.PromoteCardPrefab = Prefabs.Template("PromotionCard", typeof(PromotionCard));
+
+		EquipSkillPage equip = Page<EquipSkillPage>(b, "/equipskillpage/");
+		equip.unitCardPrefab = Prefabs.Template("UnitsCard", typeof(UnitsCard));
+		equip.skillCardPrefab = Prefabs.Template("StuffsCard", typeof(StuffsCard));
+		equip.skillCardPrefab.GetComponent<StuffsCard>().equipSkillPage = equip;
+		equip.skillCards = Enumerable.Range(0, 3).Select(i => Made<StuffsCard>(equip)).ToList();
+		// the element tabs pass themselves to SetSkillElem
+		for (int i = 0; i < 7; i++)
+			new GameObject("Elem_" + i).transform.parent = equip.SkillRoot.transform;
+
+		SpellPage spell = Page<SpellPage>(b, "/spellpage/");
+		spell.spellSlots = Enumerable.Range(0, 2).Select(i => Made<UISpellSlot>(spell.defaultList.transform)).ToArray();
+		UISpellInfo info = Made<UISpellInfo>(spell.transform);
+		info.lyricSlots = Enumerable.Range(0, 2).Select(i => Made<UILyricSlot>(info)).ToArray();
+		spell.infoPage = info.gameObject;
+		spell.infoPage.SetActive(false);
+	}
+
+	static T Page<T>(SceneBuilder b, string url) where T : UIFramePage
+	{
+		return b.All<T>().First(p => p.URL == url);
+	}
+
+	// a copy of a prefab holding the component, wired as the editor would, under the parent
+	static T Made<T>(Component parent) where T : Component
+	{
+		GameObject go = (GameObject)Object.Instantiate(Prefabs.Template(typeof(T).Name, typeof(T)));
+		go.transform.parent = parent.transform;
+		return go.GetComponent<T>();
 	}
 }

@@ -9,6 +9,7 @@ public static class Scenes
 	public static void Register()
 	{
 		Host.PrefabProvider = Prefabs.Provide;
+		Prefabs.With[typeof(EventMode)] = new[] { typeof(UIPanel) };
 		TitleScenes.Register();
 		LobbyCore.Register();
 		LobbyUnits.Register();

@@ -1,20 +1,112 @@
 // The battle: "Stage" and the additive "BattleResult".
 using System;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 public static class StageScene
 {
 	// prefab paths whose component is not named by their last segment
 	public static void Register()
 	{
+		Prefabs.ByPath["FX/TeamRing"] = typeof(FXMarker);
+		Prefabs.ByPath["UI/BattleResult"] = typeof(DamageDisplay);
+		Prefabs.ByPath["UI/Prefab/NewUI/UnitBattleThumb"] = typeof(BattleThumbnail);
+		Prefabs.ByPath["UIBattleRewardObject.UnitPrefab"] = typeof(UnitsCard);
+		Prefabs.ByPath["UIBattleRewardObject.SkillPrefab"] = typeof(StuffsCard);
+		Prefabs.ByPath["UIBattleRewardObject.ItemPrefab"] = typeof(ItemCard);
+		Func<string, Type, Object> next = Host.PrefabProvider;
+		Host.PrefabProvider = (path, type) => {
+			if (path.StartsWith("Cutscene/"))
+				return Effect(path, typeof(CutsceneAction));
+			if (path.StartsWith("FX/") && !Prefabs.ByPath.ContainsKey(path))
+				return Effect(path, typeof(FXCallback));
+			Object o = next(path, type);
+			// the ring is drawn in its team's colour; the story fades in as a panel
+			if (path == "FX/TeamRing")
+				Need<MeshRenderer>((GameObject)o);
+			if (path == "UI/Prefab/EventMode")
+				Need<UIPanel>((GameObject)o);
+			if (path == "UI/Prefab/NewUI/UnitBattleThumb")
+				Need<UIDragScrollView>((GameObject)o);
+			return o;
+		};
+	}
+
+	// skill effects and cutscenes: they strike, run their time and remove themselves
+	static GameObject Effect(string path, Type component)
+	{
+		GameObject go = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
+		go.AddComponent(component);
+		return go;
 	}
 
 	public static void Stage()
 	{
-		Scenes.Build(typeof(StageMode), typeof(SceneController), typeof(StageInputHandler), typeof(MultiplayController),
-			typeof(MapContainer), typeof(TableCreator), typeof(PanelInfomation), typeof(StageClearPanel), typeof(BattlePanel), typeof(ActionList),
-			typeof(SkillBoard), typeof(SkillSelector), typeof(UIPSkillPanel), typeof(QuestMenu), typeof(LineScript), typeof(ButtonSFX));
+		SceneBuilder b = Scenes.Builder(typeof(StageMode), typeof(SceneController), typeof(StageInputHandler), typeof(TrashMan),
+			typeof(MapContainer), typeof(TableCreator), typeof(PanelInfomation), typeof(BattlePanel), typeof(ActionList),
+			typeof(SkillBoard), typeof(SkillSelector), typeof(UIPSkillPanel), typeof(LineScript), typeof(TotalComboPanel), typeof(ButtonSFX));
+		StageMode sm = b.Find<StageMode>();
+		StageClearPanel clear = b.AddUnder<StageClearPanel>(sm, "StageClearPanel");
+		QuestMenu menu = b.AddUnder<QuestMenu>(sm, "UIMenuObject");
+		BuffViewPanel buffView = b.AddUnder<BuffViewPanel>(sm, "UIBuffViewObject");
+		b.Done(() => {
+			// the editor's layout: popups start hidden, panels that fade have a UIPanel, cameras a Camera
+			sm.UIMenuObject = Hidden(Need<UIPanel>(menu).gameObject);
+			sm.UIBuffViewObject = Hidden(Need<UIPanel>(buffView).gameObject);
+			sm.UIBuffRelationObject = Hidden(Need<UIPanel>(sm.UIBuffRelationObject).gameObject);
+			Hidden(clear.gameObject);
+			Hidden(sm.addFriendPanel.gameObject);
+			sm.addFriendPanel.Parent = null;
+			Hidden(Need<UIPanel>(sm.Tips).gameObject);
+			Need<Camera>(b.Find<AutoCamara>());
+			Need<UIPanel>(b.Find<SkillBoard>());
+			LineScript line = b.Find<LineScript>();
+			Need<Animation>(line.faceObj).clip = new AnimationClip();
+			// the UI root holds the UI camera alone, with the 2D parts under it
+			sm.UIParent.transform.parent = sm.StageUI.transform;
+			Need<Camera>(sm.UIParent);
+			Need<UICamera>(sm.UIParent);
+			menu.challengeCondText = new[] { b.AddUnder<UILabel>(menu, "challenge1"), b.AddUnder<UILabel>(menu, "challenge2") };
+			PanelInfomation info = b.Find<PanelInfomation>();
+			// the turn banner: its caption sits in the object that shows it
+			info.ChangeTurnCaption.transform.parent = new GameObject("TurnBanner").transform;
+			info.ChangeTurnCaption.transform.parent.parent = info.transform;
+			Need<UIPanel>(info.pSkillActiveHit1);
+			Need<UIPanel>(info.pSkillActiveHit2);
+			info.chestSprites = new[] { b.AddUnder<UISprite>(info, "chest1"), b.AddUnder<UISprite>(info, "chest2"), b.AddUnder<UISprite>(info, "chest3") };
+			// the bar of the player's unit thumbnails: a grid in a scroll view
+			BattleThumbnail.parent = b.AddUnder<UIGrid>(b.AddUnder<UIScrollView>(info, "ThumbnailView"), "ThumbnailGrid").transform;
+		});
 	}
 
-	public static void BattleResult() { Scenes.Build(typeof(UIBattleResult)); }
+	public static void BattleResult()
+	{
+		SceneBuilder b = new SceneBuilder();
+		UIBattleResult r = b.Add<UIBattleResult>("UIBattleResultScene");
+		b.Done(() => {
+			r.ProgressRewardDesc = new[] { b.AddUnder<UILabel>(r, "Desc1"), b.AddUnder<UILabel>(r, "Desc2"), b.AddUnder<UILabel>(r, "Desc3") };
+			// the level bonus and the turn bonus
+			r.bonusRewardLabel = new[] { b.AddUnder<UILabel>(r, "LevelBonus"), b.AddUnder<UILabel>(r, "TurnBonus") };
+			r.bonusRewardObject = new[] { Reward(r, "LevelBonusReward"), Reward(r, "TurnBonusReward") };
+		});
+	}
+
+	// a reward slot: its icons are its own parts
+	static UIBattleRewardObject Reward(Component parent, string name)
+	{
+		SceneBuilder s = new SceneBuilder();
+		UIBattleRewardObject o = s.Add<UIBattleRewardObject>(name);
+		s.Done(() => o.transform.parent = parent.transform);
+		return o;
+	}
+
+	static T Need<T>(Component c) where T : Component { return Need<T>(c.gameObject); }
+
+	static T Need<T>(GameObject go) where T : Component { return go.GetComponent<T>() ?? go.AddComponent<T>(); }
+
+	static GameObject Hidden(GameObject go)
+	{
+		go.SetActive(false);
+		return go;
+	}
 }

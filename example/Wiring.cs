@@ -62,6 +62,11 @@ public class SceneBuilder
 
 	Component Made(Component c, int depth, string name)
 	{
+		Type[] with;
+		if (Prefabs.With.TryGetValue(c.GetType(), out with))
+			foreach (Type w in with)
+				if (c.GetComponent(w) == null)
+					Made(c.gameObject.AddComponent(w), depth, null);
 		made.Add(new KeyValuePair<Component, int>(c, depth));
 		if (name != null)
 			named[name] = c;
@@ -115,8 +120,8 @@ public class SceneBuilder
 				return same[0];
 			if (t.IsAbstract)
 				return same.FirstOrDefault();
-			// A prefab can't point into a scene: managers and pages stay unset in a template.
-			if (template && (Singleton(t) || typeof(UIFramePage).IsAssignableFrom(t)))
+			// A prefab can't point into a scene: managers, pages and battle units stay unset in a template.
+			if (template && (Singleton(t) || typeof(UIFramePage).IsAssignableFrom(t) || t == typeof(Unit)))
 				return null;
 			return Made(Child(owner, f.Name).gameObject.AddComponent(t), depth + 1, null);
 		}
@@ -167,6 +172,8 @@ public static class Prefabs
 {
 	// Paths, or prefab fields as "Class.field", whose component is not named by their last segment.
 	public static readonly Dictionary<string, Type> ByPath = new Dictionary<string, Type>();
+	// Components that the editor put beside another on the same object (a panel under its fading page).
+	public static readonly Dictionary<Type, Type[]> With = new Dictionary<Type, Type[]>();
 	static readonly Dictionary<string, Func<GameObject>> pending = new Dictionary<string, Func<GameObject>>();
 
 	public static Type ForField(Type owner, string field)

@@ -1913,7 +1913,7 @@ public class AI {
     /// </summary>
     public static void SetupAIs()
     {
-        DecisionTree TestAI = new DecisionTree();
+        TestAI = new DecisionTree();
 
         if (currentNote == null)
         {

@@ -8,7 +8,7 @@ public class MapContainer : MonoBehaviour
 	// World height of one step of the quest's height map.
 	public static float heightUnit = 0.5f;
 
-	public Grid[,] Grids;
+	public Grid[,] Grids = new Grid[0, 0];
 	public int Width;
 	public int Height;
 

@@ -1,7 +1,8 @@
 using UnityEngine;
 
-// A cell coordinate on the battle map; as a skill range, X and Y are the two range ends.
-public class Point
+// A cell coordinate on the battle map; as a skill range, X and Y are the two range ends. A value:
+// an assignment copies it, so a note or a unit that takes a cell's position keeps its own.
+public struct Point
 {
 	public int X;
 	public int Y;
@@ -50,7 +51,7 @@ public class Point
 
 	public bool Equal(Point p)
 	{
-		return p != null && X == p.X && Y == p.Y;
+		return X == p.X && Y == p.Y;
 	}
 
 	public void Assign(Point p)
@@ -76,10 +77,6 @@ public class Point
 
 	public static bool operator ==(Point a, Point b)
 	{
-		if (ReferenceEquals(a, b))
-			return true;
-		if (ReferenceEquals(a, null) || ReferenceEquals(b, null))
-			return false;
 		return a.X == b.X && a.Y == b.Y;
 	}
 
@@ -90,7 +87,7 @@ public class Point
 
 	public override bool Equals(object obj)
 	{
-		return this == (obj as Point);
+		return obj is Point && this == (Point)obj;
 	}
 
 	public override int GetHashCode()

@@ -714,6 +714,10 @@ public class SceneController : MonoBehaviour
 
 	public void GetCellsOfState(ref List<Grid> cells, Grid.FXState state)
 	{
+		if (cells == null)
+		{
+			cells = new List<Grid>();
+		}
 		cells.Clear();
 		foreach (Grid g in MapContainer.GetInstance().Grids)
 		{

@@ -24,10 +24,13 @@ public sealed class Play : IDisposable
 		Host.Reset();
 		Directory.CreateDirectory(Dir);
 		Host.PersistentDataPath = Dir;
-		typeof(ClientData).GetField("_instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
 		ServerUtil.session = new ServerUtil.Session();
 		Scenes.Register();
-		typeof(AssetManager).GetField("instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+		// the game's singletons would hold the last test's player, flags and destroyed assets
+		foreach (Type t in new[] { typeof(AssetManager), typeof(ClientFlag), typeof(ClientData) })
+			foreach (System.Reflection.FieldInfo f in t.GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
+				if (f.Name == "instance" || f.Name == "_instance" || f.Name == "flags")
+					f.SetValue(null, null);
 		Host.Log = (text, stack, type) => {
 			if (type == LogType.Error || type == LogType.Exception)
 				Errors.Add(text);

@@ -16,6 +16,9 @@ public class UICamera : MonoBehaviour
 	public static GameObject hoveredObject;
 
 	public static bool IsHighlighted(GameObject go) { return hoveredObject == go; }
+
+	// the camera that handles this frame's touches
+	void Update() { currentCamera = GetComponent<Camera>(); }
 }
 
 public static class NGUITools

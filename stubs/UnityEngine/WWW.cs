@@ -65,8 +65,11 @@ namespace UnityEngine
 			}
 		}
 
-		// The clock is simulated, so a frame waits for the reply rather than letting game time outrun it.
-		public bool isDone { get { task.Wait(30000); return task.IsCompleted; } }
+		readonly int sentFrame = Time.frames;
+
+		// The clock is simulated, so a frame waits for the reply rather than letting game time outrun it;
+		// as in the engine, no reply comes within the frame that sent the request.
+		public bool isDone { get { if (Time.frames == sentFrame) return false; task.Wait(30000); return task.IsCompleted; } }
 		public string error { get { return isDone ? mError : null; } }
 		public byte[] bytes { get { return isDone ? data : new byte[0]; } }
 		public string text { get { return Encoding.UTF8.GetString(bytes); } }

@@ -1,0 +1,167 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using LitJson;
+using UnityEngine;
+using Xunit;
+
+public class TitleTests
+{
+	[Fact]
+	public void ReturningPlayerLogsInWithANewSessionWhenTheServerForgotTheOld()
+	{
+		using (Play p = new Play())
+		{
+			Device(p, "100001");
+			ReachTitle(p);
+			ServerUtil.session.ID = "forgotten";
+			p.Do("call TitleMode.OnClickLogin");
+			EntersLobby(p);
+			Assert.Equal(SystemInfo.deviceUniqueIdentifier, (string)State(p)["accounts"]["100001"]["deviceID"]);
+			Assert.NotEqual("forgotten", ServerUtil.session.ID);
+		}
+	}
+
+	[Fact]
+	public void NewPlayerGetsAnAccountAcceptsTheTreatyAndChoosesAGender()
+	{
+		using (Play p = new Play())
+		{
+			TitleMode t = ToGenderChoice(p);
+			Assert.Equal("100002", JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "userDataCache")))["seqID"].ToString());
+			Assert.True(State(p)["accounts"].ContainsKey("100002"));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void NewPlayerCreatesAnAvatarAndEntersTheLobby()
+	{
+		using (Play p = new Play())
+		{
+			TitleMode t = ToGenderChoice(p);
+			p.Do("call TitleMode.CreateMaleAvatar");
+			Assert.True(p.Until(() => t.CharGenUI.activeSelf, 10));
+			p.Do("call TitleMode.ChangeHairStyle");
+			p.Do("call TitleMode.ChangeSkinColor");
+			p.Do("call TitleMode.GenerateAvatarName");
+			string name = t.nameInput.value;
+			p.Do("call TitleMode.CreateAvatar");
+			EntersLobby(p);
+			JsonData account = State(p)["accounts"]["100002"];
+			Assert.Equal(name, (string)account["avatar"]["name"]);
+			Assert.Equal(1, (int)account["avatar"]["gender"]);
+			Assert.Equal(1000, (int)account["user"]["units"][0]["id"]);
+		}
+	}
+
+	[Fact]
+	public void AnInterruptedBattleResumesInTheStage()
+	{
+		using (Play p = new Play())
+		{
+			Device(p, "100001");
+			ReachTitle(p);
+			Dictionary<string, object> param = new Dictionary<string, object>();
+			param.Add("region", 1);
+			param.Add("questID", 1);
+			param.Add("difficulty", 0);
+			param.Add("userUnits", new Dictionary<string, int[]>());
+			JsonData stage = JsonMapper.ToObject(Rest("CreateStage", param));
+			File.WriteAllText(Path.Combine(p.Dir, "RC_TacticsSave"), stage["id"] + "\n{}");
+			p.Do("call TitleMode.OnClickLogin");
+			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20));
+			Assert.True(p.Find<StageMode>().shouldContinue);
+			Assert.Equal("{}", ClientData.instance.saveString);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AnotherDeviceTakesOverTheAccountWithItsTransferCode()
+	{
+		using (Play p = new Play())
+		{
+			ReachTitle(p);
+			Dictionary<string, object> param = new Dictionary<string, object>();
+			param.Add("UID", "100001");
+			string code = Rest("GetTransferID", param);
+			p.Do("call TitleMode.OnClickTransferAccount");
+			p.Do("type TransferInput " + code);
+			p.Do("call TitleMode.OnClickSetTransferAccount");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("TransferAccountDone")), 10));
+			Assert.Equal("100001", JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "userDataCache")))["seqID"].ToString());
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void DownloadAllThenClearCacheEmptiesTheBattleSaveAndReloadsTheTitle()
+	{
+		using (Play p = new Play())
+		{
+			File.WriteAllText(Path.Combine(p.Dir, "RC_TacticsSave"), "7\n{}");
+			TitleMode t = ReachTitle(p);
+			p.Do("call TitleMode.OnClickTestDownloadAll");
+			Assert.True(p.Until(() => t.UpdateWindowObject.gameObject.activeSelf, 5));
+			Assert.True(p.Until(() => !t.UpdateWindowObject.gameObject.activeSelf, 30));
+			Assert.Contains("Unit/_builtin/AvatarUnit_Male", AssetManager.GetInstance().GetDebugLog());
+			p.Do("call TitleMode.OnClickClearCache");
+			Assert.Equal("", File.ReadAllText(Path.Combine(p.Dir, "RC_TacticsSave")));
+			p.Do("call MessageBox.OnOkCallback");
+			Assert.True(p.Until(() => p.Find<TitleMode>() != null && p.Find<TitleMode>() != t, 5));
+			p.NoErrors();
+		}
+	}
+
+	// a device that has logged in to the account before
+	static void Device(Play p, string uid)
+	{
+		File.WriteAllText(Path.Combine(p.Dir, "userDataCache"), "{\"seqID\":\"" + uid + "\",\"deviceID\":\"" + SystemInfo.deviceUniqueIdentifier + "\",\"publicID\":\"" + uid + "\"}");
+	}
+
+	// From the logo to the title, answering no to the prologue if asked. The game's log handler takes
+	// the engine's one log callback, so errors are caught again here, while the start and title run.
+	static TitleMode ReachTitle(Play p)
+	{
+		Host.LoadScene(0);
+		Assert.True(p.Until(() => ClientData.instance.clientInfo != null && p.Find<InitMode>().TouchObject.activeSelf, 30));
+		p.Do("call InitMode.Go");
+		if (p.Find<MessageBox>() != null)
+			p.Do("call MessageBox.OnNoCallback");
+		Assert.True(p.Until(() => p.Find<TitleMode>() != null, 10));
+		p.Wait(1);
+		return p.Find<TitleMode>();
+	}
+
+	static TitleMode ToGenderChoice(Play p)
+	{
+		TitleMode t = ReachTitle(p);
+		p.Do("call TitleMode.OnClickLogin");
+		Assert.True(p.Until(() => t.TreatyPanel.gameObject.activeSelf, 10));
+		Assert.True(Play.Shows("本遊戲為測試版本"));
+		p.Do("call UserTreatyPanel.SetCheckBox");
+		p.Do("call UserTreatyPanel.OnOkCallback");
+		Assert.True(p.Until(() => t.SelectGender.activeSelf, 10));
+		return t;
+	}
+
+	static void EntersLobby(Play p)
+	{
+		Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20));
+		p.NoErrors();
+	}
+
+	static string Rest(string fn, Dictionary<string, object> param)
+	{
+		ServerResponseObject sro = new ServerResponseObject();
+		IEnumerator e = ServerUtil.RESTCall(fn, param, sro);
+		while (e.MoveNext())
+			Host.Frame();
+		Assert.False(sro.IsFailed, sro.Result);
+		return sro.Result;
+	}
+
+	static JsonData State(Play p) { return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json"))); }
+}

@@ -1,0 +1,157 @@
+using System.IO;
+using System.Linq;
+using LitJson;
+using UnityEngine;
+using Xunit;
+
+public class UnitsTests
+{
+	static JsonData User(Play p)
+	{
+		return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json")))["accounts"][LobbySetup.UID]["user"];
+	}
+
+	static JsonData Unit(Play p, int id)
+	{
+		return User(p)["units"].Cast<JsonData>().FirstOrDefault(u => (int)u["id"] == id);
+	}
+
+	// from the home page's team button to the team page, then the unit list tab and a tap on the unit's card
+	static UnitDetailPage OpenDetail(Play p, int id)
+	{
+		LobbySetup.EnterLobby(p);
+		UIFrameManager.CloseURL("/homepage/");
+		UIFrameManager.GoURL("/teampage/");
+		p.Wait(2);
+		p.Do("call TabPage.openTabB");
+		p.Wait(2);
+		p.Find<SelectListPage>().TheGrid.GetComponentsInChildren<UnitsCard>().First(c => c.unitID == id).onClick();
+		p.Wait(1);
+		UnitDetailPage detail = p.Find<UnitDetailPage>();
+		Assert.Equal(id, detail.unitID);
+		return detail;
+	}
+
+	static void Yes(Play p)
+	{
+		p.Do("call MessagePage.OnYesCallback");
+		p.Wait(1);
+	}
+
+	[Fact]
+	public void AUnitPutInTheSecondTeamIsCommitted()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.CloseURL("/homepage/");
+			UIFrameManager.GoURL("/teampage/");
+			p.Wait(2);
+			EditTeamPage edit = p.Find<EditTeamPage>();
+			edit.TeamSwitcher.SetTeamIdx(1);
+			edit.SelectTeammate(edit.Teammates.card[1]);
+			UIFrameManager.GoURL("/changeteammatepage/");
+			p.Wait(2);
+			p.Find<SelectListPage>().TheGrid.GetComponentsInChildren<UnitsCard>().First(c => c.unitID == 2001).onClick();
+			p.Wait(1);
+			edit.TeamSwitcher.SetTeamIdx(0);
+			p.Wait(1);
+			Assert.Equal("[0,2001]", User(p)["team"]["t1"].ToJson());
+			Assert.Equal(0, (int)User(p)["teamCurrent"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void DismissingAUnitFromItsDetailRemovesIt()
+	{
+		using (Play p = new Play())
+		{
+			OpenDetail(p, 2003);
+			p.Do("call UnitDetailPage.Dismiss");
+			Yes(p);
+			Yes(p);
+			p.Wait(2);
+			Assert.Null(Unit(p, 2003));
+			Assert.True(UIFrameManager.GetPageFromURL("/teamunitlistpage/").gameObject.activeSelf);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AnExpBookGivesTheUnitItsExp()
+	{
+		using (Play p = new Play())
+		{
+			OpenDetail(p, 2001);
+			UIFrameManager.GoURL("/unitupgradepage/");
+			p.Wait(1);
+			p.Do("call UpgradeCard.AmountUp");
+			p.Do("call UpgradePage.CommitUpgrade");
+			p.Wait(2);
+			Assert.Equal(100, (int)Unit(p, 2001)["exp"]);
+			Assert.Equal(2, (int)User(p)["items"].Cast<JsonData>().First(i => (int)i["id"] == 14)["num"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void PromotingTheMainUnitRaisesItsLimit()
+	{
+		using (Play p = new Play())
+		{
+			OpenDetail(p, 0);
+			UIFrameManager.GoURL("/transferpage/");
+			p.Wait(1);
+			p.Do("call TransferPage.ClickPromotion");
+			Yes(p);
+			p.Wait(2);
+			Assert.Equal(1, (int)Unit(p, 0)["limit"]);
+			Assert.True(Play.Shows(Caption.Get("Transfer_Success")));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void ASkillPutInTheSecondSlotIsCommitted()
+	{
+		using (Play p = new Play())
+		{
+			OpenDetail(p, 0);
+			p.Do("call UnitDetailPage.SelectSkill");
+			p.Wait(1);
+			EquipSkillPage equip = p.Find<EquipSkillPage>();
+			equip.SetSkillElem(equip.SkillRoot.transform.Find("Elem_5").gameObject);
+			p.Do("call EquipSkillPage.SelectSlotTwo");
+			StuffsCard skill = equip.skillGrid.GetComponentsInChildren<StuffsCard>().First();
+			equip.ChangeSkill(skill);
+			p.Wait(1);
+			Assert.Equal(skill.skillID, (int)Unit(p, 0)["skill2"]);
+			Assert.True(ClientData.GetUnitData(0).CanEquipSkill(skill.skillID));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void ASpellHarvestedAtOnceCostsGemsAndGivesItsSkill()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.CloseURL("/homepage/");
+			UIFrameManager.GoURL("/spellpage/");
+			p.Wait(1);
+			p.Do("call SpellPage.RecieveAll");
+			p.Wait(1);
+			p.Do("call MessagePage.OnOkCallback");
+			SpellPage spell = p.Find<SpellPage>();
+			spell.openInfo(spell.spellSlots[0].gameObject);
+			p.Do("call SpellPage.InstantRecieve");
+			Yes(p);
+			p.Wait(1);
+			Assert.Equal(44, (int)User(p)["gem"]);
+			Assert.Equal(6, (int)User(p)["skills"].Cast<JsonData>().First(s => (int)s["id"] == 1)["num"]);
+			p.NoErrors();
+		}
+	}
+}
