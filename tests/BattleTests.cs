@@ -1,0 +1,207 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using LitJson;
+using UnityEngine;
+using Xunit;
+
+public class BattleTests
+{
+	// The seed player's data from the server, and a stage created as DeployPage does, then "Stage".
+	static void EnterStage(Play p, int area, int stage)
+	{
+		bool done = false;
+		CoroutineHub.GetInstance().StartCoroutine(Lobby(area, stage, () => done = true));
+		Assert.True(p.Until(() => done, 10));
+		Begin(p);
+	}
+
+	static void Begin(Play p)
+	{
+		Host.LoadScene("Stage");
+		// the stage's story plays first: the player skips it
+		Assert.True(p.Until(() => p.Find<EventMode>() != null || Started(), 30), string.Join("\n", p.Errors));
+		if (p.Find<EventMode>() != null)
+			p.Do("call EventMode.Skip");
+		Assert.True(p.Until(Started, 30), string.Join("\n", p.Errors));
+		p.Wait(3);
+	}
+
+	static string Diag()
+	{
+		SceneController sc = SceneController.GetInstance();
+		return " turn=" + sc.gameState.CurrentTurn + " count=" + sc.gameState.TurnCount + " auto=" + sc.IsInAutoPlay + " acting=" + EnemyAI.unitIsActing + " state=" + StageInputHandler.GetInstance().debugState + " units=" + string.Join(",", sc.Units.ConvertAll(u => u.name + ":" + u.Team + ":" + u.IsActived + ":" + u.HP + "@" + u.gridPos));
+	}
+
+	static bool Started()
+	{
+		return StageInputHandler.GetInstance() != null && StageInputHandler.GetInstance().debugState == StageInputHandler.StageInputStates.InitialState;
+	}
+
+	static IEnumerator Lobby(int area, int stage, System.Action done)
+	{
+		ServerResponseObject sro = new ServerResponseObject();
+		IEnumerator e = ServerUtil.RESTCall("GetUserData", new Dictionary<string, object> { { "UID", "100001" } }, sro);
+		while (e.MoveNext()) yield return e.Current;
+		ClientData.instance.UserData = JsonMapper.ToObject<UserDataObject>(sro.Result);
+		sro = new ServerResponseObject();
+		e = ServerUtil.RESTCall("GetAvatarData", new Dictionary<string, object> { { "UID", "100001" } }, sro);
+		while (e.MoveNext()) yield return e.Current;
+		ClientData.instance.AvatarData = JsonMapper.ToObject<AvatarObject>(sro.Result);
+		Dictionary<string, int[]> units = new Dictionary<string, int[]> { { "100001", ClientData.instance.UserData.GetTeamList().ToArray() } };
+		sro = new ServerResponseObject();
+		e = ServerUtil.RESTCall("CreateStage", new Dictionary<string, object> { { "UID", "100001" }, { "region", area }, { "questID", stage }, { "difficulty", 0 }, { "userUnits", units } }, sro);
+		while (e.MoveNext()) yield return e.Current;
+		ClientData.instance.stageCache = JsonMapper.ToObject<StageCache>(sro.Result);
+		QuestPassData.AreaID = area;
+		QuestPassData.StageID = stage;
+		QuestPassData.difficulty = 0;
+		QuestPassData.OpenedChest = 0;
+		done();
+	}
+
+	// The player's units fight under auto play from the given random table until the stage ends.
+	static string AutoBattle(Play p, int seed)
+	{
+		BattleLogic.InitRTable(seed, 2000);
+		p.Do("call SceneController.SwitchAutoPlay true");
+		Assert.True(p.Until(() => p.Find<StageClearPanel>() != null, 900), string.Join("\n", p.Errors) + Diag());
+		return Board();
+	}
+
+	static JsonData State(Play p)
+	{
+		return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json")))["accounts"]["100001"]["user"];
+	}
+
+	[Fact]
+	public void AutoPlayedStageEndsAndTheResultReachesTheServer()
+	{
+		using (Play p = new Play())
+		{
+			EnterStage(p, 1, 1);
+			Assert.True(SceneController.GetInstance().Units.Count >= 6);
+			AutoBattle(p, 1234);
+			StageClearPanel clear = p.Find<StageClearPanel>();
+			if (clear.IsWon)
+			{
+				Assert.True(p.Until(() => p.Find<UIBattleResult>() != null, 10));
+				p.Do("call UIBattleResult.Back");
+			}
+			else
+			{
+				Assert.True(p.Until(() => clear.stageFailWindow.activeInHierarchy, 10));
+				p.Do("call StageClearPanel.Quit null");
+			}
+			Assert.True(p.Until(() => (int)State(p)["wins"] + (int)State(p)["loses"] == 1, 20));
+			if (clear.IsWon)
+				Assert.Equal(1, (int)State(p)["questProgress"]["1"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheSameSeedGivesTheSameBattle()
+	{
+		string first;
+		using (Play p = new Play())
+		{
+			EnterStage(p, 1, 1);
+			first = AutoBattle(p, 777);
+		}
+		using (Play p = new Play())
+		{
+			EnterStage(p, 1, 1);
+			Assert.Equal(first, AutoBattle(p, 777));
+		}
+	}
+
+	[Fact]
+	public void RetreatIsCommittedAsALoss()
+	{
+		using (Play p = new Play())
+		{
+			EnterStage(p, 1, 1);
+			p.Do("call StageMode.Exit");
+			p.Do("call MessageBox.OnYesCallback");
+			Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20), string.Join("\n", p.Errors));
+			Assert.Equal(1, (int)State(p)["loses"]);
+			Assert.Equal("", LocalFileHandler.instance.Load("RC_TacticsSave"));
+		}
+	}
+
+	[Fact]
+	public void InterruptedBattleContinuesFromItsSave()
+	{
+		using (Play p = new Play())
+		{
+			EnterStage(p, 1, 1);
+			string first = LocalFileHandler.instance.Load("RC_TacticsSave");
+			p.Do("call ActionList.EndTurn");
+			// the enemies act; the new turn is saved
+			Assert.True(p.Until(() => LocalFileHandler.instance.Load("RC_TacticsSave") != first, 120), string.Join("\n", p.Errors) + Diag());
+			string before = Board();
+			Assert.StartsWith("2 ", before);
+			// the game starts again; the title finds the save of this stage and resumes it
+			Host.LoadScene(0);
+			string save = LocalFileHandler.instance.Load("RC_TacticsSave");
+			Assert.StartsWith(ClientData.instance.stageCache.id + "\n", save);
+			ClientData.instance.saveString = save.Substring(save.IndexOf("\n") + 1);
+			Begin(p);
+			Assert.Equal(before, Board());
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TutorialBattleEndsInTheOpening()
+	{
+		using (Play p = new Play())
+		{
+			GlobalStates.tutorial = true;
+			QuestPassData.AreaID = 0;
+			QuestPassData.StageID = 0;
+			try
+			{
+				Begin(p);
+				AutoBattle(p, 5);
+				Assert.True(p.Until(() => p.Find<EventMode>() != null || p.Find<TitleMode>() != null, 30), string.Join("\n", p.Errors));
+				if (p.Find<EventMode>() != null)
+					p.Do("call EventMode.Skip");
+				Assert.True(p.Until(() => p.Find<TitleMode>() != null, 30), string.Join("\n", p.Errors));
+			}
+			finally
+			{
+				GlobalStates.tutorial = false;
+			}
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void PlayerMovesAUnitByTouch()
+	{
+		using (Play p = new Play())
+		{
+			EnterStage(p, 1, 1);
+			SceneController sc = SceneController.GetInstance();
+			StageInputHandler input = StageInputHandler.GetInstance();
+			Unit unit = sc.Units.Find(u => u.Team == 0);
+			input.UnitClicked(unit);
+			p.Wait(0.5f);
+			Assert.Equal(StageInputHandler.StageInputStates.FocusTeamMemberState, input.debugState);
+			List<Grid> cells = null;
+			sc.GetCellsOfState(ref cells, Grid.FXState.MoveCell);
+			Grid target = cells.Find(g => sc.GetUnit(g.pos) == null);
+			input.CellClicked(target);
+			Assert.True(p.Until(() => unit.gridPos == target.pos, 10), unit.gridPos + " " + target.pos + " " + input.debugState);
+			p.NoErrors();
+		}
+	}
+
+	static string Board()
+	{
+		SceneController sc = SceneController.GetInstance();
+		return sc.gameState.TurnCount + " " + string.Join(",", sc.Units.ConvertAll(u => u.name + ":" + u.Team + ":" + u.HP + "@" + u.gridPos));
+	}
+}
