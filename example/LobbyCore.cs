@@ -59,22 +59,52 @@ public static class LobbyCore
 		return o;
 	}
 
-	// the legacy 3D lobby "Base"
+	// the legacy 3D lobby "Base": unit spots at home and in the guild, the icon layer with its home and guild sets
 	public static void Base()
 	{
-		SceneBuilder b = Scenes.Builder(typeof(BasePositionMark), typeof(LobbyMode), typeof(ButtonSFX));
-		LobbyMode l = b.Find<LobbyMode>();
+		SceneBuilder b = new SceneBuilder();
+		BasePositionMark[] spots = Enumerable.Range(0, 8).Select(i => b.Add<BasePositionMark>("Spot" + i)).ToArray();
+		LobbyMode l = b.Add<LobbyMode>();
+		b.Add<ButtonSFX>();
+		GameObject icons = new GameObject("Icons");
+		icons.transform.parent = l.transform;
+		FlyingIconObject[] set = { Icon(icons, "Home", "icon_quest"), Icon(icons, "Guild", "icon_sns") };
 		b.Done(() => {
 			l.MainCamera.gameObject.AddComponent<Camera>();
 			l.UICamera.gameObject.AddComponent<Camera>();
-			// the panels are saved closed
+			// the panels and the next-stage button are saved closed
 			foreach (Component c in new Component[] { l.TeamPanel, l.QuestPanel, l.SNSPanel, l.PVPPanel, l.itemPanel, l.giftPanel,
-				l.BuyGemsPanel, l.SystemPanel, l.lotteryPanel, l.dailyRewardPanel })
+				l.BuyGemsPanel, l.SystemPanel, l.lotteryPanel, l.dailyRewardPanel, l.MessageBox, l.nextStageButton, l.LoadingPanel })
 				c.gameObject.SetActive(false);
+			l.LoadingPanel.gameObject.AddComponent<UIPanel>();
 			l.RaidPanel.SetActive(false);
 			l.CameraPositionBase = new[] { new Vector3(5, 8, -4) };
 			l.CameraRotationBase = new[] { new Vector3(45, 0, 0) };
+			for (int i = 0; i < spots.Length; i++)
+			{
+				spots[i].UnitObj = null;
+				spots[i].IsGuildSceneMaker = i >= 5;
+			}
+			foreach (FlyingIconObject f in set)
+				f.Owner = null;
+			MessageBox m = l.MessageBox;
+			m.OKButton.onClick.Add(new EventDelegate(m.OnOkCallback));
+			m.YesButton.onClick.Add(new EventDelegate(m.OnYesCallback));
+			m.NoButton.onClick.Add(new EventDelegate(m.OnNoCallback));
 		});
+	}
+
+	// a lobby icon in its set under the layer
+	static FlyingIconObject Icon(GameObject layer, string set, string id)
+	{
+		GameObject parent = new GameObject(set);
+		parent.transform.parent = layer.transform;
+		FlyingIconObject f = Part<FlyingIconObject>(parent.transform, id);
+		f.ID = id;
+		f.gameObject.AddComponent<UIButton>();
+		Part<UISprite>(f.transform, "Icon");
+		Part<UILabel>(f.transform, "Label");
+		return f;
 	}
 
 	static T Page<T>(SceneBuilder b, string url) where T : UIFramePage

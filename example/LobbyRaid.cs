@@ -1,21 +1,63 @@
 // Lobby pages and their editor settings for the Raid jobs.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public static class LobbyRaid
 {
+	// the raid tab hosts create, search and info; the waiting room goes back to the tab
 	public static readonly KeyValuePair<string, Type>[] Pages = {
+		Lobby.P("/raidpage/", typeof(TabPage)),
+		Lobby.P("/raidcreatepage/", typeof(RaidCreatePage)),
+		Lobby.P("/raidsearchpage/", typeof(RaidSearchPage)),
+		Lobby.P("/raidinfopage/", typeof(RaidInfoPage)),
 		Lobby.P("/raidwaitingpage/", typeof(RaidWaitingPage)),
 	};
 
 	// prefab paths whose component is not named by their last segment
 	public static void Register()
 	{
+		Prefabs.ByPath["BaseLobbyMode.socketIoPrefab"] = typeof(SocketIO.SocketIOComponent);
+		Prefabs.ByPath["RaidWaitingPage.TeammatePrefab"] = typeof(RaidAllyCard);
 	}
 
 	// after the fields are wired, before the scene wakes
 	public static void Wired(SceneBuilder b)
 	{
+		TabPage tab = b.All<TabPage>().First(p => p.URL == "/raidpage/");
+		RaidCreatePage create = b.Find<RaidCreatePage>();
+		RaidSearchPage search = b.Find<RaidSearchPage>();
+		RaidInfoPage info = b.Find<RaidInfoPage>();
+		RaidWaitingPage wait = b.Find<RaidWaitingPage>();
+		tab.ActiveTab = null;
+		tab.AllTabs = new List<UIFramePage> { create, search, info };
+		create.RootTabPage = search.RootTabPage = wait.rootTab = tab;
+		// one card per raid buff (ids 1..3)
+		info.purchaseBuffList = Cards(info, 3);
+		wait.TotalBuff = Cards(wait.TBGrid, 3);
+		wait.PurchaseBuff = Cards(wait.PurchasePage.transform, 3);
+		wait.RaidChatMyCard = Prefabs.Template("RaidChatMyCard", typeof(RaidChatCard));
+		// the player's own unit list: its cards report to the waiting room
+		SceneBuilder s = new SceneBuilder(true);
+		SelectListPage units = s.Add<SelectListPage>("ChooseCharPage");
+		s.Done(() => {
+			units.transform.parent = wait.transform;
+			units.gameObject.AddComponent<UIPanel>();
+			units.backButton = null;
+			units.CardPrefab = Prefabs.Template("UnitsCard", typeof(UnitsCard));
+			units.CardPrefab.GetComponent<UnitsCard>().parent = wait;
+		});
+		UnityEngine.Object.DestroyImmediate(wait.ChooseCharPage);
+		wait.ChooseCharPage = units.gameObject;
+	}
+
+	static List<RaidBuffCard> Cards(Component parent, int n)
+	{
+		return Enumerable.Range(0, n).Select(i => {
+			GameObject go = (GameObject)UnityEngine.Object.Instantiate(Prefabs.Template("RaidBuffCard", typeof(RaidBuffCard)));
+			go.transform.parent = parent.transform;
+			return go.GetComponent<RaidBuffCard>();
+		}).ToList();
 	}
 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 public static class LobbyShop
 {
@@ -57,7 +58,7 @@ public static class LobbyShop
 	// a wired object of its own under the parent, awake only once the parent shows
 	static T Part<T>(Transform parent, string name) where T : Component
 	{
-		SceneBuilder s = new SceneBuilder();
+		SceneBuilder s = new SceneBuilder(true);
 		T c = s.Add<T>(name);
 		s.Done(() => c.transform.parent = parent);
 		c.gameObject.SetActive(false);
@@ -86,7 +87,9 @@ public static class LobbyShop
 
 		Page<TabPage>(b, "/giftpage/").AllTabs = new List<UIFramePage> { Page<GiftContentPage>(b, "/giftcontentpage/"), Page<ClubPage>(b, "/clubpage/") };
 		GachaContentPage gacha = Page<GachaContentPage>(b, "/gachacontentpage/");
-		Page<GiftContentPage>(b, "/giftcontentpage/").RightPage = gacha.RightPage = right;
+		GiftContentPage gift = Page<GiftContentPage>(b, "/giftcontentpage/");
+		gift.RightPage = gacha.RightPage = right;
+		gift.TheScroll.gameObject.AddComponent<UIPanel>();
 		gacha.gachaShowWheel.ModelFrame.charModel = null;
 		gacha.gachaShowWheel.UnitSprite.gameObject.AddComponent<UIPanel>();
 
@@ -101,6 +104,11 @@ public static class LobbyShop
 		{
 			p.chatRoom = chat;
 			p.RightPage = right;
+			p.TheScroll.gameObject.AddComponent<UIPanel>();
+			p.SwitchFirendList.TabSprite = Enumerable.Range(0, 5).Select(i => Part<UISprite>(p.SwitchFirendList.transform, "Tab_" + i)).ToArray();
+			// the selected friend is picked at run time
+			Object.Destroy(p.ActiveFriend.gameObject);
+			p.ActiveFriend = null;
 		}
 	}
 }

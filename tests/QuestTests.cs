@@ -1,0 +1,138 @@
+using System.IO;
+using LitJson;
+using UnityEngine;
+using Xunit;
+
+public class QuestTests
+{
+	static JsonData Me(Play p)
+	{
+		return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json")))["accounts"][LobbySetup.UID]["user"];
+	}
+
+	// the lobby's quest button, area 1, its first stage, and that stage's deploy page
+	static DeployPage OpenDeploy(Play p)
+	{
+		LobbySetup.EnterLobby(p);
+		UIFrameManager.GoURL("/questpage/");
+		QuestSectionCard area = null;
+		Assert.True(p.Until(() => (area = p.Find<QuestSectionCard>()) != null, 10));
+		p.Wait(0.2f);
+		area.EnterSection();
+		area.myButton.OnIconClick();
+		QuestStageCard stage = null;
+		Assert.True(p.Until(() => (stage = p.Find<QuestStageCard>()) != null, 10));
+		p.Wait(0.2f);
+		stage.SelectStage();
+		QuestStagePage page = p.Find<QuestStagePage>();
+		page.GoStage();
+		page.goStageButton.OnIconClick();
+		DeployPage deploy = null;
+		Assert.True(p.Until(() => (deploy = p.Find<DeployPage>()) != null, 10));
+		return deploy;
+	}
+
+	[Fact]
+	public void ChoosingAStageOpensItsDeployPageAndQuestInfo()
+	{
+		using (Play p = new Play())
+		{
+			DeployPage deploy = OpenDeploy(p);
+			Assert.Equal(1, deploy.section);
+			Assert.Equal(1, deploy.stage);
+			deploy.goQuestInfo();
+			p.Wait(0.5f);
+			Assert.Equal("15", p.Find<QuestInfoPage>().Turnlabel.text);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void DeployingStartsTheStageAndTakesItsAP()
+	{
+		using (Play p = new Play())
+		{
+			OpenDeploy(p).Commit();
+			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
+			Assert.Equal(1, QuestPassData.AreaID);
+			Assert.Equal(1, QuestPassData.StageID);
+			Assert.Equal("15", (string)Me(p)["AP"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void WithoutEnoughAPDeployingSendsThePlayerToTheirPotions()
+	{
+		using (Play p = new Play())
+		{
+			DeployPage deploy = OpenDeploy(p);
+			ClientData.instance.UserData.AP = "2";
+			deploy.Commit();
+			p.Wait(1);
+			Assert.True(UIFrameManager.GetPageFromURL("/backpackpage/").gameObject.activeSelf);
+			Assert.True(Play.Shows(Caption.Get("NotEnoughAP")));
+			Assert.Null(p.Find<StageMode>());
+			p.NoErrors();
+		}
+	}
+
+	static void TutorialStageLoads(Play p)
+	{
+		Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
+		Assert.True(GlobalStates.tutorial);
+		Assert.Equal(0, QuestPassData.AreaID);
+		Assert.Equal(0, QuestPassData.StageID);
+		p.NoErrors();
+	}
+
+	[Fact]
+	public void ANewDeviceAnsweringYesStartsThePrologue()
+	{
+		using (Play p = new Play())
+		{
+			QuestPassData.AreaID = -1;
+			GlobalStates.tutorial = false;
+			Host.LoadScene(0);
+			Assert.True(p.Until(() => p.Find<InitMode>() != null && p.Find<InitMode>().TouchObject.activeSelf, 30));
+			p.Do("call InitMode.Go");
+			p.Do("call MessageBox.OnYesCallback");
+			TutorialStageLoads(p);
+		}
+	}
+
+	[Fact]
+	public void TheTitleTutorialButtonStartsThePrologue()
+	{
+		using (Play p = new Play())
+		{
+			Host.LoadScene(0);
+			Assert.True(p.Until(() => p.Find<InitMode>() != null && p.Find<InitMode>().TouchObject.activeSelf, 30));
+			p.Do("call InitMode.Go");
+			p.Do("call MessageBox.OnNoCallback");
+			Assert.True(p.Until(() => p.Find<TitleMode>() != null, 10));
+			p.Wait(1);
+			QuestPassData.AreaID = -1;
+			p.Do("call TitleMode.GoToTutorial");
+			TutorialStageLoads(p);
+		}
+	}
+
+	[Fact]
+	public void ThePvPPanelListsOpponentsAndShowsTheScore()
+	{
+		using (Play p = new Play())
+		{
+			File.WriteAllText(Path.Combine(p.Dir, "userDataCache"), JsonMapper.ToJson(new LocalDataCacheObject { seqID = LobbySetup.UID, deviceID = SystemInfo.deviceUniqueIdentifier, publicID = "" }));
+			Host.LoadScene("Base");
+			Assert.True(p.Until(() => ClientData.instance.UserData != null && ClientData.instance.AvatarData != null, 30), string.Join("\n", p.Errors));
+			p.Wait(2);
+			PVPSelectorPanel pvp = LobbyMode.instance.PVPPanel;
+			pvp.scoreText.text = "";
+			pvp.gameObject.SetActive(true);
+			Assert.True(p.Until(() => pvp.scoreText.text == "1000", 10), string.Join("\n", p.Errors));
+			Assert.NotNull(ClientData.instance.PvPRankingDataList);
+			p.NoErrors();
+		}
+	}
+}
