@@ -83,6 +83,13 @@ namespace GameServer
 				return;
 			}
 			string fn = ctx.Request.Url.AbsolutePath.Trim('/');
+			// pictures the data names (raid boss, banners): an empty image
+			if (fn.StartsWith("img/"))
+			{
+				ctx.Response.ContentType = "image/png";
+				ctx.Response.Close();
+				return;
+			}
 			string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
 			string reply;
 			try

@@ -15,18 +15,10 @@ public static class Unibiller
 	public static event Action<PurchasableItem> onPurchaseFailed;
 	public static event Action<PurchasableItem> onPurchaseCancelled;
 
-	// For tests only: nothing in the game or its start sets this.
-	public static bool testPurchasesSucceed;
-
 	public static PurchasableItem GetPurchasableItemById(string id) { return new PurchasableItem(id); }
 
 	public static void initiatePurchase(PurchasableItem item)
 	{
-		if (testPurchasesSucceed)
-		{
-			if (onPurchaseComplete != null) onPurchaseComplete(item);
-			return;
-		}
 		Debug.Log("Unibiller: " + item.Id + " not paid");
 		if (onPurchaseFailed != null) onPurchaseFailed(item);
 	}

@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using LitJson;
+using UnityEngine;
+using Xunit;
+
+public class RaidTests
+{
+	// the other member: an account of its own on the game server, spoken to over HTTP and socket.io
+	// the way the game's ServerUtil, SocketUtil and CustomAction speak
+	sealed class Member : IDisposable
+	{
+		// the placeholders of src/ServerUtil.cs (cryptKey, cryptIV) and src/SocketUtil.cs (key)
+		const string CryptKey = "YOUR_CRYPT_KEY_PLACEHOLDER_0000", CryptIV = "YOUR_CRYPT_IV_00", SocketKey = "YOUR_SOCKET_CRYPT_KEY";
+		readonly HttpClient http = new HttpClient();
+		readonly ClientWebSocket ws = new ClientWebSocket();
+		readonly int port;
+		string sid, key;
+		int ack;
+		public string UID;
+
+		public Member(int port, string name)
+		{
+			this.port = port;
+			JsonData session = JsonMapper.ToObject(DeEncode.Decrypt(Send("CreateSession", DeEncode.EncryptString("{}", CryptKey, CryptIV)), CryptKey, CryptIV));
+			sid = Encoding.UTF8.GetString(Convert.FromBase64String((string)session["sessionID"]));
+			key = (string)session["sessionKey"];
+			UID = (string)JsonMapper.ToObject(Call("GetFreeAcountID", new Dictionary<string, object> { { "deviceID", name } }))["newID"];
+			Call("Login", new Dictionary<string, object> { { "password", name } });
+			Call("CreateAvatar", new Dictionary<string, object> { { "name", name }, { "gender", 0 } });
+		}
+
+		string Send(string fn, string param)
+		{
+			Dictionary<string, string> env = new Dictionary<string, string> { { "param", param } };
+			if (sid != null)
+				env["sessionID"] = sid;
+			HttpResponseMessage r = http.PostAsync("http://127.0.0.1:" + port + "/" + fn, new StringContent(JsonMapper.ToJson(env))).Result;
+			return (string)JsonMapper.ToObject(r.Content.ReadAsStringAsync().Result)["result"];
+		}
+
+		public string Call(string fn, Dictionary<string, object> param)
+		{
+			if (UID != null)
+				param["UID"] = UID;
+			string res = DeEncode.DecryptFast(Send(fn, DeEncode.EncryptFast(JsonMapper.ToJson(param), key)), key);
+			return Encoding.UTF8.GetString(Convert.FromBase64String((string)JsonMapper.ToObject(res)["output"]));
+		}
+
+		// socket.io: the room token from the room's wait list, then the server's ack
+		public void Connect(JsonData room)
+		{
+			ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/socket.io/?EIO=4&transport=websocket"), CancellationToken.None).Wait(5000);
+			Emit("SendRoomToken", new Dictionary<string, string> { { "roomToken", (string)room["wait"][UID]["roomPass"] }, { "roomUID", (string)room["roomUID"] } });
+			string p;
+			while (!(p = Receive()).StartsWith("43"))
+				;
+		}
+
+		// RaidWaitingPage's socket actions, wrapped by CustomAction into "talk"
+		public void Custom(string type, Dictionary<string, string> param)
+		{
+			Dictionary<string, string> inner = new Dictionary<string, string>(param);
+			inner["__DefinedType"] = type;
+			param["msg"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonMapper.ToJson(inner)));
+			Emit("talk", param);
+		}
+
+		// the unit this member takes into the room, stored and then announced as RaidWaitingPage.SelectingUnit does
+		public void SelectUnit(string roomUID, int unitID)
+		{
+			Call("UseRoomUnit", new Dictionary<string, object> { { "unitID", unitID }, { "roomUID", roomUID } });
+			Custom("selectUnit", new Dictionary<string, string> { { "UID", UID }, { "unitID", unitID.ToString() } });
+		}
+
+		void Emit(string ev, Dictionary<string, string> param)
+		{
+			string res = JsonMapper.ToJson(new Dictionary<string, string> { { "res", DeEncode.EncryptFast(JsonMapper.ToJson(param), SocketKey) } });
+			byte[] b = Encoding.UTF8.GetBytes("42" + (++ack) + "[\"" + ev + "\"," + res + "]");
+			ws.SendAsync(new ArraySegment<byte>(b), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+		}
+
+		string Receive()
+		{
+			byte[] buf = new byte[65536];
+			Task<WebSocketReceiveResult> t = ws.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None);
+			Assert.True(t.Wait(5000), "no socket reply");
+			return Encoding.UTF8.GetString(buf, 0, t.Result.Count);
+		}
+
+		public void Dispose()
+		{
+			ws.Abort();
+			http.Dispose();
+		}
+	}
+
+	// the lobby with the raid boss picture served by this test's game server, then the raid tab
+	static void OpenRaidTab(Play p)
+	{
+		LobbySetup.EnterLobby(p);
+		QuestGroupObject raid = QuestGroupObject.GetQuestArea(101);
+		raid.imgUrl = "http://127.0.0.1:" + p.Port + new Uri(raid.imgUrl).AbsolutePath;
+		UIFrameManager.GoURL("/raidpage/");
+	}
+
+	// the game's waiting room lists the member with its unit, and shows what the member says
+	static void MeetsInTheWaitingRoom(Play p, Member m)
+	{
+		RaidWaitingPage page = p.Find<RaidWaitingPage>();
+		Assert.True(p.Until(() => page.teammateList.Any(c => c.UID == m.UID), 10), string.Join("\n", p.Errors));
+		Assert.True(Play.Shows("Ally"));
+		m.Custom("talk", new Dictionary<string, string> { { "UID", m.UID }, { "msg", "hello" } });
+		Assert.True(p.Until(() => Play.Shows("hello"), 10), string.Join("\n", p.Errors));
+		p.NoErrors();
+	}
+
+	// the raid tab's first boss, its room created, and the waiting room open
+	static string CreateRoom(Play p)
+	{
+		OpenRaidTab(p);
+		RaidBossCard boss = null;
+		Assert.True(p.Until(() => (boss = p.Find<RaidBossCard>()) != null && !LobbySetup.IsOpen("/connecting/"), 10), string.Join("\n", p.Errors));
+		p.Find<RaidCreatePage>().ChooseBoss(boss);
+		p.Do("call RaidCreatePage.CreateRoom");
+		Assert.True(p.Until(() => LobbySetup.IsOpen("/raidwaitingpage/") && !LobbySetup.IsOpen("/connecting/"), 20), string.Join("\n", p.Errors));
+		return ClientData.instance.raidCache.roomUID;
+	}
+
+	// a member joins the game's room as a player would: connect, wait to be seen, then pick a unit
+	static void Join(Play p, Member m, string roomUID)
+	{
+		m.Connect(JsonMapper.ToObject(m.Call("JoinRoom", new Dictionary<string, object> { { "roomUID", roomUID } })));
+		Assert.True(p.Until(() => ClientData.instance.raidCache.member.ContainsKey(m.UID), 10), "connectRoom not handled");
+		p.Wait(1);
+		m.SelectUnit(roomUID, 0);
+		Assert.True(p.Until(() => p.Find<RaidWaitingPage>().teammateList.Any(c => c.UID == m.UID), 10), string.Join("\n", p.Errors));
+		p.Wait(1);
+	}
+
+	[Fact]
+	public void CreatedRoomMeetsTheMemberWhoJoins()
+	{
+		using (Play p = new Play())
+		using (Member m = new Member(p.Port, "Ally"))
+		{
+			Join(p, m, CreateRoom(p));
+			MeetsInTheWaitingRoom(p, m);
+		}
+	}
+
+	[Fact]
+	public void FullRoomStartsTheCoOpStage()
+	{
+		using (Play p = new Play())
+		using (Member a = new Member(p.Port, "A"), b = new Member(p.Port, "B"), c = new Member(p.Port, "C"))
+		{
+			string roomUID = CreateRoom(p);
+			foreach (Member m in new[] { a, b, c })
+				Join(p, m, roomUID);
+			RaidWaitingPage page = p.Find<RaidWaitingPage>();
+			p.Do("call RaidWaitingPage.openCharPage");
+			UnitsCard mine = null;
+			Assert.True(p.Until(() => (mine = Program.Active<UnitsCard>().FirstOrDefault(u => u.parent == page)) != null, 10), string.Join("\n", p.Errors));
+			p.Wait(0.5f);
+			mine.onClick();
+			Assert.True(p.Until(() => page.teammateList.Count == 4 && ClientData.instance.raidCache.member.Count == 4, 10), string.Join("\n", p.Errors));
+			p.Do("call RaidWaitingPage.EnterIntoStage");
+			Assert.True(p.Until(() => p.Find<StageMode>() != null, 30), string.Join("\n", p.Errors));
+			Assert.True(QuestPassData.IsCoOp);
+			Assert.Equal(4, QuestPassData.multiData.playerData.Count);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void SearchedRoomJoinsTheMemberWhoCreatedIt()
+	{
+		using (Play p = new Play())
+		using (Member m = new Member(p.Port, "Ally"))
+		{
+			JsonData room = JsonMapper.ToObject(m.Call("CreateRoom", new Dictionary<string, object> { { "areaID", 101 }, { "questID", 1 }, { "difficulty", 0 } }));
+			m.Connect(room);
+			m.SelectUnit((string)room["roomUID"], 0);
+			OpenRaidTab(p);
+			p.Wait(1);
+			UIFrameManager.GetPageFromURL("/raidpage/").GetComponent<TabPage>().openTabB();
+			RaidCard card = null;
+			Assert.True(p.Until(() => (card = p.Find<RaidCard>()) != null && !LobbySetup.IsOpen("/connecting/"), 10), string.Join("\n", p.Errors));
+			p.Find<RaidSearchPage>().EnterWaitingRoom(card);
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/raidwaitingpage/"), 20), string.Join("\n", p.Errors));
+			Assert.Equal(m.UID, ClientData.instance.raidCache.hostID);
+			MeetsInTheWaitingRoom(p, m);
+		}
+	}
+
+	[Fact]
+	public void InfoTabShowsTheRaidRank()
+	{
+		using (Play p = new Play())
+		{
+			OpenRaidTab(p);
+			p.Wait(1);
+			UIFrameManager.GetPageFromURL("/raidpage/").GetComponent<TabPage>().openTabC();
+			RaidInfoPage info = p.Find<RaidInfoPage>();
+			Assert.True(p.Until(() => info.RankScoreLabel.text == "0\n#99999", 10), info.RankScoreLabel.text + string.Join("\n", p.Errors));
+			p.NoErrors();
+		}
+	}
+}

@@ -1,0 +1,252 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LitJson;
+using UnityEngine;
+using Xunit;
+
+public class ShopTests
+{
+	// the server stand-in rewrites its state file on its own thread after each call: read it once it is whole
+	static JsonData State(Play p)
+	{
+		JsonData s = null;
+		Assert.True(p.Until(() => {
+			try { s = JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json"))); return s.ContainsKey("accounts"); }
+			catch (System.Exception) { return false; }
+		}, 5));
+		return s;
+	}
+
+	static JsonData Me(Play p) { return State(p)["accounts"][LobbySetup.UID]; }
+
+	static string Why(Play p) { return string.Join("\n", p.Errors); }
+
+	// the lobby, then the page that a home icon's URL opens, once what it lists has come
+	static T Open<T>(Play p, string url) where T : Component
+	{
+		LobbySetup.EnterLobby(p);
+		UIFrameManager.GoURL(url);
+		Assert.True(p.Until(() => p.Find<T>() != null && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+		return p.Find<T>();
+	}
+
+	static void Settled(Play p) { Assert.True(p.Until(() => !LobbySetup.IsOpen("/connecting/"), 20), Why(p)); }
+
+	static string Rest(string fn, params object[] kv)
+	{
+		Dictionary<string, object> param = new Dictionary<string, object>();
+		for (int i = 0; i < kv.Length; i += 2)
+			param[(string)kv[i]] = kv[i + 1];
+		ServerResponseObject sro = new ServerResponseObject();
+		IEnumerator e = ServerUtil.RESTCall(fn, param, sro);
+		while (e.MoveNext())
+			Host.Frame();
+		Assert.False(sro.IsFailed, fn + ": " + sro.Result);
+		return sro.Result;
+	}
+
+	// another player signs up through the game's own server calls, in a session of its own, and may ask the seed player to be friends
+	static string OtherPlayer(bool invites)
+	{
+		ServerUtil.Session mine = ServerUtil.session;
+		ServerUtil.session = new ServerUtil.Session();
+		string uid = (string)JsonMapper.ToObject(Rest("GetFreeAcountID", "deviceID", "other", "platform", "test"))["newID"];
+		Rest("Login", "UID", uid, "password", "other");
+		Rest("CreateAvatar", "UID", uid, "name", "路人甲", "gender", 0);
+		if (invites)
+			Rest("Invite", "UID", uid, "owner", uid, "target", LobbySetup.UID, "message", "交個朋友");
+		ServerUtil.session = mine;
+		return uid;
+	}
+
+	static FriendCard Card(Play p, string uid)
+	{
+		Assert.True(p.Until(() => Program.Active<FriendCard>().Any(c => c.UID == uid) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+		return Program.Active<FriendCard>().First(c => c.UID == uid);
+	}
+
+	[Fact]
+	public void AGemDrawRevealsTheUnitAndTheServerTakesTheGems()
+	{
+		using (Play p = new Play())
+		{
+			Open<GachaCard>(p, "/gachacontentpage/").BuyLottery();
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => p.Find<UIGacha>() != null && p.Find<UIGacha>().Button.activeSelf, 20), Why(p));
+			p.Do("call UIGacha.Gacha");
+			Assert.True(p.Until(() => p.Find<UIGacha>().BackButton.activeSelf, 20), Why(p));
+			string shown = p.Find<UIGacha>().Label.text;
+			p.Do("call UIGacha.Back");
+			Assert.True(p.Until(() => p.Find<UIGacha>() == null, 20));
+			JsonData user = Me(p)["user"];
+			Assert.Equal(45, (int)user["gem"]);
+			Assert.Contains(user["units"].Cast<JsonData>(), u => shown == Caption.Get("GetChar") + Caption.Get("title_" + u["id"]) + " " + Caption.Get("unit_" + u["id"]) + "!");
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void BuyingAnItemInTheShopPaysGoldForIt()
+	{
+		using (Play p = new Play())
+		{
+			ItemCard card = Open<ItemCard>(p, "/shoppage/item");
+			p.Find<PurchaseThingsPage>().SelectCard(card.gameObject);
+			p.Do("call ShopContent.CommitPurchse");
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("KarmaPurchaseItem")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+			JsonData user = Me(p)["user"];
+			Assert.Equal(4900, (int)user["gold"]);
+			Assert.Equal(4, (int)user["items"][0]["num"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void BuyingGemsIsRefusedByTheStoreAndAddsNone()
+	{
+		using (Play p = new Play())
+		{
+			Host.LoadScene(0);
+			Assert.True(p.Until(() => ClientData.instance.clientInfo != null && p.Find<InitMode>().TouchObject.activeSelf, 30), Why(p));
+			Open<PurchaseGemCard>(p, "/shoppage/gem");
+			p.Do("call PurchaseThingsPage.PurchaseGem gem_60");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("TradeFail")), 20), Why(p));
+			Assert.Equal(50, (int)Me(p)["user"]["gem"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TakingAGiftFromTheMailAddsItsGems()
+	{
+		using (Play p = new Play())
+		{
+			Open<GiftsCard>(p, "/giftpage/");
+			p.Find<GiftContentPage>().ReceiveGift(p.Find<GiftsCard>());
+			Assert.True(p.Until(() => ClientData.instance.giftslistsObj.Count == 1, 20), Why(p));
+			Settled(p);
+			JsonData me = Me(p);
+			Assert.Equal(1, me["gifts"].Count);
+			Assert.Equal(60, (int)me["user"]["gem"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AChatMessageIsPostedToTheRoom()
+	{
+		using (Play p = new Play())
+		{
+			Open<ChatRoomPage>(p, "/snspage/");
+			p.Do("type InputBox 大家好");
+			p.Do("call ChatRoomPage.SendMsg");
+			p.Wait(1);
+			Settled(p);
+			JsonData post = State(p)["posts"][0];
+			Assert.Equal("大家好", (string)post["msg"]);
+			Assert.Equal(1, (int)post["room"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheClubGiftIsRefusedWithoutAMembership()
+	{
+		using (Play p = new Play())
+		{
+			Open<ClubPage>(p, "/clubpage/");
+			p.Do("call ClubPage.ReceiveService");
+			p.Do("call MessagePage.OnYesCallback");
+			p.Wait(2);
+			Settled(p);
+			Assert.False(Play.Shows(Caption.Get("Club_Receive_Success")));
+			Assert.Equal("", (string)Me(p)["user"]["clubLastGetTime"]);
+			Assert.Equal(50, (int)Me(p)["user"]["gem"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void SearchingAPlayerByIdSendsAFriendRequest()
+	{
+		using (Play p = new Play())
+		{
+			Open<ChatRoomPage>(p, "/snspage/");
+			string other = OtherPlayer(false);
+			p.Do("call TabPage.openTabD");
+			Settled(p);
+			p.Do("type searchFirendInput " + other);
+			p.Do("call SearchFriendsPage.SearchFriends");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("SearchFriendResult")), 20), Why(p));
+			p.Find<SearchFriendsPage>().MakeFriend(Card(p, other).gameObject);
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("FriendRequestSent")), 20), Why(p));
+			JsonData inv = State(p)["invitations"][0];
+			Assert.Equal(LobbySetup.UID, (string)inv["owner"]);
+			Assert.Equal(other, (string)inv["target"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AcceptingAFriendRequestMakesBothFriendsAndDeletingEndsIt()
+	{
+		using (Play p = new Play())
+		{
+			Open<ChatRoomPage>(p, "/snspage/");
+			string other = OtherPlayer(true);
+			p.Do("call TabPage.openTabC");
+			p.Find<ManageFriendsPage>().Accept(Card(p, other).gameObject);
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("NoFriendRequestTips")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+			JsonData state = State(p);
+			Assert.Equal(other, (string)state["accounts"][LobbySetup.UID]["user"]["friends"][0]);
+			Assert.Equal(LobbySetup.UID, (string)state["accounts"][other]["user"]["friends"][0]);
+			Assert.Equal(0, state["invitations"].Count);
+
+			p.Do("call TabPage.openTabB");
+			p.Find<ManageFriendsPage>().DeleteFriend(Card(p, other).gameObject);
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("NoFriendTips")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+			Assert.Equal(0, Me(p)["user"]["friends"].Count);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void MoreUnitPlacesFromTheGachaPageCostGems()
+	{
+		using (Play p = new Play())
+		{
+			Open<GachaCard>(p, "/gachacontentpage/");
+			p.Do("call BaseLobbyMode.BuyUnitCap");
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("buyUnitCap_content")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+			JsonData user = Me(p)["user"];
+			Assert.Equal(35, (int)user["unitCap"]);
+			Assert.Equal(40, (int)user["gem"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void MoreFriendPlacesFromTheFriendsPageCostGems()
+	{
+		using (Play p = new Play())
+		{
+			Open<ChatRoomPage>(p, "/snspage/");
+			p.Do("call TabPage.openTabB");
+			Settled(p);
+			p.Do("call ManageFriendsPage.BuyFriendCap");
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => Play.Shows("0/25") && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+			Assert.True(Play.Shows(Caption.Get("buyFriendCap_content")));
+			JsonData user = Me(p)["user"];
+			Assert.Equal(25, (int)user["friendCap"]);
+			Assert.Equal(40, (int)user["gem"]);
+			p.NoErrors();
+		}
+	}
+}
