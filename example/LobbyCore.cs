@@ -36,6 +36,7 @@ public static class LobbyCore
 		Host.PrefabProvider = (path, type) => path.StartsWith("Unit/") && path.IndexOf('/', 5) < 0 ? Unit(path)
 			: path == "UI/Prefab/EventMode" ? Story(next(path, type)) : next(path, type);
 		Prefabs.ByPath["UI/Prefab/NewUI/UnitCard"] = typeof(UnitsCard);
+		Prefabs.ByPath["PVPSelectorPanel.itemPrefab"] = typeof(PVPObject);
 	}
 
 	// a unit's model: it plays its animations
@@ -46,14 +47,13 @@ public static class LobbyCore
 		return go;
 	}
 
-	// the story player and its portraits are panels; the speaker's name sits in a box of its own
+	// the story player's portraits are panels too; the speaker's name sits in a box of its own
 	static Object Story(Object o)
 	{
 		EventMode em = ((GameObject)o).GetComponent<EventMode>();
 		GameObject box = new GameObject("NameBox");
 		box.transform.parent = em.transform;
 		em.NameLabel.transform.parent = box.transform;
-		em.gameObject.AddComponent<UIPanel>();
 		em.FaceLeft.gameObject.AddComponent<UIPanel>();
 		em.FaceRight.gameObject.AddComponent<UIPanel>();
 		return o;
@@ -148,7 +148,9 @@ public static class LobbyCore
 			page.gameObject.SetActive(page is TopStatePage);
 		}
 		b.Find<UIFrameManager>().HomepageURL = "/homepage/";
-		Page<HomePage>(b, "/homepage/").positionURL = "/homepage/";
+		HomePage home = Page<HomePage>(b, "/homepage/");
+		home.positionURL = "/homepage/";
+		home.marquee.gameObject.AddComponent<MarqueeLabel>();
 		foreach (MessagePage m in b.All<MessagePage>())
 		{
 			m.OKButton.onClick.Add(new EventDelegate(m.OnOkCallback));
@@ -161,6 +163,7 @@ public static class LobbyCore
 		daily.RewardPrefab = Prefabs.Template("RewardCard", typeof(RewardCard));
 		daily.BonusReward = Prefabs.Template("BonusReward", typeof(RewardCard));
 		CloseButton(daily, "DailyRewardClose");
+		daily.TipObj.gameObject.SetActive(false);
 
 		SystemSettingPage setting = b.Find<SystemSettingPage>();
 		setting.goBackButton.location = setting;

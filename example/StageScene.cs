@@ -18,6 +18,8 @@ public static class StageScene
 		Host.PrefabProvider = (path, type) => {
 			if (path.StartsWith("Cutscene/"))
 				return Effect(path, typeof(CutsceneAction));
+			if (path.StartsWith("FX/Skill/Song"))
+				return Song(path);
 			if (path.StartsWith("FX/") && !Prefabs.ByPath.ContainsKey(path))
 				return Effect(path, typeof(FXCallback));
 			Object o = next(path, type);
@@ -37,6 +39,15 @@ public static class StageScene
 	{
 		GameObject go = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
 		go.AddComponent(component);
+		return go;
+	}
+
+	// a song's or buff's aura: its particles (sound wave and glow) last until it is closed
+	static GameObject Song(string path)
+	{
+		GameObject go = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
+		for (int i = 0; i < 2; i++)
+			new GameObject("Particle" + i).AddComponent<ParticleSystem>().transform.parent = go.transform;
 		return go;
 	}
 
@@ -77,6 +88,18 @@ public static class StageScene
 			// the bar of the player's unit thumbnails: a grid in a scroll view
 			BattleThumbnail.parent = b.AddUnder<UIGrid>(b.AddUnder<UIScrollView>(info, "ThumbnailView"), "ThumbnailGrid").transform;
 		});
+	}
+
+	// the model and skill preview, a dev scene that no code loads: the model root (it clears its placeholder
+	// model before the viewer shows the first), the viewer, the unit and skill panels, the orbiting camera;
+	// the hero models are loaded by the code
+	public static void Preview()
+	{
+		Prefabs.With[typeof(CameraMovement)] = new[] { typeof(Camera) };
+		Prefabs.ByPath["SkillPreviewPanel.skillCardPrefab"] = typeof(MP_SkillCard);
+		SceneBuilder b = Scenes.Builder(typeof(ModelRoot), typeof(PreviewMode), typeof(ChangeUnitPanel), typeof(CameraMovement), typeof(SkillPreviewPanel));
+		ModelRoot root = b.Find<ModelRoot>();
+		b.Done(() => root.myUnit = root.myUnitMale = root.myUnitFemale = null);
 	}
 
 	public static void BattleResult()

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections;
 
-// In-app purchases through the store's billing (Unibiller). GameBiller adds this component, which
+// In-app purchases through the store's billing. GameBiller adds this component, which
 // listens for the store's answers; only the store can report a purchase as paid.
 public class Biller : MonoBehaviour
 {

@@ -50,7 +50,6 @@ public class MapContainer : MonoBehaviour
 				g.Init(x, y, quest.GetRawHeight(x, y) * heightUnit);
 				Grids[x, y] = g;
 
-				// Elements above 49 are walls, water and the like.
 				blocked[x, y] = quest.map_element != null && quest.map_element[x * Height + y] > 49;
 			}
 		}
@@ -69,7 +68,7 @@ public class MapContainer : MonoBehaviour
 
 	public bool IsValidGridPos(Point p)
 	{
-		return Grids != null && p.X >= 0 && p.Y >= 0 && p.X < Width && p.Y < Height;
+		return p.X >= 0 && p.Y >= 0 && p.X < Width && p.Y < Height;
 	}
 
 	public bool IsStandable(int x, int y)

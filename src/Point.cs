@@ -7,10 +7,6 @@ public struct Point
 	public int X;
 	public int Y;
 
-	public Point()
-	{
-	}
-
 	public Point(int x, int y)
 	{
 		X = x;

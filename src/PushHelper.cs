@@ -16,14 +16,11 @@ public class PushHelper {
 		}
 	}
 
-	public bool isRegistered;
-
 	public IEnumerator Sync () {
 		ClientData.SystemSetting setting = ClientData.instance.systemSetting;
 		yield return null;
-		isRegistered = setting.isEnablePush;
 		setting.isPushSetToServer = true;
 		ClientData.instance.SaveSystemSetting ();
-		Debug.Log ("Push " + (isRegistered ? "on" : "off"));
+		Debug.Log ("Push " + (setting.isEnablePush ? "on" : "off"));
 	}
 }

@@ -3,8 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using LitJson;
 
-// Legacy lobby panel between a quest card and the stage: picks the difficulty and a friend ally,
-// then creates the stage.
+// Panel of the "Base" lobby between a quest card and the stage: picks the difficulty and a
+// friend ally, then creates the stage.
 public class QuestDiffPanel : MonoBehaviour
 {
 	private static QuestDiffPanel instance;

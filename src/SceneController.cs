@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using LitJson;
 using CodeStage.AntiCheat.ObscuredTypes;
 
-/// <summary>
-/// Controller of the "Stage" scene: loads the quest onto the board, places the units, runs the
-/// turns, checks the quest's conditions, saves the battle and records its commands.
-/// </summary>
+// Controller of the "Stage" scene: loads the quest onto the board, places the units, runs the
+// turns, checks the quest's conditions, saves the battle and records its commands.
 public class SceneController : MonoBehaviour
 {
 	public enum SpeakEvent
@@ -502,7 +500,8 @@ public class SceneController : MonoBehaviour
 		return dir * 90f;
 	}
 
-	private GameObject CreateUnitObject(string path)
+	// The unit or prop id's model, named prefix + id.
+	private Unit CreateUnit(string path, string prefix, int id)
 	{
 		GameObject go = Instantiate(AssetManager.GetInstance().LoadAsset(path)) as GameObject;
 		go.SetActive(true);
@@ -515,17 +514,16 @@ public class SceneController : MonoBehaviour
 			if (go.GetComponentInChildren<SkinnedMeshRenderer>() == null) go.AddComponent<SkinnedMeshRenderer>();
 			go.AddComponent<Unit>();
 		}
-		return go;
+		go.name = prefix + id;
+
+		Unit u = go.GetComponent<Unit>();
+		u.UnitID = id;
+		return u;
 	}
 
 	public Unit AddUnit(int unitID, int x, int y, int aiType, int team)
 	{
-		UnitDataObject udo = ClientData.GetUnitData(unitID);
-		GameObject go = CreateUnitObject(udo.GetModelPath());
-		go.name = "Unit_" + unitID;
-
-		Unit u = go.GetComponent<Unit>();
-		u.UnitID = unitID;
+		Unit u = CreateUnit(ClientData.GetUnitData(unitID).GetModelPath(), "Unit_", unitID);
 		u.Team = team;
 		u.aiType = (AI.AIType)aiType;
 		u.ownerUID = "AI";
@@ -538,11 +536,7 @@ public class SceneController : MonoBehaviour
 	private Unit AddProp(int propID, Point p)
 	{
 		UnitDataObject pdo = ClientData.GetPropData(propID);
-		GameObject go = CreateUnitObject(pdo.GetModelPath());
-		go.name = "Prop_" + propID;
-
-		Unit u = go.GetComponent<Unit>();
-		u.UnitID = propID;
+		Unit u = CreateUnit(pdo.GetModelPath(), "Prop_", propID);
 		u.isProp = true;
 		u.Team = (int)GameState.Turn.Neutral;
 		u.MaxHP = pdo.maxHP;
@@ -673,10 +667,6 @@ public class SceneController : MonoBehaviour
 			return false;
 		}
 		GameObject go = TrashMan.spawn(DamageDisplay.GetPrefabRef(), u.transform.position, Quaternion.identity);
-		if (go == null)
-		{
-			return false;
-		}
 		go.transform.parent = PopupLayer.transform;
 		DamageDisplay dd = go.GetComponent<DamageDisplay>();
 		dd.Owner = u;
@@ -733,11 +723,9 @@ public class SceneController : MonoBehaviour
 		StageInputHandler.GetInstance().cccallback = callback;
 	}
 
-	/// <summary>
-	/// Move cells are the cells a walk of range.Max steps reaches (other sides' units block it unless
-	/// IgnoreEnemy; climbs over maxClimb unless IgnoreGeoLimit). Other cells are those within
-	/// range.Min..range.Max steps that are not over 0.51 higher than the center unless IgnoreGeoLimit.
-	/// </summary>
+	// Move cells are the cells a walk of range.Max steps reaches (other sides' units block it unless
+	// IgnoreEnemy; climbs over maxClimb unless IgnoreGeoLimit). Other cells are those within
+	// range.Min..range.Max steps that are not over 0.51 higher than the center unless IgnoreGeoLimit.
 	public void LightUpCells(Point center, Point range, GameState.Turn turn, int option, Grid.FXState state)
 	{
 		MapContainer mc = MapContainer.GetInstance();
@@ -823,10 +811,8 @@ public class SceneController : MonoBehaviour
 		return points;
 	}
 
-	/// <summary>
-	/// Lights the cells the skill would affect from the user's cell. False when nothing there can
-	/// be affected (for summons and blinks: when the target cell is not free).
-	/// </summary>
+	// Lights the cells the skill would affect from the user's cell. False when nothing there can
+	// be affected (for summons and blinks: when the target cell is not free).
 	public bool LightUpEffectCells(Unit user, Point target, Skill skill)
 	{
 		MapContainer mc = MapContainer.GetInstance();
@@ -880,6 +866,7 @@ public class SceneController : MonoBehaviour
 			MusicManager.play("BGM/" + QuestPassData.BGM, 1f, 1f);
 
 		gameState.ChangeTurn();
+		// Writes the turn caption.
 		gameState.TurnCount = gameState.TurnCount;
 		StartCoroutine(RandomUnitSpeak(SpeakEvent.stage));
 

@@ -12,7 +12,6 @@ public class UIStarCount : MonoBehaviour {
 			child.gameObject.SetActive(i++ < star);
 	}
 
-	// Update is called once per frame
 	void Update () {
 		// Redrawn every frame, so callers that only set star are shown too.
 		Modify();

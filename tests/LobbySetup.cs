@@ -1,5 +1,7 @@
 // Brings a test into the lobby as a returning player: the seed account's local cache as the title
 // scene would have saved it, then the "UISystem" scene logs in again, enters and runs its event queue.
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using LitJson;
 using UnityEngine;
@@ -15,12 +17,45 @@ public static class LobbySetup
 		return page != null && page.gameObject.activeInHierarchy;
 	}
 
+	// the seed account's local cache as the title scene saves it
+	public static void SaveCache(Play p)
+	{
+		LocalDataCacheObject cache = new LocalDataCacheObject { seqID = UID, deviceID = SystemInfo.deviceUniqueIdentifier, publicID = "" };
+		File.WriteAllText(Path.Combine(p.Dir, "userDataCache"), JsonMapper.ToJson(cache));
+	}
+
+	// another player signs up through the game's own server calls, in a session of its own
+	public static string OtherPlayer(string name)
+	{
+		ServerUtil.Session mine = ServerUtil.session;
+		ServerUtil.session = new ServerUtil.Session();
+		string uid = (string)JsonMapper.ToObject(Rest("GetFreeAcountID", "UID", "none", "deviceID", name, "platform", "test"))["newID"];
+		Rest("Login", "UID", uid, "password", name);
+		Rest("CreateAvatar", "UID", uid, "name", name, "gender", 0);
+		ServerUtil.session = mine;
+		return uid;
+	}
+
+	static string Rest(string fn, params object[] kv)
+	{
+		Dictionary<string, object> param = new Dictionary<string, object>();
+		for (int i = 0; i < kv.Length; i += 2)
+			param[(string)kv[i]] = kv[i + 1];
+		ServerResponseObject sro = new ServerResponseObject();
+		IEnumerator e = ServerUtil.RESTCall(fn, param, sro);
+		while (e.MoveNext())
+			Host.Frame();
+		Assert.False(sro.IsFailed, fn + ": " + sro.Result);
+		return sro.Result;
+	}
+
 	// Logs in again and waits for the home page; with closeEvents the daily reward page and the
 	// notice are closed as the player would, and the queue is committed.
 	public static void EnterLobby(Play p, bool closeEvents = true)
 	{
-		LocalDataCacheObject cache = new LocalDataCacheObject { seqID = UID, deviceID = SystemInfo.deviceUniqueIdentifier, publicID = "" };
-		File.WriteAllText(Path.Combine(p.Dir, "userDataCache"), JsonMapper.ToJson(cache));
+		SaveCache(p);
+		// a fresh start: no quest page left to return to from an earlier test's stage
+		BaseLobbyMode.backQuestURL = string.Empty;
 		Host.LoadScene("UISystem");
 		Assert.True(p.Until(() => ClientData.instance.UserData != null && ClientData.instance.AvatarData != null && IsOpen("/homepage/"), 60),
 			"the lobby did not enter:\n" + string.Join("\n", p.Errors));

@@ -123,15 +123,17 @@ public class QuestTests
 	{
 		using (Play p = new Play())
 		{
-			File.WriteAllText(Path.Combine(p.Dir, "userDataCache"), JsonMapper.ToJson(new LocalDataCacheObject { seqID = LobbySetup.UID, deviceID = SystemInfo.deviceUniqueIdentifier, publicID = "" }));
+			LobbySetup.OtherPlayer("對手");
+			LobbySetup.SaveCache(p);
 			Host.LoadScene("Base");
 			Assert.True(p.Until(() => ClientData.instance.UserData != null && ClientData.instance.AvatarData != null, 30), string.Join("\n", p.Errors));
 			p.Wait(2);
 			PVPSelectorPanel pvp = LobbyMode.instance.PVPPanel;
 			pvp.scoreText.text = "";
+			// no lobby icon opens it (icon_pvp is pending); the panel fetches its list as it opens
 			pvp.gameObject.SetActive(true);
 			Assert.True(p.Until(() => pvp.scoreText.text == "1000", 10), string.Join("\n", p.Errors));
-			Assert.NotNull(ClientData.instance.PvPRankingDataList);
+			Assert.True(Play.Shows("對手"));
 			p.NoErrors();
 		}
 	}

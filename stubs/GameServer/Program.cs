@@ -28,21 +28,12 @@ namespace GameServer
 
 		public static string ResourcesDir { get { return Path.Combine(ProjectDir, "..", "..", "src", "Resources"); } }
 
-		// the game's settings file names the port; 8686 if it isn't there
-		public static int ConfigPort()
+		// a value of the game's settings file (src/Resources/SystemConfig.txt), or the fallback
+		public static string ConfigValue(string key, string fallback)
 		{
 			string file = Path.Combine(ResourcesDir, "SystemConfig.txt");
 			for (string dir = Directory.GetCurrentDirectory(); !File.Exists(file) && dir != null; dir = Path.GetDirectoryName(dir))
 				file = Path.Combine(dir, "src", "Resources", "SystemConfig.txt");
-			if (!File.Exists(file))
-				return 8686;
-			JsonData cfg = JsonMapper.ToObject(File.ReadAllText(file));
-			return cfg.ContainsKey("game_server_port") ? int.Parse(cfg["game_server_port"].ToString()) : 8686;
-		}
-
-		public static string ConfigValue(string key, string fallback)
-		{
-			string file = Path.Combine(ResourcesDir, "SystemConfig.txt");
 			if (!File.Exists(file))
 				return fallback;
 			JsonData cfg = JsonMapper.ToObject(File.ReadAllText(file));
@@ -51,7 +42,7 @@ namespace GameServer
 
 		static void Main(string[] args)
 		{
-			int port = ConfigPort();
+			int port = int.Parse(ConfigValue("game_server_port", "8686"));
 			string state = Path.Combine(AppContext.BaseDirectory, "state.json");
 			for (int i = 0; i + 1 < args.Length; i++)
 			{

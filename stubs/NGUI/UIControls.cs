@@ -3,39 +3,24 @@
 // and the button's own OnClick runs its onClick list. Setting UIInput.value / UIPopupList.value plays typing / choosing.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 
 public class EventDelegate
 {
 	Action mCall;
-	MonoBehaviour mTarget;
-	string mMethodName;
 
 	public EventDelegate(Action call) { mCall = call; }
-	public EventDelegate(MonoBehaviour target, string methodName) { mTarget = target; mMethodName = methodName; }
-
-	public void Execute()
-	{
-		if (mCall != null) mCall();
-		else if (mTarget != null)
-			mTarget.GetType().GetMethod(mMethodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(mTarget, null);
-	}
 
 	public static void Execute(List<EventDelegate> list)
 	{
 		if (list == null) return;
-		for (int i = 0; i < list.Count; ++i) list[i].Execute();
+		for (int i = 0; i < list.Count; ++i) list[i].mCall();
 	}
 }
 
-public class UIWidgetContainer : MonoBehaviour
+public class UIButtonColor : MonoBehaviour
 {
-}
-
-public class UIButtonColor : UIWidgetContainer
-{
-	public enum State { Normal, Hover, Pressed, Disabled }
+	public enum State { Normal, Disabled }
 
 	public Color disabledColor = new Color(0.5f, 0.5f, 0.5f, 1f);
 	protected State mState = State.Normal;
@@ -95,7 +80,7 @@ public class UIButton : UIButtonColor
 
 	public void Press()
 	{
-		if (mIsEnabled && gameObject.activeInHierarchy) SendMessage("OnClick");
+		if (mIsEnabled && gameObject.activeInHierarchy) SendMessage("OnClick", null);
 	}
 
 	void OnClick()
@@ -104,7 +89,7 @@ public class UIButton : UIButtonColor
 	}
 }
 
-public class UIProgressBar : UIWidgetContainer
+public class UIProgressBar : MonoBehaviour
 {
 	float mValue = 1f;
 	public float value { get { return mValue; } set { mValue = Mathf.Clamp01(value); } }
@@ -155,7 +140,7 @@ public class UIInput : MonoBehaviour
 	}
 }
 
-public class UIPopupList : UIWidgetContainer
+public class UIPopupList : MonoBehaviour
 {
 	public static UIPopupList current;
 	public List<string> items = new List<string>();

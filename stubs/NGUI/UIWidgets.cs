@@ -1,12 +1,7 @@
-// Stand-in for NGUI's widgets (UIRect, UIWidget, UILabel, UISprite, UITexture, UIAtlas, UIPanel): they keep what is set on them; nothing is drawn.
+// Stand-in for NGUI's widgets (UIWidget, UILabel, UISprite, UITexture, UIAtlas, UIPanel): they keep what is set on them; nothing is drawn.
 using UnityEngine;
 
-public abstract class UIRect : MonoBehaviour
-{
-	public abstract float alpha { get; set; }
-}
-
-public class UIWidget : UIRect
+public class UIWidget : MonoBehaviour
 {
 	Color mColor = Color.white;
 	public int depth { get; set; }
@@ -15,7 +10,7 @@ public class UIWidget : UIRect
 	public Texture mainTexture { get; set; }
 
 	public Color color { get { return mColor; } set { mColor = value; } }
-	public override float alpha { get { return mColor.a; } set { mColor.a = value; } }
+	public float alpha { get { return mColor.a; } set { mColor.a = value; } }
 	public Vector2 localSize { get { return new Vector2(width, height); } }
 	public float aspectRatio { get { return (float)width / height; } }
 
@@ -80,10 +75,10 @@ public class UIAtlas : MonoBehaviour
 {
 }
 
-public class UIPanel : UIRect
+public class UIPanel : MonoBehaviour
 {
 	float mAlpha = 1f;
 	public int depth { get; set; }
 	public Vector2 clipOffset { get; set; }
-	public override float alpha { get { return mAlpha; } set { mAlpha = Mathf.Clamp01(value); } }
+	public float alpha { get { return mAlpha; } set { mAlpha = Mathf.Clamp01(value); } }
 }

@@ -37,11 +37,7 @@ public class JSONObject
 
 	public bool IsNull { get { return type == Type.NULL; } }
 
-	public JSONObject this[int index]
-	{
-		get { return list[index]; }
-		set { list[index] = value; }
-	}
+	public JSONObject this[int index] { get { return list[index]; } }
 
 	// A missing key (or a value that is not an object) gives null.
 	public JSONObject this[string key]
@@ -50,12 +46,6 @@ public class JSONObject
 		{
 			int n = type == Type.OBJECT ? keys.IndexOf(key) : -1;
 			return n < 0 ? null : list[n];
-		}
-		set
-		{
-			int n = keys.IndexOf(key);
-			if (n < 0) { keys.Add(key); list.Add(value); }
-			else list[n] = value;
 		}
 	}
 

@@ -13,14 +13,9 @@ namespace SocketIO
 {
 	public class SocketIOEvent
 	{
-		public string name { get; set; }
 		public JSONObject data { get; set; }
 
-		public SocketIOEvent(string name, JSONObject data)
-		{
-			this.name = name;
-			this.data = data;
-		}
+		public SocketIOEvent(JSONObject data) { this.data = data; }
 	}
 
 	public class SocketIOComponent : MonoBehaviour
@@ -99,7 +94,7 @@ namespace SocketIO
 			inbox.Enqueue(() => {
 				List<Action<SocketIOEvent>> list;
 				if (!handlers.TryGetValue(ev, out list)) return;
-				SocketIOEvent e = new SocketIOEvent(ev, data);
+				SocketIOEvent e = new SocketIOEvent(data);
 				foreach (Action<SocketIOEvent> h in list.ToArray())
 				{
 					try { h(e); }

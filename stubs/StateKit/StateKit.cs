@@ -6,14 +6,9 @@ namespace Prime31.StateKit
 {
 	public abstract class SKState<T>
 	{
-		protected SKStateMachine<T> _machine;
 		protected T _context;
 
-		internal void setMachineAndContext(SKStateMachine<T> machine, T context)
-		{
-			_machine = machine;
-			_context = context;
-		}
+		internal void setContext(T context) { _context = context; }
 
 		// Local change: each state names itself with a number (the owner's state enum).
 		public abstract int GetStateEnum();
@@ -41,14 +36,8 @@ namespace Prime31.StateKit
 
 		public void addState(SKState<T> state)
 		{
-			state.setMachineAndContext(this, _context);
+			state.setContext(_context);
 			_states[state.GetType()] = state;
-		}
-
-		public void update(float deltaTime)
-		{
-			currentState.reason();
-			currentState.update(deltaTime);
 		}
 
 		public R changeState<R>() where R : SKState<T>

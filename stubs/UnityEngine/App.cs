@@ -6,7 +6,7 @@ using System.IO;
 namespace UnityEngine
 {
 	public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-	public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13 }
+	public enum RuntimePlatform { Android = 11 }
 
 	public static class Application
 	{
@@ -40,13 +40,12 @@ namespace UnityEngine
 		public static void Log(object message) { Write(LogType.Log, message, null); }
 		public static void LogWarning(object message) { Write(LogType.Warning, message, null); }
 		public static void LogError(object message) { Write(LogType.Error, message, Environment.StackTrace); }
-		public static void LogException(Exception e) { Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace); }
 		public static void DebugBreak() { }
 
 		static void Write(LogType type, object message, string stack)
 		{
 			string text = message == null ? "Null" : message.ToString();
-			Console.WriteLine("[" + type + "] " + text + (stack != null && type == LogType.Exception ? "\n" + stack : ""));
+			Console.WriteLine("[" + type + "] " + text);
 			if (Application.logCallback != null)
 				Application.logCallback(text, stack ?? "", type);
 			if (Host.Log != null)
@@ -81,12 +80,13 @@ namespace UnityEngine
 		}
 	}
 
-	public enum KeyCode { None = 0, A = 97, L = 108 }
+	public enum KeyCode { A = 97, L = 108 }
 
 	public static class Input
 	{
-		public static Vector3 mousePosition { get { return Host.MousePosition; } }
-		public static bool GetMouseButton(int button) { return Host.MouseButtons[button]; }
+		// no pointer or keys here: nothing is pressed or moved
+		public static Vector3 mousePosition { get { return Vector3.zero; } }
+		public static bool GetMouseButton(int button) { return false; }
 		public static bool GetKeyUp(KeyCode key) { return false; }
 		public static float GetAxis(string axisName) { return 0f; }
 	}

@@ -55,8 +55,6 @@ namespace UnityEngine
 		public static Func<string, Type, Object> PrefabProvider;
 		// the host's own view of the log, beside the one callback the game may register
 		public static Application.LogCallback Log;
-		public static Vector3 MousePosition;
-		public static bool[] MouseButtons = new bool[3];
 
 		internal static List<GameObject> objects = new List<GameObject>();
 		internal static List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -148,8 +146,6 @@ namespace UnityEngine
 			Time.frames = 0;
 			makingTemplates = 0;
 			QuitRequested = false;
-			MousePosition = Vector3.zero;
-			MouseButtons = new bool[3];
 			Application.logCallback = null;
 		}
 
@@ -458,7 +454,6 @@ namespace UnityEngine
 			map[src] = g;
 			map[src.transform] = g.transform;
 			g.active = src.active;
-			g.layer = src.layer;
 			g.transform.localPosition = src.transform.localPosition;
 			g.transform.localRotation = src.transform.localRotation;
 			g.transform.localScale = src.transform.localScale;

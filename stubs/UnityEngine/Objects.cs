@@ -58,7 +58,6 @@ namespace UnityEngine
 	{
 		internal List<Component> comps = new List<Component>();
 		internal bool active = true, live, template, keep, dying;
-		public int layer { get; set; }
 		Transform mTransform;
 
 		public GameObject() : this("New Game Object") { }
@@ -155,8 +154,6 @@ namespace UnityEngine
 			return default(T);
 		}
 
-		public void SendMessage(string methodName) { SendMessage(methodName, null); }
-
 		public void SendMessage(string methodName, object value)
 		{
 			bool found = false;
@@ -209,7 +206,6 @@ namespace UnityEngine
 		public T[] GetComponentsInChildren<T>() { return go.GetComponentsInChildren<T>(); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive) { return go.GetComponentsInChildren<T>(includeInactive); }
 		public T GetComponentInParent<T>() { return go.GetComponentInParent<T>(); }
-		public void SendMessage(string methodName) { go.SendMessage(methodName, null); }
 		public void SendMessage(string methodName, object value) { go.SendMessage(methodName, value); }
 		public Animation animation { get { return go.animation; } }
 		public AudioSource audio { get { return go.audio; } }
@@ -259,7 +255,6 @@ namespace UnityEngine
 
 		public void StopCoroutine(string methodName) { Host.StopRoutines(this, c => c.method == methodName); }
 		public void StopCoroutine(IEnumerator routine) { Host.StopRoutines(this, c => c.root == routine); }
-		public void StopCoroutine(Coroutine routine) { Host.StopRoutines(this, c => c == routine); }
 		public void StopAllCoroutines() { Host.StopRoutines(this, c => true); }
 	}
 
@@ -288,10 +283,9 @@ namespace UnityEngine
 			set { mRot = mParent == null ? value : Quaternion.Inverse(mParent.rotation) * value; }
 		}
 
-		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
 		public Vector3 lossyScale { get { return mParent == null ? mScale : Vector3.Scale(mParent.lossyScale, mScale); } }
-		public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
-		public Vector3 right { get { return rotation * Vector3.right; } set { rotation = Quaternion.LookRotation(Vector3.Cross(value, Vector3.up), Vector3.up); } }
+		public Vector3 forward { get { return rotation * Vector3.forward; } }
+		public Vector3 right { get { return rotation * Vector3.right; } }
 
 		public Vector3 TransformPoint(Vector3 p)
 		{
@@ -375,8 +369,7 @@ namespace UnityEngine
 	[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 	public sealed class ContextMenu : Attribute
 	{
-		public readonly string menuItem;
-		public ContextMenu(string itemName) { menuItem = itemName; }
+		public ContextMenu(string itemName) { }
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -389,7 +382,6 @@ namespace UnityEngine
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class AddComponentMenu : Attribute
 	{
-		public readonly string componentMenu;
-		public AddComponentMenu(string menuName) { componentMenu = menuName; }
+		public AddComponentMenu(string menuName) { }
 	}
 }

@@ -4,8 +4,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-	public enum WrapMode { Default = 0, Once = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-	public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
+	public enum WrapMode { Default = 0, Loop = 2 }
+	public enum AnimationCullingType { AlwaysAnimate = 0 }
 
 	public class Camera : Behaviour
 	{
@@ -56,8 +56,7 @@ namespace UnityEngine
 
 	public class Texture2D : Texture
 	{
-		internal Texture2D() : this(2, 2) { }
-		public Texture2D(int width, int height) { this.width = width; this.height = height; }
+		internal Texture2D() { width = 2; height = 2; }
 	}
 
 	public class Shader : Object
@@ -84,24 +83,21 @@ namespace UnityEngine
 		Material[] mMaterials = { new Material() };
 		public bool enabled { get; set; } = true;
 		public Material material { get { return mMaterials.Length > 0 ? mMaterials[0] : null; } set { mMaterials = new[] { value }; } }
-		public Material[] materials { get { return mMaterials; } set { mMaterials = value; } }
+		public Material[] materials { get { return mMaterials; } }
 	}
 
 	public class MeshRenderer : Renderer { }
 	public class SkinnedMeshRenderer : Renderer { }
-
-	public class TrackedReference { }
 
 	public class AnimationClip : Object
 	{
 		public float length { get; set; }
 	}
 
-	public class AnimationState : TrackedReference
+	public class AnimationState
 	{
 		internal float start;
 		internal bool playing, loop;
-		public string name { get; internal set; }
 		public AnimationClip clip { get; internal set; }
 		public float speed { get; set; } = 1f;
 		public float length { get { return clip == null ? 0f : clip.length; } }
@@ -119,7 +115,7 @@ namespace UnityEngine
 		public AnimationCullingType cullingType { get; set; }
 
 		public AnimationState this[string name] { get { AnimationState s; return states.TryGetValue(name, out s) ? s : null; } }
-		public void AddClip(AnimationClip clip, string newName) { states[newName] = new AnimationState { name = newName, clip = clip }; }
+		public void AddClip(AnimationClip clip, string newName) { states[newName] = new AnimationState { clip = clip }; }
 		public AnimationClip GetClip(string name) { AnimationState s = this[name]; return s == null ? null : s.clip; }
 		public bool IsPlaying(string name) { AnimationState s = this[name]; return s != null && s.isPlaying; }
 

@@ -1,0 +1,207 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Linq;
+using LitJson;
+using UnityEngine;
+using Xunit;
+
+public class LobbyTests
+{
+	// the server writes its state after every call; a read may meet it half written
+	static JsonData Account(Play p)
+	{
+		while (true)
+			try { return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json")))["accounts"][LobbySetup.UID]; }
+			catch (Exception) { Thread.Sleep(10); }
+	}
+
+	static T Page<T>(string url) where T : UIFramePage
+	{
+		return UIFrameManager.GetPageFromURL(url).GetComponent<T>();
+	}
+
+	[Fact]
+	public void EnteringTheLobbyShowsThePlayerAndPlacesTheTeam()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			Assert.True(Play.Shows("旅人") && Play.Shows("5000"));
+			Assert.Equal(4, Program.Active<FakeUnit>().Count());
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheDailyRewardPageListsTheLoginRewards()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p, false);
+			Assert.True(p.Until(() => Program.Active<RewardCard>().Count() == 3, 30), string.Join("\n", p.Errors));
+			Assert.True(Play.Shows("500"));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheLobbyEventsAreCommittedToTheServer()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			Assert.DoesNotContain(Account(p)["user"]["eventQueue"].Cast<JsonData>(), e => (string)e["type"] == "dailyRewardCheck");
+			Assert.True(BaseLobbyMode.instance.GiftChecker.gameObject.activeSelf);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheServerNoticeShowsAfterTheDailyReward()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p, false);
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/dailyrewardpage/"), 30));
+			p.Do("press DailyRewardClose");
+			Assert.True(p.Until(() => Play.Shows("歡迎來到測試伺服器。"), 30));
+			p.NoErrors();
+		}
+	}
+
+	static bool Says(Play p, string line)
+	{
+		EventMode story = p.Find<EventMode>();
+		return story != null && story.Text.text == line;
+	}
+
+	[Fact]
+	public void OpeningTheBackpackFirstPlaysItsTutorialStory()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.GoURL("/backpackpage/");
+			Assert.True(p.Until(() => Says(p, "持有的道具都收在背包裡。"), 30), string.Join("\n", p.Errors));
+			p.Do("call EventMode.Next");
+			Assert.True(p.Until(() => Says(p, "有不懂的地方隨時可以再來問我。"), 10));
+			p.Do("call EventMode.Next");
+			Assert.True(p.Until(() => p.Find<EventMode>() == null, 30));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheSettingsPageSavesTheVolumesAndTheMusicFollows()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.GoURL("/settingpage/");
+			p.Wait(1);
+			Page<SystemSettingPage>("/settingpage/").BGVolumn.value = 0.3f;
+			p.Do("call SystemSettingPage.ChangeBackgroundVolumn");
+			p.Do("call SystemSettingPage.Close");
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/homepage/") && !LobbySetup.IsOpen("/settingpage/"), 10));
+			Assert.Equal(30, (int)JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "SystemSetting")))["Volumn_Background"]);
+			Assert.Equal(0.3f, MusicManager.getMusicPlayer().GetComponent<AudioSource>().volume, 2);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void ChangingTheAvatarNameSavesItOnTheServer()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.GoURL("/settingpage/");
+			p.Wait(1);
+			p.Do("call SystemSettingPage.ChangeAvatarName");
+			p.Do("type InputBoxTen 新名字");
+			p.Do("press YesButton");
+			Assert.True(p.Until(() => (string)Account(p)["avatar"]["name"] == "新名字", 10));
+			Assert.True(p.Until(() => Play.Shows("新名字"), 5));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheLobbyMusicPlaysAtTheSavedVolume()
+	{
+		using (Play p = new Play())
+		{
+			File.WriteAllText(Path.Combine(p.Dir, "SystemSetting"), "{\"Volumn_Background\":40,\"Volumn_System\":75,\"Volumn_CV\":50}");
+			LobbySetup.EnterLobby(p);
+			AudioSource music = MusicManager.getMusicPlayer().GetComponent<AudioSource>();
+			Assert.True(music.isPlaying);
+			Assert.Equal(0.4f, music.volume, 2);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheUnitLibraryShowsTheRecruitableUnits()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.GoURL("/librarypage/");
+			UnitLibraryPage units = Page<UnitLibraryPage>("/unitlibrarypage/");
+			Assert.True(p.Until(() => units.gameObject.activeSelf && units.TheGrid.transform.Cast<Transform>().Count(t => t.gameObject.activeSelf) > 4, 30), string.Join("\n", p.Errors));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AnAPPotionFromTheBackpackRaisesAP()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			p.Do("call TopStatePage.APPotionAction");
+			BackpackPage items = Page<BackpackPage>("/backpackitempage/");
+			Assert.True(p.Until(() => items.gameObject.activeSelf && Program.Active<ItemCard>().Any(c => c.itemID == 1), 10), string.Join("\n", p.Errors));
+			items.SelectCard(Program.Active<ItemCard>().First(c => c.itemID == 1).gameObject);
+			BackpackContent content = p.Find<BackpackContent>();
+			content.UseItem(content.ItemCardPrefab.GetComponent<ItemCard>());
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/nummessage/"), 5));
+			p.Do("press YesButton");
+			Assert.True(p.Until(() => (int)Account(p)["user"]["items"][0]["num"] == 2, 10));
+			Assert.True(float.Parse((string)Account(p)["user"]["AP"]) > 20);
+			p.NoErrors();
+		}
+	}
+
+	// the legacy 3D lobby: its own entry, the team on the lobby's spots, the daily reward box, the events committed
+	[Fact]
+	public void TheLegacyLobbyEntersShowsThePlayerAndRunsItsEvents()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.SaveCache(p);
+			Host.LoadScene("Base");
+			Assert.True(p.Until(() => Play.Shows("登入獎勵"), 30), string.Join("\n", p.Errors));
+			Assert.True(Play.Shows("旅人") && Play.Shows("5,000"));
+			Assert.Equal(4, Program.Active<BasePositionMark>().Count(m => m.UnitObj != null));
+			p.Do("press OKButton");
+			Assert.True(p.Until(() => !Account(p)["user"]["eventQueue"].Cast<JsonData>().Any(e => (string)e["type"] == "dailyRewardCheck"), 10), string.Join("\n", p.Errors));
+			p.NoErrors();
+		}
+	}
+	[Fact]
+	public void TheHomePageShowsTheActivitiesAndOpensOnesDetails()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			Assert.True(Play.Shows("新手活動") && Play.Shows("歡迎來到測試伺服器！"));
+			p.Do("call ActivityCard.OpenWebViewForMore");
+			WebViewObject web = p.Find<WebViewObject>();
+			Assert.Equal("http://127.0.0.1:8686/board/activity_1", web.url);
+			Assert.True(web.visibility);
+			p.NoErrors();
+		}
+	}
+}
