@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -24,13 +25,8 @@ public sealed class Play : IDisposable
 		Host.Reset();
 		Directory.CreateDirectory(Dir);
 		Host.PersistentDataPath = Dir;
-		ServerUtil.session = new ServerUtil.Session();
+		Fresh();
 		Scenes.Register();
-		// the game's singletons would hold the last test's player, flags and destroyed assets
-		foreach (Type t in new[] { typeof(AssetManager), typeof(ClientFlag), typeof(ClientData) })
-			foreach (System.Reflection.FieldInfo f in t.GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
-				if (f.Name == "instance" || f.Name == "_instance" || f.Name == "flags")
-					f.SetValue(null, null);
 		Host.Log = (text, stack, type) => {
 			if (type == LogType.Error || type == LogType.Exception)
 				Errors.Add(text);
@@ -42,6 +38,30 @@ public sealed class Play : IDisposable
 		SystemConfig.instance.global["game_server_port"] = Port.ToString();
 		if (withServer)
 			server = server::GameServer.GameServerHost.Start(Port, Path.Combine(Dir, "state.json"));
+	}
+
+	static Dictionary<FieldInfo, object> initial;
+
+	// the game's statics as a new process has them: no last test's player, session, flags or quest
+	static void Fresh()
+	{
+		if (initial == null)
+		{
+			initial = new Dictionary<FieldInfo, object>();
+			foreach (Type t in typeof(ClientData).Assembly.GetTypes())
+				if (!t.ContainsGenericParameters)
+					foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+						if (!f.IsInitOnly && !f.IsLiteral)
+							initial[f] = f.GetValue(null);
+		}
+		foreach (KeyValuePair<FieldInfo, object> f in initial)
+		{
+			object v = f.Value;
+			// a list, a session or a note made at start is made anew, empty as it began
+			if (v != null && !(v is string) && !(v is Array) && !v.GetType().IsValueType && v.GetType().GetConstructor(Type.EmptyTypes) != null)
+				v = Activator.CreateInstance(v.GetType());
+			f.Key.SetValue(null, v);
+		}
 	}
 
 	// a typed line of the start: call, press, type, show, wait

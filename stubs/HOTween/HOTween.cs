@@ -113,7 +113,6 @@ namespace Holoville.HOTween
 		static object Match(object end, object like)
 		{
 			if (like is float) return System.Convert.ToSingle(end);
-			if (like is int) return System.Convert.ToInt32(end);
 			return end;
 		}
 
@@ -122,10 +121,8 @@ namespace Holoville.HOTween
 		static object Lerp(object a, object b, float t)
 		{
 			if (a is float) return L((float)a, (float)b, t);
-			if (a is int) return (int)Math.Round(L((int)a, (int)b, t));
 			if (a is Vector3) { Vector3 x = (Vector3)a, y = (Vector3)b; return new Vector3(L(x.x, y.x, t), L(x.y, y.y, t), L(x.z, y.z, t)); }
 			if (a is Vector2) { Vector2 x = (Vector2)a, y = (Vector2)b; return new Vector2(L(x.x, y.x, t), L(x.y, y.y, t)); }
-			if (a is Color) { Color x = (Color)a, y = (Color)b; return new Color(L(x.r, y.r, t), L(x.g, y.g, t), L(x.b, y.b, t), L(x.a, y.a, t)); }
 			if (a is Quaternion)
 			{
 				Quaternion x = (Quaternion)a, y = (Quaternion)b;

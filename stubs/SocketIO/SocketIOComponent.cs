@@ -159,7 +159,7 @@ namespace SocketIO
 					else if (p == "41" || p == "1") break;
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				if (ws == s) Raise("error", null);
 			}

@@ -13,8 +13,6 @@ namespace UnityEngine
 
 	public static class Resources
 	{
-		static readonly string[] textExtensions = { ".txt", ".json", ".bytes", ".xml" };
-
 		public static Object Load(string path) { return Load(path, typeof(Object)); }
 		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
 
@@ -24,13 +22,9 @@ namespace UnityEngine
 			Object o;
 			if (Host.loaded.TryGetValue(key, out o) && o)
 				return o;
-			if (type.IsAssignableFrom(typeof(TextAsset)))
-				foreach (string ext in textExtensions)
-				{
-					string file = Path.Combine(Host.ResourcesRoot, path + ext);
-					if (File.Exists(file))
-						return Host.loaded[key] = new TextAsset { name = Path.GetFileName(path), data = File.ReadAllBytes(file) };
-				}
+			string file = Path.Combine(Host.ResourcesRoot, path + ".txt");
+			if (type.IsAssignableFrom(typeof(TextAsset)) && File.Exists(file))
+				return Host.loaded[key] = new TextAsset { name = Path.GetFileName(path), data = File.ReadAllBytes(file) };
 			Host.makingTemplates++;
 			try
 			{
