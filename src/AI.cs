@@ -1913,7 +1913,7 @@ public class AI {
     /// </summary>
     public static void SetupAIs()
     {
-        TestAI = new DecisionTree();
+        DecisionTree TestAI = new DecisionTree();
 
         if (currentNote == null)
         {

@@ -71,7 +71,7 @@ public class BattleTests
 
 	static JsonData State(Play p)
 	{
-		return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json")))["accounts"]["100001"]["user"];
+		return p.State()["accounts"]["100001"]["user"];
 	}
 
 	[Fact]

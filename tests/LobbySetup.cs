@@ -25,28 +25,18 @@ public static class LobbySetup
 	}
 
 	// another player signs up through the game's own server calls, in a session of its own
-	public static string OtherPlayer(string name)
+	// and may ask the seed player to be friends
+	public static string OtherPlayer(string name, string invite = null)
 	{
 		ServerUtil.Session mine = ServerUtil.session;
 		ServerUtil.session = new ServerUtil.Session();
-		string uid = (string)JsonMapper.ToObject(Rest("GetFreeAcountID", "UID", "none", "deviceID", name, "platform", "test"))["newID"];
-		Rest("Login", "UID", uid, "password", name);
-		Rest("CreateAvatar", "UID", uid, "name", name, "gender", 0);
+		string uid = (string)JsonMapper.ToObject(Play.Rest("GetFreeAcountID", "UID", "none", "deviceID", name, "platform", "test"))["newID"];
+		Play.Rest("Login", "UID", uid, "password", name);
+		Play.Rest("CreateAvatar", "UID", uid, "name", name, "gender", 0);
+		if (invite != null)
+			Play.Rest("Invite", "UID", uid, "owner", uid, "target", UID, "message", invite);
 		ServerUtil.session = mine;
 		return uid;
-	}
-
-	static string Rest(string fn, params object[] kv)
-	{
-		Dictionary<string, object> param = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2)
-			param[(string)kv[i]] = kv[i + 1];
-		ServerResponseObject sro = new ServerResponseObject();
-		IEnumerator e = ServerUtil.RESTCall(fn, param, sro);
-		while (e.MoveNext())
-			Host.Frame();
-		Assert.False(sro.IsFailed, fn + ": " + sro.Result);
-		return sro.Result;
 	}
 
 	// Logs in again and waits for the home page; with closeEvents the daily reward page and the

@@ -8,13 +8,7 @@ using Xunit;
 
 public class LobbyTests
 {
-	// the server writes its state after every call; a read may meet it half written
-	static JsonData Account(Play p)
-	{
-		while (true)
-			try { return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json")))["accounts"][LobbySetup.UID]; }
-			catch (Exception) { Thread.Sleep(10); }
-	}
+	static JsonData Account(Play p) { return p.State()["accounts"][LobbySetup.UID]; }
 
 	static T Page<T>(string url) where T : UIFramePage
 	{

@@ -2,12 +2,14 @@
 // the game server stand-in on a free loopback port with a fresh copy of its seed.
 extern alias server;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using LitJson;
 using UnityEngine;
 using Xunit;
 
@@ -74,6 +76,23 @@ public sealed class Play : IDisposable
 	public T Find<T>() where T : Component { return Program.Active<T>().FirstOrDefault(); }
 
 	public static bool Shows(string text) { return Program.Active<UILabel>().Any(l => l.text != null && l.text.Contains(text)); }
+
+	// the server stand-in's saved state: accounts, posts, invitations...
+	public JsonData State() { return JsonMapper.ToObject(File.ReadAllText(Path.Combine(Dir, "state.json"))); }
+
+	// a call of the game's own ServerUtil, run to its reply
+	public static string Rest(string fn, params object[] kv)
+	{
+		Dictionary<string, object> param = new Dictionary<string, object>();
+		for (int i = 0; i < kv.Length; i += 2)
+			param[(string)kv[i]] = kv[i + 1];
+		ServerResponseObject sro = new ServerResponseObject();
+		IEnumerator e = ServerUtil.RESTCall(fn, param, sro);
+		while (e.MoveNext())
+			Host.Frame();
+		Assert.False(sro.IsFailed, fn + ": " + sro.Result);
+		return sro.Result;
+	}
 
 	public void NoErrors() { Assert.True(Errors.Count == 0, string.Join("\n", Errors)); }
 

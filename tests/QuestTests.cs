@@ -7,7 +7,7 @@ public class QuestTests
 {
 	static JsonData Me(Play p)
 	{
-		return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json")))["accounts"][LobbySetup.UID]["user"];
+		return p.State()["accounts"][LobbySetup.UID]["user"];
 	}
 
 	// the lobby's quest button, area 1, its first stage, and that stage's deploy page

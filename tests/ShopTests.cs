@@ -8,18 +8,7 @@ using Xunit;
 
 public class ShopTests
 {
-	// the server stand-in rewrites its state file on its own thread after each call: read it once it is whole
-	static JsonData State(Play p)
-	{
-		JsonData s = null;
-		Assert.True(p.Until(() => {
-			try { s = JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json"))); return s.ContainsKey("accounts"); }
-			catch (System.Exception) { return false; }
-		}, 5));
-		return s;
-	}
-
-	static JsonData Me(Play p) { return State(p)["accounts"][LobbySetup.UID]; }
+	static JsonData Me(Play p) { return p.State()["accounts"][LobbySetup.UID]; }
 
 	static string Why(Play p) { return string.Join("\n", p.Errors); }
 
@@ -34,32 +23,6 @@ public class ShopTests
 
 	static void Settled(Play p) { Assert.True(p.Until(() => !LobbySetup.IsOpen("/connecting/"), 20), Why(p)); }
 
-	static string Rest(string fn, params object[] kv)
-	{
-		Dictionary<string, object> param = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2)
-			param[(string)kv[i]] = kv[i + 1];
-		ServerResponseObject sro = new ServerResponseObject();
-		IEnumerator e = ServerUtil.RESTCall(fn, param, sro);
-		while (e.MoveNext())
-			Host.Frame();
-		Assert.False(sro.IsFailed, fn + ": " + sro.Result);
-		return sro.Result;
-	}
-
-	// another player signs up through the game's own server calls, in a session of its own, and may ask the seed player to be friends
-	static string OtherPlayer(bool invites)
-	{
-		ServerUtil.Session mine = ServerUtil.session;
-		ServerUtil.session = new ServerUtil.Session();
-		string uid = (string)JsonMapper.ToObject(Rest("GetFreeAcountID", "deviceID", "other", "platform", "test"))["newID"];
-		Rest("Login", "UID", uid, "password", "other");
-		Rest("CreateAvatar", "UID", uid, "name", "路人甲", "gender", 0);
-		if (invites)
-			Rest("Invite", "UID", uid, "owner", uid, "target", LobbySetup.UID, "message", "交個朋友");
-		ServerUtil.session = mine;
-		return uid;
-	}
 
 	static FriendCard Card(Play p, string uid)
 	{
@@ -145,7 +108,7 @@ public class ShopTests
 			p.Do("call ChatRoomPage.SendMsg");
 			p.Wait(1);
 			Settled(p);
-			JsonData post = State(p)["posts"][0];
+			JsonData post = p.State()["posts"][0];
 			Assert.Equal("大家好", (string)post["msg"]);
 			Assert.Equal(1, (int)post["room"]);
 			p.NoErrors();
@@ -175,7 +138,7 @@ public class ShopTests
 		using (Play p = new Play())
 		{
 			Open<ChatRoomPage>(p, "/snspage/");
-			string other = OtherPlayer(false);
+			string other = LobbySetup.OtherPlayer("路人甲");
 			p.Do("call TabPage.openTabD");
 			Settled(p);
 			p.Do("type searchFirendInput " + other);
@@ -184,7 +147,7 @@ public class ShopTests
 			p.Find<SearchFriendsPage>().MakeFriend(Card(p, other).gameObject);
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("FriendRequestSent")), 20), Why(p));
-			JsonData inv = State(p)["invitations"][0];
+			JsonData inv = p.State()["invitations"][0];
 			Assert.Equal(LobbySetup.UID, (string)inv["owner"]);
 			Assert.Equal(other, (string)inv["target"]);
 			p.NoErrors();
@@ -197,11 +160,11 @@ public class ShopTests
 		using (Play p = new Play())
 		{
 			Open<ChatRoomPage>(p, "/snspage/");
-			string other = OtherPlayer(true);
+			string other = LobbySetup.OtherPlayer("路人甲", "交個朋友");
 			p.Do("call TabPage.openTabC");
 			p.Find<ManageFriendsPage>().Accept(Card(p, other).gameObject);
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("NoFriendRequestTips")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
-			JsonData state = State(p);
+			JsonData state = p.State();
 			Assert.Equal(other, (string)state["accounts"][LobbySetup.UID]["user"]["friends"][0]);
 			Assert.Equal(LobbySetup.UID, (string)state["accounts"][other]["user"]["friends"][0]);
 			Assert.Equal(0, state["invitations"].Count);

@@ -18,7 +18,7 @@ public class TitleTests
 			ServerUtil.session.ID = "forgotten";
 			p.Do("call TitleMode.OnClickLogin");
 			EntersLobby(p);
-			Assert.Equal(SystemInfo.deviceUniqueIdentifier, (string)State(p)["accounts"]["100001"]["deviceID"]);
+			Assert.Equal(SystemInfo.deviceUniqueIdentifier, (string)p.State()["accounts"]["100001"]["deviceID"]);
 			Assert.NotEqual("forgotten", ServerUtil.session.ID);
 		}
 	}
@@ -30,7 +30,7 @@ public class TitleTests
 		{
 			TitleMode t = ToGenderChoice(p);
 			Assert.Equal("100002", JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "userDataCache")))["seqID"].ToString());
-			Assert.True(State(p)["accounts"].ContainsKey("100002"));
+			Assert.True(p.State()["accounts"].ContainsKey("100002"));
 			p.NoErrors();
 		}
 	}
@@ -49,7 +49,7 @@ public class TitleTests
 			string name = t.nameInput.value;
 			p.Do("call TitleMode.CreateAvatar");
 			EntersLobby(p);
-			JsonData account = State(p)["accounts"]["100002"];
+			JsonData account = p.State()["accounts"]["100002"];
 			Assert.Equal(name, (string)account["avatar"]["name"]);
 			Assert.Equal(1, (int)account["avatar"]["gender"]);
 			Assert.Equal(1000, (int)account["user"]["units"][0]["id"]);
@@ -63,12 +63,7 @@ public class TitleTests
 		{
 			Device(p, "100001");
 			ReachTitle(p);
-			Dictionary<string, object> param = new Dictionary<string, object>();
-			param.Add("region", 1);
-			param.Add("questID", 1);
-			param.Add("difficulty", 0);
-			param.Add("userUnits", new Dictionary<string, int[]>());
-			JsonData stage = JsonMapper.ToObject(Rest("CreateStage", param));
+			JsonData stage = JsonMapper.ToObject(Play.Rest("CreateStage", "region", 1, "questID", 1, "difficulty", 0, "userUnits", new Dictionary<string, int[]>()));
 			File.WriteAllText(Path.Combine(p.Dir, "RC_TacticsSave"), stage["id"] + "\n{}");
 			p.Do("call TitleMode.OnClickLogin");
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20));
@@ -84,9 +79,7 @@ public class TitleTests
 		using (Play p = new Play())
 		{
 			ReachTitle(p);
-			Dictionary<string, object> param = new Dictionary<string, object>();
-			param.Add("UID", "100001");
-			string code = Rest("GetTransferID", param);
+			string code = Play.Rest("GetTransferID", "UID", "100001");
 			p.Do("call TitleMode.OnClickTransferAccount");
 			p.Do("type TransferInput " + code);
 			p.Do("call TitleMode.OnClickSetTransferAccount");
@@ -153,15 +146,5 @@ public class TitleTests
 		p.NoErrors();
 	}
 
-	static string Rest(string fn, Dictionary<string, object> param)
-	{
-		ServerResponseObject sro = new ServerResponseObject();
-		IEnumerator e = ServerUtil.RESTCall(fn, param, sro);
-		while (e.MoveNext())
-			Host.Frame();
-		Assert.False(sro.IsFailed, sro.Result);
-		return sro.Result;
-	}
 
-	static JsonData State(Play p) { return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json"))); }
 }

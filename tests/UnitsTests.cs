@@ -8,7 +8,7 @@ public class UnitsTests
 {
 	static JsonData User(Play p)
 	{
-		return JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "state.json")))["accounts"][LobbySetup.UID]["user"];
+		return p.State()["accounts"][LobbySetup.UID]["user"];
 	}
 
 	static JsonData Unit(Play p, int id)
