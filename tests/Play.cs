@@ -101,5 +101,6 @@ public sealed class Play : IDisposable
 		if (server != null)
 			server.Dispose();
 		Host.Reset();
+		try { Directory.Delete(Dir, true); } catch (IOException) { }
 	}
 }
