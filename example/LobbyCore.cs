@@ -78,6 +78,10 @@ public static class LobbyCore
 				c.gameObject.SetActive(false);
 			l.LoadingPanel.gameObject.AddComponent<UIPanel>();
 			l.RaidPanel.SetActive(false);
+			// a PvP row's panel is set by the panel that makes the row
+			PVPObject row = l.PVPPanel.itemPrefab.GetComponent<PVPObject>();
+			Object.DestroyImmediate(row.parent.gameObject);
+			row.parent = null;
 			l.CameraPositionBase = new[] { new Vector3(5, 8, -4) };
 			l.CameraRotationBase = new[] { new Vector3(45, 0, 0) };
 			for (int i = 0; i < spots.Length; i++)

@@ -201,10 +201,20 @@ public class SceneController : MonoBehaviour
 			}
 		}
 
+		// In PvP an enemy slot -1 takes the next unit of the opponent's team, at its own level.
+		RankingObject foe = QuestPassData.IsPvP ? ClientData.instance.PvPRankingDataList[ClientData.instance.PvPRankingObjIndex] : null;
+		int nextFoe = 0;
 		foreach (QuestObject.UnitSlot s in quest.enemys)
 		{
-			Unit u = AddUnit(s.id, s.x, s.y, s.aiType, s.team);
-			u.Lv = lv;
+			int id = s.id;
+			if (id == -1)
+			{
+				if (nextFoe >= foe.team.Count)
+					continue;
+				id = foe.team[nextFoe++];
+			}
+			Unit u = AddUnit(id, s.x, s.y, s.aiType, s.team);
+			u.Lv = s.id == -1 ? foe.units.Find(o => o.id == id).GetLv() : lv;
 			u.transform.rotation = Quaternion.Euler(0, RotationFromDir(s.dir), 0);
 		}
 

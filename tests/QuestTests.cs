@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using LitJson;
 using UnityEngine;
@@ -118,22 +119,50 @@ public class QuestTests
 		}
 	}
 
+	// the legacy lobby's PvP panel, opened once the player is in, with its list fetched
+	static PVPSelectorPanel OpenPvP(Play p)
+	{
+		LobbySetup.SaveCache(p);
+		Host.LoadScene("Base");
+		Assert.True(p.Until(() => ClientData.instance.UserData != null && ClientData.instance.AvatarData != null, 30), string.Join("\n", p.Errors));
+		p.Wait(2);
+		PVPSelectorPanel pvp = LobbyMode.instance.PVPPanel;
+		pvp.scoreText.text = "";
+		// no lobby icon opens it (icon_pvp is pending); the panel fetches its list as it opens
+		pvp.gameObject.SetActive(true);
+		Assert.True(p.Until(() => pvp.scoreText.text == "1000", 10), string.Join("\n", p.Errors));
+		return pvp;
+	}
+
 	[Fact]
 	public void ThePvPPanelListsOpponentsAndShowsTheScore()
 	{
 		using (Play p = new Play())
 		{
 			LobbySetup.OtherPlayer("對手");
-			LobbySetup.SaveCache(p);
-			Host.LoadScene("Base");
-			Assert.True(p.Until(() => ClientData.instance.UserData != null && ClientData.instance.AvatarData != null, 30), string.Join("\n", p.Errors));
-			p.Wait(2);
-			PVPSelectorPanel pvp = LobbyMode.instance.PVPPanel;
-			pvp.scoreText.text = "";
-			// no lobby icon opens it (icon_pvp is pending); the panel fetches its list as it opens
-			pvp.gameObject.SetActive(true);
-			Assert.True(p.Until(() => pvp.scoreText.text == "1000", 10), string.Join("\n", p.Errors));
+			OpenPvP(p);
 			Assert.True(Play.Shows("對手"));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void ChoosingAnOpponentStartsAPvPStageAgainstTheirTeam()
+	{
+		using (Play p = new Play())
+		{
+			string foe = LobbySetup.OtherPlayer("對手");
+			OpenPvP(p).Cards.Find(c => c.NameLabel.text == "對手").onClick();
+			p.Do("call MessageBox.OnYesCallback");
+			Assert.True(p.Until(() => SceneController.GetInstance() != null && SceneController.GetInstance().Units.Count > 0, 30), string.Join("\n", p.Errors));
+			p.Wait(3);
+			Assert.True(QuestPassData.IsPvP);
+			Assert.Equal(foe, (string)Me(p)["stageCache"]["enemyUID"]);
+			JsonData user = p.State()["accounts"][foe]["user"], team = user["team"]["t" + user["teamCurrent"]];
+			List<int> ids = SceneController.GetInstance().Units.FindAll(u => u.Team == (int)GameState.Turn.Enemy).ConvertAll(u => u.UnitID);
+			Assert.Equal(team.Count, ids.Count);
+			for (int i = 0; i < ids.Count; i++)
+				Assert.Equal((int)team[i], ids[i]);
 			p.NoErrors();
 		}
 	}
