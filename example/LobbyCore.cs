@@ -179,6 +179,8 @@ public static class LobbyCore
 		BackpackContent content = Part<BackpackContent>(right.transform, "backpack");
 		content.SkillCardPrefab = Part<StuffsCard>(content.transform, "SkillCard").gameObject;
 		content.ItemCardPrefab = Part<ItemCard>(content.transform, "ItemCard").gameObject;
+		// the skill upgrade page upgrades the skill shown on the backpack's card
+		Page<UpgradePage>(b, "/skillupgradepage/").UpgradeSkill = content.SkillCardPrefab.GetComponent<StuffsCard>();
 		right.targetURL = new[] { "/backpack/", "/library/" };
 		right.targetContent = new[] { content.gameObject, Part<LibraryContent>(right.transform, "library").gameObject };
 		foreach (GameObject go in right.targetContent)

@@ -51,6 +51,7 @@ public static class LobbyQuest
 		team.card = Enumerable.Range(0, 4).Select(i => Card(team.GridUI)).ToArray();
 		Card(team.AllyPanel);
 		team.allyButton.goURL = "/selectallypage/";
+		team.allyButton.location = deploy;
 		deploy.TeamSwitcher.switchTeam = team;
 		deploy.TeamSwitcher.TabSprite = Enumerable.Range(0, 5).Select(i => Child<UISprite>(deploy.TeamSwitcher)).ToArray();
 

@@ -34,10 +34,30 @@ public static class LobbyUnits
 	public static void Register()
 	{
 		Prefabs.ByPath["UI/Prefab/NewUI/UnitCard"] = typeof(UnitsCard);
+		Prefabs.ByPath["UI/Prefab/ui2/CharCard"] = typeof(UnitCard);
+		Prefabs.With[typeof(UnitCard)] = new[] { typeof(UISelectorNode) };
+		// the model that units without one fall back to is the avatar body
+		Func<string, Type, Object> next = Host.PrefabProvider;
+		Host.PrefabProvider = (path, type) => {
+			Object o = next(path, type);
+			if (path == "Unit/3003")
+				((GameObject)o).AddComponent<AvatarConfig>();
+			return o;
+		};
 	}
 
 	// "Team" / "State/Team"
-	public static void Team() { Scenes.Build(typeof(TeamMode), typeof(ButtonSFX)); }
+	public static void Team()
+	{
+		SceneBuilder b = Scenes.Builder(typeof(TeamMode), typeof(ButtonSFX));
+		// the status view belongs to the team's selector
+		b.Done(() => {
+			UISelectorChar selector = b.Find<TeamMode>().charSelector;
+			Object.DestroyImmediate(selector.statusView.parent.gameObject);
+			selector.statusView.parent = selector;
+			selector.statusView.StoryGroup.Detail.gameObject.AddComponent<BoxCollider>();
+		});
+	}
 
 	// after the fields are wired, before the scene wakes
 	public static void Wired(SceneBuilder b)

@@ -198,4 +198,58 @@ public class LobbyTests
 			p.NoErrors();
 		}
 	}
+
+	static SystemSettingPage OpenSettings(Play p)
+	{
+		File.WriteAllText(Path.Combine(p.Dir, "SystemSetting"), "{\"Volumn_Background\":100,\"Volumn_System\":75,\"Volumn_CV\":50,\"isEnablePush\":true,\"isEnableLocalPush\":true}");
+		LobbySetup.EnterLobby(p);
+		UIFrameManager.GoURL("/settingpage/");
+		p.Wait(1);
+		return Page<SystemSettingPage>("/settingpage/");
+	}
+
+	[Fact]
+	public void SwitchingThePushOffSavesItAndStopsTheAlarms()
+	{
+		using (Play p = new Play())
+		{
+			SystemSettingPage setting = OpenSettings(p);
+			p.Do("call SystemSettingPage.SwitchPush");
+			Assert.True(p.Until(() => setting.SwitchPushLabel.text == "關" && !LobbySetup.IsOpen("/connecting/"), 10), string.Join("\n", p.Errors));
+			JsonData saved = JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "SystemSetting")));
+			Assert.False((bool)saved["isEnablePush"]);
+			Assert.False((bool)saved["isEnableLocalPush"]);
+			Assert.False(Alarm.enable);
+			p.Do("call SystemSettingPage.SwitchPush");
+			Assert.True(p.Until(() => setting.SwitchPushLabel.text == "開" && Alarm.enable, 10));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AnUnknownGiftCodeIsRefused()
+	{
+		using (Play p = new Play())
+		{
+			OpenSettings(p);
+			p.Do("call SystemSettingPage.EnterSpecialGift");
+			p.Do("type InputBoxTen NOSUCHCODE");
+			p.Do("press YesButton");
+			Assert.True(p.Until(() => Play.Shows("邀請碼無效。"), 10), string.Join("\n", p.Errors));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheTransferIDShownIsTheOneTheServerHolds()
+	{
+		using (Play p = new Play())
+		{
+			OpenSettings(p);
+			p.Do("call SystemSettingPage.TransformAccount");
+			Assert.True(p.Until(() => Play.Shows("帳號移轉") && (string)Account(p)["transferID"] != "", 10), string.Join("\n", p.Errors));
+			Assert.True(Play.Shows("你的移轉碼：\n[FF0303]" + (string)Account(p)["transferID"] + "[-]"));
+			p.NoErrors();
+		}
+	}
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using LitJson;
 using UnityEngine;
 using Xunit;
@@ -58,6 +59,49 @@ public class QuestTests
 			Assert.Equal(1, QuestPassData.AreaID);
 			Assert.Equal(1, QuestPassData.StageID);
 			Assert.Equal("15", (string)Me(p)["AP"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void DeployingTheSecondTeamRestocksItsSkillForGoldAndStartsTheStage()
+	{
+		using (Play p = new Play())
+		{
+			DeployPage deploy = OpenDeploy(p);
+			deploy.SetTeamIdx(1);
+			p.Wait(1);
+			deploy.Commit();
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/supplyskillspage/"), 10), string.Join("\n", p.Errors));
+			p.Do("call SupplySkillsPage.OnYesCallback");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("SupplySuccess")), 10), string.Join("\n", p.Errors));
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
+			Assert.Equal(4000, (int)Me(p)["gold"]);
+			Assert.Equal(10, (int)Me(p)["skills"][1]["num"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AFriendPickedAsAllyJoinsTheStage()
+	{
+		using (Play p = new Play())
+		{
+			string friend = LobbySetup.OtherPlayer("盟友", "交個朋友");
+			DeployPage deploy = OpenDeploy(p);
+			Play.Rest("ReplyNewFriend", "reply", "accept", "target", friend);
+			BaseLobbyMode.instance.StartCoroutine(BaseLobbyMode.instance.UpdateUserData());
+			Assert.True(p.Until(() => ClientData.instance.UserData.friends.Contains(friend), 10));
+			deploy.Teammates.allyButton.OnIconClick();
+			UnitsCard card = null;
+			Assert.True(p.Until(() => (card = Program.Active<UnitsCard>().FirstOrDefault(c => c.UID == friend)) != null, 10), string.Join("\n", p.Errors));
+			p.Find<SelectAllyPage>().SetAllyID(card);
+			p.Wait(1);
+			deploy.Commit();
+			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
+			JsonData units = Me(p)["stageCache"]["userUnits"];
+			Assert.Equal((int)p.State()["accounts"][friend]["user"]["team"]["t0"][0], (int)units[friend][0]);
 			p.NoErrors();
 		}
 	}

@@ -213,4 +213,40 @@ public class RaidTests
 			p.NoErrors();
 		}
 	}
+
+	[Fact]
+	public void BoughtBuffIsPaidInGemsAndCountedInTheRoom()
+	{
+		using (Play p = new Play())
+		{
+			CreateRoom(p);
+			RaidWaitingPage page = p.Find<RaidWaitingPage>();
+			int gem = (int)p.State()["accounts"][LobbySetup.UID]["user"]["gem"];
+			p.Do("call RaidWaitingPage.openPurchasePage");
+			RaidBuffCard card = page.PurchaseBuff[0];
+			Assert.True(p.Until(() => card.PurchaseCountLabel.text == "0" && !LobbySetup.IsOpen("/connecting/"), 10), string.Join("\n", p.Errors));
+			card.AmountUp();
+			card.PurchaseBuff();
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => page.TotalBuff[0].BuffNumLabel.text == "1", 10), string.Join("\n", p.Errors));
+			JsonData user = p.State()["accounts"][LobbySetup.UID]["user"];
+			Assert.Equal(gem - 10, (int)user["gem"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void KickedMemberIsAnnounced()
+	{
+		using (Play p = new Play())
+		using (Member m = new Member(p.Port, "Ally"))
+		{
+			Join(p, m, CreateRoom(p));
+			RaidWaitingPage page = p.Find<RaidWaitingPage>();
+			page.SelectTarget(page.teammateList.First(c => c.UID == m.UID));
+			p.Do("call RaidWaitingPage.KickOutTeammate");
+			Assert.True(p.Until(() => Play.Shows("Ally已被請出房間。"), 10), string.Join("\n", p.Errors));
+			p.NoErrors();
+		}
+	}
 }

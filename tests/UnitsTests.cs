@@ -133,6 +133,32 @@ public class UnitsTests
 	}
 
 	[Fact]
+	public void ASkillCardFromTheBackpackIsUpgradedWithAnItem()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.GoURL("/backpackpage/");
+			Assert.True(p.Until(() => {
+				if (p.Find<EventMode>() != null)
+					p.Do("call EventMode.Next");
+				return p.Find<EventMode>() == null && Program.Active<StuffsCard>().Any(c => c.skillID == 1);
+			}, 30), string.Join("\n", p.Errors));
+			p.Find<BackpackPage>().SelectCard(Program.Active<StuffsCard>().First(c => c.skillID == 1).gameObject);
+			p.Wait(1);
+			p.Do("call BackpackContent.UpgradeSkill");
+			p.Wait(1);
+			p.Do("call UpgradeCard.AmountUp");
+			p.Do("call UpgradePage.CommitUpgrade");
+			p.Wait(2);
+			JsonData skill = User(p)["skillObjs"].Cast<JsonData>().First(s => (int)s["id"] == 1);
+			Assert.True((int)skill["exp"] > 0);
+			Assert.Equal(0, (int)User(p)["items"].Cast<JsonData>().First(i => (int)i["id"] == 3)["num"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
 	public void ASpellHarvestedAtOnceCostsGemsAndGivesItsSkill()
 	{
 		using (Play p = new Play())
@@ -151,6 +177,60 @@ public class UnitsTests
 			p.Wait(1);
 			Assert.Equal(44, (int)User(p)["gem"]);
 			Assert.Equal(6, (int)User(p)["skills"].Cast<JsonData>().First(s => (int)s["id"] == 1)["num"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void LockingAUnitFromItsDetailLocksItOnTheServer()
+	{
+		using (Play p = new Play())
+		{
+			OpenDetail(p, 2002);
+			p.Do("call UnitDetailPage.LockThisUnit");
+			p.Wait(2);
+			Assert.True((bool)Unit(p, 2002)["locked"]);
+			Assert.True(ClientData.instance.GetUnit(2002).locked);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TeamSceneListsACardPerLibraryUnit()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			Host.LoadScene("Team");
+			TeamMode team = null;
+			int n = ClientData.instance.UserData.unitsLibrary.Count;
+			Assert.True(p.Until(() => (team = p.Find<TeamMode>()) != null && team.unitCards != null && team.unitCards.Count == n + 1, 20), string.Join("\n", p.Errors));
+			Assert.Equal(ClientData.instance.UserData.unitsLibrary.Select(u => u.id), team.unitCards.Skip(1).Select(c => c.unitID));
+			Assert.Equal(n + 1, team.charSelector.grid.transform.childCount);
+			p.Wait(1);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void DismissingTheSelectedUnitsRemovesThem()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.CloseURL("/homepage/");
+			UIFrameManager.GoURL("/dismissunitpage/");
+			p.Wait(2);
+			SelectListPage list = p.Find<SelectListPage>();
+			foreach (UnitsCard card in list.TheGrid.GetComponentsInChildren<UnitsCard>().Where(c => c.unitID == 2002 || c.unitID == 2003).ToList())
+				card.onClick();
+			p.Do("call SelectListPage.DismissAll");
+			Yes(p);
+			Yes(p);
+			p.Wait(2);
+			Assert.Null(Unit(p, 2002));
+			Assert.Null(Unit(p, 2003));
+			Assert.Null(ClientData.instance.GetUnit(2003));
 			p.NoErrors();
 		}
 	}
