@@ -9,6 +9,19 @@ public static class Lobby
 {
 	public static KeyValuePair<string, Type> P(string url, Type t) { return new KeyValuePair<string, Type>(url, t); }
 
+	public static T Page<T>(SceneBuilder b, string url) where T : UIFramePage
+	{
+		return b.All<T>().First(p => p.URL == url);
+	}
+
+	// a copy of a prefab holding the component, wired as the editor would, under the parent
+	public static T Made<T>(Component parent) where T : Component
+	{
+		GameObject go = (GameObject)UnityEngine.Object.Instantiate(Prefabs.Template(typeof(T).Name, typeof(T)));
+		go.transform.parent = parent.transform;
+		return go.GetComponent<T>();
+	}
+
 	public static void Build(SceneBuilder b)
 	{
 		UIFrameManager manager = b.Find<UIFrameManager>();

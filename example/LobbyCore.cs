@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using static Lobby;
 
 public static class LobbyCore
 {
@@ -109,11 +110,6 @@ public static class LobbyCore
 		Part<UISprite>(f.transform, "Icon");
 		Part<UILabel>(f.transform, "Label");
 		return f;
-	}
-
-	static T Page<T>(SceneBuilder b, string url) where T : UIFramePage
-	{
-		return b.All<T>().First(p => p.URL == url);
 	}
 
 	// a wired object of its own under the parent

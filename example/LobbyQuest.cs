@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using static Lobby;
 
 public static class LobbyQuest
 {
@@ -48,8 +49,8 @@ public static class LobbyQuest
 
 		ShareTeamListPage team = deploy.Teammates;
 		team.parent = deploy.gameObject;
-		team.card = Enumerable.Range(0, 4).Select(i => Card(team.GridUI)).ToArray();
-		Card(team.AllyPanel);
+		team.card = Enumerable.Range(0, 4).Select(i => Made<UnitsCard>(team.GridUI)).ToArray();
+		Made<UnitsCard>(team.AllyPanel);
 		team.allyButton.goURL = "/selectallypage/";
 		team.allyButton.location = deploy;
 		deploy.TeamSwitcher.switchTeam = team;
@@ -59,7 +60,7 @@ public static class LobbyQuest
 		MapCellObject cell = info.mapCellObjPrefab.GetComponent<MapCellObject>();
 		cell.cellPrefab = Child<UISprite>(cell).gameObject;
 		cell.spriteNameList = new List<string> { "cell_move", "cell_enemy", "cell_player", "cell_neutral", "cell_block" };
-		info.teammatesList = Enumerable.Range(0, 5).Select(i => Card(info.teammatesGrid)).ToList();
+		info.teammatesList = Enumerable.Range(0, 5).Select(i => Made<UnitsCard>(info.teammatesGrid)).ToList();
 
 		SelectAllyPage ally = Page<SelectAllyPage>(b, "/selectallypage/");
 		ally.goBackButton.goURL = deploy.URL;
@@ -68,22 +69,10 @@ public static class LobbyQuest
 		ally.SwitchTab.TabSprite = Enumerable.Range(0, 5).Select(i => Child<UISprite>(ally.SwitchTab)).ToArray();
 	}
 
-	static T Page<T>(SceneBuilder b, string url) where T : UIFramePage
-	{
-		return b.All<T>().First(p => p.URL == url);
-	}
-
 	static T Child<T>(Component parent) where T : Component
 	{
 		GameObject go = new GameObject(typeof(T).Name);
 		go.transform.parent = parent.transform;
 		return go.AddComponent<T>();
-	}
-
-	static UnitsCard Card(Component parent)
-	{
-		GameObject go = (GameObject)Object.Instantiate(Prefabs.Template("UnitsCard", typeof(UnitsCard)));
-		go.transform.parent = parent.transform;
-		return go.GetComponent<UnitsCard>();
 	}
 }

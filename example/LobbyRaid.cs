@@ -25,7 +25,7 @@ public static class LobbyRaid
 	// after the fields are wired, before the scene wakes
 	public static void Wired(SceneBuilder b)
 	{
-		TabPage tab = b.All<TabPage>().First(p => p.URL == "/raidpage/");
+		TabPage tab = Lobby.Page<TabPage>(b, "/raidpage/");
 		RaidCreatePage create = b.Find<RaidCreatePage>();
 		RaidSearchPage search = b.Find<RaidSearchPage>();
 		RaidInfoPage info = b.Find<RaidInfoPage>();
@@ -54,10 +54,6 @@ public static class LobbyRaid
 
 	static List<RaidBuffCard> Cards(Component parent, int n)
 	{
-		return Enumerable.Range(0, n).Select(i => {
-			GameObject go = (GameObject)UnityEngine.Object.Instantiate(Prefabs.Template("RaidBuffCard", typeof(RaidBuffCard)));
-			go.transform.parent = parent.transform;
-			return go.GetComponent<RaidBuffCard>();
-		}).ToList();
+		return Enumerable.Range(0, n).Select(i => Lobby.Made<RaidBuffCard>(parent)).ToList();
 	}
 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using static Lobby;
 
 public static class LobbyShop
 {
@@ -48,11 +49,6 @@ public static class LobbyShop
 		SceneBuilder b = new SceneBuilder();
 		UIGacha g = b.Add<UIGacha>("UIGachaLevelObject");
 		b.Done(() => b.AddUnder<UIButton>(g.CharPanel, "Back"));
-	}
-
-	static T Page<T>(SceneBuilder b, string url) where T : UIFramePage
-	{
-		return b.All<T>().First(p => p.URL == url);
 	}
 
 	// a wired object of its own under the parent, awake only once the parent shows

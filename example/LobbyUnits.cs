@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using static Lobby;
 
 public static class LobbyUnits
 {
@@ -130,18 +131,5 @@ public static class LobbyUnits
 		info.lyricSlots = Enumerable.Range(0, 2).Select(i => Made<UILyricSlot>(info)).ToArray();
 		spell.infoPage = info.gameObject;
 		spell.infoPage.SetActive(false);
-	}
-
-	static T Page<T>(SceneBuilder b, string url) where T : UIFramePage
-	{
-		return b.All<T>().First(p => p.URL == url);
-	}
-
-	// a copy of a prefab holding the component, wired as the editor would, under the parent
-	static T Made<T>(Component parent) where T : Component
-	{
-		GameObject go = (GameObject)Object.Instantiate(Prefabs.Template(typeof(T).Name, typeof(T)));
-		go.transform.parent = parent.transform;
-		return go.GetComponent<T>();
 	}
 }

@@ -1,6 +1,4 @@
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using LitJson;
 using UnityEngine;
 using Xunit;
@@ -10,54 +8,21 @@ public class BattleTests
 	// The seed player's data from the server, and a stage created as DeployPage does, then "Stage".
 	static void EnterStage(Play p, int area, int stage)
 	{
-		bool done = false;
-		CoroutineHub.GetInstance().StartCoroutine(Lobby(area, stage, () => done = true));
-		Assert.True(p.Until(() => done, 10));
+		ClientData.instance.UserData = JsonMapper.ToObject<UserDataObject>(Play.Rest("GetUserData", "UID", LobbySetup.UID));
+		ClientData.instance.AvatarData = JsonMapper.ToObject<AvatarObject>(Play.Rest("GetAvatarData", "UID", LobbySetup.UID));
+		Dictionary<string, int[]> units = new Dictionary<string, int[]> { { LobbySetup.UID, ClientData.instance.UserData.GetTeamList().ToArray() } };
+		ClientData.instance.stageCache = JsonMapper.ToObject<StageCache>(Play.Rest("CreateStage", "UID", LobbySetup.UID, "region", area, "questID", stage, "difficulty", 0, "userUnits", units));
+		QuestPassData.AreaID = area;
+		QuestPassData.StageID = stage;
+		QuestPassData.difficulty = 0;
+		QuestPassData.OpenedChest = 0;
 		Begin(p);
 	}
 
 	static void Begin(Play p)
 	{
-		Host.LoadScene("Stage");
-		// the stage's story plays first: the player skips it
-		Assert.True(p.Until(() => p.Find<EventMode>() != null || Started(), 30), string.Join("\n", p.Errors));
-		if (p.Find<EventMode>() != null)
-			p.Do("call EventMode.Skip");
-		Assert.True(p.Until(Started, 30), string.Join("\n", p.Errors));
+		p.Stage();
 		p.Wait(3);
-	}
-
-	static string Diag()
-	{
-		SceneController sc = SceneController.GetInstance();
-		return " turn=" + sc.gameState.CurrentTurn + " count=" + sc.gameState.TurnCount + " auto=" + sc.IsInAutoPlay + " acting=" + EnemyAI.unitIsActing + " state=" + StageInputHandler.GetInstance().debugState + " units=" + string.Join(",", sc.Units.ConvertAll(u => u.name + ":" + u.Team + ":" + u.IsActived + ":" + u.HP + "@" + u.gridPos));
-	}
-
-	static bool Started()
-	{
-		return StageInputHandler.GetInstance() != null && StageInputHandler.GetInstance().debugState == StageInputHandler.StageInputStates.InitialState;
-	}
-
-	static IEnumerator Lobby(int area, int stage, System.Action done)
-	{
-		ServerResponseObject sro = new ServerResponseObject();
-		IEnumerator e = ServerUtil.RESTCall("GetUserData", new Dictionary<string, object> { { "UID", "100001" } }, sro);
-		while (e.MoveNext()) yield return e.Current;
-		ClientData.instance.UserData = JsonMapper.ToObject<UserDataObject>(sro.Result);
-		sro = new ServerResponseObject();
-		e = ServerUtil.RESTCall("GetAvatarData", new Dictionary<string, object> { { "UID", "100001" } }, sro);
-		while (e.MoveNext()) yield return e.Current;
-		ClientData.instance.AvatarData = JsonMapper.ToObject<AvatarObject>(sro.Result);
-		Dictionary<string, int[]> units = new Dictionary<string, int[]> { { "100001", ClientData.instance.UserData.GetTeamList().ToArray() } };
-		sro = new ServerResponseObject();
-		e = ServerUtil.RESTCall("CreateStage", new Dictionary<string, object> { { "UID", "100001" }, { "region", area }, { "questID", stage }, { "difficulty", 0 }, { "userUnits", units } }, sro);
-		while (e.MoveNext()) yield return e.Current;
-		ClientData.instance.stageCache = JsonMapper.ToObject<StageCache>(sro.Result);
-		QuestPassData.AreaID = area;
-		QuestPassData.StageID = stage;
-		QuestPassData.difficulty = 0;
-		QuestPassData.OpenedChest = 0;
-		done();
 	}
 
 	// The player's units fight under auto play from the given random table until the stage ends.
@@ -65,13 +30,13 @@ public class BattleTests
 	{
 		BattleLogic.InitRTable(seed, 2000);
 		p.Do("call SceneController.SwitchAutoPlay true");
-		Assert.True(p.Until(() => p.Find<StageClearPanel>() != null, 900), string.Join("\n", p.Errors) + Diag());
+		Assert.True(p.Until(() => p.Find<StageClearPanel>() != null, 900), string.Join("\n", p.Errors));
 		return Board();
 	}
 
 	static JsonData State(Play p)
 	{
-		return p.State()["accounts"]["100001"]["user"];
+		return p.State()["accounts"][LobbySetup.UID]["user"];
 	}
 
 	[Fact]
@@ -139,7 +104,7 @@ public class BattleTests
 			string first = LocalFileHandler.instance.Load("RC_TacticsSave");
 			p.Do("call ActionList.EndTurn");
 			// the enemies act; the new turn is saved
-			Assert.True(p.Until(() => LocalFileHandler.instance.Load("RC_TacticsSave") != first, 120), string.Join("\n", p.Errors) + Diag());
+			Assert.True(p.Until(() => LocalFileHandler.instance.Load("RC_TacticsSave") != first, 120), string.Join("\n", p.Errors));
 			string before = Board();
 			Assert.StartsWith("2 ", before);
 			// the game starts again; the title finds the save of this stage and resumes it

@@ -184,6 +184,7 @@ public class LobbyTests
 			p.NoErrors();
 		}
 	}
+
 	[Fact]
 	public void TheHomePageShowsTheActivitiesAndOpensOnesDetails()
 	{

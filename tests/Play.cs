@@ -75,6 +75,21 @@ public sealed class Play : IDisposable
 
 	public T Find<T>() where T : Component { return Program.Active<T>().FirstOrDefault(); }
 
+	// the "Stage" scene up to the player's first move; the stage's story plays first and the player skips it
+	public void Stage()
+	{
+		Host.LoadScene("Stage");
+		Assert.True(Until(() => Find<EventMode>() != null || Started(), 30), string.Join("\n", Errors));
+		if (Find<EventMode>() != null)
+			Do("call EventMode.Skip");
+		Assert.True(Until(Started, 30), string.Join("\n", Errors));
+	}
+
+	static bool Started()
+	{
+		return StageInputHandler.GetInstance() != null && StageInputHandler.GetInstance().debugState == StageInputHandler.StageInputStates.InitialState;
+	}
+
 	public static bool Shows(string text) { return Program.Active<UILabel>().Any(l => l.text != null && l.text.Contains(text)); }
 
 	// the server stand-in's saved state: accounts, posts, invitations...

@@ -1,6 +1,5 @@
 extern alias server;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using LitJson;
@@ -13,21 +12,6 @@ public class RulesTests
 	{
 		ClientData.instance.SetupMasterData();
 		LanguageLoader.GetInstance().InitLanguageFile();
-	}
-
-	static ServerResponseObject Call(Play p, string function, string uid)
-	{
-		ServerResponseObject sro = new ServerResponseObject();
-		bool done = false;
-		CoroutineHub.GetInstance().StartCoroutine(Run(ServerUtil.RESTCall(function, new Dictionary<string, object> { { "UID", uid } }, sro), () => done = true));
-		Assert.True(p.Until(() => done, 10));
-		return sro;
-	}
-
-	static IEnumerator Run(IEnumerator e, Action done)
-	{
-		while (e.MoveNext()) yield return e.Current;
-		done();
 	}
 
 	[Fact]
@@ -130,13 +114,9 @@ public class RulesTests
 	{
 		using (Play p = new Play())
 		{
-			ServerResponseObject sro = Call(p, "GetUserData", LobbySetup.UID);
-			Assert.False(sro.IsFailed, sro.Result);
-			Assert.Equal(LobbySetup.UID, JsonMapper.ToObject<UserDataObject>(sro.Result).UID);
+			Assert.Equal(LobbySetup.UID, JsonMapper.ToObject<UserDataObject>(Play.Rest("GetUserData", "UID", LobbySetup.UID)).UID);
 			ServerUtil.session.ID = "stale";
-			sro = Call(p, "GetUserData", LobbySetup.UID);
-			Assert.False(sro.IsFailed, sro.Result);
-			Assert.Equal(LobbySetup.UID, JsonMapper.ToObject<UserDataObject>(sro.Result).UID);
+			Assert.Equal(LobbySetup.UID, JsonMapper.ToObject<UserDataObject>(Play.Rest("GetUserData", "UID", LobbySetup.UID)).UID);
 			Assert.NotEqual("stale", ServerUtil.session.ID);
 			p.NoErrors();
 		}
@@ -149,17 +129,16 @@ public class RulesTests
 		{
 			ServerRecorder.records = null;
 			SystemConfig.instance.global["isRecordMode"] = "true";
-			ServerResponseObject live;
+			string live;
 			using (server::GameServer.GameServerHost.Start(p.Port, Path.Combine(p.Dir, "state.json")))
-				live = Call(p, "GetUserData", LobbySetup.UID);
+				live = Play.Rest("GetUserData", "UID", LobbySetup.UID);
 			SystemConfig.instance.global["isRecordMode"] = "false";
 			Assert.Contains("GetUserData", File.ReadAllText(Path.Combine(p.Dir, ServerRecorder.FILE)));
 			SystemConfig.instance.global["isOfflineState"] = "true";
 			ServerRecorder.records = null;
-			ServerResponseObject replay = Call(p, "GetUserData", LobbySetup.UID);
+			string replay = Play.Rest("GetUserData", "UID", LobbySetup.UID);
 			SystemConfig.instance.global["isOfflineState"] = "false";
-			Assert.False(replay.IsFailed);
-			Assert.Equal(live.Result, replay.Result);
+			Assert.Equal(live, replay);
 		}
 	}
 
@@ -171,22 +150,12 @@ public class RulesTests
 		QuestPassData.AreaID = 1;
 		QuestPassData.StageID = 1;
 		QuestPassData.difficulty = 0;
-		Host.LoadScene("Stage");
-		// the stage's story plays first: the player skips it
-		Assert.True(p.Until(() => p.Find<EventMode>() != null || Started(), 30), string.Join("\n", p.Errors));
-		if (p.Find<EventMode>() != null)
-			p.Do("call EventMode.Skip");
-		Assert.True(p.Until(Started, 30), string.Join("\n", p.Errors));
+		p.Stage();
 		SceneController sc = SceneController.GetInstance();
 		for (int i = 0; i < units.Length; i += 4)
 			sc.AddUnit(units[i], units[i + 1], units[i + 2], 0, units[i + 3]);
 		Assert.True(p.Until(() => sc.Units.TrueForAll(u => u.passiveSkills != null), 5), string.Join("\n", p.Errors));
 		return sc;
-	}
-
-	static bool Started()
-	{
-		return StageInputHandler.GetInstance() != null && StageInputHandler.GetInstance().debugState == StageInputHandler.StageInputStates.InitialState;
 	}
 
 	// a table seed and index whose next rolls all pass their checks; the action sets the table there

@@ -23,7 +23,6 @@ public class ShopTests
 
 	static void Settled(Play p) { Assert.True(p.Until(() => !LobbySetup.IsOpen("/connecting/"), 20), Why(p)); }
 
-
 	static FriendCard Card(Play p, string uid)
 	{
 		Assert.True(p.Until(() => Program.Active<FriendCard>().Any(c => c.UID == uid) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));

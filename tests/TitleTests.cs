@@ -28,7 +28,7 @@ public class TitleTests
 	{
 		using (Play p = new Play())
 		{
-			TitleMode t = ToGenderChoice(p);
+			ToGenderChoice(p);
 			Assert.Equal("100002", JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "userDataCache")))["seqID"].ToString());
 			Assert.True(p.State()["accounts"].ContainsKey("100002"));
 			p.NoErrors();
@@ -145,6 +145,4 @@ public class TitleTests
 		Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20));
 		p.NoErrors();
 	}
-
-
 }
