@@ -34,11 +34,6 @@ public class BattleTests
 		return Board();
 	}
 
-	static JsonData State(Play p)
-	{
-		return p.State()["accounts"][LobbySetup.UID]["user"];
-	}
-
 	[Fact]
 	public void AutoPlayedStageEndsAndTheResultReachesTheServer()
 	{
@@ -58,9 +53,9 @@ public class BattleTests
 				Assert.True(p.Until(() => clear.stageFailWindow.activeInHierarchy, 10));
 				p.Do("call StageClearPanel.Quit null");
 			}
-			Assert.True(p.Until(() => (int)State(p)["wins"] + (int)State(p)["loses"] == 1, 20));
+			Assert.True(p.Until(() => (int)LobbySetup.User(p)["wins"] + (int)LobbySetup.User(p)["loses"] == 1, 20));
 			if (clear.IsWon)
-				Assert.Equal(1, (int)State(p)["questProgress"]["1"]);
+				Assert.Equal(1, (int)LobbySetup.User(p)["questProgress"]["1"]);
 			p.NoErrors();
 		}
 	}
@@ -90,7 +85,7 @@ public class BattleTests
 			p.Do("call StageMode.Exit");
 			p.Do("call MessageBox.OnYesCallback");
 			Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20), string.Join("\n", p.Errors));
-			Assert.Equal(1, (int)State(p)["loses"]);
+			Assert.Equal(1, (int)LobbySetup.User(p)["loses"]);
 			Assert.Equal("", LocalFileHandler.instance.Load("RC_TacticsSave"));
 		}
 	}

@@ -11,6 +11,11 @@ public static class LobbySetup
 {
 	public const string UID = "100001";
 
+	// the seed player as the server stand-in has saved it
+	public static JsonData Account(Play p) { return p.State()["accounts"][UID]; }
+
+	public static JsonData User(Play p) { return Account(p)["user"]; }
+
 	public static bool IsOpen(string url)
 	{
 		UIFramePage page = UIFrameManager.GetPageFromURL(url);

@@ -8,8 +8,6 @@ using Xunit;
 
 public class LobbyTests
 {
-	static JsonData Account(Play p) { return p.State()["accounts"][LobbySetup.UID]; }
-
 	static T Page<T>(string url) where T : UIFramePage
 	{
 		return UIFrameManager.GetPageFromURL(url).GetComponent<T>();
@@ -45,7 +43,7 @@ public class LobbyTests
 		using (Play p = new Play())
 		{
 			LobbySetup.EnterLobby(p);
-			Assert.DoesNotContain(Account(p)["user"]["eventQueue"].Cast<JsonData>(), e => (string)e["type"] == "dailyRewardCheck");
+			Assert.DoesNotContain(LobbySetup.Account(p)["user"]["eventQueue"].Cast<JsonData>(), e => (string)e["type"] == "dailyRewardCheck");
 			Assert.True(BaseLobbyMode.instance.GiftChecker.gameObject.activeSelf);
 			p.NoErrors();
 		}
@@ -115,7 +113,7 @@ public class LobbyTests
 			p.Do("call SystemSettingPage.ChangeAvatarName");
 			p.Do("type InputBoxTen 新名字");
 			p.Do("press YesButton");
-			Assert.True(p.Until(() => (string)Account(p)["avatar"]["name"] == "新名字", 10));
+			Assert.True(p.Until(() => (string)LobbySetup.Account(p)["avatar"]["name"] == "新名字", 10));
 			Assert.True(p.Until(() => Play.Shows("新名字"), 5));
 			p.NoErrors();
 		}
@@ -162,8 +160,8 @@ public class LobbyTests
 			content.UseItem(content.ItemCardPrefab.GetComponent<ItemCard>());
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/nummessage/"), 5));
 			p.Do("press YesButton");
-			Assert.True(p.Until(() => (int)Account(p)["user"]["items"][0]["num"] == 2, 10));
-			Assert.True(float.Parse((string)Account(p)["user"]["AP"]) > 20);
+			Assert.True(p.Until(() => (int)LobbySetup.Account(p)["user"]["items"][0]["num"] == 2, 10));
+			Assert.True(float.Parse((string)LobbySetup.Account(p)["user"]["AP"]) > 20);
 			p.NoErrors();
 		}
 	}
@@ -180,7 +178,7 @@ public class LobbyTests
 			Assert.True(Play.Shows("旅人") && Play.Shows("5,000"));
 			Assert.Equal(4, Program.Active<BasePositionMark>().Count(m => m.UnitObj != null));
 			p.Do("press OKButton");
-			Assert.True(p.Until(() => !Account(p)["user"]["eventQueue"].Cast<JsonData>().Any(e => (string)e["type"] == "dailyRewardCheck"), 10), string.Join("\n", p.Errors));
+			Assert.True(p.Until(() => !LobbySetup.Account(p)["user"]["eventQueue"].Cast<JsonData>().Any(e => (string)e["type"] == "dailyRewardCheck"), 10), string.Join("\n", p.Errors));
 			p.NoErrors();
 		}
 	}
@@ -248,8 +246,8 @@ public class LobbyTests
 		{
 			OpenSettings(p);
 			p.Do("call SystemSettingPage.TransformAccount");
-			Assert.True(p.Until(() => Play.Shows("帳號移轉") && (string)Account(p)["transferID"] != "", 10), string.Join("\n", p.Errors));
-			Assert.True(Play.Shows("你的移轉碼：\n[FF0303]" + (string)Account(p)["transferID"] + "[-]"));
+			Assert.True(p.Until(() => Play.Shows("帳號移轉") && (string)LobbySetup.Account(p)["transferID"] != "", 10), string.Join("\n", p.Errors));
+			Assert.True(Play.Shows("你的移轉碼：\n[FF0303]" + (string)LobbySetup.Account(p)["transferID"] + "[-]"));
 			p.NoErrors();
 		}
 	}

@@ -7,11 +7,6 @@ using Xunit;
 
 public class QuestTests
 {
-	static JsonData Me(Play p)
-	{
-		return p.State()["accounts"][LobbySetup.UID]["user"];
-	}
-
 	// the lobby's quest button, area 1, its first stage, and that stage's deploy page
 	static DeployPage OpenDeploy(Play p)
 	{
@@ -58,7 +53,7 @@ public class QuestTests
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
 			Assert.Equal(1, QuestPassData.AreaID);
 			Assert.Equal(1, QuestPassData.StageID);
-			Assert.Equal("15", (string)Me(p)["AP"]);
+			Assert.Equal("15", (string)LobbySetup.User(p)["AP"]);
 			p.NoErrors();
 		}
 	}
@@ -77,8 +72,8 @@ public class QuestTests
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("SupplySuccess")), 10), string.Join("\n", p.Errors));
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
-			Assert.Equal(4000, (int)Me(p)["gold"]);
-			Assert.Equal(10, (int)Me(p)["skills"][1]["num"]);
+			Assert.Equal(4000, (int)LobbySetup.User(p)["gold"]);
+			Assert.Equal(10, (int)LobbySetup.User(p)["skills"][1]["num"]);
 			p.NoErrors();
 		}
 	}
@@ -100,7 +95,7 @@ public class QuestTests
 			p.Wait(1);
 			deploy.Commit();
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
-			JsonData units = Me(p)["stageCache"]["userUnits"];
+			JsonData units = LobbySetup.User(p)["stageCache"]["userUnits"];
 			Assert.Equal((int)p.State()["accounts"][friend]["user"]["team"]["t0"][0], (int)units[friend][0]);
 			p.NoErrors();
 		}
@@ -201,7 +196,7 @@ public class QuestTests
 			Assert.True(p.Until(() => SceneController.GetInstance() != null && SceneController.GetInstance().Units.Count > 0, 30), string.Join("\n", p.Errors));
 			p.Wait(3);
 			Assert.True(QuestPassData.IsPvP);
-			Assert.Equal(foe, (string)Me(p)["stageCache"]["enemyUID"]);
+			Assert.Equal(foe, (string)LobbySetup.User(p)["stageCache"]["enemyUID"]);
 			JsonData user = p.State()["accounts"][foe]["user"], team = user["team"]["t" + user["teamCurrent"]];
 			List<int> ids = SceneController.GetInstance().Units.FindAll(u => u.Team == (int)GameState.Turn.Enemy).ConvertAll(u => u.UnitID);
 			Assert.Equal(team.Count, ids.Count);

@@ -221,7 +221,7 @@ public class RaidTests
 		{
 			CreateRoom(p);
 			RaidWaitingPage page = p.Find<RaidWaitingPage>();
-			int gem = (int)p.State()["accounts"][LobbySetup.UID]["user"]["gem"];
+			int gem = (int)LobbySetup.User(p)["gem"];
 			p.Do("call RaidWaitingPage.openPurchasePage");
 			RaidBuffCard card = page.PurchaseBuff[0];
 			Assert.True(p.Until(() => card.PurchaseCountLabel.text == "0" && !LobbySetup.IsOpen("/connecting/"), 10), string.Join("\n", p.Errors));
@@ -229,7 +229,7 @@ public class RaidTests
 			card.PurchaseBuff();
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => page.TotalBuff[0].BuffNumLabel.text == "1", 10), string.Join("\n", p.Errors));
-			JsonData user = p.State()["accounts"][LobbySetup.UID]["user"];
+			JsonData user = LobbySetup.User(p);
 			Assert.Equal(gem - 10, (int)user["gem"]);
 			p.NoErrors();
 		}

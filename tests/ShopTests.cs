@@ -8,8 +8,6 @@ using Xunit;
 
 public class ShopTests
 {
-	static JsonData Me(Play p) { return p.State()["accounts"][LobbySetup.UID]; }
-
 	static string Why(Play p) { return string.Join("\n", p.Errors); }
 
 	// the lobby, then the page that a home icon's URL opens, once what it lists has come
@@ -42,7 +40,7 @@ public class ShopTests
 			string shown = p.Find<UIGacha>().Label.text;
 			p.Do("call UIGacha.Back");
 			Assert.True(p.Until(() => p.Find<UIGacha>() == null, 20));
-			JsonData user = Me(p)["user"];
+			JsonData user = LobbySetup.Account(p)["user"];
 			Assert.Equal(45, (int)user["gem"]);
 			Assert.Contains(user["units"].Cast<JsonData>(), u => shown == Caption.Get("GetChar") + Caption.Get("title_" + u["id"]) + " " + Caption.Get("unit_" + u["id"]) + "!");
 			p.NoErrors();
@@ -59,7 +57,7 @@ public class ShopTests
 			p.Do("call ShopContent.CommitPurchse");
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("KarmaPurchaseItem")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
-			JsonData user = Me(p)["user"];
+			JsonData user = LobbySetup.Account(p)["user"];
 			Assert.Equal(4900, (int)user["gold"]);
 			Assert.Equal(4, (int)user["items"][0]["num"]);
 			p.NoErrors();
@@ -76,7 +74,7 @@ public class ShopTests
 			Open<PurchaseGemCard>(p, "/shoppage/gem");
 			p.Do("call PurchaseThingsPage.PurchaseGem gem_60");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("TradeFail")), 20), Why(p));
-			Assert.Equal(50, (int)Me(p)["user"]["gem"]);
+			Assert.Equal(50, (int)LobbySetup.Account(p)["user"]["gem"]);
 			p.NoErrors();
 		}
 	}
@@ -90,7 +88,7 @@ public class ShopTests
 			p.Find<GiftContentPage>().ReceiveGift(p.Find<GiftsCard>());
 			Assert.True(p.Until(() => ClientData.instance.giftslistsObj.Count == 1, 20), Why(p));
 			Settled(p);
-			JsonData me = Me(p);
+			JsonData me = LobbySetup.Account(p);
 			Assert.Equal(1, me["gifts"].Count);
 			Assert.Equal(60, (int)me["user"]["gem"]);
 			p.NoErrors();
@@ -125,8 +123,8 @@ public class ShopTests
 			p.Wait(2);
 			Settled(p);
 			Assert.False(Play.Shows(Caption.Get("Club_Receive_Success")));
-			Assert.Equal("", (string)Me(p)["user"]["clubLastGetTime"]);
-			Assert.Equal(50, (int)Me(p)["user"]["gem"]);
+			Assert.Equal("", (string)LobbySetup.Account(p)["user"]["clubLastGetTime"]);
+			Assert.Equal(50, (int)LobbySetup.Account(p)["user"]["gem"]);
 			p.NoErrors();
 		}
 	}
@@ -172,7 +170,7 @@ public class ShopTests
 			p.Find<ManageFriendsPage>().DeleteFriend(Card(p, other).gameObject);
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("NoFriendTips")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
-			Assert.Equal(0, Me(p)["user"]["friends"].Count);
+			Assert.Equal(0, LobbySetup.Account(p)["user"]["friends"].Count);
 			p.NoErrors();
 		}
 	}
@@ -186,7 +184,7 @@ public class ShopTests
 			p.Do("call BaseLobbyMode.BuyUnitCap");
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("buyUnitCap_content")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
-			JsonData user = Me(p)["user"];
+			JsonData user = LobbySetup.Account(p)["user"];
 			Assert.Equal(35, (int)user["unitCap"]);
 			Assert.Equal(40, (int)user["gem"]);
 			p.NoErrors();
@@ -205,7 +203,7 @@ public class ShopTests
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => Play.Shows("0/25") && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
 			Assert.True(Play.Shows(Caption.Get("buyFriendCap_content")));
-			JsonData user = Me(p)["user"];
+			JsonData user = LobbySetup.Account(p)["user"];
 			Assert.Equal(25, (int)user["friendCap"]);
 			Assert.Equal(40, (int)user["gem"]);
 			p.NoErrors();

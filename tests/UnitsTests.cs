@@ -6,14 +6,9 @@ using Xunit;
 
 public class UnitsTests
 {
-	static JsonData User(Play p)
-	{
-		return p.State()["accounts"][LobbySetup.UID]["user"];
-	}
-
 	static JsonData Unit(Play p, int id)
 	{
-		return User(p)["units"].Cast<JsonData>().FirstOrDefault(u => (int)u["id"] == id);
+		return LobbySetup.User(p)["units"].Cast<JsonData>().FirstOrDefault(u => (int)u["id"] == id);
 	}
 
 	// from the home page's team button to the team page, then the unit list tab and a tap on the unit's card
@@ -56,8 +51,8 @@ public class UnitsTests
 			p.Wait(1);
 			edit.TeamSwitcher.SetTeamIdx(0);
 			p.Wait(1);
-			Assert.Equal("[0,2001]", User(p)["team"]["t1"].ToJson());
-			Assert.Equal(0, (int)User(p)["teamCurrent"]);
+			Assert.Equal("[0,2001]", LobbySetup.User(p)["team"]["t1"].ToJson());
+			Assert.Equal(0, (int)LobbySetup.User(p)["teamCurrent"]);
 			p.NoErrors();
 		}
 	}
@@ -90,7 +85,7 @@ public class UnitsTests
 			p.Do("call UpgradePage.CommitUpgrade");
 			p.Wait(2);
 			Assert.Equal(100, (int)Unit(p, 2001)["exp"]);
-			Assert.Equal(2, (int)User(p)["items"].Cast<JsonData>().First(i => (int)i["id"] == 14)["num"]);
+			Assert.Equal(2, (int)LobbySetup.User(p)["items"].Cast<JsonData>().First(i => (int)i["id"] == 14)["num"]);
 			p.NoErrors();
 		}
 	}
@@ -151,9 +146,9 @@ public class UnitsTests
 			p.Do("call UpgradeCard.AmountUp");
 			p.Do("call UpgradePage.CommitUpgrade");
 			p.Wait(2);
-			JsonData skill = User(p)["skillObjs"].Cast<JsonData>().First(s => (int)s["id"] == 1);
+			JsonData skill = LobbySetup.User(p)["skillObjs"].Cast<JsonData>().First(s => (int)s["id"] == 1);
 			Assert.True((int)skill["exp"] > 0);
-			Assert.Equal(0, (int)User(p)["items"].Cast<JsonData>().First(i => (int)i["id"] == 3)["num"]);
+			Assert.Equal(0, (int)LobbySetup.User(p)["items"].Cast<JsonData>().First(i => (int)i["id"] == 3)["num"]);
 			p.NoErrors();
 		}
 	}
@@ -175,8 +170,8 @@ public class UnitsTests
 			p.Do("call SpellPage.InstantRecieve");
 			Yes(p);
 			p.Wait(1);
-			Assert.Equal(44, (int)User(p)["gem"]);
-			Assert.Equal(6, (int)User(p)["skills"].Cast<JsonData>().First(s => (int)s["id"] == 1)["num"]);
+			Assert.Equal(44, (int)LobbySetup.User(p)["gem"]);
+			Assert.Equal(6, (int)LobbySetup.User(p)["skills"].Cast<JsonData>().First(s => (int)s["id"] == 1)["num"]);
 			p.NoErrors();
 		}
 	}
