@@ -33,6 +33,9 @@ public static class LobbyRaid
 		tab.ActiveTab = null;
 		tab.AllTabs = new List<UIFramePage> { create, search, info };
 		create.RootTabPage = search.RootTabPage = wait.rootTab = tab;
+		// set at run time from the cards
+		UnityEngine.Object.DestroyImmediate(create.choosedBoss.gameObject);
+		UnityEngine.Object.DestroyImmediate(wait.ActiveSelectKick.gameObject);
 		// one card per raid buff (ids 1..3)
 		info.purchaseBuffList = Cards(info, 3);
 		wait.TotalBuff = Cards(wait.TBGrid, 3);
@@ -45,6 +48,7 @@ public static class LobbyRaid
 			units.transform.parent = wait.transform;
 			units.gameObject.AddComponent<UIPanel>();
 			units.backButton = null;
+			UnityEngine.Object.DestroyImmediate(units.LightTargetCard.gameObject);
 			units.CardPrefab = Prefabs.Template("UnitsCard", typeof(UnitsCard));
 			units.CardPrefab.GetComponent<UnitsCard>().parent = wait;
 		});

@@ -96,6 +96,8 @@ public static class LobbyUnits
 			list.multipleChecked = list.URL == "/lockedunitspage/" || list.URL == "/dismissunitpage/";
 			list.cardBehavior.goURL = "/unitdetailpage/forteam/";
 			list.cardBehavior.location = list;
+			// set at run time from the cards
+			UnityEngine.Object.DestroyImmediate(list.LightTargetCard.gameObject);
 		}
 
 		UnitDetailPage detail = Page<UnitDetailPage>(b, "/unitdetailpage/");

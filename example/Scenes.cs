@@ -28,6 +28,7 @@ public static class Scenes
 		Host.AddScene(8, "Gacha", LobbyShop.Gacha);
 		Host.AddScene(9, "Team", LobbyUnits.Team);
 		Host.AddScene(10, "State/Team", LobbyUnits.Team);
+		Host.AddScene(11, "Preview", StageScene.Preview);
 	}
 
 	public static SceneBuilder Builder(params Type[] roots)

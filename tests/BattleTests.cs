@@ -103,7 +103,7 @@ public class BattleTests
 			string before = Board();
 			Assert.StartsWith("2 ", before);
 			// the game starts again; the title finds the save of this stage and resumes it
-			Host.LoadScene(0);
+			p.Do("load 0");
 			string save = LocalFileHandler.instance.Load("RC_TacticsSave");
 			Assert.StartsWith(ClientData.instance.stageCache.id + "\n", save);
 			ClientData.instance.saveString = save.Substring(save.IndexOf("\n") + 1);
@@ -139,22 +139,29 @@ public class BattleTests
 	}
 
 	[Fact]
-	public void PlayerMovesAUnitByTouch()
+	public void PlayerMovesAUnitAndAttacksByTouch()
 	{
 		using (Play p = new Play())
 		{
 			EnterStage(p, 1, 1);
 			SceneController sc = SceneController.GetInstance();
 			StageInputHandler input = StageInputHandler.GetInstance();
-			Unit unit = sc.Units.Find(u => u.Team == 0);
-			input.UnitClicked(unit);
+			// the archer: a tap on its cell focuses it, a tap on a free cell in its range moves it there
+			Unit unit = sc.Units.Find(u => u.Team == 0 && u.UnitID == 2003);
+			p.Do("press " + MapContainer.GetInstance().GetGrid(unit.gridPos).name);
 			p.Wait(0.5f);
 			Assert.Equal(StageInputHandler.StageInputStates.FocusTeamMemberState, input.debugState);
-			List<Grid> cells = null;
-			sc.GetCellsOfState(ref cells, Grid.FXState.MoveCell);
-			Grid target = cells.Find(g => sc.GetUnit(g.pos) == null);
-			input.CellClicked(target);
-			Assert.True(p.Until(() => unit.gridPos == target.pos, 10), unit.gridPos + " " + target.pos + " " + input.debugState);
+			p.Do("press Cell_3_3");
+			Assert.True(p.Until(() => unit.gridPos == new Point(3, 3), 10), unit.gridPos + " " + input.debugState);
+			// taps on an enemy's cell: its skill, the target, then the attack
+			Unit enemy = sc.GetUnit(new Point(5, 4));
+			int hp = enemy.HP;
+			for (int i = 0; i < 3; i++)
+			{
+				p.Wait(1);
+				p.Do("press Cell_5_4");
+			}
+			Assert.True(p.Until(() => enemy.HP < hp, 10), input.debugState.ToString());
 			p.NoErrors();
 		}
 	}

@@ -51,7 +51,7 @@ public static class LobbySetup
 		SaveCache(p);
 		// a fresh start: no quest page left to return to from an earlier test's stage
 		BaseLobbyMode.backQuestURL = string.Empty;
-		Host.LoadScene("UISystem");
+		p.Do("load UISystem");
 		Assert.True(p.Until(() => ClientData.instance.UserData != null && ClientData.instance.AvatarData != null && IsOpen("/homepage/"), 60),
 			"the lobby did not enter:\n" + string.Join("\n", p.Errors));
 		if (!closeEvents)

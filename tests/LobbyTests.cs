@@ -155,9 +155,8 @@ public class LobbyTests
 			p.Do("call TopStatePage.APPotionAction");
 			BackpackPage items = Page<BackpackPage>("/backpackitempage/");
 			Assert.True(p.Until(() => items.gameObject.activeSelf && Program.Active<ItemCard>().Any(c => c.itemID == 1), 10), string.Join("\n", p.Errors));
-			items.SelectCard(Program.Active<ItemCard>().First(c => c.itemID == 1).gameObject);
-			BackpackContent content = p.Find<BackpackContent>();
-			content.UseItem(content.ItemCardPrefab.GetComponent<ItemCard>());
+			p.Do("call BackpackPage.SelectCard ItemCard[itemID=1]");
+			p.Do("call BackpackContent.UseItem ItemCard[itemID=1]");
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/nummessage/"), 5));
 			p.Do("press YesButton");
 			Assert.True(p.Until(() => (int)LobbySetup.Account(p)["user"]["items"][0]["num"] == 2, 10));
@@ -173,7 +172,7 @@ public class LobbyTests
 		using (Play p = new Play())
 		{
 			LobbySetup.SaveCache(p);
-			Host.LoadScene("Base");
+			p.Do("load Base");
 			Assert.True(p.Until(() => Play.Shows("登入獎勵"), 30), string.Join("\n", p.Errors));
 			Assert.True(Play.Shows("旅人") && Play.Shows("5,000"));
 			Assert.Equal(4, Program.Active<BasePositionMark>().Count(m => m.UnitObj != null));

@@ -78,7 +78,7 @@ public sealed class Play : IDisposable
 	// the "Stage" scene up to the player's first move; the stage's story plays first and the player skips it
 	public void Stage()
 	{
-		Host.LoadScene("Stage");
+		Do("load Stage");
 		Assert.True(Until(() => Find<EventMode>() != null || Started(), 30), string.Join("\n", Errors));
 		if (Find<EventMode>() != null)
 			Do("call EventMode.Skip");

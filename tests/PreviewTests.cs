@@ -4,12 +4,12 @@ using Xunit;
 
 public class PreviewTests
 {
-	// the start's preview scene over the game's tables
+	// the preview scene, loaded as the start loads it once the update check has set up the game's tables
 	static PreviewMode Open(Play p)
 	{
-		ClientData.instance.SetupMasterData();
-		LanguageLoader.GetInstance().InitLanguageFile();
-		StageScene.Preview();
+		p.Do("load 0");
+		Assert.True(p.Until(() => ClientData.instance.clientInfo != null && p.Find<InitMode>().TouchObject.activeSelf, 30), string.Join("\n", p.Errors));
+		p.Do("load Preview");
 		p.Wait(0.5f);
 		return PreviewMode.instance;
 	}
@@ -17,7 +17,7 @@ public class PreviewTests
 	[Fact]
 	public void TypedIdShowsThatUnitsModel()
 	{
-		using (Play p = new Play(false))
+		using (Play p = new Play())
 		{
 			ModelRoot root = Open(p).SceneRoot;
 			// the viewer opens on model 2000
@@ -42,7 +42,7 @@ public class PreviewTests
 	[Fact]
 	public void SkillCardPlaysItsSkillOnTheModel()
 	{
-		using (Play p = new Play(false))
+		using (Play p = new Play())
 		{
 			PreviewMode pm = Open(p);
 			SkillPreviewPanel panel = p.Find<SkillPreviewPanel>();

@@ -91,7 +91,7 @@ public class QuestTests
 			deploy.Teammates.allyButton.OnIconClick();
 			UnitsCard card = null;
 			Assert.True(p.Until(() => (card = Program.Active<UnitsCard>().FirstOrDefault(c => c.UID == friend)) != null, 10), string.Join("\n", p.Errors));
-			p.Find<SelectAllyPage>().SetAllyID(card);
+			p.Do("call SelectAllyPage.SetAllyID UnitsCard[UID=" + friend + "]");
 			p.Wait(1);
 			deploy.Commit();
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
@@ -133,7 +133,7 @@ public class QuestTests
 		{
 			QuestPassData.AreaID = -1;
 			GlobalStates.tutorial = false;
-			Host.LoadScene(0);
+			p.Do("load 0");
 			Assert.True(p.Until(() => p.Find<InitMode>() != null && p.Find<InitMode>().TouchObject.activeSelf, 30));
 			p.Do("call InitMode.Go");
 			p.Do("call MessageBox.OnYesCallback");
@@ -146,7 +146,7 @@ public class QuestTests
 	{
 		using (Play p = new Play())
 		{
-			Host.LoadScene(0);
+			p.Do("load 0");
 			Assert.True(p.Until(() => p.Find<InitMode>() != null && p.Find<InitMode>().TouchObject.activeSelf, 30));
 			p.Do("call InitMode.Go");
 			p.Do("call MessageBox.OnNoCallback");
@@ -162,7 +162,7 @@ public class QuestTests
 	static PVPSelectorPanel OpenPvP(Play p)
 	{
 		LobbySetup.SaveCache(p);
-		Host.LoadScene("Base");
+		p.Do("load Base");
 		Assert.True(p.Until(() => ClientData.instance.UserData != null && ClientData.instance.AvatarData != null, 30), string.Join("\n", p.Errors));
 		p.Wait(2);
 		PVPSelectorPanel pvp = LobbyMode.instance.PVPPanel;

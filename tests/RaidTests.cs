@@ -127,7 +127,7 @@ public class RaidTests
 		OpenRaidTab(p);
 		RaidBossCard boss = null;
 		Assert.True(p.Until(() => (boss = p.Find<RaidBossCard>()) != null && !LobbySetup.IsOpen("/connecting/"), 10), string.Join("\n", p.Errors));
-		p.Find<RaidCreatePage>().ChooseBoss(boss);
+		p.Do("call RaidCreatePage.ChooseBoss RaidBossCard");
 		p.Do("call RaidCreatePage.CreateRoom");
 		Assert.True(p.Until(() => LobbySetup.IsOpen("/raidwaitingpage/") && !LobbySetup.IsOpen("/connecting/"), 20), string.Join("\n", p.Errors));
 		return ClientData.instance.raidCache.roomUID;
@@ -242,8 +242,7 @@ public class RaidTests
 		using (Member m = new Member(p.Port, "Ally"))
 		{
 			Join(p, m, CreateRoom(p));
-			RaidWaitingPage page = p.Find<RaidWaitingPage>();
-			page.SelectTarget(page.teammateList.First(c => c.UID == m.UID));
+			p.Do("call RaidWaitingPage.SelectTarget RaidAllyCard[UID=" + m.UID + "]");
 			p.Do("call RaidWaitingPage.KickOutTeammate");
 			Assert.True(p.Until(() => Play.Shows("Ally已被請出房間。"), 10), string.Join("\n", p.Errors));
 			p.NoErrors();

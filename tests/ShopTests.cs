@@ -48,18 +48,19 @@ public class ShopTests
 	}
 
 	[Fact]
-	public void BuyingAnItemInTheShopPaysGoldForIt()
+	public void BuyingTheSecondItemInTheShopPaysItsGems()
 	{
 		using (Play p = new Play())
 		{
-			ItemCard card = Open<ItemCard>(p, "/shoppage/item");
-			p.Find<PurchaseThingsPage>().SelectCard(card.gameObject);
+			Open<ItemCard>(p, "/shoppage/item");
+			p.Do("call PurchaseThingsPage.SelectCard ItemCard#2");
+			Assert.Equal(2, p.Find<PurchaseThingsPage>().ActiveSelectCard.GetComponent<ItemCard>().itemID);
 			p.Do("call ShopContent.CommitPurchse");
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("KarmaPurchaseItem")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
 			JsonData user = LobbySetup.Account(p)["user"];
-			Assert.Equal(4900, (int)user["gold"]);
-			Assert.Equal(4, (int)user["items"][0]["num"]);
+			Assert.Equal(45, (int)user["gem"]);
+			Assert.Equal(3, (int)user["items"][1]["num"]);
 			p.NoErrors();
 		}
 	}
@@ -69,7 +70,7 @@ public class ShopTests
 	{
 		using (Play p = new Play())
 		{
-			Host.LoadScene(0);
+			p.Do("load 0");
 			Assert.True(p.Until(() => ClientData.instance.clientInfo != null && p.Find<InitMode>().TouchObject.activeSelf, 30), Why(p));
 			Open<PurchaseGemCard>(p, "/shoppage/gem");
 			p.Do("call PurchaseThingsPage.PurchaseGem gem_60");
@@ -85,7 +86,7 @@ public class ShopTests
 		using (Play p = new Play())
 		{
 			Open<GiftsCard>(p, "/giftpage/");
-			p.Find<GiftContentPage>().ReceiveGift(p.Find<GiftsCard>());
+			p.Do("call GiftContentPage.ReceiveGift GiftsCard");
 			Assert.True(p.Until(() => ClientData.instance.giftslistsObj.Count == 1, 20), Why(p));
 			Settled(p);
 			JsonData me = LobbySetup.Account(p);
@@ -141,7 +142,8 @@ public class ShopTests
 			p.Do("type searchFirendInput " + other);
 			p.Do("call SearchFriendsPage.SearchFriends");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("SearchFriendResult")), 20), Why(p));
-			p.Find<SearchFriendsPage>().MakeFriend(Card(p, other).gameObject);
+			Card(p, other);
+			p.Do("call SearchFriendsPage.MakeFriend FriendCard[UID=" + other + "]");
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("FriendRequestSent")), 20), Why(p));
 			JsonData inv = p.State()["invitations"][0];
@@ -159,7 +161,8 @@ public class ShopTests
 			Open<ChatRoomPage>(p, "/snspage/");
 			string other = LobbySetup.OtherPlayer("路人甲", "交個朋友");
 			p.Do("call TabPage.openTabC");
-			p.Find<ManageFriendsPage>().Accept(Card(p, other).gameObject);
+			Card(p, other);
+			p.Do("call ManageFriendsPage.Accept FriendCard[UID=" + other + "]");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("NoFriendRequestTips")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
 			JsonData state = p.State();
 			Assert.Equal(other, (string)state["accounts"][LobbySetup.UID]["user"]["friends"][0]);
@@ -167,7 +170,8 @@ public class ShopTests
 			Assert.Equal(0, state["invitations"].Count);
 
 			p.Do("call TabPage.openTabB");
-			p.Find<ManageFriendsPage>().DeleteFriend(Card(p, other).gameObject);
+			Card(p, other);
+			p.Do("call ManageFriendsPage.DeleteFriend FriendCard[UID=" + other + "]");
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("NoFriendTips")) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
 			Assert.Equal(0, LobbySetup.Account(p)["user"]["friends"].Count);

@@ -118,7 +118,7 @@ public class TitleTests
 	// the engine's one log callback, so errors are caught again here, while the start and title run.
 	static TitleMode ReachTitle(Play p)
 	{
-		Host.LoadScene(0);
+		p.Do("load 0");
 		Assert.True(p.Until(() => ClientData.instance.clientInfo != null && p.Find<InitMode>().TouchObject.activeSelf, 30));
 		p.Do("call InitMode.Go");
 		if (p.Find<MessageBox>() != null)

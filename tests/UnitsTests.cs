@@ -20,7 +20,7 @@ public class UnitsTests
 		p.Wait(2);
 		p.Do("call TabPage.openTabB");
 		p.Wait(2);
-		p.Find<SelectListPage>().TheGrid.GetComponentsInChildren<UnitsCard>().First(c => c.unitID == id).onClick();
+		p.Do("call UnitsCard[unitID=" + id + "].onClick");
 		p.Wait(1);
 		UnitDetailPage detail = p.Find<UnitDetailPage>();
 		Assert.Equal(id, detail.unitID);
@@ -44,10 +44,10 @@ public class UnitsTests
 			p.Wait(2);
 			EditTeamPage edit = p.Find<EditTeamPage>();
 			edit.TeamSwitcher.SetTeamIdx(1);
-			edit.SelectTeammate(edit.Teammates.card[1]);
+			p.Do("call EditTeamPage.SelectTeammate UnitsCard#2");
 			UIFrameManager.GoURL("/changeteammatepage/");
 			p.Wait(2);
-			p.Find<SelectListPage>().TheGrid.GetComponentsInChildren<UnitsCard>().First(c => c.unitID == 2001).onClick();
+			p.Do("call UnitsCard[unitID=2001].onClick");
 			p.Wait(1);
 			edit.TeamSwitcher.SetTeamIdx(0);
 			p.Wait(1);
@@ -116,10 +116,10 @@ public class UnitsTests
 			p.Do("call UnitDetailPage.SelectSkill");
 			p.Wait(1);
 			EquipSkillPage equip = p.Find<EquipSkillPage>();
-			equip.SetSkillElem(equip.SkillRoot.transform.Find("Elem_5").gameObject);
+			p.Do("call EquipSkillPage.SetSkillElem Elem_5");
 			p.Do("call EquipSkillPage.SelectSlotTwo");
 			StuffsCard skill = equip.skillGrid.GetComponentsInChildren<StuffsCard>().First();
-			equip.ChangeSkill(skill);
+			p.Do("call EquipSkillPage.ChangeSkill StuffsCard[skillID=" + skill.skillID + "]");
 			p.Wait(1);
 			Assert.Equal(skill.skillID, (int)Unit(p, 0)["skill2"]);
 			Assert.True(ClientData.GetUnitData(0).CanEquipSkill(skill.skillID));
@@ -139,7 +139,7 @@ public class UnitsTests
 					p.Do("call EventMode.Next");
 				return p.Find<EventMode>() == null && Program.Active<StuffsCard>().Any(c => c.skillID == 1);
 			}, 30), string.Join("\n", p.Errors));
-			p.Find<BackpackPage>().SelectCard(Program.Active<StuffsCard>().First(c => c.skillID == 1).gameObject);
+			p.Do("call BackpackPage.SelectCard StuffsCard[skillID=1]");
 			p.Wait(1);
 			p.Do("call BackpackContent.UpgradeSkill");
 			p.Wait(1);
@@ -196,7 +196,7 @@ public class UnitsTests
 		using (Play p = new Play())
 		{
 			LobbySetup.EnterLobby(p);
-			Host.LoadScene("Team");
+			p.Do("load Team");
 			TeamMode team = null;
 			int n = ClientData.instance.UserData.unitsLibrary.Count;
 			Assert.True(p.Until(() => (team = p.Find<TeamMode>()) != null && team.unitCards != null && team.unitCards.Count == n + 1, 20), string.Join("\n", p.Errors));
@@ -216,9 +216,8 @@ public class UnitsTests
 			UIFrameManager.CloseURL("/homepage/");
 			UIFrameManager.GoURL("/dismissunitpage/");
 			p.Wait(2);
-			SelectListPage list = p.Find<SelectListPage>();
-			foreach (UnitsCard card in list.TheGrid.GetComponentsInChildren<UnitsCard>().Where(c => c.unitID == 2002 || c.unitID == 2003).ToList())
-				card.onClick();
+			p.Do("call SelectListPage.SelectUnitIDs UnitsCard[unitID=2002]");
+			p.Do("call SelectListPage.SelectUnitIDs UnitsCard[unitID=2003]");
 			p.Do("call SelectListPage.DismissAll");
 			Yes(p);
 			Yes(p);
