@@ -995,7 +995,7 @@ public class UserDataObject
 
     /// <summary>
     /// For each current team member, every non-fixed skill slot owned below checkMin is topped up
-    /// to supplyMin. The first entry for a skill wins. Skills not sold for COIN are then dropped.
+    /// to supplyMin. The first entry for a skill wins. Skills not sold for Gold are then dropped.
     /// Returns null when there is no team.
     /// </summary>
     public Dictionary<int, int> CheckSkillPossessed(int checkMin, int supplyMin){

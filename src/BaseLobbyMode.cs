@@ -1654,7 +1654,7 @@ public class BaseLobbyMode : MonoBehaviour {
                     UIFrameManager.GoURL(loginRewardPage.URL);
                     e = loginRewardPage.OpenDailyReward();
                     while(e.MoveNext()) {
-                        yield return null;
+                        yield return e.Current;
                     }
                     break;
                 case "questCompletion":

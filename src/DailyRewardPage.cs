@@ -89,10 +89,7 @@ public class DailyRewardPage : UIFramePage {
 		// Fetches the list only when none is cached, so a stale list is reused until it is cleared
 		// elsewhere.
 		if (ClientData.loginRewards == null || ClientData.loginRewards.Count < 1) {
-			// Run in place: RunEvent steps this coroutine by hand, so a started one would not be waited for.
-			IEnumerator list = ClientData.GetDailyRewardList();
-			while (list.MoveNext())
-				yield return list.Current;
+			yield return StartCoroutine(ClientData.GetDailyRewardList());
 		}
 		
 		ClientData.LoginRewardObject bonusObj = null;

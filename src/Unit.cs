@@ -370,7 +370,7 @@ public class Unit : MonoBehaviour
 	{
 		get
 		{
-			// The stat is built in a fixed order: base value, each Normal buff on this property in
+			// The stat is built in a fixed order: base value, each ModifyProperty buff on this property in
 			// list order, the live song (only while fewer than 3 turns have passed since it
 			// started), then the passive skill effect.
 			int val = magicPower;

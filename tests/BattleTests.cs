@@ -125,9 +125,9 @@ public class BattleTests
 			{
 				Begin(p);
 				AutoBattle(p, 5);
-				Assert.True(p.Until(() => p.Find<EventMode>() != null || p.Find<TitleMode>() != null, 30), string.Join("\n", p.Errors));
-				if (p.Find<EventMode>() != null)
-					p.Do("call EventMode.Skip");
+				// the prologue's closing story, then the title
+				Assert.True(p.Until(() => p.Find<EventMode>() != null, 30), string.Join("\n", p.Errors));
+				p.Do("call EventMode.Skip");
 				Assert.True(p.Until(() => p.Find<TitleMode>() != null, 30), string.Join("\n", p.Errors));
 			}
 			finally

@@ -14,7 +14,7 @@ public class TitleTests
 		using (Play p = new Play())
 		{
 			Device(p, "100001");
-			ReachTitle(p);
+			ReachTitle(p, false);
 			ServerUtil.session.ID = "forgotten";
 			p.Do("call TitleMode.OnClickLogin");
 			EntersLobby(p);
@@ -62,7 +62,7 @@ public class TitleTests
 		using (Play p = new Play())
 		{
 			Device(p, "100001");
-			ReachTitle(p);
+			ReachTitle(p, false);
 			JsonData stage = JsonMapper.ToObject(Play.Rest("CreateStage", "region", 1, "questID", 1, "difficulty", 0, "userUnits", new Dictionary<string, int[]>()));
 			File.WriteAllText(Path.Combine(p.Dir, "RC_TacticsSave"), stage["id"] + "\n{}");
 			p.Do("call TitleMode.OnClickLogin");
@@ -78,7 +78,7 @@ public class TitleTests
 	{
 		using (Play p = new Play())
 		{
-			ReachTitle(p);
+			ReachTitle(p, true);
 			string code = Play.Rest("GetTransferID", "UID", "100001");
 			p.Do("call TitleMode.OnClickTransferAccount");
 			p.Do("type TransferInput " + code);
@@ -95,7 +95,7 @@ public class TitleTests
 		using (Play p = new Play())
 		{
 			File.WriteAllText(Path.Combine(p.Dir, "RC_TacticsSave"), "7\n{}");
-			TitleMode t = ReachTitle(p);
+			TitleMode t = ReachTitle(p, true);
 			p.Do("call TitleMode.OnClickTestDownloadAll");
 			Assert.True(p.Until(() => t.UpdateWindowObject.gameObject.activeSelf, 5));
 			Assert.True(p.Until(() => !t.UpdateWindowObject.gameObject.activeSelf, 30));
@@ -114,14 +114,16 @@ public class TitleTests
 		File.WriteAllText(Path.Combine(p.Dir, "userDataCache"), "{\"seqID\":\"" + uid + "\",\"deviceID\":\"" + SystemInfo.deviceUniqueIdentifier + "\",\"publicID\":\"" + uid + "\"}");
 	}
 
-	// From the logo to the title, answering no to the prologue if asked. The game's log handler takes
-	// the engine's one log callback, so errors are caught again here, while the start and title run.
-	static TitleMode ReachTitle(Play p)
+	// From the logo to the title; a device with no local data is asked about the prologue and answers no.
+	// The game's log handler takes the engine's one log callback, so errors are caught again here, while
+	// the start and title run.
+	static TitleMode ReachTitle(Play p, bool newDevice)
 	{
 		p.Do("load 0");
 		Assert.True(p.Until(() => ClientData.instance.clientInfo != null && p.Find<InitMode>().TouchObject.activeSelf, 30));
 		p.Do("call InitMode.Go");
-		if (p.Find<MessageBox>() != null)
+		Assert.Equal(newDevice, p.Find<MessageBox>() != null);
+		if (newDevice)
 			p.Do("call MessageBox.OnNoCallback");
 		Assert.True(p.Until(() => p.Find<TitleMode>() != null, 10));
 		p.Wait(1);
@@ -130,7 +132,7 @@ public class TitleTests
 
 	static TitleMode ToGenderChoice(Play p)
 	{
-		TitleMode t = ReachTitle(p);
+		TitleMode t = ReachTitle(p, true);
 		p.Do("call TitleMode.OnClickLogin");
 		Assert.True(p.Until(() => t.TreatyPanel.gameObject.activeSelf, 10));
 		Assert.True(Play.Shows("本遊戲為測試版本"));

@@ -134,11 +134,10 @@ public class UnitsTests
 		{
 			LobbySetup.EnterLobby(p);
 			UIFrameManager.GoURL("/backpackpage/");
-			Assert.True(p.Until(() => {
-				if (p.Find<EventMode>() != null)
-					p.Do("call EventMode.Next");
-				return p.Find<EventMode>() == null && Program.Active<StuffsCard>().Any(c => c.skillID == 1);
-			}, 30), string.Join("\n", p.Errors));
+			// the backpack's first opening tells its tutorial story
+			Assert.True(p.Until(() => p.Find<EventMode>() != null, 30), string.Join("\n", p.Errors));
+			p.Do("call EventMode.Skip");
+			Assert.True(p.Until(() => p.Find<EventMode>() == null && Program.Active<StuffsCard>().Any(c => c.skillID == 1), 30), string.Join("\n", p.Errors));
 			p.Do("call BackpackPage.SelectCard StuffsCard[skillID=1]");
 			p.Wait(1);
 			p.Do("call BackpackContent.UpgradeSkill");

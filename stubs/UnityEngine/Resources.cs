@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: Resources.Load over a data folder, with placeholders for assets that are not there.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace UnityEngine
@@ -22,8 +23,8 @@ namespace UnityEngine
 			Object o;
 			if (Host.loaded.TryGetValue(key, out o) && o)
 				return o;
-			string file = Path.Combine(Host.ResourcesRoot, path + ".txt");
-			if (type.IsAssignableFrom(typeof(TextAsset)) && File.Exists(file))
+			string file = Find(path + ".txt");
+			if (type.IsAssignableFrom(typeof(TextAsset)) && file != null)
 				return Host.loaded[key] = new TextAsset { name = Path.GetFileName(path), data = File.ReadAllBytes(file) };
 			Host.makingTemplates++;
 			try
@@ -48,6 +49,20 @@ namespace UnityEngine
 				Host.makingTemplates--;
 			}
 			return Host.loaded[key] = o;
+		}
+
+		// Unity's resource paths don't depend on letter case
+		static string Find(string path)
+		{
+			string found = Host.ResourcesRoot;
+			foreach (string part in path.Split('/'))
+			{
+				found = Directory.Exists(found) ? Directory.EnumerateFileSystemEntries(found)
+					.FirstOrDefault(e => string.Equals(Path.GetFileName(e), part, StringComparison.OrdinalIgnoreCase)) : null;
+				if (found == null)
+					return null;
+			}
+			return File.Exists(found) ? found : null;
 		}
 
 		public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation(); }
