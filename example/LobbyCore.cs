@@ -210,6 +210,8 @@ public static class LobbyCore
 		}
 		units.scPrefab = null;
 		units.ucPrefab = Prefabs.Template("UnitsCard", typeof(UnitsCard));
+		units.cardBehavior.goURL = "/unitdetailpage/forlibrary/";
+		units.cardBehavior.location = library;
 		skills.ucPrefab = null;
 		skills.scPrefab = Prefabs.Template("StuffsCard", typeof(StuffsCard));
 	}

@@ -142,12 +142,17 @@ public class LobbyTests
 			UIFrameManager.GoURL("/librarypage/");
 			UnitLibraryPage units = Page<UnitLibraryPage>("/unitlibrarypage/");
 			Assert.True(p.Until(() => units.gameObject.activeSelf && units.TheGrid.transform.Cast<Transform>().Count(t => t.gameObject.activeSelf) > 4, 30), string.Join("\n", p.Errors));
+			// an owned unit's card is known and opens its detail page in the library's view
+			Assert.False(units.TheGrid.GetComponentsInChildren<UnitsCard>().First(c => c.unitID == 2004).IsNoShow);
+			p.Do("call UnitsCard[unitID=2004].onClick");
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/forlibrary/"), 5), string.Join("\n", p.Errors));
+			Assert.Equal(2004, Page<UnitDetailPage>("/unitdetailpage/").unitID);
 			p.NoErrors();
 		}
 	}
 
 	[Fact]
-	public void AnAPPotionFromTheBackpackRaisesAP()
+	public void AnAPPotionAtFullAPIsRefused()
 	{
 		using (Play p = new Play())
 		{
@@ -159,8 +164,9 @@ public class LobbyTests
 			p.Do("call BackpackContent.UseItem ItemCard[itemID=1]");
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/nummessage/"), 5));
 			p.Do("press YesButton");
-			Assert.True(p.Until(() => (int)LobbySetup.Account(p)["user"]["items"][0]["num"] == 2, 10));
-			Assert.True(float.Parse((string)LobbySetup.Account(p)["user"]["AP"]) > 20);
+			Assert.True(p.Until(() => Play.Shows("AP已滿，無法使用。"), 10), string.Join("\n", p.Errors));
+			Assert.Equal(3, (int)LobbySetup.Account(p)["user"]["items"][0]["num"]);
+			Assert.Equal("20", (string)LobbySetup.Account(p)["user"]["AP"]);
 			p.NoErrors();
 		}
 	}

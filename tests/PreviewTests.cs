@@ -45,6 +45,11 @@ public class PreviewTests
 		using (Play p = new Play())
 		{
 			PreviewMode pm = Open(p);
+			// the model list holds the unit model files: Next steps to its head, Last wraps to its end
+			p.Do("call ChangeUnitPanel.ChangeU_Next");
+			Assert.Equal(pm.unitList[0], pm.SceneRoot.UnitID);
+			p.Do("call ChangeUnitPanel.ChangeU_Last");
+			Assert.Equal(pm.unitList.Last() + "(Clone)", pm.SceneRoot.UnitModel.name);
 			SkillPreviewPanel panel = p.Find<SkillPreviewPanel>();
 			p.Do("call SkillPreviewPanel.OpenSkillList");
 			p.Wait(0.5f);

@@ -64,10 +64,13 @@ public class UnitsTests
 		{
 			OpenDetail(p, 2003);
 			p.Do("call UnitDetailPage.Dismiss");
+			Assert.True(Play.Shows("可獲得40 KP"));
 			Yes(p);
 			Yes(p);
 			p.Wait(2);
 			Assert.Null(Unit(p, 2003));
+			Assert.Equal(140, (int)LobbySetup.User(p)["karma"]);
+			Assert.Equal("[0,2001,2002]", LobbySetup.User(p)["team"]["t0"].ToJson());
 			Assert.True(UIFrameManager.GetPageFromURL("/teamunitlistpage/").gameObject.activeSelf);
 			p.NoErrors();
 		}
@@ -103,6 +106,14 @@ public class UnitsTests
 			p.Wait(2);
 			Assert.Equal(1, (int)Unit(p, 0)["limit"]);
 			Assert.True(Play.Shows(Caption.Get("Transfer_Success")));
+			// it took its crystal and gold; with no crystal left the next one is refused
+			Assert.Equal(0, (int)LobbySetup.User(p)["items"].Cast<JsonData>().First(i => (int)i["id"] == 17)["num"]);
+			Assert.Equal(2000, (int)LobbySetup.User(p)["gold"]);
+			p.Do("call TransferPage.ClickPromotion");
+			Yes(p);
+			p.Wait(2);
+			Assert.True(Play.Shows("道具數量不足。"));
+			Assert.Equal(1, (int)Unit(p, 0)["limit"]);
 			p.NoErrors();
 		}
 	}
@@ -219,12 +230,56 @@ public class UnitsTests
 			p.Do("call SelectListPage.SelectUnitIDs UnitsCard[unitID=2002]");
 			p.Do("call SelectListPage.SelectUnitIDs UnitsCard[unitID=2003]");
 			p.Do("call SelectListPage.DismissAll");
+			Assert.True(Play.Shows("可獲得80 KP"));
 			Yes(p);
 			Yes(p);
 			p.Wait(2);
 			Assert.Null(Unit(p, 2002));
 			Assert.Null(Unit(p, 2003));
 			Assert.Null(ClientData.instance.GetUnit(2003));
+			Assert.Equal(180, (int)LobbySetup.User(p)["karma"]);
+			Assert.Equal("[0,2001]", LobbySetup.User(p)["team"]["t0"].ToJson());
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void DismissingAGiftUnitGivesTheKPItsPageShows()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.GoURL("/giftpage/");
+			Assert.True(p.Until(() => Program.Active<GiftsCard>().Any(c => c.giftID == "g2") && !LobbySetup.IsOpen("/connecting/"), 20), string.Join("\n", p.Errors));
+			p.Do("call GiftContentPage.Dismiss GiftsCard[giftID=g2]");
+			Assert.True(Play.Shows("可獲得80 KP"));
+			Yes(p);
+			Yes(p);
+			p.Wait(2);
+			Assert.Equal(180, (int)LobbySetup.User(p)["karma"]);
+			Assert.Equal(1, LobbySetup.Account(p)["gifts"].Count);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void ALyricIsFilledWithItsPageItem()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.CloseURL("/homepage/");
+			UIFrameManager.GoURL("/spellpage/");
+			p.Wait(1);
+			p.Do("press UISpellSlot#2");
+			UILyricSlot lyric = p.Find<UISpellInfo>().lyricSlots[1];
+			Assert.False(lyric.label.enabled);
+			p.Do("press UILyricSlot#2");
+			Yes(p);
+			p.Wait(1);
+			Assert.True(lyric.label.enabled);
+			Assert.False(lyric.uncomplete.enabled);
+			Assert.Equal("[18]", LobbySetup.Account(p)["spellbook"]["pages"][0]["collections"].ToJson());
 			p.NoErrors();
 		}
 	}
