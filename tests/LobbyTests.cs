@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Linq;
@@ -152,7 +153,7 @@ public class LobbyTests
 	}
 
 	[Fact]
-	public void AnAPPotionAtFullAPIsRefused()
+	public void AnAPPotionIsRefusedAtFullAPAndRaisesItBelow()
 	{
 		using (Play p = new Play())
 		{
@@ -167,6 +168,15 @@ public class LobbyTests
 			Assert.True(p.Until(() => Play.Shows("AP已滿，無法使用。"), 10), string.Join("\n", p.Errors));
 			Assert.Equal(3, (int)LobbySetup.Account(p)["user"]["items"][0]["num"]);
 			Assert.Equal("20", (string)LobbySetup.Account(p)["user"]["AP"]);
+			// a stage spends AP; then the potion is taken and fills it
+			p.Do("press OKButton");
+			Play.Rest("CreateStage", "UID", LobbySetup.UID, "region", 1, "questID", 1, "difficulty", 0, "userUnits", new Dictionary<string, int[]>());
+			float spent = float.Parse((string)LobbySetup.Account(p)["user"]["AP"]);
+			p.Do("call BackpackContent.UseItem ItemCard[itemID=1]");
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/nummessage/"), 5));
+			p.Do("press YesButton");
+			Assert.True(p.Until(() => (int)LobbySetup.Account(p)["user"]["items"][0]["num"] == 2, 10), string.Join("\n", p.Errors));
+			Assert.True(float.Parse((string)LobbySetup.Account(p)["user"]["AP"]) > spent);
 			p.NoErrors();
 		}
 	}
