@@ -69,7 +69,7 @@ public static class LobbyCore
 		b.Add<ButtonSFX>();
 		GameObject icons = new GameObject("Icons");
 		icons.transform.parent = l.transform;
-		FlyingIconObject[] set = { Icon(icons, "Home", "icon_quest"), Icon(icons, "Guild", "icon_sns") };
+		FlyingIconObject[] set = { Icon(icons, "Home", "icon_quest"), Icon(icons, "Home", "icon_pvp"), Icon(icons, "Guild", "icon_sns") };
 		b.Done(() => {
 			l.MainCamera.gameObject.AddComponent<Camera>();
 			l.UICamera.gameObject.AddComponent<Camera>();
@@ -102,9 +102,13 @@ public static class LobbyCore
 	// a lobby icon in its set under the layer
 	static FlyingIconObject Icon(GameObject layer, string set, string id)
 	{
-		GameObject parent = new GameObject(set);
-		parent.transform.parent = layer.transform;
-		FlyingIconObject f = Part<FlyingIconObject>(parent.transform, id);
+		Transform parent = layer.transform.Find(set);
+		if (parent == null)
+		{
+			parent = new GameObject(set).transform;
+			parent.parent = layer.transform;
+		}
+		FlyingIconObject f = Part<FlyingIconObject>(parent, id);
 		f.ID = id;
 		f.gameObject.AddComponent<UIButton>();
 		Part<UISprite>(f.transform, "Icon");
@@ -151,6 +155,9 @@ public static class LobbyCore
 		HomePage home = Page<HomePage>(b, "/homepage/");
 		home.positionURL = "/homepage/";
 		home.marquee.gameObject.AddComponent<MarqueeLabel>();
+		// the quick next-stage button on the home page
+		NewNextStage next = Part<NewNextStage>(home.transform, "NewNextStage");
+		next.gameObject.AddComponent<UIButton>().onClick.Add(new EventDelegate(next.Click));
 		foreach (MessagePage m in b.All<MessagePage>())
 		{
 			m.OKButton.onClick.Add(new EventDelegate(m.OnOkCallback));

@@ -42,6 +42,11 @@ public static class LobbyQuest
 		stage.CardPrefab = Prefabs.Template("QuestStageCard", typeof(QuestStageCard));
 		QuestStageCard card = stage.CardPrefab.GetComponent<QuestStageCard>();
 		card.DiffSprite = new List<UISprite> { Child<UISprite>(card), Child<UISprite>(card) };
+		stage.diffSprite = Enumerable.Range(0, 3).Select(i => Child<UISprite>(stage)).ToArray();
+		// a first-clear reward per difficulty, each with its chest
+		stage.RewardObjList = Enumerable.Range(0, 3).Select(i => Child<UIButton>(stage.RewardGrid)).ToArray();
+		stage.rewardSprite = stage.RewardObjList.Select(r => Child<UISprite>(r)).ToArray();
+		stage.EventLogBtn.onClick.Add(new EventDelegate(stage.OpenEventLog));
 		stage.goStageButton.goURL = deploy.URL;
 		stage.goStageButton.location = stage;
 		// set at run time from the cards

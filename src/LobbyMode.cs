@@ -1079,7 +1079,8 @@ public class LobbyMode : MonoBehaviour
     }
 
     private IEnumerator LaunchPvPPanel () {
-        // PvP Pending.
+        instance.MainCamera.FreezeScene(true);
+        this.PVPPanel.gameObject.SetActive(true);
         yield return null;
     }
 

@@ -158,17 +158,17 @@ public class QuestTests
 		}
 	}
 
-	// the legacy lobby's PvP panel, opened once the player is in, with its list fetched
+	// the legacy lobby's PvP icon, once the player is in, and the panel with its list fetched
 	static PVPSelectorPanel OpenPvP(Play p)
 	{
 		LobbySetup.SaveCache(p);
 		p.Do("load Base");
-		Assert.True(p.Until(() => ClientData.instance.UserData != null && ClientData.instance.AvatarData != null, 30), string.Join("\n", p.Errors));
-		p.Wait(2);
+		// the daily reward's box hides the icons until it is closed
+		Assert.True(p.Until(() => Play.Shows(Caption.Get("DailyRewardTitle")), 30), string.Join("\n", p.Errors));
+		p.Do("press OKButton");
+		p.Wait(1);
+		p.Do("press icon_pvp");
 		PVPSelectorPanel pvp = LobbyMode.instance.PVPPanel;
-		pvp.scoreText.text = "";
-		// no lobby icon opens it (icon_pvp is pending); the panel fetches its list as it opens
-		pvp.gameObject.SetActive(true);
 		Assert.True(p.Until(() => pvp.scoreText.text == "1000", 10), string.Join("\n", p.Errors));
 		return pvp;
 	}
@@ -180,7 +180,8 @@ public class QuestTests
 		{
 			LobbySetup.OtherPlayer("對手");
 			OpenPvP(p);
-			Assert.True(Play.Shows("對手"));
+			p.Wait(1);
+			Assert.Equal(new[] { "對手" }, Program.Active<PVPObject>().Select(c => c.NameLabel.text));
 			p.NoErrors();
 		}
 	}
