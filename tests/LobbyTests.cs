@@ -191,7 +191,7 @@ public class LobbyTests
 			Assert.True(Play.Shows("新手活動") && Play.Shows("歡迎來到測試伺服器！"));
 			p.Do("call ActivityCard.OpenWebViewForMore");
 			WebViewObject web = p.Find<WebViewObject>();
-			Assert.Equal("http://127.0.0.1:8686/board/activity_1", web.url);
+			Assert.Equal("http://127.0.0.1:" + p.Port + "/board/activity_1", web.url);
 			Assert.True(web.visibility);
 			p.NoErrors();
 		}

@@ -37,11 +37,20 @@ public sealed class Play : IDisposable
 		l.Start();
 		Port = ((IPEndPoint)l.LocalEndpoint).Port;
 		l.Stop();
+		// the data's web addresses name the server's port too: here this test's server
+		Host.ResourcesRoot = Path.Combine(Dir, "Resources");
+		foreach (string file in Directory.GetFiles(ShippedResources, "*", SearchOption.AllDirectories))
+		{
+			string copy = Path.Combine(Host.ResourcesRoot, Path.GetRelativePath(ShippedResources, file));
+			Directory.CreateDirectory(Path.GetDirectoryName(copy));
+			File.WriteAllText(copy, File.ReadAllText(file).Replace("127.0.0.1:8686/", "127.0.0.1:" + Port + "/"));
+		}
 		SystemConfig.instance.global["game_server_port"] = Port.ToString();
 		if (withServer)
 			server = server::GameServer.GameServerHost.Start(Port, Path.Combine(Dir, "state.json"));
 	}
 
+	static readonly string ShippedResources = Host.ResourcesRoot;
 	static Dictionary<FieldInfo, object> initial;
 
 	// the game's statics as a new process has them: no last test's player, session, flags or quest

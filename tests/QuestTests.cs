@@ -7,8 +7,8 @@ using Xunit;
 
 public class QuestTests
 {
-	// the lobby's quest button, area 1, its first stage, and that stage's deploy page
-	static DeployPage OpenDeploy(Play p)
+	// the lobby's quest button, area 1, its first stage (at a difficulty if given), and that stage's deploy page
+	static DeployPage OpenDeploy(Play p, string difficulty = null)
 	{
 		LobbySetup.EnterLobby(p);
 		UIFrameManager.GoURL("/questpage/");
@@ -21,6 +21,8 @@ public class QuestTests
 		Assert.True(p.Until(() => (stage = p.Find<QuestStageCard>()) != null, 10));
 		p.Wait(0.2f);
 		stage.SelectStage();
+		if (difficulty != null)
+			p.Do("call QuestStagePage." + difficulty);
 		QuestStagePage page = p.Find<QuestStagePage>();
 		page.GoStage();
 		page.goStageButton.OnIconClick();
@@ -30,16 +32,39 @@ public class QuestTests
 	}
 
 	[Fact]
-	public void ChoosingAStageOpensItsDeployPageAndQuestInfo()
+	public void ChoosingAStageAndDifficultyOpensItsDeployPageAndQuestInfo()
 	{
 		using (Play p = new Play())
 		{
-			DeployPage deploy = OpenDeploy(p);
+			DeployPage deploy = OpenDeploy(p, "SelectHard");
 			Assert.Equal(1, deploy.section);
 			Assert.Equal(1, deploy.stage);
+			Assert.Equal(Caption.Get("QuestDiff_2"), deploy.diffLabel.text);
 			deploy.goQuestInfo();
 			p.Wait(0.5f);
 			Assert.Equal("15", p.Find<QuestInfoPage>().Turnlabel.text);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AfterStageOneTheNextStageButtonOpensStageTwoAndStageOneIsMarkedClearedWithItsStory()
+	{
+		using (Play p = new Play())
+		{
+			Dictionary<string, int[]> units = new Dictionary<string, int[]> { { LobbySetup.UID, new[] { 0, 2001 } } };
+			Play.Rest("CreateStage", "UID", LobbySetup.UID, "region", 1, "questID", 1, "difficulty", 0, "userUnits", units);
+			Play.Rest("CommitBattleResult", "UID", LobbySetup.UID, "result", "true", "areaID", 1, "areaProgress", 1, "difficulty", 0);
+			LobbySetup.EnterLobby(p);
+			Assert.True(Play.Shows("01-02"));
+			p.Do("press NewNextStage");
+			QuestStagePage page = null;
+			Assert.True(p.Until(() => (page = p.Find<QuestStagePage>()) != null && page.ActiveStageCard != null, 10), string.Join("\n", p.Errors));
+			Assert.Equal(2, page.StageID);
+			p.Do("call QuestStageCard[stage=1].SelectStage");
+			Assert.Equal(QuestStageCard.GetChestByQuest(true, 1, 1, 0), page.rewardSprite[0].spriteName);
+			p.Do("press EventLogBtn");
+			Assert.True(p.Until(() => Play.Shows("村外的森林裡出現了可疑的身影"), 10), string.Join("\n", p.Errors));
 			p.NoErrors();
 		}
 	}
@@ -97,6 +122,10 @@ public class QuestTests
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
 			JsonData units = LobbySetup.User(p)["stageCache"]["userUnits"];
 			Assert.Equal((int)p.State()["accounts"][friend]["user"]["team"]["t0"][0], (int)units[friend][0]);
+			// back in the lobby, the friend cools down on the next pick
+			OpenDeploy(p).Teammates.allyButton.OnIconClick();
+			Assert.True(p.Until(() => (card = Program.Active<UnitsCard>().FirstOrDefault(c => c.UID == friend)) != null, 10), string.Join("\n", p.Errors));
+			Assert.True(card.isCoolDown);
 			p.NoErrors();
 		}
 	}

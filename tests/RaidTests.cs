@@ -101,12 +101,10 @@ public class RaidTests
 		}
 	}
 
-	// the lobby with the raid boss picture served by this test's game server, then the raid tab
+	// the lobby, then the raid tab
 	static void OpenRaidTab(Play p)
 	{
 		LobbySetup.EnterLobby(p);
-		QuestGroupObject raid = QuestGroupObject.GetQuestArea(101);
-		raid.imgUrl = "http://127.0.0.1:" + p.Port + new Uri(raid.imgUrl).AbsolutePath;
 		UIFrameManager.GoURL("/raidpage/");
 	}
 
