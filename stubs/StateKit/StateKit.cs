@@ -42,11 +42,13 @@ namespace Prime31.StateKit
 
 		public R changeState<R>() where R : SKState<T>
 		{
+			if (currentState.GetType() == typeof(R))
+				return currentState as R;
 			currentState.end();
 			previousState = currentState;
 			currentState = _states[typeof(R)];
 			currentState.begin();
-			return (R)currentState;
+			return currentState as R;
 		}
 	}
 }
