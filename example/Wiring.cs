@@ -99,7 +99,7 @@ public class SceneBuilder
 		if (t.IsArray)
 			return t.GetArrayRank() == 1 ? Array.CreateInstance(t.GetElementType(), 0) : null;
 		if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
-			return Activator.CreateInstance(t);
+			return Kept(t) ? Activator.CreateInstance(t) : null;
 		if (f.IsDefined(typeof(HideInInspector), true) || depth >= MaxDepth)
 			return null;
 		if (t == typeof(GameObject))
@@ -145,10 +145,17 @@ public class SceneBuilder
 					f.SetValue(o, "");
 				else if (f.FieldType.IsArray)
 					f.SetValue(o, Array.CreateInstance(f.FieldType.GetElementType(), 0));
-				else if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))
+				else if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && Kept(f.FieldType))
 					f.SetValue(o, Activator.CreateInstance(f.FieldType));
 			}
 		return o;
+	}
+
+	// Unity's editor keeps a list of engine objects, plain values or [Serializable] classes; it leaves others null
+	static bool Kept(Type list)
+	{
+		Type t = list.GetGenericArguments()[0];
+		return typeof(Object).IsAssignableFrom(t) || t.IsSerializable && !t.IsGenericType;
 	}
 
 	static bool Singleton(Type t)
