@@ -11,6 +11,7 @@ public static class StageScene
 		Prefabs.ByPath["FX/TeamRing"] = typeof(FXMarker);
 		Prefabs.ByPath["UI/BattleResult"] = typeof(DamageDisplay);
 		Prefabs.ByPath["UI/Prefab/NewUI/UnitBattleThumb"] = typeof(BattleThumbnail);
+		Prefabs.ByPath["UI/prefab/ui2/PSkillActiveHit"] = typeof(TipsHintBox);
 		Prefabs.ByPath["UIBattleRewardObject.UnitPrefab"] = typeof(UnitsCard);
 		Prefabs.ByPath["UIBattleRewardObject.SkillPrefab"] = typeof(StuffsCard);
 		Prefabs.ByPath["UIBattleRewardObject.ItemPrefab"] = typeof(ItemCard);
@@ -23,13 +24,17 @@ public static class StageScene
 			if (path.StartsWith("FX/") && !Prefabs.ByPath.ContainsKey(path))
 				return Effect(path, typeof(FXCallback));
 			Object o = next(path, type);
-			// the ring is drawn in its team's colour; the story fades in as a panel
+			// the ring is drawn in its team's colour; the story and a passive skill's box fade in as panels
 			if (path == "FX/TeamRing")
 				Need<MeshRenderer>((GameObject)o);
-			if (path == "UI/Prefab/EventMode")
+			if (path == "UI/Prefab/EventMode" || path == "UI/prefab/ui2/PSkillActiveHit")
 				Need<UIPanel>((GameObject)o);
+			// a thumbnail starts unselected, its glow hidden
 			if (path == "UI/Prefab/NewUI/UnitBattleThumb")
+			{
 				Need<UIDragScrollView>((GameObject)o);
+				((GameObject)o).GetComponent<BattleThumbnail>().glow.gameObject.SetActive(false);
+			}
 			return o;
 		};
 	}
