@@ -72,7 +72,7 @@ public static class StageScene
 			sm.UIBuffRelationObject = Hidden(Need<UIPanel>(sm.UIBuffRelationObject).gameObject);
 			Hidden(clear.gameObject);
 			Hidden(sm.addFriendPanel.gameObject);
-			sm.addFriendPanel.Parent = null;
+			Object.DestroyImmediate(sm.addFriendPanel.Parent.gameObject);
 			Hidden(Need<UIPanel>(sm.Tips).gameObject);
 			Need<Camera>(b.Find<AutoCamara>());
 			Need<UIPanel>(b.Find<SkillBoard>());
