@@ -111,7 +111,19 @@ public static class StageScene
 	{
 		SceneBuilder b = new SceneBuilder();
 		UIBattleResult r = b.Add<UIBattleResult>("UIBattleResultScene");
+		// a teammate's panel sits in its exp card
+		for (int i = 1; i <= 4; i++)
+			b.AddUnder<UIPanel>(b.AddUnder<UIAddExpCard>(r, "ExpCard" + i), "Teammate" + i);
 		b.Done(() => {
+			// a card's thumbnail is in no page
+			foreach (UIAddExpCard card in b.All<UIAddExpCard>())
+				Object.DestroyImmediate(card.unitThumb.parent.gameObject);
+			// the screen's intro: its whoops, then the items
+			AnimationClip intro = new AnimationClip { name = "BattleResultIntro", length = 1f };
+			intro.AddEvent(new AnimationEvent { time = 0.3f, functionName = "WhoopCB" });
+			intro.AddEvent(new AnimationEvent { time = 0.6f, functionName = "WhoopCB2" });
+			intro.AddEvent(new AnimationEvent { time = 1f, functionName = "ShowItem" });
+			r.gameObject.AddComponent<Animation>().clip = intro;
 			r.ProgressRewardDesc = new[] { b.AddUnder<UILabel>(r, "Desc1"), b.AddUnder<UILabel>(r, "Desc2"), b.AddUnder<UILabel>(r, "Desc3") };
 			// the level bonus and the turn bonus
 			r.bonusRewardLabel = new[] { b.AddUnder<UILabel>(r, "LevelBonus"), b.AddUnder<UILabel>(r, "TurnBonus") };

@@ -59,6 +59,7 @@ namespace UnityEngine
 		internal static List<GameObject> objects = new List<GameObject>();
 		internal static List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
 		internal static List<Coroutine> routines = new List<Coroutine>();
+		internal static List<Animation> animations = new List<Animation>();
 		internal static List<KeyValuePair<Object, float>> destroyQueue = new List<KeyValuePair<Object, float>>();
 		internal static List<KeyValuePair<object, bool>> levelQueue = new List<KeyValuePair<object, bool>>();
 		internal static Dictionary<string, Object> loaded = new Dictionary<string, Object>();
@@ -90,6 +91,9 @@ namespace UnityEngine
 				}
 			Each("FixedUpdate");
 			Each("Update");
+			foreach (Animation a in animations.ToArray())
+				if (a.destroyed || !a.Sample())
+					animations.Remove(a);
 			tick++;
 			foreach (Coroutine c in routines.ToArray())
 				if (!c.done && Ready(c, false))
@@ -137,6 +141,7 @@ namespace UnityEngine
 			objects.Clear();
 			behaviours.Clear();
 			routines.Clear();
+			animations.Clear();
 			destroyQueue.Clear();
 			levelQueue.Clear();
 			loaded.Clear();
@@ -258,6 +263,13 @@ namespace UnityEngine
 			g.live = now;
 			foreach (Component c in g.comps.ToArray())
 			{
+				if (c is Animation)
+				{
+					if (now)
+						((Animation)c).Activated();
+					else
+						((Animation)c).Stop();
+				}
 				MonoBehaviour mb = c as MonoBehaviour;
 				if (mb == null || mb.destroyed)
 					continue;

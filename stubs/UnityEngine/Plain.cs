@@ -89,14 +89,22 @@ namespace UnityEngine
 	public class MeshRenderer : Renderer { }
 	public class SkinnedMeshRenderer : Renderer { }
 
+	public class AnimationEvent
+	{
+		public float time { get; set; }
+		public string functionName { get; set; }
+	}
+
 	public class AnimationClip : Object
 	{
+		internal List<AnimationEvent> events = new List<AnimationEvent>();
 		public float length { get; set; }
+		public void AddEvent(AnimationEvent evt) { events.Add(evt); }
 	}
 
 	public class AnimationState
 	{
-		internal float start;
+		internal float start, sent;
 		internal bool playing, loop;
 		public AnimationClip clip { get; internal set; }
 		public float speed { get; set; } = 1f;
@@ -129,11 +137,41 @@ namespace UnityEngine
 			s.playing = true;
 			s.loop = wrapMode == WrapMode.Loop;
 			s.start = Time.time;
+			s.sent = -1;
+			if (!Host.animations.Contains(this))
+				Host.animations.Add(this);
 			return true;
 		}
 
 		public void CrossFade(string name, float fadeLength) { Play(name); }
 		public void Stop() { foreach (AnimationState s in states.Values) s.playing = false; }
+
+		// as its object becomes active, it plays its default clip if it plays automatically
+		internal void Activated()
+		{
+			if (!playAutomatically || clip == null)
+				return;
+			if (this[clip.name] == null)
+				AddClip(clip, clip.name);
+			Play(clip.name);
+		}
+
+		// the events of a playing clip that its time has passed go to its object's scripts
+		internal bool Sample()
+		{
+			foreach (AnimationState s in states.Values.ToArray())
+				if (s.playing && s.clip != null)
+				{
+					float t = Mathf.Min(s.time, s.length);
+					foreach (AnimationEvent e in s.clip.events.ToArray())
+						if (e.time > s.sent && e.time <= t && s.playing && go.live)
+							go.SendMessage(e.functionName, null);
+					s.sent = t;
+					if (!s.isPlaying)
+						s.playing = false;
+				}
+			return states.Values.Any(s => s.playing);
+		}
 	}
 
 	public class Animator : Behaviour
