@@ -496,8 +496,7 @@ public class StageClearPanel : MonoBehaviour {
 			}
 
 			param.Add("allyUID",QuestPassData.allyUID);
-			// CurrentTurn is sent here, while the turn bonus was judged on TurnCount.
-			param.Add("turnCount",SceneController.GetInstance().gameState.CurrentTurn);
+			param.Add("turnCount",SceneController.GetInstance().gameState.TurnCount);
 			param.Add("numNonEnemyDeath",SceneController.GetInstance().numNonEnemyDeath);
 
 			ServerResponseObject SRO = new ServerResponseObject();
