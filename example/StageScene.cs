@@ -11,6 +11,7 @@ public static class StageScene
 		Prefabs.ByPath["FX/TeamRing"] = typeof(FXMarker);
 		Prefabs.ByPath["UI/BattleResult"] = typeof(DamageDisplay);
 		Prefabs.ByPath["UI/Prefab/NewUI/UnitBattleThumb"] = typeof(BattleThumbnail);
+		Prefabs.ByPath["UI/prefab/ui2/PSkillActiveHit"] = typeof(TipsHintBox);
 		Prefabs.ByPath["UIBattleRewardObject.UnitPrefab"] = typeof(UnitsCard);
 		Prefabs.ByPath["UIBattleRewardObject.SkillPrefab"] = typeof(StuffsCard);
 		Prefabs.ByPath["UIBattleRewardObject.ItemPrefab"] = typeof(ItemCard);
@@ -23,13 +24,17 @@ public static class StageScene
 			if (path.StartsWith("FX/") && !Prefabs.ByPath.ContainsKey(path))
 				return Effect(path, typeof(FXCallback));
 			Object o = next(path, type);
-			// the ring is drawn in its team's colour; the story fades in as a panel
+			// the ring is drawn in its team's colour; the story and a passive skill's box fade in as panels
 			if (path == "FX/TeamRing")
 				Need<MeshRenderer>((GameObject)o);
-			if (path == "UI/Prefab/EventMode")
+			if (path == "UI/Prefab/EventMode" || path == "UI/prefab/ui2/PSkillActiveHit")
 				Need<UIPanel>((GameObject)o);
+			// a thumbnail starts unselected, its glow hidden
 			if (path == "UI/Prefab/NewUI/UnitBattleThumb")
+			{
 				Need<UIDragScrollView>((GameObject)o);
+				((GameObject)o).GetComponent<BattleThumbnail>().glow.gameObject.SetActive(false);
+			}
 			return o;
 		};
 	}
@@ -67,7 +72,7 @@ public static class StageScene
 			sm.UIBuffRelationObject = Hidden(Need<UIPanel>(sm.UIBuffRelationObject).gameObject);
 			Hidden(clear.gameObject);
 			Hidden(sm.addFriendPanel.gameObject);
-			sm.addFriendPanel.Parent = null;
+			Object.DestroyImmediate(sm.addFriendPanel.Parent.gameObject);
 			Hidden(Need<UIPanel>(sm.Tips).gameObject);
 			Need<Camera>(b.Find<AutoCamara>());
 			Need<UIPanel>(b.Find<SkillBoard>());
@@ -106,7 +111,19 @@ public static class StageScene
 	{
 		SceneBuilder b = new SceneBuilder();
 		UIBattleResult r = b.Add<UIBattleResult>("UIBattleResultScene");
+		// a teammate's panel sits in its exp card
+		for (int i = 1; i <= 4; i++)
+			b.AddUnder<UIPanel>(b.AddUnder<UIAddExpCard>(r, "ExpCard" + i), "Teammate" + i);
 		b.Done(() => {
+			// a card's thumbnail is in no page
+			foreach (UIAddExpCard card in b.All<UIAddExpCard>())
+				Object.DestroyImmediate(card.unitThumb.parent.gameObject);
+			// the screen's intro: its whoops, then the items
+			AnimationClip intro = new AnimationClip { name = "BattleResultIntro", length = 1f };
+			intro.AddEvent(new AnimationEvent { time = 0.3f, functionName = "WhoopCB" });
+			intro.AddEvent(new AnimationEvent { time = 0.6f, functionName = "WhoopCB2" });
+			intro.AddEvent(new AnimationEvent { time = 1f, functionName = "ShowItem" });
+			r.gameObject.AddComponent<Animation>().clip = intro;
 			r.ProgressRewardDesc = new[] { b.AddUnder<UILabel>(r, "Desc1"), b.AddUnder<UILabel>(r, "Desc2"), b.AddUnder<UILabel>(r, "Desc3") };
 			// the level bonus and the turn bonus
 			r.bonusRewardLabel = new[] { b.AddUnder<UILabel>(r, "LevelBonus"), b.AddUnder<UILabel>(r, "TurnBonus") };
