@@ -94,7 +94,7 @@ public sealed class Play : IDisposable
 		Assert.True(Until(Started, 30), string.Join("\n", Errors));
 	}
 
-	static bool Started()
+	public static bool Started()
 	{
 		return StageInputHandler.GetInstance() != null && StageInputHandler.GetInstance().debugState == StageInputHandler.StageInputStates.InitialState;
 	}

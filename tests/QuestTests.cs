@@ -216,15 +216,14 @@ public class QuestTests
 	}
 
 	[Fact]
-	public void ChoosingAnOpponentStartsAPvPStageAgainstTheirTeam()
+	public void ChoosingAnOpponentStartsAPvPStageAgainstTheirTeamAndItsResultMovesTheScore()
 	{
 		using (Play p = new Play())
 		{
 			string foe = LobbySetup.OtherPlayer("對手");
 			OpenPvP(p).Cards.Find(c => c.NameLabel.text == "對手").onClick();
 			p.Do("call MessageBox.OnYesCallback");
-			Assert.True(p.Until(() => SceneController.GetInstance() != null && SceneController.GetInstance().Units.Count > 0, 30), string.Join("\n", p.Errors));
-			p.Wait(3);
+			Assert.True(p.Until(Play.Started, 30), string.Join("\n", p.Errors));
 			Assert.True(QuestPassData.IsPvP);
 			Assert.Equal(foe, (string)LobbySetup.User(p)["stageCache"]["enemyUID"]);
 			JsonData user = p.State()["accounts"][foe]["user"], team = user["team"]["t" + user["teamCurrent"]];
@@ -232,6 +231,12 @@ public class QuestTests
 			Assert.Equal(team.Count, ids.Count);
 			for (int i = 0; i < ids.Count; i++)
 				Assert.Equal((int)team[i], ids[i]);
+			// a retreat loses the match: the score drops by 1
+			p.Do("call StageMode.Exit");
+			p.Do("call MessageBox.OnYesCallback");
+			Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20), string.Join("\n", p.Errors));
+			Assert.Equal(999, (int)LobbySetup.Account(p)["pvp"]["score"]);
+			Assert.Equal(1000, (int)LobbySetup.Account(p)["pvp"]["oldScore"]);
 			p.NoErrors();
 		}
 	}
