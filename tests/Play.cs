@@ -1,5 +1,5 @@
 // Runs the game as the start does: the engine stand-in's frame loop with the start's scene table, and
-// the game server stand-in on a free loopback port with a fresh copy of its seed.
+// the game server stand-in on a free loopback port with a fresh copy of its seed, which the data's web addresses name.
 extern alias server;
 using System;
 using System.Collections;
