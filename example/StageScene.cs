@@ -71,6 +71,7 @@ public static class StageScene
 			sm.UIBuffViewObject = Hidden(Need<UIPanel>(buffView).gameObject);
 			sm.UIBuffRelationObject = Hidden(Need<UIPanel>(sm.UIBuffRelationObject).gameObject);
 			Hidden(clear.gameObject);
+			Hidden(clear.stageFailWindow);
 			Hidden(sm.addFriendPanel.gameObject);
 			Object.DestroyImmediate(sm.addFriendPanel.Parent.gameObject);
 			Hidden(Need<UIPanel>(sm.Tips).gameObject);

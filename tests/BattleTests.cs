@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using LitJson;
 using UnityEngine;
 using Xunit;
@@ -6,15 +7,15 @@ using Xunit;
 public class BattleTests
 {
 	// The seed player's data from the server, and a stage created as DeployPage does, then "Stage".
-	static void EnterStage(Play p, int area, int stage)
+	static void EnterStage(Play p, int area, int stage, int difficulty = 0)
 	{
 		ClientData.instance.UserData = JsonMapper.ToObject<UserDataObject>(Play.Rest("GetUserData", "UID", LobbySetup.UID));
 		ClientData.instance.AvatarData = JsonMapper.ToObject<AvatarObject>(Play.Rest("GetAvatarData", "UID", LobbySetup.UID));
 		Dictionary<string, int[]> units = new Dictionary<string, int[]> { { LobbySetup.UID, ClientData.instance.UserData.GetTeamList().ToArray() } };
-		ClientData.instance.stageCache = JsonMapper.ToObject<StageCache>(Play.Rest("CreateStage", "UID", LobbySetup.UID, "region", area, "questID", stage, "difficulty", 0, "userUnits", units));
+		ClientData.instance.stageCache = JsonMapper.ToObject<StageCache>(Play.Rest("CreateStage", "UID", LobbySetup.UID, "region", area, "questID", stage, "difficulty", difficulty, "userUnits", units));
 		QuestPassData.AreaID = area;
 		QuestPassData.StageID = stage;
-		QuestPassData.difficulty = 0;
+		QuestPassData.difficulty = difficulty;
 		QuestPassData.OpenedChest = 0;
 		Begin(p);
 	}
@@ -23,6 +24,24 @@ public class BattleTests
 	{
 		p.Stage();
 		p.Wait(3);
+	}
+
+	// The lobby's quest page, its first area and stage, deployed as the start types it; its story plays on the first visit.
+	static void DeployStage(Play p, bool story)
+	{
+		foreach (string line in new[] { "call UIFrameManager.GoURL /questpage/", "wait 3", "call QuestSectionCard.EnterSection", "call myButton.OnIconClick",
+			"wait 2", "call QuestStageCard[stage=1].SelectStage", "call QuestStagePage.GoStage", "call goStageButton.OnIconClick", "wait 2", "call DeployPage.Commit", "wait 10" })
+			p.Do(line);
+		if (story)
+			p.Do("call EventMode.Skip");
+		p.Do("wait 5");
+	}
+
+	// Continue on the result screen, once it shows
+	static void Continue(Play p)
+	{
+		Assert.True(p.Until(() => p.Find<UIBattleResult>() != null && p.Find<UIBattleResult>().ContinueButton.activeSelf, 20), string.Join("\n", p.Errors));
+		p.Do("call UIBattleResult.ContinueShowExp");
 	}
 
 	// The player's units fight under auto play from the given random table until the stage ends.
@@ -35,27 +54,74 @@ public class BattleTests
 	}
 
 	[Fact]
-	public void AutoPlayedStageEndsAndTheResultReachesTheServer()
+	public void AWonStageShowsItsRewardsTheServerGivesOnceAndReturnsToTheQuestPage()
 	{
 		using (Play p = new Play())
 		{
-			EnterStage(p, 1, 1);
+			string ally = LobbySetup.OtherPlayer("路人");
+			LobbySetup.EnterLobby(p);
+			DeployStage(p, true);
 			Assert.True(SceneController.GetInstance().Units.Count >= 6);
 			AutoBattle(p, 1234);
+			Assert.True(p.Find<StageClearPanel>().IsWon);
+			// Continue: the first-clear reward, the exp cards (50 doubled with no deaths, over 4), the friend request
+			Continue(p);
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("FirstCompleteRewardCaption")) && Play.Shows("金幣x500"), 10));
+			Continue(p);
+			Assert.True(p.Until(() => Program.Active<UIAddExpCard>().Count(c => c.ShowAddExpLabel.text == "25") == 4, 10));
+			Continue(p);
+			Assert.True(p.Until(() => p.Find<AddFriendPanel>() != null, 20), string.Join("\n", p.Errors));
+			p.Do("call AddFriendPanel.Send");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("FriendRequestSent")), 10), string.Join("\n", p.Errors));
+			p.Do("call MessageBox.OnOkCallback");
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/questpage/"), 30), string.Join("\n", p.Errors));
+			JsonData user = LobbySetup.User(p);
+			Assert.Equal(1, (int)user["wins"]);
+			Assert.Equal(5500, (int)user["gold"]);
+			Assert.Equal(1, (int)user["questProgress"]["1"]);
+			// the turn bonus: within 5 turns, an AP potion
+			Assert.Contains(user["items"].Cast<JsonData>(), i => (int)i["id"] == 0 && (int)i["num"] == 1);
+			foreach (JsonData id in user["team"]["t0"])
+				Assert.Contains(user["units"].Cast<JsonData>(), u => (int)u["id"] == (int)id && (int)u["exp"] == 25);
+			Assert.Contains(p.State()["invitations"].Cast<JsonData>(), i => (string)i["owner"] == LobbySetup.UID && (string)i["target"] == ally);
+			// a second win of the stage: no first-clear reward
+			DeployStage(p, false);
+			AutoBattle(p, 1234);
+			Continue(p);
+			Assert.True(p.Until(() => Program.Active<UIAddExpCard>().Any(), 10));
+			Assert.False(Play.Shows(Caption.Get("FirstCompleteRewardCaption")));
+			Continue(p);
+			Assert.True(p.Until(() => p.Find<AddFriendPanel>() != null, 20), string.Join("\n", p.Errors));
+			p.Do("call AddFriendPanel.Cancel");
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/questpage/"), 30), string.Join("\n", p.Errors));
+			Assert.Equal(2, (int)LobbySetup.User(p)["wins"]);
+			Assert.Equal(5500, (int)LobbySetup.User(p)["gold"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void ALostStageIsRetriedForAGemOrQuit()
+	{
+		using (Play p = new Play())
+		{
+			EnterStage(p, 1, 1, 2);
+			AutoBattle(p, 1);
 			StageClearPanel clear = p.Find<StageClearPanel>();
-			if (clear.IsWon)
-			{
-				Assert.True(p.Until(() => p.Find<UIBattleResult>() != null, 10));
-				p.Do("call UIBattleResult.Back");
-			}
-			else
-			{
-				Assert.True(p.Until(() => clear.stageFailWindow.activeInHierarchy, 10));
-				p.Do("call StageClearPanel.Quit null");
-			}
-			Assert.True(p.Until(() => (int)LobbySetup.User(p)["wins"] + (int)LobbySetup.User(p)["loses"] == 1, 20));
-			if (clear.IsWon)
-				Assert.Equal(1, (int)LobbySetup.User(p)["questProgress"]["1"]);
+			Assert.False(clear.IsWon);
+			Assert.True(p.Until(() => Play.Shows("花費1個寶石即可重新挑戰。"), 10));
+			p.Do("call StageClearPanel.Retry null");
+			p.Do("wait 10");
+			p.Do("call EventMode.Skip");
+			p.Do("wait 5");
+			Assert.Equal(1, SceneController.GetInstance().gameState.TurnCount);
+			Assert.Equal(49, (int)LobbySetup.User(p)["gem"]);
+			Assert.Equal("15", (string)LobbySetup.User(p)["AP"]);
+			AutoBattle(p, 1);
+			Assert.True(p.Until(() => Play.Shows("花費1個寶石即可重新挑戰。"), 10));
+			p.Do("call StageClearPanel.Quit null");
+			Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20), string.Join("\n", p.Errors));
+			Assert.Equal(2, (int)LobbySetup.User(p)["loses"]);
 			p.NoErrors();
 		}
 	}
