@@ -210,15 +210,30 @@ public class BattleTests
 		using (Play p = new Play())
 		{
 			EnterStage(p, 1, 1);
+			BattleLogic.InitRTable(1, 2000);
 			SceneController sc = SceneController.GetInstance();
 			StageInputHandler input = StageInputHandler.GetInstance();
-			// the archer: a tap on its cell focuses it, a tap on a free cell in its range moves it there
+			// the archer: a tap on its thumbnail selects it, a second tap lets it go
 			Unit unit = sc.Units.Find(u => u.Team == 0 && u.UnitID == 2003);
+			p.Do("call BattleThumbnail[unitID=2003].OnClicked");
+			p.Wait(0.5f);
+			Assert.Equal(unit, input.FocusedUnit);
+			p.Do("call BattleThumbnail[unitID=2003].OnClicked");
+			p.Wait(0.5f);
+			Assert.Equal(StageInputHandler.StageInputStates.InitialState, input.debugState);
+			// a tap on its cell focuses it, a tap on a free cell in its range moves it there
 			p.Do("press " + MapContainer.GetInstance().GetGrid(unit.gridPos).name);
 			p.Wait(0.5f);
 			Assert.Equal(StageInputHandler.StageInputStates.FocusTeamMemberState, input.debugState);
 			p.Do("press Cell_3_3");
 			Assert.True(p.Until(() => unit.gridPos == new Point(3, 3), 10), unit.gridPos + " " + input.debugState);
+			// its skill's button, tapped again, takes the skill back
+			p.Do("press ActionButton[Actions=Skill]");
+			p.Wait(0.5f);
+			Assert.Equal(StageInputHandler.StageInputStates.SelectSkillTargetState, input.debugState);
+			p.Do("press ActionButton[Actions=Skill]");
+			p.Wait(0.5f);
+			Assert.Equal(StageInputHandler.StageInputStates.FocusTeamMemberState, input.debugState);
 			// taps on an enemy's cell: its skill, the target, then the attack
 			Unit enemy = sc.GetUnit(new Point(5, 4));
 			int hp = enemy.HP;
@@ -228,6 +243,9 @@ public class BattleTests
 				p.Do("press Cell_5_4");
 			}
 			Assert.True(p.Until(() => enemy.HP < hp, 10), input.debugState.ToString());
+			// auto play takes over for the rest of the battle
+			p.Do("call SceneController.SwitchAutoPlay true");
+			Assert.True(p.Until(() => p.Find<StageClearPanel>() != null, 900), string.Join("\n", p.Errors));
 			p.NoErrors();
 		}
 	}
