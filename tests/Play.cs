@@ -50,7 +50,7 @@ public sealed class Play : IDisposable
 			server = server::GameServer.GameServerHost.Start(Port, Path.Combine(Dir, "state.json"));
 	}
 
-	static readonly string ShippedResources = Host.ResourcesRoot;
+	static readonly string ShippedResources = Path.Combine(AppContext.BaseDirectory, "Resources");
 	static Dictionary<FieldInfo, object> initial;
 
 	// the game's statics as a new process has them: no last test's player, session, flags or quest

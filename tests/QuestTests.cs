@@ -39,7 +39,7 @@ public class QuestTests
 			DeployPage deploy = OpenDeploy(p, "SelectHard");
 			Assert.Equal(1, deploy.section);
 			Assert.Equal(1, deploy.stage);
-			Assert.Equal(Caption.Get("QuestDiff_2"), deploy.diffLabel.text);
+			Assert.Equal("困難", deploy.diffLabel.text);
 			deploy.goQuestInfo();
 			p.Wait(0.5f);
 			Assert.Equal("15", p.Find<QuestInfoPage>().Turnlabel.text);
