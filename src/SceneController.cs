@@ -275,6 +275,8 @@ public class SceneController : MonoBehaviour
 			Unit u = RestoreUnit(us);
 			Units.Remove(u);
 			DeadUnits.Add(u);
+			BattleThumbnail.Disable(u);
+			u.gameObject.SetActive(false);
 		}
 		foreach (UnitSaveData us in sd.props)
 		{

@@ -161,11 +161,13 @@ public class BattleTests
 	{
 		using (Play p = new Play())
 		{
-			EnterStage(p, 1, 1);
+			EnterStage(p, 1, 1, 2);
+			BattleLogic.InitRTable(1, 2000);
 			string first = LocalFileHandler.instance.Load("RC_TacticsSave");
 			p.Do("call ActionList.EndTurn");
-			// the enemies act; the new turn is saved
+			// the enemies act, one of the player's units falls; the new turn is saved
 			Assert.True(p.Until(() => LocalFileHandler.instance.Load("RC_TacticsSave") != first, 120), string.Join("\n", p.Errors));
+			Assert.Contains(SceneController.GetInstance().DeadUnits, u => u.Team == 0);
 			string before = Board();
 			Assert.StartsWith("2 ", before);
 			// the game starts again; the title finds the save of this stage and resumes it
@@ -175,6 +177,9 @@ public class BattleTests
 			ClientData.instance.saveString = save.Substring(save.IndexOf("\n") + 1);
 			Begin(p);
 			Assert.Equal(before, Board());
+			// the fallen unit stays off the board and out of the thumbnail bar
+			Assert.Equal(SceneController.GetInstance().Units.Count(u => u.Team == 0), Program.Active<BattleThumbnail>().Count());
+			Assert.DoesNotContain(Program.Active<Unit>(), u => u.HP <= 0);
 			p.NoErrors();
 		}
 	}
