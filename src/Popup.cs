@@ -4,7 +4,7 @@ using System.Collections.Generic;
 // Speech bubbles: a label kept over its speaker on screen for some seconds, then removed.
 public class Popup : MonoBehaviour {
 
-	// While set, Show shows nothing.
+	// While set, or before Init has made the template, Show shows nothing.
 	public static bool waitAndBlockPop = false;
 
 	static Camera worldCamera;
@@ -35,7 +35,7 @@ public class Popup : MonoBehaviour {
 	// The oldest bubbles give way when too many show.
 	public static void Show(string name, string msg, Transform speaker, Transform parent, int time)
 	{
-		if (waitAndBlockPop)
+		if (waitAndBlockPop || template == null)
 			return;
 		shown.RemoveAll(p => p == null);
 		while (shown.Count >= maxCount)

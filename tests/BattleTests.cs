@@ -6,8 +6,8 @@ using Xunit;
 
 public class BattleTests
 {
-	// The seed player's data from the server, and a stage created as DeployPage does, then "Stage".
-	static void EnterStage(Play p, int area, int stage, int difficulty = 0)
+	// The seed player's data from the server, and a stage created as DeployPage does, then "Stage" unless the test loads it.
+	static void EnterStage(Play p, int area, int stage, int difficulty = 0, bool begin = true)
 	{
 		ClientData.instance.UserData = JsonMapper.ToObject<UserDataObject>(Play.Rest("GetUserData", "UID", LobbySetup.UID));
 		ClientData.instance.AvatarData = JsonMapper.ToObject<AvatarObject>(Play.Rest("GetAvatarData", "UID", LobbySetup.UID));
@@ -17,7 +17,8 @@ public class BattleTests
 		QuestPassData.StageID = stage;
 		QuestPassData.difficulty = difficulty;
 		QuestPassData.OpenedChest = 0;
-		Begin(p);
+		if (begin)
+			Begin(p);
 	}
 
 	static void Begin(Play p)
@@ -147,12 +148,18 @@ public class BattleTests
 	{
 		using (Play p = new Play())
 		{
-			EnterStage(p, 1, 1);
+			EnterStage(p, 1, 1, 0, false);
+			p.Do("load Stage");
+			Assert.True(p.Until(() => p.Find<EventMode>() != null, 30), string.Join("\n", p.Errors));
+			p.Do("call EventMode.Skip");
+			// the player retreats while the stage's opening menu is up
+			Assert.True(p.Until(() => p.Find<QuestMenu>() != null, 30), string.Join("\n", p.Errors));
 			p.Do("call StageMode.Exit");
 			p.Do("call MessageBox.OnYesCallback");
 			Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20), string.Join("\n", p.Errors));
 			Assert.Equal(1, (int)LobbySetup.User(p)["loses"]);
 			Assert.Equal("", LocalFileHandler.instance.Load("RC_TacticsSave"));
+			p.NoErrors();
 		}
 	}
 
