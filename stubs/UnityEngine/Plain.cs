@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: cameras, rendering, animation, audio and physics parts that only keep what is set on them.
+// Stand-in for the Unity engine: cameras, rendering, audio and physics parts that only keep what is set on them; animation that plays its clips and sends their events.
 using System.Collections.Generic;
 using System.Linq;
 
