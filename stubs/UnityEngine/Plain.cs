@@ -164,13 +164,11 @@ namespace UnityEngine
 				{
 					float t = Mathf.Min(s.time, s.length);
 					foreach (AnimationEvent e in s.clip.events.ToArray())
-						if (e.time > s.sent && e.time <= t && s.playing && go.live)
+						if (e.time > s.sent && e.time <= t && s.playing)
 							go.SendMessage(e.functionName, null);
 					s.sent = t;
-					if (!s.isPlaying)
-						s.playing = false;
 				}
-			return states.Values.Any(s => s.playing);
+			return states.Values.Any(s => s.isPlaying);
 		}
 	}
 
