@@ -65,6 +65,7 @@ public class BattleTests
 			Assert.True(SceneController.GetInstance().Units.Count >= 6);
 			AutoBattle(p, 1234);
 			Assert.True(p.Find<StageClearPanel>().IsWon);
+			Assert.False(p.Find<StageClearPanel>().stageFailWindow.activeSelf);
 			// Continue: the first-clear reward, the exp cards (50 doubled with no deaths, over 4), the friend request
 			Continue(p);
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("FirstCompleteRewardCaption")) && Play.Shows("金幣x500"), 10));
