@@ -148,6 +148,9 @@ public static class LobbyCore
 			page.gameObject.SetActive(page is TopStatePage);
 		}
 		b.Find<UIFrameManager>().HomepageURL = "/homepage/";
+		// the AP timer hides with its object at full AP
+		TopStatePage top = b.Find<TopStatePage>();
+		top.APCounterLabel.transform.parent = top.APCounterObj.transform;
 		HomePage home = Page<HomePage>(b, "/homepage/");
 		home.positionURL = "/homepage/";
 		home.marquee.gameObject.AddComponent<MarqueeLabel>();

@@ -40,6 +40,8 @@ public static class LobbyShop
 		Prefabs.ByPath["GiftsCard.UnitPrefab"] = typeof(UnitsCard);
 		Prefabs.ByPath["GiftsCard.SkillPrefab"] = typeof(StuffsCard);
 		Prefabs.ByPath["SearchFriendsPage.CardPrefab"] = typeof(FriendCard);
+		Prefabs.ByPath["ShopContent.UnitCardPrefab"] = typeof(UnitsCard);
+		Prefabs.ByPath["ShopContent.SkillCardPrefab"] = typeof(StuffsCard);
 		Prefabs.ByPath["Misc/LetterPrefab"] = typeof(Animator);
 	}
 

@@ -19,20 +19,25 @@ public class LobbyTests
 		using (Play p = new Play())
 		{
 			LobbySetup.EnterLobby(p);
-			Assert.True(Play.Shows("旅人") && Play.Shows("5000"));
+			Assert.True(Play.Shows("旅人") && Play.Shows("5500"));
 			Assert.Equal(4, Program.Active<FakeUnit>().Count());
 			p.NoErrors();
 		}
 	}
 
 	[Fact]
-	public void TheDailyRewardPageListsTheLoginRewards()
+	public void TheFirstLoginOfADayGivesItsRewardThatTheDailyRewardPageLists()
 	{
 		using (Play p = new Play())
 		{
 			LobbySetup.EnterLobby(p, false);
 			Assert.True(p.Until(() => Program.Active<RewardCard>().Count() == 3, 30), string.Join("\n", p.Errors));
-			Assert.True(Play.Shows("500"));
+			Assert.True(Play.Shows("第1天") && Play.Shows("x500"));
+			Assert.Equal(5500, (int)LobbySetup.User(p)["gold"]);
+			// a second login the same day counts nothing
+			Play.Rest("Login", "UID", LobbySetup.UID, "password", SystemInfo.deviceUniqueIdentifier);
+			Assert.Equal(1, (int)LobbySetup.User(p)["loginRewardCounter"]);
+			Assert.Equal(5500, (int)LobbySetup.User(p)["gold"]);
 			p.NoErrors();
 		}
 	}
@@ -174,7 +179,7 @@ public class LobbyTests
 			LobbySetup.SaveCache(p);
 			p.Do("load Base");
 			Assert.True(p.Until(() => Play.Shows("登入獎勵"), 30), string.Join("\n", p.Errors));
-			Assert.True(Play.Shows("旅人") && Play.Shows("5,000"));
+			Assert.True(Play.Shows("旅人") && Play.Shows("5,500"));
 			Assert.Equal(4, Program.Active<BasePositionMark>().Count(m => m.UnitObj != null));
 			p.Do("press OKButton");
 			Assert.True(p.Until(() => !LobbySetup.Account(p)["user"]["eventQueue"].Cast<JsonData>().Any(e => (string)e["type"] == "dailyRewardCheck"), 10), string.Join("\n", p.Errors));
@@ -224,16 +229,38 @@ public class LobbyTests
 		}
 	}
 
+	static void EnterCode(Play p, string code)
+	{
+		p.Do("call SystemSettingPage.EnterSpecialGift");
+		p.Do("type InputBoxTen " + code);
+		p.Do("press YesButton");
+	}
+
+	static bool Queued(Play p, string type)
+	{
+		return LobbySetup.User(p)["eventQueue"].Cast<JsonData>().Any(e => (string)e["type"] == type);
+	}
+
+	// the code's gifts arrive once, and the gift hint lights on the next entry
 	[Fact]
-	public void AnUnknownGiftCodeIsRefused()
+	public void AGiftCodeGivesItsGiftsOnceAndLightsTheGiftHint()
 	{
 		using (Play p = new Play())
 		{
-			OpenSettings(p);
-			p.Do("call SystemSettingPage.EnterSpecialGift");
-			p.Do("type InputBoxTen NOSUCHCODE");
-			p.Do("press YesButton");
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.GoURL("/giftpage/");
+			Assert.True(p.Until(() => p.Find<GiftsCard>() != null && !Queued(p, "newGift"), 20), string.Join("\n", p.Errors));
+			UIFrameManager.GoURL("/settingpage/");
+			p.Wait(1);
+			EnterCode(p, "WELCOME");
+			Assert.True(p.Until(() => Play.Shows("成功"), 10), string.Join("\n", p.Errors));
+			Assert.Equal(4, LobbySetup.Account(p)["gifts"].Count);
+			p.Do("press OKButton");
+			EnterCode(p, "WELCOME");
 			Assert.True(p.Until(() => Play.Shows("邀請碼無效。"), 10), string.Join("\n", p.Errors));
+			Assert.Equal(4, LobbySetup.Account(p)["gifts"].Count);
+			LobbySetup.EnterLobby(p);
+			Assert.True(BaseLobbyMode.instance.GiftChecker.gameObject.activeSelf);
 			p.NoErrors();
 		}
 	}

@@ -45,15 +45,17 @@ public class QuestTests
 	}
 
 	[Fact]
-	public void DeployingStartsTheStageAndTakesItsAP()
+	public void DeployingStartsTheStageAndTakesItsAPHalvedByTheRunningActivity()
 	{
 		using (Play p = new Play())
 		{
-			OpenDeploy(p).Commit();
+			DeployPage deploy = OpenDeploy(p);
+			Assert.Equal("消耗AP：2", deploy.apCostLabel.text);
+			deploy.Commit();
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
 			Assert.Equal(1, QuestPassData.AreaID);
 			Assert.Equal(1, QuestPassData.StageID);
-			Assert.Equal("15", (string)LobbySetup.User(p)["AP"]);
+			Assert.Equal(18, (int)float.Parse((string)LobbySetup.User(p)["AP"]));
 			p.NoErrors();
 		}
 	}
@@ -72,7 +74,7 @@ public class QuestTests
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("SupplySuccess")), 10), string.Join("\n", p.Errors));
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
-			Assert.Equal(4000, (int)LobbySetup.User(p)["gold"]);
+			Assert.Equal(4500, (int)LobbySetup.User(p)["gold"]);
 			Assert.Equal(10, (int)LobbySetup.User(p)["skills"][1]["num"]);
 			p.NoErrors();
 		}
@@ -107,7 +109,7 @@ public class QuestTests
 		using (Play p = new Play())
 		{
 			DeployPage deploy = OpenDeploy(p);
-			ClientData.instance.UserData.AP = "2";
+			ClientData.instance.UserData.AP = "1";
 			deploy.Commit();
 			p.Wait(1);
 			Assert.True(UIFrameManager.GetPageFromURL("/backpackpage/").gameObject.activeSelf);

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using LitJson;
 using UnityEngine;
@@ -36,7 +37,7 @@ public class TitleTests
 	}
 
 	[Fact]
-	public void NewPlayerCreatesAnAvatarAndEntersTheLobby()
+	public void NewPlayerCreatesAnAvatarAndEntersTheLobbyWithItsCutsceneAndFirstDailyReward()
 	{
 		using (Play p = new Play())
 		{
@@ -53,6 +54,11 @@ public class TitleTests
 			Assert.Equal(name, (string)account["avatar"]["name"]);
 			Assert.Equal(1, (int)account["avatar"]["gender"]);
 			Assert.Equal(1000, (int)account["user"]["units"][0]["id"]);
+			Assert.True(p.Until(() => Program.Active<RewardCard>().Count() == 3, 30), string.Join("\n", p.Errors));
+			Assert.Equal(5500, (int)p.State()["accounts"]["100002"]["user"]["gold"]);
+			p.Do("press DailyRewardClose");
+			Assert.True(p.Until(() => p.Find<EventMode>() != null && p.Find<EventMode>().Text.text == name + "，歡迎來到大廳。", 30), string.Join("\n", p.Errors));
+			p.NoErrors();
 		}
 	}
 

@@ -1,4 +1,5 @@
-// Stand-in for the Unibill billing plug-in: no store here, so every purchase is answered as failed (not paid).
+// Stand-in for the Unibill billing plug-in: no store here, so every purchase is answered as failed (not paid),
+// on a later frame, as a store answers.
 using System;
 using UnityEngine;
 
@@ -19,7 +20,21 @@ public static class Unibiller
 
 	public static void initiatePurchase(PurchasableItem item)
 	{
-		Debug.Log("Unibiller: " + item.Id + " not paid");
-		if (onPurchaseFailed != null) onPurchaseFailed(item);
+		GameObject store = new GameObject("Unibiller");
+		UnityEngine.Object.DontDestroyOnLoad(store);
+		store.AddComponent<Answer>().item = item;
+	}
+
+	// the store's answer, on the frame after the purchase began
+	class Answer : MonoBehaviour
+	{
+		public PurchasableItem item;
+
+		void Update()
+		{
+			Debug.Log("Unibiller: " + item.Id + " not paid");
+			if (onPurchaseFailed != null) onPurchaseFailed(item);
+			Destroy(gameObject);
+		}
 	}
 }
