@@ -66,6 +66,44 @@ public class ShopTests
 	}
 
 	[Fact]
+	public void TheKarmaShopTradesANamedUnitForItsKP()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.GoURL("/shoppage/karma");
+			Assert.True(p.Until(() => Program.Active<UnitsCard>().Any(c => c.unitID == 2005) && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+			p.Do("call PurchaseThingsPage.SelectCard UnitsCard[unitID=2005]");
+			p.Do("call ShopContent.CommitPurchse");
+			Assert.True(Play.Shows("要花費50 KP兌換嗎？"));
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => Play.Shows("已兌換艾莉絲。") && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+			JsonData user = LobbySetup.User(p);
+			Assert.Equal(50, (int)user["karma"]);
+			Assert.Contains(user["units"].Cast<JsonData>(), u => (int)u["id"] == 2005);
+			Assert.Contains(user["eventQueue"].Cast<JsonData>(), e => (string)e["type"] == "newLib");
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void BuyingASkillInTheShopPaysItsGold()
+	{
+		using (Play p = new Play())
+		{
+			Open<StuffsCard>(p, "/shoppage/skill");
+			p.Do("call PurchaseThingsPage.SelectCard StuffsCard[skillID=1]");
+			p.Do("call ShopContent.CommitPurchse");
+			p.Do("call MessagePage.OnYesCallback");
+			Assert.True(p.Until(() => Play.Shows("已兌換強力斬擊。") && !LobbySetup.IsOpen("/connecting/"), 20), Why(p));
+			JsonData user = LobbySetup.User(p);
+			Assert.Equal(5300, (int)user["gold"]);
+			Assert.Equal(6, (int)user["skills"][0]["num"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
 	public void BuyingGemsIsRefusedByTheStoreAndAddsNone()
 	{
 		using (Play p = new Play())
@@ -102,6 +140,7 @@ public class ShopTests
 		using (Play p = new Play())
 		{
 			Open<ChatRoomPage>(p, "/snspage/");
+			string other = LobbySetup.OtherPlayer("路人甲");
 			p.Do("type InputBox 大家好");
 			p.Do("call ChatRoomPage.SendMsg");
 			p.Wait(1);
@@ -109,21 +148,31 @@ public class ShopTests
 			JsonData post = p.State()["posts"][0];
 			Assert.Equal("大家好", (string)post["msg"]);
 			Assert.Equal(1, (int)post["room"]);
+			Assert.Contains(p.State()["accounts"][other]["user"]["eventQueue"].Cast<JsonData>(), e => (string)e["type"] == "newPost");
 			p.NoErrors();
 		}
 	}
 
 	[Fact]
-	public void TheClubGiftIsRefusedWithoutAMembership()
+	public void TheClubGiftIsRefusedWithoutAMembershipAndTheStoreRefusesIts30Days()
 	{
 		using (Play p = new Play())
 		{
+			// the store's purchase needs the client info that the start's first scene fetches
+			p.Do("load 0");
+			Assert.True(p.Until(() => ClientData.instance.clientInfo != null && p.Find<InitMode>().TouchObject.activeSelf, 30), Why(p));
 			Open<ClubPage>(p, "/clubpage/");
 			p.Do("call ClubPage.ReceiveService");
 			p.Do("call MessagePage.OnYesCallback");
 			p.Wait(2);
 			Settled(p);
 			Assert.False(Play.Shows(Caption.Get("Club_Receive_Success")));
+			p.Do("call ClubPage.AddService");
+			Assert.True(Play.Shows("要以NT$90延長俱樂部服務30天嗎？"));
+			p.Do("call MessagePage.OnYesCallback");
+			p.Wait(2);
+			Assert.True(Play.Shows(Caption.Get("TradeFail")));
+			Assert.Equal("", (string)LobbySetup.User(p)["clubEndDate"]);
 			Assert.Equal("", (string)LobbySetup.Account(p)["user"]["clubLastGetTime"]);
 			Assert.Equal(50, (int)LobbySetup.Account(p)["user"]["gem"]);
 			p.NoErrors();
