@@ -39,6 +39,7 @@ public class BattleTests
 	{
 		using (Play p = new Play())
 		{
+			LobbySetup.SaveCache(p);
 			EnterStage(p, 1, 1);
 			Assert.True(SceneController.GetInstance().Units.Count >= 6);
 			AutoBattle(p, 1234);
@@ -56,6 +57,10 @@ public class BattleTests
 			Assert.True(p.Until(() => (int)LobbySetup.User(p)["wins"] + (int)LobbySetup.User(p)["loses"] == 1, 20));
 			if (clear.IsWon)
 				Assert.Equal(1, (int)LobbySetup.User(p)["questProgress"]["1"]);
+			// back in the lobby, the page shows the AP the server holds
+			Assert.True(p.Until(() => p.Find<TopStatePage>() != null && LobbySetup.IsOpen("/homepage/") && !LobbySetup.IsOpen("/connecting/"), 30), string.Join("\n", p.Errors));
+			p.Wait(1);
+			Assert.Equal((int)float.Parse((string)LobbySetup.User(p)["AP"]) + " / 20", p.Find<TopStatePage>().APLabel.text);
 			p.NoErrors();
 		}
 	}

@@ -20,6 +20,8 @@ public class LobbyTests
 		{
 			LobbySetup.EnterLobby(p);
 			Assert.True(Play.Shows("旅人") && Play.Shows("5500"));
+			// at full AP the timer hides with its object
+			Assert.False(Play.Shows("0:-"));
 			Assert.Equal(4, Program.Active<FakeUnit>().Count());
 			p.NoErrors();
 		}
@@ -50,6 +52,27 @@ public class LobbyTests
 			LobbySetup.EnterLobby(p);
 			Assert.DoesNotContain(LobbySetup.Account(p)["user"]["eventQueue"].Cast<JsonData>(), e => (string)e["type"] == "dailyRewardCheck");
 			Assert.True(BaseLobbyMode.instance.GiftChecker.gameObject.activeSelf);
+			p.NoErrors();
+		}
+	}
+
+	// a third of area 1's stage clears (stage 1 on its three difficulties, as the stage's result commits them)
+	[Fact]
+	public void AnAreasFirstThirdClearedShowsItsCompletionRewardInTheLobby()
+	{
+		using (Play p = new Play())
+		{
+			Play.Rest("Login", "UID", LobbySetup.UID, "password", SystemInfo.deviceUniqueIdentifier);
+			for (int difficulty = 0; difficulty < 3; difficulty++)
+			{
+				Play.Rest("CreateStage", "UID", LobbySetup.UID, "region", 1, "questID", 1, "difficulty", difficulty, "userUnits", new System.Collections.Generic.Dictionary<string, int[]>());
+				Play.Rest("CommitBattleResult", "UID", LobbySetup.UID, "result", "true", "areaID", 1, "areaProgress", 1, "difficulty", difficulty, "turnCount", 20, "numNonEnemyDeath", 1);
+			}
+			LobbySetup.EnterLobby(p, false);
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/dailyrewardpage/"), 30), string.Join("\n", p.Errors));
+			p.Do("press DailyRewardClose");
+			Assert.True(p.Until(() => Play.Shows("第1章完成度達到33%，獲得獎勵！"), 30), string.Join("\n", p.Errors));
+			Assert.Equal(10, (int)LobbySetup.User(p)["questComplete"]["1"][0]);
 			p.NoErrors();
 		}
 	}

@@ -32,7 +32,9 @@ public class ShopTests
 	{
 		using (Play p = new Play())
 		{
-			Open<GachaCard>(p, "/gachacontentpage/").BuyLottery();
+			Open<GachaCard>(p, "/gachacontentpage/");
+			Assert.True(Play.Shows("英雄召喚") && Play.Shows("友情召喚"));
+			p.Do("call GachaCard.BuyLottery");
 			p.Do("call MessagePage.OnYesCallback");
 			Assert.True(p.Until(() => p.Find<UIGacha>() != null && p.Find<UIGacha>().Button.activeSelf, 20), Why(p));
 			p.Do("call UIGacha.Gacha");
