@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Linq;
@@ -170,12 +171,17 @@ public class LobbyTests
 			UIFrameManager.GoURL("/librarypage/");
 			UnitLibraryPage units = Page<UnitLibraryPage>("/unitlibrarypage/");
 			Assert.True(p.Until(() => units.gameObject.activeSelf && units.TheGrid.transform.Cast<Transform>().Count(t => t.gameObject.activeSelf) > 4, 30), string.Join("\n", p.Errors));
+			// an owned unit's card is known and opens its detail page in the library's view
+			Assert.False(units.TheGrid.GetComponentsInChildren<UnitsCard>().First(c => c.unitID == 2004).IsNoShow);
+			p.Do("call UnitsCard[unitID=2004].onClick");
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/forlibrary/"), 5), string.Join("\n", p.Errors));
+			Assert.Equal(2004, Page<UnitDetailPage>("/unitdetailpage/").unitID);
 			p.NoErrors();
 		}
 	}
 
 	[Fact]
-	public void AnAPPotionFromTheBackpackRaisesAP()
+	public void AnAPPotionIsRefusedAtFullAPAndRaisesItBelow()
 	{
 		using (Play p = new Play())
 		{
@@ -187,8 +193,18 @@ public class LobbyTests
 			p.Do("call BackpackContent.UseItem ItemCard[itemID=1]");
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/nummessage/"), 5));
 			p.Do("press YesButton");
-			Assert.True(p.Until(() => (int)LobbySetup.Account(p)["user"]["items"][0]["num"] == 2, 10));
-			Assert.True(float.Parse((string)LobbySetup.Account(p)["user"]["AP"]) > 20);
+			Assert.True(p.Until(() => Play.Shows("AP已滿，無法使用。"), 10), string.Join("\n", p.Errors));
+			Assert.Equal(3, (int)LobbySetup.Account(p)["user"]["items"][0]["num"]);
+			Assert.Equal("20", (string)LobbySetup.Account(p)["user"]["AP"]);
+			// a stage spends AP; then the potion is taken and fills it
+			p.Do("press OKButton");
+			Play.Rest("CreateStage", "UID", LobbySetup.UID, "region", 1, "questID", 1, "difficulty", 0, "userUnits", new Dictionary<string, int[]>());
+			float spent = float.Parse((string)LobbySetup.Account(p)["user"]["AP"]);
+			p.Do("call BackpackContent.UseItem ItemCard[itemID=1]");
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/nummessage/"), 5));
+			p.Do("press YesButton");
+			Assert.True(p.Until(() => (int)LobbySetup.Account(p)["user"]["items"][0]["num"] == 2, 10), string.Join("\n", p.Errors));
+			Assert.True(float.Parse((string)LobbySetup.Account(p)["user"]["AP"]) > spent);
 			p.NoErrors();
 		}
 	}
