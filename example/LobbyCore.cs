@@ -137,6 +137,15 @@ public static class LobbyCore
 		BaseLobbyMode lobby = b.Find<BaseLobbyMode>();
 		lobby.MainCamera.gameObject.AddComponent<Camera>();
 		lobby.UICamera.gameObject.AddComponent<Camera>();
+		// the lobby's hints show themselves by the flags that its event queue sets (BaseLobbyMode.RunEvent)
+		foreach (HintChecker hint in new[] { lobby.GiftChecker, lobby.PostChecker, lobby.LibChecker })
+		{
+			Object.Destroy(hint.target);
+			hint.target = null;
+		}
+		lobby.GiftChecker.Key = "newGift";
+		lobby.PostChecker.Key = "newPost";
+		lobby.LibChecker.Key = "newLib";
 		lobby.unitSpots = new Transform[5];
 		for (int i = 0; i < lobby.unitSpots.Length; i++)
 			lobby.unitSpots[i] = b.AddUnder<BasePositionMark>(lobby, "unitSpot" + i).transform;
