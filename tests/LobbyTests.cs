@@ -123,6 +123,9 @@ public class LobbyTests
 			p.Wait(1);
 			Page<SystemSettingPage>("/settingpage/").BGVolumn.value = 0.3f;
 			p.Do("call SystemSettingPage.ChangeBackgroundVolumn");
+			// the voice test speaks with unit 2015's voice
+			p.Do("call SystemSettingPage.ForTestCVVolumn");
+			Assert.Equal("stage_0", p.Find<CVManager>().GetComponent<AudioSource>().clip.name);
 			p.Do("call SystemSettingPage.Close");
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/homepage/") && !LobbySetup.IsOpen("/settingpage/"), 10));
 			Assert.Equal(30, (int)JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "SystemSetting")))["Volumn_Background"]);
