@@ -7,8 +7,8 @@ using Xunit;
 
 public class QuestTests
 {
-	// the lobby's quest button, area 1, its first stage, and that stage's deploy page
-	static DeployPage OpenDeploy(Play p)
+	// the lobby's quest button, area 1, its first stage (at a difficulty if given), and that stage's deploy page
+	static DeployPage OpenDeploy(Play p, string difficulty = null)
 	{
 		LobbySetup.EnterLobby(p);
 		UIFrameManager.GoURL("/questpage/");
@@ -21,6 +21,8 @@ public class QuestTests
 		Assert.True(p.Until(() => (stage = p.Find<QuestStageCard>()) != null, 10));
 		p.Wait(0.2f);
 		stage.SelectStage();
+		if (difficulty != null)
+			p.Do("call QuestStagePage." + difficulty);
 		QuestStagePage page = p.Find<QuestStagePage>();
 		page.GoStage();
 		page.goStageButton.OnIconClick();
@@ -30,16 +32,39 @@ public class QuestTests
 	}
 
 	[Fact]
-	public void ChoosingAStageOpensItsDeployPageAndQuestInfo()
+	public void ChoosingAStageAndDifficultyOpensItsDeployPageAndQuestInfo()
 	{
 		using (Play p = new Play())
 		{
-			DeployPage deploy = OpenDeploy(p);
+			DeployPage deploy = OpenDeploy(p, "SelectHard");
 			Assert.Equal(1, deploy.section);
 			Assert.Equal(1, deploy.stage);
+			Assert.Equal("困難", deploy.diffLabel.text);
 			deploy.goQuestInfo();
 			p.Wait(0.5f);
 			Assert.Equal("15", p.Find<QuestInfoPage>().Turnlabel.text);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AfterStageOneTheNextStageButtonOpensStageTwoAndStageOneIsMarkedClearedWithItsStory()
+	{
+		using (Play p = new Play())
+		{
+			Dictionary<string, int[]> units = new Dictionary<string, int[]> { { LobbySetup.UID, new[] { 0, 2001 } } };
+			Play.Rest("CreateStage", "UID", LobbySetup.UID, "region", 1, "questID", 1, "difficulty", 0, "userUnits", units);
+			Play.Rest("CommitBattleResult", "UID", LobbySetup.UID, "result", "true", "areaID", 1, "areaProgress", 1, "difficulty", 0);
+			LobbySetup.EnterLobby(p);
+			Assert.True(Play.Shows("01-02"));
+			p.Do("press NewNextStage");
+			QuestStagePage page = null;
+			Assert.True(p.Until(() => (page = p.Find<QuestStagePage>()) != null && page.ActiveStageCard != null, 10), string.Join("\n", p.Errors));
+			Assert.Equal(2, page.StageID);
+			p.Do("call QuestStageCard[stage=1].SelectStage");
+			Assert.Equal(QuestStageCard.GetChestByQuest(true, 1, 1, 0), page.rewardSprite[0].spriteName);
+			p.Do("press EventLogBtn");
+			Assert.True(p.Until(() => Play.Shows("村外的森林裡出現了可疑的身影"), 10), string.Join("\n", p.Errors));
 			p.NoErrors();
 		}
 	}
@@ -99,6 +124,10 @@ public class QuestTests
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
 			JsonData units = LobbySetup.User(p)["stageCache"]["userUnits"];
 			Assert.Equal((int)p.State()["accounts"][friend]["user"]["team"]["t0"][0], (int)units[friend][0]);
+			// back in the lobby, the friend cools down on the next pick
+			OpenDeploy(p).Teammates.allyButton.OnIconClick();
+			Assert.True(p.Until(() => (card = Program.Active<UnitsCard>().FirstOrDefault(c => c.UID == friend)) != null, 10), string.Join("\n", p.Errors));
+			Assert.True(card.isCoolDown);
 			p.NoErrors();
 		}
 	}
@@ -160,17 +189,17 @@ public class QuestTests
 		}
 	}
 
-	// the legacy lobby's PvP panel, opened once the player is in, with its list fetched
+	// the legacy lobby's PvP icon, once the player is in, and the panel with its list fetched
 	static PVPSelectorPanel OpenPvP(Play p)
 	{
 		LobbySetup.SaveCache(p);
 		p.Do("load Base");
-		Assert.True(p.Until(() => ClientData.instance.UserData != null && ClientData.instance.AvatarData != null, 30), string.Join("\n", p.Errors));
-		p.Wait(2);
+		// the daily reward's box hides the icons until it is closed
+		Assert.True(p.Until(() => Play.Shows(Caption.Get("DailyRewardTitle")), 30), string.Join("\n", p.Errors));
+		p.Do("press OKButton");
+		p.Wait(1);
+		p.Do("press icon_pvp");
 		PVPSelectorPanel pvp = LobbyMode.instance.PVPPanel;
-		pvp.scoreText.text = "";
-		// no lobby icon opens it (icon_pvp is pending); the panel fetches its list as it opens
-		pvp.gameObject.SetActive(true);
 		Assert.True(p.Until(() => pvp.scoreText.text == "1000", 10), string.Join("\n", p.Errors));
 		return pvp;
 	}
@@ -182,21 +211,21 @@ public class QuestTests
 		{
 			LobbySetup.OtherPlayer("對手");
 			OpenPvP(p);
-			Assert.True(Play.Shows("對手"));
+			p.Wait(1);
+			Assert.Equal(new[] { "對手" }, Program.Active<PVPObject>().Select(c => c.NameLabel.text));
 			p.NoErrors();
 		}
 	}
 
 	[Fact]
-	public void ChoosingAnOpponentStartsAPvPStageAgainstTheirTeam()
+	public void ChoosingAnOpponentStartsAPvPStageAgainstTheirTeamAndItsResultMovesTheScore()
 	{
 		using (Play p = new Play())
 		{
 			string foe = LobbySetup.OtherPlayer("對手");
 			OpenPvP(p).Cards.Find(c => c.NameLabel.text == "對手").onClick();
 			p.Do("call MessageBox.OnYesCallback");
-			Assert.True(p.Until(() => SceneController.GetInstance() != null && SceneController.GetInstance().Units.Count > 0, 30), string.Join("\n", p.Errors));
-			p.Wait(3);
+			Assert.True(p.Until(Play.Started, 30), string.Join("\n", p.Errors));
 			Assert.True(QuestPassData.IsPvP);
 			Assert.Equal(foe, (string)LobbySetup.User(p)["stageCache"]["enemyUID"]);
 			JsonData user = p.State()["accounts"][foe]["user"], team = user["team"]["t" + user["teamCurrent"]];
@@ -204,6 +233,12 @@ public class QuestTests
 			Assert.Equal(team.Count, ids.Count);
 			for (int i = 0; i < ids.Count; i++)
 				Assert.Equal((int)team[i], ids[i]);
+			// a retreat loses the match: the score drops by 1
+			p.Do("call StageMode.Exit");
+			p.Do("call MessageBox.OnYesCallback");
+			Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20), string.Join("\n", p.Errors));
+			Assert.Equal(999, (int)LobbySetup.Account(p)["pvp"]["score"]);
+			Assert.Equal(1000, (int)LobbySetup.Account(p)["pvp"]["oldScore"]);
 			p.NoErrors();
 		}
 	}
