@@ -141,6 +141,15 @@ public static class LobbyCore
 		BaseLobbyMode lobby = b.Find<BaseLobbyMode>();
 		lobby.MainCamera.gameObject.AddComponent<Camera>();
 		lobby.UICamera.gameObject.AddComponent<Camera>();
+		// the lobby's hints show themselves by the flags that its event queue sets (BaseLobbyMode.RunEvent)
+		foreach (HintChecker hint in new[] { lobby.GiftChecker, lobby.PostChecker, lobby.LibChecker })
+		{
+			Object.Destroy(hint.target);
+			hint.target = null;
+		}
+		lobby.GiftChecker.Key = "newGift";
+		lobby.PostChecker.Key = "newPost";
+		lobby.LibChecker.Key = "newLib";
 		lobby.unitSpots = new Transform[5];
 		for (int i = 0; i < lobby.unitSpots.Length; i++)
 			lobby.unitSpots[i] = b.AddUnder<BasePositionMark>(lobby, "unitSpot" + i).transform;
@@ -152,6 +161,9 @@ public static class LobbyCore
 			page.gameObject.SetActive(page is TopStatePage);
 		}
 		b.Find<UIFrameManager>().HomepageURL = "/homepage/";
+		// the AP timer hides with its object at full AP
+		TopStatePage top = b.Find<TopStatePage>();
+		top.APCounterLabel.transform.parent = top.APCounterObj.transform;
 		HomePage home = Page<HomePage>(b, "/homepage/");
 		home.positionURL = "/homepage/";
 		home.marquee.gameObject.AddComponent<MarqueeLabel>();

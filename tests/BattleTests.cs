@@ -79,7 +79,9 @@ public class BattleTests
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/questpage/"), 30), string.Join("\n", p.Errors));
 			JsonData user = LobbySetup.User(p);
 			Assert.Equal(1, (int)user["wins"]);
-			Assert.Equal(5500, (int)user["gold"]);
+			Assert.Equal(6000, (int)user["gold"]);
+			// the page shows the AP the server holds
+			Assert.Equal((int)float.Parse((string)user["AP"]) + " / 20", p.Find<TopStatePage>().APLabel.text);
 			Assert.Equal(1, (int)user["questProgress"]["1"]);
 			// the turn bonus: within 5 turns, an AP potion
 			Assert.Contains(user["items"].Cast<JsonData>(), i => (int)i["id"] == 0 && (int)i["num"] == 1);
@@ -97,7 +99,7 @@ public class BattleTests
 			p.Do("call AddFriendPanel.Cancel");
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/questpage/"), 30), string.Join("\n", p.Errors));
 			Assert.Equal(2, (int)LobbySetup.User(p)["wins"]);
-			Assert.Equal(5500, (int)LobbySetup.User(p)["gold"]);
+			Assert.Equal(6000, (int)LobbySetup.User(p)["gold"]);
 			p.NoErrors();
 		}
 	}
@@ -118,7 +120,7 @@ public class BattleTests
 			p.Do("wait 5");
 			Assert.Equal(1, SceneController.GetInstance().gameState.TurnCount);
 			Assert.Equal(49, (int)LobbySetup.User(p)["gem"]);
-			Assert.Equal("15", (string)LobbySetup.User(p)["AP"]);
+			Assert.Equal(18, (int)float.Parse((string)LobbySetup.User(p)["AP"]));
 			AutoBattle(p, 1);
 			Assert.True(p.Until(() => Play.Shows("花費1個寶石即可重新挑戰。"), 10));
 			p.Do("call StageClearPanel.Quit null");

@@ -20,20 +20,27 @@ public class LobbyTests
 		using (Play p = new Play())
 		{
 			LobbySetup.EnterLobby(p);
-			Assert.True(Play.Shows("旅人") && Play.Shows("5000"));
+			Assert.True(Play.Shows("旅人") && Play.Shows("5500"));
+			// at full AP the timer hides with its object
+			Assert.False(Play.Shows("0:-"));
 			Assert.Equal(4, Program.Active<FakeUnit>().Count());
 			p.NoErrors();
 		}
 	}
 
 	[Fact]
-	public void TheDailyRewardPageListsTheLoginRewards()
+	public void TheFirstLoginOfADayGivesItsRewardThatTheDailyRewardPageLists()
 	{
 		using (Play p = new Play())
 		{
 			LobbySetup.EnterLobby(p, false);
 			Assert.True(p.Until(() => Program.Active<RewardCard>().Count() == 3, 30), string.Join("\n", p.Errors));
-			Assert.True(Play.Shows("500"));
+			Assert.True(Play.Shows("第1天") && Play.Shows("x500"));
+			Assert.Equal(5500, (int)LobbySetup.User(p)["gold"]);
+			// a second login the same day counts nothing
+			Play.Rest("Login", "UID", LobbySetup.UID, "password", SystemInfo.deviceUniqueIdentifier);
+			Assert.Equal(1, (int)LobbySetup.User(p)["loginRewardCounter"]);
+			Assert.Equal(5500, (int)LobbySetup.User(p)["gold"]);
 			p.NoErrors();
 		}
 	}
@@ -46,6 +53,27 @@ public class LobbyTests
 			LobbySetup.EnterLobby(p);
 			Assert.DoesNotContain(LobbySetup.Account(p)["user"]["eventQueue"].Cast<JsonData>(), e => (string)e["type"] == "dailyRewardCheck");
 			Assert.True(BaseLobbyMode.instance.GiftChecker.gameObject.activeSelf);
+			p.NoErrors();
+		}
+	}
+
+	// a third of area 1's stage clears (stage 1 on its three difficulties, as the stage's result commits them)
+	[Fact]
+	public void AnAreasFirstThirdClearedShowsItsCompletionRewardInTheLobby()
+	{
+		using (Play p = new Play())
+		{
+			Play.Rest("Login", "UID", LobbySetup.UID, "password", SystemInfo.deviceUniqueIdentifier);
+			for (int difficulty = 0; difficulty < 3; difficulty++)
+			{
+				Play.Rest("CreateStage", "UID", LobbySetup.UID, "region", 1, "questID", 1, "difficulty", difficulty, "userUnits", new System.Collections.Generic.Dictionary<string, int[]>());
+				Play.Rest("CommitBattleResult", "UID", LobbySetup.UID, "result", "true", "areaID", 1, "areaProgress", 1, "difficulty", difficulty, "turnCount", 20, "numNonEnemyDeath", 1);
+			}
+			LobbySetup.EnterLobby(p, false);
+			Assert.True(p.Until(() => LobbySetup.IsOpen("/dailyrewardpage/"), 30), string.Join("\n", p.Errors));
+			p.Do("press DailyRewardClose");
+			Assert.True(p.Until(() => Play.Shows("第1章完成度達到33%，獲得獎勵！"), 30), string.Join("\n", p.Errors));
+			Assert.Equal(10, (int)LobbySetup.User(p)["questComplete"]["1"][0]);
 			p.NoErrors();
 		}
 	}
@@ -95,6 +123,9 @@ public class LobbyTests
 			p.Wait(1);
 			Page<SystemSettingPage>("/settingpage/").BGVolumn.value = 0.3f;
 			p.Do("call SystemSettingPage.ChangeBackgroundVolumn");
+			// the voice test speaks with unit 2015's voice
+			p.Do("call SystemSettingPage.ForTestCVVolumn");
+			Assert.Equal("stage_0", p.Find<CVManager>().GetComponent<AudioSource>().clip.name);
 			p.Do("call SystemSettingPage.Close");
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/homepage/") && !LobbySetup.IsOpen("/settingpage/"), 10));
 			Assert.Equal(30, (int)JsonMapper.ToObject(File.ReadAllText(Path.Combine(p.Dir, "SystemSetting")))["Volumn_Background"]);
@@ -190,7 +221,7 @@ public class LobbyTests
 			LobbySetup.SaveCache(p);
 			p.Do("load Base");
 			Assert.True(p.Until(() => Play.Shows("登入獎勵"), 30), string.Join("\n", p.Errors));
-			Assert.True(Play.Shows("旅人") && Play.Shows("5,000"));
+			Assert.True(Play.Shows("旅人") && Play.Shows("5,500"));
 			Assert.Equal(4, Program.Active<BasePositionMark>().Count(m => m.UnitObj != null));
 			p.Do("press OKButton");
 			Assert.True(p.Until(() => !LobbySetup.Account(p)["user"]["eventQueue"].Cast<JsonData>().Any(e => (string)e["type"] == "dailyRewardCheck"), 10), string.Join("\n", p.Errors));
@@ -240,16 +271,38 @@ public class LobbyTests
 		}
 	}
 
+	static void EnterCode(Play p, string code)
+	{
+		p.Do("call SystemSettingPage.EnterSpecialGift");
+		p.Do("type InputBoxTen " + code);
+		p.Do("press YesButton");
+	}
+
+	static bool Queued(Play p, string type)
+	{
+		return LobbySetup.User(p)["eventQueue"].Cast<JsonData>().Any(e => (string)e["type"] == type);
+	}
+
+	// the code's gifts arrive once, and the gift hint lights on the next entry
 	[Fact]
-	public void AnUnknownGiftCodeIsRefused()
+	public void AGiftCodeGivesItsGiftsOnceAndLightsTheGiftHint()
 	{
 		using (Play p = new Play())
 		{
-			OpenSettings(p);
-			p.Do("call SystemSettingPage.EnterSpecialGift");
-			p.Do("type InputBoxTen NOSUCHCODE");
-			p.Do("press YesButton");
+			LobbySetup.EnterLobby(p);
+			UIFrameManager.GoURL("/giftpage/");
+			Assert.True(p.Until(() => p.Find<GiftsCard>() != null && !Queued(p, "newGift"), 20), string.Join("\n", p.Errors));
+			UIFrameManager.GoURL("/settingpage/");
+			p.Wait(1);
+			EnterCode(p, "WELCOME");
+			Assert.True(p.Until(() => Play.Shows("成功"), 10), string.Join("\n", p.Errors));
+			Assert.Equal(4, LobbySetup.Account(p)["gifts"].Count);
+			p.Do("press OKButton");
+			EnterCode(p, "WELCOME");
 			Assert.True(p.Until(() => Play.Shows("邀請碼無效。"), 10), string.Join("\n", p.Errors));
+			Assert.Equal(4, LobbySetup.Account(p)["gifts"].Count);
+			LobbySetup.EnterLobby(p);
+			Assert.True(BaseLobbyMode.instance.GiftChecker.gameObject.activeSelf);
 			p.NoErrors();
 		}
 	}

@@ -108,7 +108,7 @@ public class UnitsTests
 			Assert.True(Play.Shows(Caption.Get("Transfer_Success")));
 			// it took its crystal and gold; with no crystal left the next one is refused
 			Assert.Equal(0, (int)LobbySetup.User(p)["items"].Cast<JsonData>().First(i => (int)i["id"] == 17)["num"]);
-			Assert.Equal(2000, (int)LobbySetup.User(p)["gold"]);
+			Assert.Equal(2500, (int)LobbySetup.User(p)["gold"]);
 			p.Do("call TransferPage.ClickPromotion");
 			Yes(p);
 			p.Wait(2);
