@@ -49,6 +49,9 @@ public class QuestObject
 	public List<int> turnBonusRewardIDs { get; set; }
 	public List<int> levelBonusThres { get; set; }
 	public List<int> levelBonusRewardIDs { get; set; }
+	// goals: QuestConditionType values and their contents; none means wiping the enemies within MaxTurn
+	public List<int> conditionTypes { get; set; }
+	public List<List<int>> conditions { get; set; }
 
 	static Dictionary<int, QuestObject[]> areas = new Dictionary<int, QuestObject[]>();
 

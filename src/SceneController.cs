@@ -149,9 +149,15 @@ public class SceneController : MonoBehaviour
 		}
 		MapContainer.GetInstance().Build(quest);
 
-		// The quest data names no goal of its own: the enemies are to be wiped out within MaxTurn.
-		questConditions = new QuestCondition();
-		questConditions.AddCondition(QuestConditionType.WipeEnemyInTurns, new List<int> { quest.MaxTurn });
+		if (quest.conditionTypes != null && quest.conditionTypes.Count > 0)
+		{
+			questConditions = new QuestCondition(quest.conditionTypes, quest.conditions);
+		}
+		else
+		{
+			questConditions = new QuestCondition();
+			questConditions.AddCondition(QuestConditionType.WipeEnemyInTurns, new List<int> { quest.MaxTurn });
+		}
 		gameState.TurnLimit = quest.MaxTurn;
 	}
 
@@ -260,6 +266,16 @@ public class SceneController : MonoBehaviour
 		{
 			chests.Add(free[i]);
 		}
+		ShowChests();
+	}
+
+	// A chest stands on its cell until a unit takes it.
+	private void ShowChests()
+	{
+		foreach (Point p in chests)
+		{
+			new GameObject("Chest_" + p.X + "_" + p.Y).transform.position = GetCell3DPosWithProps(p);
+		}
 	}
 
 	public void ContinueStage(string saveText)
@@ -283,6 +299,7 @@ public class SceneController : MonoBehaviour
 		}
 
 		chests = sd.Chests ?? new List<Point>();
+		ShowChests();
 		numNonEnemyDeath = sd.numNonEnemyDeath;
 		if (sd.skills != null && ClientData.instance.UserData != null)
 		{
@@ -1086,6 +1103,7 @@ public class SceneController : MonoBehaviour
 			return false;
 		}
 		chests.Remove(p);
+		Destroy(GameObject.Find("Chest_" + x + "_" + y));
 		return true;
 	}
 
