@@ -111,6 +111,8 @@ public static class StageScene
 			// the level bonus and the turn bonus
 			r.bonusRewardLabel = new[] { b.AddUnder<UILabel>(r, "LevelBonus"), b.AddUnder<UILabel>(r, "TurnBonus") };
 			r.bonusRewardObject = new[] { Reward(r, "LevelBonusReward"), Reward(r, "TurnBonusReward") };
+			// a line per opened chest, as many as the battle's chest sprites
+			r.LabelPickedItem = new[] { b.AddUnder<UILabel>(r, "PickedItem1"), b.AddUnder<UILabel>(r, "PickedItem2"), b.AddUnder<UILabel>(r, "PickedItem3") };
 		});
 	}
 

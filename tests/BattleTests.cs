@@ -171,4 +171,46 @@ public class BattleTests
 		SceneController sc = SceneController.GetInstance();
 		return sc.gameState.TurnCount + " " + string.Join(",", sc.Units.ConvertAll(u => u.name + ":" + u.Team + ":" + u.HP + "@" + u.gridPos));
 	}
+
+	[Fact]
+	public void Stage13IsWonBySurvivingItsTurns()
+	{
+		using (Play p = new Play())
+		{
+			EnterStage(p, 1, 3);
+			p.Do("call StageMode.OpenMenu");
+			Assert.Equal("3回合內撐過所有回合", p.Find<QuestMenu>().winCondText.text);
+			p.Do("call StageMode.CloseMenu");
+			SceneController sc = SceneController.GetInstance();
+			for (int turn = 2; turn <= 4; turn++)
+			{
+				p.Do("call ActionList.EndTurn");
+				Assert.True(p.Until(() => sc.gameState.TurnCount == turn, 120), string.Join("\n", p.Errors));
+			}
+			Assert.True(p.Until(() => p.Find<StageClearPanel>() != null, 10));
+			Assert.True(p.Find<StageClearPanel>().IsWon);
+			Assert.Equal(4, sc.CountUnitsOfTeam(Unit.Faction.Enemy));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AUnitSteppingOnAChestOpensIt()
+	{
+		using (Play p = new Play())
+		{
+			// this seed puts stage 1-1's chest beside the archer
+			UnityEngine.Random.seed = 2;
+			EnterStage(p, 1, 1);
+			Unit archer = SceneController.GetInstance().GetUnit(new Point(1, 2));
+			p.Do("press Cell_1_2");
+			p.Wait(0.5f);
+			p.Do("press Cell_2_2");
+			Assert.True(p.Until(() => archer.gridPos == new Point(2, 2), 10));
+			p.Do("call ActionList.Stay");
+			Assert.Null(GameObject.Find("Chest_2_2"));
+			Assert.Equal(1, QuestPassData.OpenedChest);
+			p.NoErrors();
+		}
+	}
 }
