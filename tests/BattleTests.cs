@@ -209,7 +209,13 @@ public class BattleTests
 			Assert.True(p.Until(() => archer.gridPos == new Point(2, 2), 10));
 			p.Do("call ActionList.Stay");
 			Assert.Null(GameObject.Find("Chest_2_2"));
-			Assert.Equal(1, QuestPassData.OpenedChest);
+			AutoBattle(p, 1234);
+			Assert.True(p.Until(() => p.Find<UIBattleResult>() != null, 10));
+			Assert.True(Play.Shows("開啟的寶箱"));
+			p.Do("call UIBattleResult.Back");
+			// the chest's two books of experience join the seed player's three
+			Assert.True(p.Until(() => (int)LobbySetup.User(p)["wins"] == 1, 20));
+			Assert.Contains("{\"id\":14,\"num\":5}", LobbySetup.User(p)["items"].ToJson());
 			p.NoErrors();
 		}
 	}
