@@ -178,6 +178,7 @@ public class BattleTests
 		using (Play p = new Play())
 		{
 			EnterStage(p, 1, 3);
+			BattleLogic.InitRTable(1234, 2000);
 			p.Do("call StageMode.OpenMenu");
 			Assert.Equal("3回合內撐過所有回合", p.Find<QuestMenu>().winCondText.text);
 			p.Do("call StageMode.CloseMenu");
@@ -202,6 +203,7 @@ public class BattleTests
 			// this seed puts stage 1-1's chest beside the archer
 			UnityEngine.Random.seed = 2;
 			EnterStage(p, 1, 1);
+			Assert.NotNull(GameObject.Find("Chest_2_2"));
 			Unit archer = SceneController.GetInstance().GetUnit(new Point(1, 2));
 			p.Do("press Cell_1_2");
 			p.Wait(0.5f);
