@@ -44,6 +44,17 @@ public class BattleTests
 		p.Do("call UIBattleResult.ContinueShowExp");
 	}
 
+	// Continue until the result screen shows what is awaited: a chest opened in the battle shows its item first
+	static void ContinueTo(Play p, System.Func<bool> shows)
+	{
+		for (int i = 0; i < 3 && !shows(); i++)
+		{
+			Continue(p);
+			p.Until(shows, 20);
+		}
+		Assert.True(shows(), string.Join("\n", p.Errors));
+	}
+
 	// The player's units fight under auto play from the given random table until the stage ends.
 	static string AutoBattle(Play p, int seed)
 	{
@@ -67,10 +78,8 @@ public class BattleTests
 			// Continue: the first-clear reward, the exp cards (50 doubled with no deaths, over 4), the friend request
 			Continue(p);
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("FirstCompleteRewardCaption")) && Play.Shows("金幣x500"), 10));
-			Continue(p);
-			Assert.True(p.Until(() => Program.Active<UIAddExpCard>().Count(c => c.ShowAddExpLabel.text == "25") == 4, 10));
-			Continue(p);
-			Assert.True(p.Until(() => p.Find<AddFriendPanel>() != null, 20), string.Join("\n", p.Errors));
+			ContinueTo(p, () => Program.Active<UIAddExpCard>().Count(c => c.ShowAddExpLabel.text == "25") == 4);
+			ContinueTo(p, () => p.Find<AddFriendPanel>() != null);
 			p.Do("call AddFriendPanel.Send");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("FriendRequestSent")), 10), string.Join("\n", p.Errors));
 			p.Do("call MessageBox.OnOkCallback");
@@ -90,8 +99,7 @@ public class BattleTests
 			Continue(p);
 			Assert.True(p.Until(() => Program.Active<UIAddExpCard>().Any(), 10));
 			Assert.False(Play.Shows(Caption.Get("FirstCompleteRewardCaption")));
-			Continue(p);
-			Assert.True(p.Until(() => p.Find<AddFriendPanel>() != null, 20), string.Join("\n", p.Errors));
+			ContinueTo(p, () => p.Find<AddFriendPanel>() != null);
 			p.Do("call AddFriendPanel.Cancel");
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/questpage/"), 30), string.Join("\n", p.Errors));
 			Assert.Equal(2, (int)LobbySetup.User(p)["wins"]);
@@ -296,12 +304,13 @@ public class BattleTests
 			p.Do("call ActionList.Stay");
 			Assert.Null(GameObject.Find("Chest_2_2"));
 			AutoBattle(p, 1234);
-			Assert.True(p.Until(() => p.Find<UIBattleResult>() != null, 10));
-			Assert.True(Play.Shows("開啟的寶箱"));
-			p.Do("call UIBattleResult.Back");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("StageOpenedChest")), 10));
+			// Continue: the first-clear reward, the chest's item, the exp cards, then the result goes to the server
+			for (int i = 0; i < 4; i++)
+				Continue(p);
+			Assert.True(p.Until(() => (int)LobbySetup.User(p)["wins"] == 1, 20), string.Join("\n", p.Errors));
 			// the chest's two books of experience join the seed player's three
-			Assert.True(p.Until(() => (int)LobbySetup.User(p)["wins"] == 1, 20));
-			Assert.Contains("{\"id\":14,\"num\":5}", LobbySetup.User(p)["items"].ToJson());
+			Assert.Contains(LobbySetup.User(p)["items"].Cast<JsonData>(), i => (int)i["id"] == 14 && (int)i["num"] == 5);
 			p.NoErrors();
 		}
 	}
