@@ -6,8 +6,8 @@ using Xunit;
 
 public class BattleTests
 {
-	// The seed player's data from the server, and a stage created as DeployPage does, then "Stage".
-	static void EnterStage(Play p, int area, int stage, int difficulty = 0)
+	// The seed player's data from the server, and a stage created as DeployPage does, then "Stage" unless the test loads it.
+	static void EnterStage(Play p, int area, int stage, int difficulty = 0, bool begin = true)
 	{
 		ClientData.instance.UserData = JsonMapper.ToObject<UserDataObject>(Play.Rest("GetUserData", "UID", LobbySetup.UID));
 		ClientData.instance.AvatarData = JsonMapper.ToObject<AvatarObject>(Play.Rest("GetAvatarData", "UID", LobbySetup.UID));
@@ -17,7 +17,8 @@ public class BattleTests
 		QuestPassData.StageID = stage;
 		QuestPassData.difficulty = difficulty;
 		QuestPassData.OpenedChest = 0;
-		Begin(p);
+		if (begin)
+			Begin(p);
 	}
 
 	static void Begin(Play p)
@@ -75,6 +76,7 @@ public class BattleTests
 			Assert.True(SceneController.GetInstance().Units.Count >= 6);
 			AutoBattle(p, 1234);
 			Assert.True(p.Find<StageClearPanel>().IsWon);
+			Assert.False(p.Find<StageClearPanel>().stageFailWindow.activeSelf);
 			// Continue: the first-clear reward, the exp cards (50 doubled with no deaths, over 4), the friend request
 			Continue(p);
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("FirstCompleteRewardCaption")) && Play.Shows("金幣x500"), 10));
@@ -155,12 +157,18 @@ public class BattleTests
 	{
 		using (Play p = new Play())
 		{
-			EnterStage(p, 1, 1);
+			EnterStage(p, 1, 1, 0, false);
+			p.Do("load Stage");
+			Assert.True(p.Until(() => p.Find<EventMode>() != null, 30), string.Join("\n", p.Errors));
+			p.Do("call EventMode.Skip");
+			// the player retreats while the stage's opening menu is up
+			Assert.True(p.Until(() => p.Find<QuestMenu>() != null, 30), string.Join("\n", p.Errors));
 			p.Do("call StageMode.Exit");
 			p.Do("call MessageBox.OnYesCallback");
 			Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20), string.Join("\n", p.Errors));
 			Assert.Equal(1, (int)LobbySetup.User(p)["loses"]);
 			Assert.Equal("", LocalFileHandler.instance.Load("RC_TacticsSave"));
+			p.NoErrors();
 		}
 	}
 
@@ -169,11 +177,13 @@ public class BattleTests
 	{
 		using (Play p = new Play())
 		{
-			EnterStage(p, 1, 1);
+			EnterStage(p, 1, 1, 2);
+			BattleLogic.InitRTable(1, 2000);
 			string first = LocalFileHandler.instance.Load("RC_TacticsSave");
 			p.Do("call ActionList.EndTurn");
-			// the enemies act; the new turn is saved
+			// the enemies act, one of the player's units falls; the new turn is saved
 			Assert.True(p.Until(() => LocalFileHandler.instance.Load("RC_TacticsSave") != first, 120), string.Join("\n", p.Errors));
+			Assert.Contains(SceneController.GetInstance().DeadUnits, u => u.Team == 0);
 			string before = Board();
 			Assert.StartsWith("2 ", before);
 			// the game starts again; the title finds the save of this stage and resumes it
@@ -183,6 +193,9 @@ public class BattleTests
 			ClientData.instance.saveString = save.Substring(save.IndexOf("\n") + 1);
 			Begin(p);
 			Assert.Equal(before, Board());
+			// the fallen unit stays off the board and out of the thumbnail bar
+			Assert.Equal(SceneController.GetInstance().Units.Count(u => u.Team == 0), Program.Active<BattleThumbnail>().Count());
+			Assert.DoesNotContain(Program.Active<Unit>(), u => u.HP <= 0);
 			p.NoErrors();
 		}
 	}
