@@ -45,6 +45,17 @@ public class BattleTests
 		p.Do("call UIBattleResult.ContinueShowExp");
 	}
 
+	// Continue until the result screen shows what is awaited: a chest opened in the battle shows its item first
+	static void ContinueTo(Play p, System.Func<bool> shows)
+	{
+		for (int i = 0; i < 3 && !shows(); i++)
+		{
+			Continue(p);
+			p.Until(shows, 20);
+		}
+		Assert.True(shows(), string.Join("\n", p.Errors));
+	}
+
 	// The player's units fight under auto play from the given random table until the stage ends.
 	static string AutoBattle(Play p, int seed)
 	{
@@ -69,10 +80,8 @@ public class BattleTests
 			// Continue: the first-clear reward, the exp cards (50 doubled with no deaths, over 4), the friend request
 			Continue(p);
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("FirstCompleteRewardCaption")) && Play.Shows("金幣x500"), 10));
-			Continue(p);
-			Assert.True(p.Until(() => Program.Active<UIAddExpCard>().Count(c => c.ShowAddExpLabel.text == "25") == 4, 10));
-			Continue(p);
-			Assert.True(p.Until(() => p.Find<AddFriendPanel>() != null, 20), string.Join("\n", p.Errors));
+			ContinueTo(p, () => Program.Active<UIAddExpCard>().Count(c => c.ShowAddExpLabel.text == "25") == 4);
+			ContinueTo(p, () => p.Find<AddFriendPanel>() != null);
 			p.Do("call AddFriendPanel.Send");
 			Assert.True(p.Until(() => Play.Shows(Caption.Get("FriendRequestSent")), 10), string.Join("\n", p.Errors));
 			p.Do("call MessageBox.OnOkCallback");
@@ -94,8 +103,7 @@ public class BattleTests
 			Continue(p);
 			Assert.True(p.Until(() => Program.Active<UIAddExpCard>().Any(), 10));
 			Assert.False(Play.Shows(Caption.Get("FirstCompleteRewardCaption")));
-			Continue(p);
-			Assert.True(p.Until(() => p.Find<AddFriendPanel>() != null, 20), string.Join("\n", p.Errors));
+			ContinueTo(p, () => p.Find<AddFriendPanel>() != null);
 			p.Do("call AddFriendPanel.Cancel");
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/questpage/"), 30), string.Join("\n", p.Errors));
 			Assert.Equal(2, (int)LobbySetup.User(p)["wins"]);
@@ -269,5 +277,56 @@ public class BattleTests
 	{
 		SceneController sc = SceneController.GetInstance();
 		return sc.gameState.TurnCount + " " + string.Join(",", sc.Units.ConvertAll(u => u.name + ":" + u.Team + ":" + u.HP + "@" + u.gridPos));
+	}
+
+	[Fact]
+	public void Stage13IsWonBySurvivingItsTurns()
+	{
+		using (Play p = new Play())
+		{
+			EnterStage(p, 1, 3);
+			BattleLogic.InitRTable(1234, 2000);
+			p.Do("call StageMode.OpenMenu");
+			Assert.Equal("3回合內撐過所有回合", p.Find<QuestMenu>().winCondText.text);
+			p.Do("call StageMode.CloseMenu");
+			SceneController sc = SceneController.GetInstance();
+			for (int turn = 2; turn <= 4; turn++)
+			{
+				p.Do("call ActionList.EndTurn");
+				Assert.True(p.Until(() => sc.gameState.TurnCount == turn, 120), string.Join("\n", p.Errors));
+			}
+			Assert.True(p.Until(() => p.Find<StageClearPanel>() != null, 10));
+			Assert.True(p.Find<StageClearPanel>().IsWon);
+			Assert.Equal(4, sc.CountUnitsOfTeam(Unit.Faction.Enemy));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void AUnitSteppingOnAChestOpensIt()
+	{
+		using (Play p = new Play())
+		{
+			// this seed puts stage 1-1's chest beside the archer
+			UnityEngine.Random.seed = 2;
+			EnterStage(p, 1, 1);
+			Assert.NotNull(GameObject.Find("Chest_2_2"));
+			Unit archer = SceneController.GetInstance().GetUnit(new Point(1, 2));
+			p.Do("press Cell_1_2");
+			p.Wait(0.5f);
+			p.Do("press Cell_2_2");
+			Assert.True(p.Until(() => archer.gridPos == new Point(2, 2), 10));
+			p.Do("call ActionList.Stay");
+			Assert.Null(GameObject.Find("Chest_2_2"));
+			AutoBattle(p, 1234);
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("StageOpenedChest")), 10));
+			// Continue: the first-clear reward, the chest's item, the exp cards, then the result goes to the server
+			for (int i = 0; i < 4; i++)
+				Continue(p);
+			Assert.True(p.Until(() => (int)LobbySetup.User(p)["wins"] == 1, 20), string.Join("\n", p.Errors));
+			// the chest's two books of experience join the seed player's three
+			Assert.Contains(LobbySetup.User(p)["items"].Cast<JsonData>(), i => (int)i["id"] == 14 && (int)i["num"] == 5);
+			p.NoErrors();
+		}
 	}
 }
