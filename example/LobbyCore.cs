@@ -69,7 +69,9 @@ public static class LobbyCore
 		b.Add<ButtonSFX>();
 		GameObject icons = new GameObject("Icons");
 		icons.transform.parent = l.transform;
-		FlyingIconObject[] set = { Icon(icons, "Home", "icon_quest"), Icon(icons, "Home", "icon_pvp"), Icon(icons, "Guild", "icon_sns") };
+		// home: the player's own jobs; guild: where players meet (chat, friends, co-op)
+		FlyingIconObject[] set = new[] { "icon_quest", "icon_team", "icon_pvp", "icon_shop", "icon_gift", "icon_sys", "icon_buygems", "icon_gacha" }
+			.Select(id => Icon(icons, "Home", id)).Concat(new[] { "icon_sns", "icon_raid" }.Select(id => Icon(icons, "Guild", id))).ToArray();
 		b.Done(() => {
 			l.MainCamera.gameObject.AddComponent<Camera>();
 			l.UICamera.gameObject.AddComponent<Camera>();
@@ -85,6 +87,11 @@ public static class LobbyCore
 			row.parent = null;
 			l.CameraPositionBase = new[] { new Vector3(5, 8, -4) };
 			l.CameraRotationBase = new[] { new Vector3(45, 0, 0) };
+			l.CameraPositionGuild = new[] { new Vector3(-28, 8, -6) };
+			l.CameraRotationGuild = new[] { new Vector3(45, 0, 0) };
+			// the button that switches home and guild
+			SwitchGuildButton guild = l.LobbySwitchGuildButton.gameObject.AddComponent<SwitchGuildButton>();
+			guild.CaptionText = Part<UILabel>(guild.transform, "Caption");
 			for (int i = 0; i < spots.Length; i++)
 			{
 				spots[i].UnitObj = null;
@@ -96,6 +103,9 @@ public static class LobbyCore
 			m.OKButton.onClick.Add(new EventDelegate(m.OnOkCallback));
 			m.YesButton.onClick.Add(new EventDelegate(m.OnYesCallback));
 			m.NoButton.onClick.Add(new EventDelegate(m.OnNoCallback));
+			LobbyQuest.Base(l);
+			LobbyShop.Base(l);
+			LobbyRaid.Base(l);
 		});
 	}
 

@@ -80,4 +80,9 @@ public static class LobbyQuest
 		go.transform.parent = parent.transform;
 		return go.AddComponent<T>();
 	}
+
+	// the Base lobby's quest panel, wired before the scene wakes
+	public static void Base(LobbyMode l)
+	{
+	}
 }

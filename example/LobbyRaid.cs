@@ -60,4 +60,9 @@ public static class LobbyRaid
 	{
 		return Enumerable.Range(0, n).Select(i => Lobby.Made<RaidBuffCard>(parent)).ToList();
 	}
+
+	// the Base lobby's raid panel, wired before the scene wakes
+	public static void Base(LobbyMode l)
+	{
+	}
 }

@@ -109,4 +109,9 @@ public static class LobbyShop
 			p.ActiveFriend = null;
 		}
 	}
+
+	// the Base lobby's SNS, shop, gift, gems and lottery panels, wired before the scene wakes
+	public static void Base(LobbyMode l)
+	{
+	}
 }
