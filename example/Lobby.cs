@@ -22,6 +22,13 @@ public static class Lobby
 		return go.GetComponent<T>();
 	}
 
+	// a field that the wiring filled with an object of its own, where the editor left it unset: null
+	public static T Unset<T>(T c) where T : Component
+	{
+		UnityEngine.Object.DestroyImmediate(c.gameObject);
+		return null;
+	}
+
 	public static void Build(SceneBuilder b)
 	{
 		UIFrameManager manager = b.Find<UIFrameManager>();

@@ -105,6 +105,7 @@ public static class LobbyCore
 			m.NoButton.onClick.Add(new EventDelegate(m.OnNoCallback));
 			LobbyQuest.Base(l);
 			LobbyShop.Base(l);
+			LobbyShop.BaseSNS(l);
 			LobbyRaid.Base(l);
 		});
 	}

@@ -23,6 +23,9 @@ public static class LobbyQuest
 	// prefab paths whose component is not named by their last segment
 	public static void Register()
 	{
+		Prefabs.ByPath["QuestPanel.QuestCardPrefab"] = typeof(QuestInfo);
+		Prefabs.ByPath["QuestPanel.AreaTitlePrefab"] = typeof(QuestTitleInfo);
+		Prefabs.ByPath["QuestPanel.QuestAreaCardPrefab"] = typeof(QuestAreaInfo);
 	}
 
 	// after the fields are wired, before the scene wakes
@@ -84,5 +87,22 @@ public static class LobbyQuest
 	// the Base lobby's quest panel, wired before the scene wakes
 	public static void Base(LobbyMode l)
 	{
+		QuestPanel quest = l.QuestPanel;
+		quest.gameObject.AddComponent<UIPanel>();
+		// the difficulty panel and its ally list are saved closed; the list's panel is set when it opens
+		quest.diffcultyPanel.gameObject.SetActive(false);
+		AllySelectPanel ally = quest.diffcultyPanel.allyPanel;
+		ally.gameObject.SetActive(false);
+		ally.parent = Unset(ally.parent);
+		// the tabs' captions dim and light up
+		foreach (UIButton tab in new[] { quest.mainBtn, quest.branchBtn, quest.irregularBtn })
+			Child<UILabel>(tab);
+		// a card's panel is set by the panel that makes the card
+		QuestInfo card = quest.QuestCardPrefab.GetComponent<QuestInfo>();
+		QuestTitleInfo title = quest.AreaTitlePrefab.GetComponent<QuestTitleInfo>();
+		QuestAreaInfo area = quest.QuestAreaCardPrefab.GetComponent<QuestAreaInfo>();
+		card.theParent = Unset(card.theParent);
+		title.theParent = Unset(title.theParent);
+		area.theParent = Unset(area.theParent);
 	}
 }

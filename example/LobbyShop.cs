@@ -43,6 +43,7 @@ public static class LobbyShop
 		Prefabs.ByPath["ShopContent.UnitCardPrefab"] = typeof(UnitsCard);
 		Prefabs.ByPath["ShopContent.SkillCardPrefab"] = typeof(StuffsCard);
 		Prefabs.ByPath["Misc/LetterPrefab"] = typeof(Animator);
+		Prefabs.ByPath["GiftPanel.itemPrefab"] = typeof(GiftCard);
 	}
 
 	// the additive "Gacha" scene: its root holds the reveal; the back button sits in the unit panel
@@ -113,5 +114,30 @@ public static class LobbyShop
 	// the Base lobby's SNS, shop, gift, gems and lottery panels, wired before the scene wakes
 	public static void Base(LobbyMode l)
 	{
+	}
+
+	// the Base lobby's chat and friends panel and its gift panel, wired before the scene wakes
+	public static void BaseSNS(LobbyMode l)
+	{
+		SNSPanel sns = l.SNSPanel;
+		// its boxes are saved closed and answer to it; a card's panel is set by the panel that makes it
+		sns.PostInputPanel.parent = Swap(sns.PostInputPanel.parent, sns);
+		sns.addFriendPanel.Parent = Swap(sns.addFriendPanel.Parent, sns);
+		sns.ChangeRoomPanel.parent = Swap(sns.ChangeRoomPanel.parent, sns);
+		foreach (Component box in new Component[] { sns.PostInputPanel, sns.addFriendPanel, sns.ChangeRoomPanel })
+			box.gameObject.SetActive(false);
+		ChatObject chat = sns.ChatObjectPrefab.GetComponent<ChatObject>();
+		FriendObject friend = sns.FriendObjectPrefab.GetComponent<FriendObject>();
+		chat.parent = Unset(chat.parent);
+		friend.parent = Unset(friend.parent);
+		GiftCard gift = l.giftPanel.itemPrefab.GetComponent<GiftCard>();
+		gift.parent = Unset(gift.parent);
+		l.giftPanel.scrollViewUI.gameObject.AddComponent<UIPanel>();
+	}
+
+	static SNSPanel Swap(SNSPanel made, SNSPanel panel)
+	{
+		Unset(made);
+		return panel;
 	}
 }

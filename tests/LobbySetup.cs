@@ -67,4 +67,14 @@ public static class LobbySetup
 		if (IsOpen("/lobbynoticemsg/"))
 			p.Do("press OKButton");
 	}
+
+	// the legacy lobby "Base", once the player is in: the daily reward's box hides the icons until it is closed
+	public static void EnterBase(Play p)
+	{
+		SaveCache(p);
+		p.Do("load Base");
+		Assert.True(p.Until(() => Play.Shows(Caption.Get("DailyRewardTitle")), 30), string.Join("\n", p.Errors));
+		p.Do("press OKButton");
+		p.Wait(1);
+	}
 }

@@ -192,12 +192,7 @@ public class QuestTests
 	// the legacy lobby's PvP icon, once the player is in, and the panel with its list fetched
 	static PVPSelectorPanel OpenPvP(Play p)
 	{
-		LobbySetup.SaveCache(p);
-		p.Do("load Base");
-		// the daily reward's box hides the icons until it is closed
-		Assert.True(p.Until(() => Play.Shows(Caption.Get("DailyRewardTitle")), 30), string.Join("\n", p.Errors));
-		p.Do("press OKButton");
-		p.Wait(1);
+		LobbySetup.EnterBase(p);
 		p.Do("press icon_pvp");
 		PVPSelectorPanel pvp = LobbyMode.instance.PVPPanel;
 		Assert.True(p.Until(() => pvp.scoreText.text == "1000", 10), string.Join("\n", p.Errors));
@@ -239,6 +234,29 @@ public class QuestTests
 			Assert.True(p.Until(() => p.Find<BaseLobbyMode>() != null, 20), string.Join("\n", p.Errors));
 			Assert.Equal(999, (int)LobbySetup.Account(p)["pvp"]["score"]);
 			Assert.Equal(1000, (int)LobbySetup.Account(p)["pvp"]["oldScore"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheBaseLobbysQuestPanelStartsTheChosenStageAndDifficultyWithThePlayersTeam()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterBase(p);
+			p.Do("press icon_quest");
+			Assert.True(p.Until(() => p.Find<QuestAreaInfo>() != null, 10), string.Join("\n", p.Errors));
+			p.Do("press QuestAreaInfo");
+			Assert.Equal("2 AP", p.Find<QuestInfo>().CostLabel.text);
+			p.Do("call QuestInfo[StageID=1].GoStage");
+			p.Do("call QuestDiffPanel.SelectNormal");
+			Assert.Equal("普通", p.Find<QuestDiffPanel>().DiffLabel.text);
+			p.Do("call QuestDiffPanel.GoStage");
+			Assert.True(p.Until(() => p.Find<StageMode>() != null, 20), string.Join("\n", p.Errors));
+			Assert.Equal(1, QuestPassData.difficulty);
+			JsonData user = LobbySetup.User(p), team = user["team"]["t" + user["teamCurrent"]];
+			Assert.Equal(team.ToJson(), user["stageCache"]["userUnits"][LobbySetup.UID].ToJson());
+			Assert.Equal(18, (int)float.Parse((string)user["AP"]));
 			p.NoErrors();
 		}
 	}

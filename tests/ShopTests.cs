@@ -264,4 +264,60 @@ public class ShopTests
 			p.NoErrors();
 		}
 	}
+
+	[Fact]
+	public void TheBaseLobbysChatPanelPostsAsksAPosterToBeFriendsAndChangesRoom()
+	{
+		using (Play p = new Play())
+		{
+			string other = LobbySetup.OtherPlayer("路人甲");
+			// they post in room 1, in a session of their own
+			ServerUtil.Session mine = ServerUtil.session;
+			ServerUtil.session = new ServerUtil.Session();
+			Play.Rest("Login", "UID", other, "password", "路人甲");
+			AvatarObject ao = JsonMapper.ToObject<AvatarObject>(Play.Rest("GetAvatarData", "UID", other));
+			Play.Rest("PostComment", "UID", other, "name", ao.name, "msg", "有人嗎", "room", 1, "lv", 1, "avatarInfo", ao, "team", new[] { 1000 });
+			ServerUtil.session = mine;
+			LobbySetup.EnterBase(p);
+			p.Do("press LobbySwitchGuildButton");
+			p.Wait(1);
+			p.Do("press icon_sns");
+			Assert.True(p.Until(() => Program.Active<ChatObject>().Any(c => c.UID == other), 20), Why(p));
+			p.Do("call SNSPanel.OpenInputBox");
+			p.Do("type InputBox 大家好");
+			p.Do("call PostInputPanel.OK");
+			Assert.True(p.Until(() => Program.Active<ChatObject>().Any(c => c.Msg.text == "大家好"), 20), Why(p));
+			p.Do("press OKButton");
+			p.Do("press ChatObject[UID=" + other + "]");
+			p.Do("type InputBox 交個朋友");
+			p.Do("call AddFriendPanel.Send");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("FriendRequestSent")), 10), Why(p));
+			JsonData ask = p.State()["invitations"][0];
+			Assert.Equal(new[] { LobbySetup.UID, other, "交個朋友" }, new[] { (string)ask["owner"], (string)ask["target"], (string)ask["message"] });
+			p.Do("press OKButton");
+			p.Do("call SNSPanel.OpenChangeRoom");
+			p.Do("type RoomInput 7");
+			p.Do("call ChangeRoomPanel.OK");
+			Assert.True(p.Until(() => (int)LobbySetup.User(p)["room"] == 7, 10), Why(p));
+			Assert.Equal(Caption.Get("Room") + "7", LobbyMode.instance.SNSPanel.RoomNumber.text);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheBaseLobbysGiftPanelListsTheGiftsAndTakingOneAddsIt()
+	{
+		using (Play p = new Play())
+		{
+			LobbySetup.EnterBase(p);
+			p.Do("press icon_gift");
+			Assert.True(p.Until(() => Program.Active<GiftCard>().Count() == 2, 20), Why(p));
+			Assert.Equal("x10", p.Find<GiftCard>().Amount.text);
+			p.Do("call GiftCard.ClickButton");
+			Assert.True(p.Until(() => Program.Active<GiftCard>().Count() == 1, 20), Why(p));
+			Assert.Equal(1, LobbySetup.Account(p)["gifts"].Count);
+			Assert.Equal(60, (int)LobbySetup.User(p)["gem"]);
+			p.NoErrors();
+		}
+	}
 }
