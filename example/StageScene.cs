@@ -15,6 +15,7 @@ public static class StageScene
 		Prefabs.ByPath["UIBattleRewardObject.UnitPrefab"] = typeof(UnitsCard);
 		Prefabs.ByPath["UIBattleRewardObject.SkillPrefab"] = typeof(StuffsCard);
 		Prefabs.ByPath["UIBattleRewardObject.ItemPrefab"] = typeof(ItemCard);
+		Prefabs.ByPath["BuffViewPanel.buffPrefab"] = typeof(BuffViewItem);
 		Func<string, Type, Object> next = Host.PrefabProvider;
 		Host.PrefabProvider = (path, type) => {
 			if (path.StartsWith("Cutscene/"))
@@ -91,6 +92,10 @@ public static class StageScene
 			Need<UIPanel>(info.pSkillActiveHit1);
 			Need<UIPanel>(info.pSkillActiveHit2);
 			info.chestSprites = new[] { b.AddUnder<UISprite>(info, "chest1"), b.AddUnder<UISprite>(info, "chest2"), b.AddUnder<UISprite>(info, "chest3") };
+			// a buff's icon on the unit panel: a sprite with its stack count, a hidden template that the panel copies
+			BattlePanel panel = b.Find<BattlePanel>();
+			b.AddUnder<UILabel>(Need<UISprite>(panel.StatusIcon), "Count");
+			Hidden(panel.StatusIcon);
 			// the bar of the player's unit thumbnails: a grid in a scroll view
 			BattleThumbnail.parent = b.AddUnder<UIGrid>(b.AddUnder<UIScrollView>(info, "ThumbnailView"), "ThumbnailGrid").transform;
 		});

@@ -329,4 +329,29 @@ public class BattleTests
 			p.NoErrors();
 		}
 	}
+
+	[Fact]
+	public void TheBuffViewsListTheFocusedUnitsBuffsAndEveryBuff()
+	{
+		using (Play p = new Play())
+		{
+			// the karma shop's healer takes the archer's place in the team; her blessing raises an ally's attack and defence
+			LobbySetup.EnterLobby(p);
+			foreach (string line in new[] { "call UIFrameManager.GoURL /shoppage/karma", "wait 3", "call EventMode.Skip", "call PurchaseThingsPage.SelectCard UnitsCard[unitID=2005]",
+				"call ShopContent.CommitPurchse", "call MessagePage.OnYesCallback", "wait 3", "call UIGacha.Back", "wait 2", "call UIFrameManager.CloseURL /homepage/", "call UIFrameManager.GoURL /teampage/",
+				"wait 5", "call EditTeamPage.SelectTeammate UnitsCard[unitID=2003]", "call UIFrameManager.GoURL /changeteammatepage/", "wait 2", "call UnitsCard[unitID=2005].onClick", "wait 2" })
+				p.Do(line);
+			DeployStage(p, true);
+			// she blesses the lancer beside her, then a tap focuses the lancer; the whole list holds every buff of the game
+			foreach (string line in new[] { "press Cell_1_2", "wait 1", "press ActionButton#2", "wait 1", "press Cell_1_1", "wait 1", "press Cell_1_1", "wait 10", "press Cell_1_1", "wait 1" })
+				p.Do(line);
+			p.Do("call StageMode.OpenUnitBuffView");
+			Assert.Equal(new[] { "攻擊提升", "防禦提升" }, Program.Active<BuffViewItem>().Select(b => b.nameLabel.text));
+			p.Do("call StageMode.CloseBuffView");
+			p.Wait(1);
+			p.Do("call StageMode.OpenTotalBuffView");
+			Assert.Equal(Enumerable.Range(0, Buff.protoBuffs.Count).Select(b => Caption.Get("Buff_Name_" + b)), Program.Active<BuffViewItem>().Select(b => b.nameLabel.text));
+			p.NoErrors();
+		}
+	}
 }
