@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using static Lobby;
@@ -37,12 +38,22 @@ public static class LobbyUnits
 		Prefabs.ByPath["UI/Prefab/NewUI/UnitCard"] = typeof(UnitsCard);
 		Prefabs.ByPath["UI/Prefab/ui2/CharCard"] = typeof(UnitCard);
 		Prefabs.With[typeof(UnitCard)] = new[] { typeof(UISelectorNode) };
+		Prefabs.ByPath["UISelectorSkill.cardPrefab"] = typeof(SkillCard);
+		Prefabs.With[typeof(SkillCard)] = new[] { typeof(UISelectorNode) };
 		// the model that units without one fall back to is the avatar body
 		Func<string, Type, Object> next = Host.PrefabProvider;
 		Host.PrefabProvider = (path, type) => {
 			Object o = next(path, type);
 			if (path == "Unit/3003")
 				((GameObject)o).AddComponent<AvatarConfig>();
+			// a unit card's tap selects the node beside it, the one its selector listens to
+			if (path == "UI/Prefab/ui2/CharCard")
+			{
+				UnitCard card = ((GameObject)o).GetComponent<UnitCard>();
+				FieldInfo node = typeof(UnitCard).GetField("node", BindingFlags.Instance | BindingFlags.NonPublic);
+				Object.DestroyImmediate(((Component)node.GetValue(card)).gameObject);
+				node.SetValue(card, card.GetComponent<UISelectorNode>());
+			}
 			return o;
 		};
 	}
@@ -53,10 +64,31 @@ public static class LobbyUnits
 		SceneBuilder b = Scenes.Builder(typeof(TeamMode), typeof(ButtonSFX));
 		// the status view belongs to the team's selector
 		b.Done(() => {
-			UISelectorChar selector = b.Find<TeamMode>().charSelector;
-			Object.DestroyImmediate(selector.statusView.parent.gameObject);
-			selector.statusView.parent = selector;
-			selector.statusView.StoryGroup.Detail.gameObject.AddComponent<BoxCollider>();
+			TeamMode team = b.Find<TeamMode>();
+			UISelectorChar selector = team.charSelector;
+			UIStatusView status = selector.statusView;
+			Object.DestroyImmediate(status.parent.gameObject);
+			status.parent = selector;
+			status.StoryGroup.Detail.gameObject.AddComponent<BoxCollider>();
+			// the selector, the status view and its skill picker stand side by side, saved closed: each opens as another closes
+			status.transform.parent = status.skillPanel.transform.parent = team.transform;
+			foreach (UIView v in new UIView[] { selector, status, status.skillPanel })
+				v.gameObject.SetActive(false);
+			// the hint boxes are panels, saved closed
+			foreach (TipsHintBox tip in new[] { status.ClassDetail, status.PSkillDetail })
+			{
+				tip.gameObject.AddComponent<UIPanel>();
+				tip.gameObject.SetActive(false);
+			}
+			// the greeting's name and line stand in its bubble
+			team.popup_Name.transform.parent = team.popup_Msg.transform.parent = team.popup_Root.transform;
+			// the main menu's units button leaves the menu for the selector; the portrait speaks; back returns to the lobby
+			UIButton units = new GameObject("UnitsButton").AddComponent<UIButton>();
+			units.transform.parent = team.mainMenu.transform;
+			units.onClick.Add(new EventDelegate(() => team.mainMenu.SetActive(false)));
+			units.onClick.Add(new EventDelegate(selector.Open));
+			team.Face.gameObject.AddComponent<UIButton>().onClick.Add(new EventDelegate(team.CV));
+			team.backButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(() => Application.LoadLevel("Base")));
 		});
 	}
 

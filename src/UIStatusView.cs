@@ -201,12 +201,13 @@ public class UIStatusView : UIView {
     };
 
     // Clear all three handlers when the picker closes so a later open of the shared picker cannot
-    // write into this unit's slots. Then reopen this view.
+    // write into this unit's slots. Then reopen this view and send its slots to the server.
     skillPanel.OnClose = (GameObject go) => {
       skillPanel.filter = null;
       skillPanel.OnSelect = null;
       skillPanel.OnClose = null;
       Open();
+      StartCoroutine(CommitSkill(uo));
     };
 
     // Set this before Close so Close keeps the unit's asset bundle loaded while the skill picker

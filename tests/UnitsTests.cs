@@ -217,6 +217,66 @@ public class UnitsTests
 		}
 	}
 
+	// the legacy lobby's team icon, the Team scene's units button, and a tap on the unit's card in the selector
+	static UIStatusView PickInTeamScene(Play p, int id)
+	{
+		LobbySetup.SaveCache(p);
+		p.Do("load Base");
+		Assert.True(p.Until(() => Play.Shows(Caption.Get("DailyRewardTitle")), 30), string.Join("\n", p.Errors));
+		p.Do("press OKButton");
+		p.Wait(1);
+		p.Do("press icon_team");
+		Assert.True(p.Until(() => p.Find<TeamMode>() != null && p.Find<TeamMode>().unitCards.Count > 1, 20), string.Join("\n", p.Errors));
+		p.Wait(1);
+		p.Do("press UnitsButton");
+		p.Do("call UnitCard[unitID=" + id + "].OnPress true");
+		p.Wait(0.2f);
+		p.Do("call UnitCard[unitID=" + id + "].OnPress false");
+		UIStatusView view = p.Find<UIStatusView>();
+		Assert.Null(p.Find<UISelectorChar>());
+		return view;
+	}
+
+	[Fact]
+	public void TheTeamScenesStatusViewEquipsASkillSpeaksAndGoesBackToBase()
+	{
+		using (Play p = new Play())
+		{
+			UIStatusView view = PickInTeamScene(p, 2001);
+			Assert.Equal(Caption.Get("title_2001") + " " + Caption.Get("unit_2001"), view.TitleName.text);
+			p.Do("call UIStatusView.SelectSkillSlot2");
+			Assert.Equal(new[] { 1, 3 }, Program.Active<SkillCard>().Select(c => c.skillID));
+			p.Do("call UISelectorSkill.Select SkillCard[skillID=1]");
+			p.Wait(1);
+			Assert.Equal(Caption.Get("Skill_1"), view.Skill2.text);
+			Assert.Equal(1, (int)Unit(p, 2001)["skill2"]);
+			p.Do("press Face");
+			Assert.Equal("stage_0", p.Find<CVManager>().GetComponent<AudioSource>().clip.name);
+			p.Do("press backButton");
+			Assert.True(p.Until(() => p.Find<LobbyMode>() != null, 10));
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void PromotingInTheTeamSceneTakesItsCrystalAndGoldAndIsRefusedWithout()
+	{
+		using (Play p = new Play())
+		{
+			PickInTeamScene(p, 0);
+			int gold = (int)LobbySetup.User(p)["gold"];
+			p.Do("call UIStatusView.ClickPromotion");
+			Assert.True(p.Until(() => (int)Unit(p, 0)["limit"] == 1, 10), string.Join("\n", p.Errors));
+			Assert.Equal(0, (int)LobbySetup.User(p)["items"].Cast<JsonData>().First(i => (int)i["id"] == 17)["num"]);
+			Assert.Equal(gold - 3000, (int)LobbySetup.User(p)["gold"]);
+			p.Do("call UIStatusView.ClickPromotion");
+			p.Wait(3);
+			Assert.Equal(1, (int)Unit(p, 0)["limit"]);
+			Assert.Equal(gold - 3000, (int)LobbySetup.User(p)["gold"]);
+			p.NoErrors();
+		}
+	}
+
 	[Fact]
 	public void DismissingTheSelectedUnitsRemovesThem()
 	{
