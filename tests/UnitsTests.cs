@@ -220,11 +220,7 @@ public class UnitsTests
 	// the legacy lobby's team icon, the Team scene's units button, and a tap on the unit's card in the selector
 	static UIStatusView PickInTeamScene(Play p, int id)
 	{
-		LobbySetup.SaveCache(p);
-		p.Do("load Base");
-		Assert.True(p.Until(() => Play.Shows(Caption.Get("DailyRewardTitle")), 30), string.Join("\n", p.Errors));
-		p.Do("press OKButton");
-		p.Wait(1);
+		LobbySetup.EnterBase(p);
 		p.Do("press icon_team");
 		Assert.True(p.Until(() => p.Find<TeamMode>() != null && p.Find<TeamMode>().unitCards.Count > 1, 20), string.Join("\n", p.Errors));
 		p.Wait(1);
