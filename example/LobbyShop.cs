@@ -43,6 +43,9 @@ public static class LobbyShop
 		Prefabs.ByPath["ShopContent.UnitCardPrefab"] = typeof(UnitsCard);
 		Prefabs.ByPath["ShopContent.SkillCardPrefab"] = typeof(StuffsCard);
 		Prefabs.ByPath["Misc/LetterPrefab"] = typeof(Animator);
+		Prefabs.ByPath["ItemPanel.ItemPrefab"] = typeof(ItemInfo);
+		Prefabs.ByPath["BuyGemsPanel.ItemPrefab"] = typeof(BuyGemsCards);
+		Prefabs.ByPath["LotteryPanel.itemPrefab"] = typeof(LotteryCard);
 	}
 
 	// the additive "Gacha" scene: its root holds the reveal; the back button sits in the unit panel
@@ -113,5 +116,18 @@ public static class LobbyShop
 	// the Base lobby's SNS, shop, gift, gems and lottery panels, wired before the scene wakes
 	public static void Base(LobbyMode l)
 	{
+		// the shop fades with its panel; its list and the lottery's scroll in clipped panels
+		l.itemPanel.gameObject.AddComponent<UIPanel>();
+		l.itemPanel.scrollViewUI.gameObject.AddComponent<UIPanel>();
+		l.lotteryPanel.scrollViewUI.gameObject.AddComponent<UIPanel>();
+		// the amount picker is saved closed; it buys for the shop it sits in
+		BuyItemPanel buy = l.itemPanel.buyItemPanel;
+		buy.gameObject.SetActive(false);
+		Object.DestroyImmediate(buy.parent.gameObject);
+		buy.parent = l.itemPanel;
+		// a lottery card's panel is set by the panel that makes the card
+		LotteryCard card = l.lotteryPanel.itemPrefab.GetComponent<LotteryCard>();
+		Object.DestroyImmediate(card.parent.gameObject);
+		card.parent = null;
 	}
 }

@@ -49,8 +49,9 @@ public class Window : MonoBehaviour
 
 	public void Open ()
 	{
-		// Cancels a running close so a reopened window is not deactivated by it.
+		// Cancels a running close so a reopened window is not deactivated by it, and can close again.
 		StopCoroutine("Closing");
+		closing = false;
 		SystemSFX.GetInstance().Play("SFX/System/tip");
 		gameObject.SetActive(true);
 	}

@@ -264,4 +264,93 @@ public class ShopTests
 			p.NoErrors();
 		}
 	}
+
+	// the legacy lobby "Base" once the day's reward is closed, then the panel that a home icon opens
+	static void BaseIcon(Play p, string icon)
+	{
+		LobbySetup.SaveCache(p);
+		p.Do("load Base");
+		Assert.True(p.Until(() => Play.Shows(Caption.Get("DailyRewardTitle")), 30), Why(p));
+		p.Do("press OKButton");
+		p.Wait(1);
+		p.Do("press " + icon);
+		p.Wait(2);
+	}
+
+	[Fact]
+	public void TheBaseShopListsTheItemsUsesAStoneOnASkillAndBuysPotions()
+	{
+		using (Play p = new Play())
+		{
+			BaseIcon(p, "icon_shop");
+			Assert.Equal(new[] { "x3", "x2", "x1" }, Program.Active<ItemInfo>().Select(c => c.itemAmount.text));
+			// the stone opens the skills it can go to
+			p.Do("call ItemInfo[itemId=3].onItemClick");
+			p.Do("call ItemInfo[IsFragmentSkill=True].onItemClick");
+			p.Do("press YesButton");
+			Assert.True(p.Until(() => Program.Active<ItemInfo>().Count() == 2, 10), Why(p));
+			JsonData user = LobbySetup.User(p);
+			Assert.Equal(0, (int)user["items"][2]["num"]);
+			Assert.Equal(50, (int)user["skillObjs"][0]["exp"]);
+			p.Do("call ItemPanel.OpenShopList");
+			p.Do("call ItemInfo[itemId=1].onItemClick");
+			p.Do("call BuyItemPanel.AmountUp");
+			p.Do("call BuyItemPanel.Commit");
+			p.Wait(2);
+			p.Do("call ItemPanel.OpenItemList");
+			Assert.Equal("x5", Program.Active<ItemInfo>().First(c => c.itemId == 1).itemAmount.text);
+			user = LobbySetup.User(p);
+			Assert.Equal(5, (int)user["items"][0]["num"]);
+			Assert.Equal(5300, (int)user["gold"]);
+			p.NoErrors();
+		}
+	}
+
+	[Fact]
+	public void TheBaseGemsPanelListsTheProductsAndTheStoreLeavesAPurchaseUnpaid()
+	{
+		using (Play p = new Play())
+		{
+			BaseIcon(p, "icon_buygems");
+			Assert.True(p.Until(() => Program.Active<BuyGemsCards>().Count() == 2, 10), Why(p));
+			Assert.Equal(new[] { "60顆寶石", "俱樂部服務30天" }, Program.Active<BuyGemsCards>().Select(c => c.Title.text));
+			Assert.Equal("30 元", Program.Active<BuyGemsCards>().First().Money.text);
+			p.Do("call BuyGemsCards.ClickButton");
+			Assert.True(p.Until(() => Play.Shows("購買失敗"), 10), Why(p));
+			Assert.Equal(50, (int)LobbySetup.User(p)["gem"]);
+			p.NoErrors();
+		}
+	}
+
+	// the five-draw shows its units one by one; the download window between them closes each time
+	[Fact]
+	public void TheBaseGachaListsTheLotteriesAndAGoldFiveDrawShowsItsUnits()
+	{
+		using (Play p = new Play())
+		{
+			BaseIcon(p, "icon_gacha");
+			Assert.True(p.Until(() => Program.Active<LotteryCard>().Count() == 4, 10), Why(p));
+			p.Do("call LotteryCard#4.OnClick");
+			Assert.True(Play.Shows("要花費5000金幣召喚嗎？"));
+			p.Do("press YesButton");
+			List<string> shown = new List<string>();
+			UIGacha g = null;
+			for (int i = 0; i < 5; i++)
+			{
+				Assert.True(p.Until(() => (g = p.Find<UIGacha>()) != null && (g.Button.activeSelf || g.BackButton.activeSelf), 20), Why(p));
+				// the first unit comes in its envelope
+				if (g.Button.activeSelf)
+					p.Do("call UIGacha.Gacha");
+				Assert.True(p.Until(() => g.BackButton.activeSelf, 20), Why(p));
+				shown.Add(g.Label.text);
+				p.Do("call UIGacha.Back");
+				p.Wait(3);
+			}
+			Assert.True(p.Until(() => p.Find<UIGacha>() == null && !LobbyMode.instance.UpdateWindowObject.gameObject.activeSelf, 10), Why(p));
+			JsonData user = LobbySetup.User(p);
+			Assert.Equal(500, (int)user["gold"]);
+			Assert.All(shown, s => Assert.Contains(user["units"].Cast<JsonData>(), u => s == Caption.Get("GetChar") + Caption.Get("title_" + u["id"]) + " " + Caption.Get("unit_" + u["id"]) + "!"));
+			p.NoErrors();
+		}
+	}
 }
