@@ -22,11 +22,11 @@ public static class Lobby
 		return go.GetComponent<T>();
 	}
 
-	// a field that the wiring filled with an object of its own, where the editor left it unset: null
-	public static T Unset<T>(T c) where T : Component
+	// a field that the wiring filled with an object of its own, where the editor pointed it elsewhere or left it unset
+	public static T Unset<T>(T made, T instead = null) where T : Component
 	{
-		UnityEngine.Object.DestroyImmediate(c.gameObject);
-		return null;
+		UnityEngine.Object.DestroyImmediate(made.gameObject);
+		return instead;
 	}
 
 	public static void Build(SceneBuilder b)

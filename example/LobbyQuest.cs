@@ -89,9 +89,14 @@ public static class LobbyQuest
 	{
 		QuestPanel quest = l.QuestPanel;
 		quest.gameObject.AddComponent<UIPanel>();
-		// the difficulty panel and its ally list are saved closed; the list's panel is set when it opens
-		quest.diffcultyPanel.gameObject.SetActive(false);
-		AllySelectPanel ally = quest.diffcultyPanel.allyPanel;
+		// the scene's one difficulty panel, which the quest panel, the shop and the next-stage button open, and its
+		// ally list are saved closed; the list's panel is set when it opens
+		QuestDiffPanel diff = quest.diffcultyPanel;
+		diff.transform.parent = l.transform;
+		l.itemPanel.DifficultyPanel = Unset(l.itemPanel.DifficultyPanel, diff);
+		l.nextStageButton.DifficultyPanel = Unset(l.nextStageButton.DifficultyPanel, diff);
+		diff.gameObject.SetActive(false);
+		AllySelectPanel ally = diff.allyPanel;
 		ally.gameObject.SetActive(false);
 		ally.parent = Unset(ally.parent);
 		// the tabs' captions dim and light up

@@ -44,6 +44,9 @@ public static class LobbyShop
 		Prefabs.ByPath["ShopContent.SkillCardPrefab"] = typeof(StuffsCard);
 		Prefabs.ByPath["Misc/LetterPrefab"] = typeof(Animator);
 		Prefabs.ByPath["GiftPanel.itemPrefab"] = typeof(GiftCard);
+		Prefabs.ByPath["ItemPanel.ItemPrefab"] = typeof(ItemInfo);
+		Prefabs.ByPath["BuyGemsPanel.ItemPrefab"] = typeof(BuyGemsCards);
+		Prefabs.ByPath["LotteryPanel.itemPrefab"] = typeof(LotteryCard);
 	}
 
 	// the additive "Gacha" scene: its root holds the reveal; the back button sits in the unit panel
@@ -114,6 +117,17 @@ public static class LobbyShop
 	// the Base lobby's SNS, shop, gift, gems and lottery panels, wired before the scene wakes
 	public static void Base(LobbyMode l)
 	{
+		// the shop fades with its panel; its list and the lottery's scroll in clipped panels
+		l.itemPanel.gameObject.AddComponent<UIPanel>();
+		l.itemPanel.scrollViewUI.gameObject.AddComponent<UIPanel>();
+		l.lotteryPanel.scrollViewUI.gameObject.AddComponent<UIPanel>();
+		// the amount picker is saved closed; it buys for the shop it sits in
+		BuyItemPanel buy = l.itemPanel.buyItemPanel;
+		buy.gameObject.SetActive(false);
+		buy.parent = Unset(buy.parent, l.itemPanel);
+		// a lottery card's panel is set by the panel that makes the card
+		LotteryCard card = l.lotteryPanel.itemPrefab.GetComponent<LotteryCard>();
+		card.parent = Unset(card.parent);
 	}
 
 	// the Base lobby's chat and friends panel and its gift panel, wired before the scene wakes
@@ -121,9 +135,9 @@ public static class LobbyShop
 	{
 		SNSPanel sns = l.SNSPanel;
 		// its boxes are saved closed and answer to it; a card's panel is set by the panel that makes it
-		sns.PostInputPanel.parent = Swap(sns.PostInputPanel.parent, sns);
-		sns.addFriendPanel.Parent = Swap(sns.addFriendPanel.Parent, sns);
-		sns.ChangeRoomPanel.parent = Swap(sns.ChangeRoomPanel.parent, sns);
+		sns.PostInputPanel.parent = Unset(sns.PostInputPanel.parent, sns);
+		sns.addFriendPanel.Parent = Unset(sns.addFriendPanel.Parent, sns);
+		sns.ChangeRoomPanel.parent = Unset(sns.ChangeRoomPanel.parent, sns);
 		foreach (Component box in new Component[] { sns.PostInputPanel, sns.addFriendPanel, sns.ChangeRoomPanel })
 			box.gameObject.SetActive(false);
 		ChatObject chat = sns.ChatObjectPrefab.GetComponent<ChatObject>();
@@ -133,11 +147,5 @@ public static class LobbyShop
 		GiftCard gift = l.giftPanel.itemPrefab.GetComponent<GiftCard>();
 		gift.parent = Unset(gift.parent);
 		l.giftPanel.scrollViewUI.gameObject.AddComponent<UIPanel>();
-	}
-
-	static SNSPanel Swap(SNSPanel made, SNSPanel panel)
-	{
-		Unset(made);
-		return panel;
 	}
 }
