@@ -18,7 +18,7 @@ public static class LobbyRaid
 	// prefab paths whose component is not named by their last segment
 	public static void Register()
 	{
-		Prefabs.ByPath["BaseLobbyMode.socketIoPrefab"] = typeof(SocketIO.SocketIOComponent);
+		Prefabs.ByPath["BaseLobbyMode.socketIoPrefab"] = Prefabs.ByPath["LobbyMode.socketIoPrefab"] = typeof(SocketIO.SocketIOComponent);
 		Prefabs.ByPath["RaidWaitingPage.TeammatePrefab"] = typeof(RaidAllyCard);
 	}
 
@@ -61,8 +61,21 @@ public static class LobbyRaid
 		return Enumerable.Range(0, n).Select(i => Lobby.Made<RaidBuffCard>(parent)).ToList();
 	}
 
-	// the Base lobby's raid panel, wired before the scene wakes
+	// the Base lobby's raid panel, wired before the scene wakes: saved closed, set up for the one raid the data holds (area 101, stage 1)
 	public static void Base(LobbyMode l)
 	{
+		SceneBuilder s = new SceneBuilder(true);
+		RaidPanel raid = s.Add<RaidPanel>("RaidPanel");
+		s.Done(() => raid.transform.parent = l.transform);
+		raid.gameObject.SetActive(false);
+		raid.Setup(101, 1);
+		UnityEngine.Object.DestroyImmediate(l.RaidPanel);
+		l.RaidPanel = raid.gameObject;
+		// a room or member card's panel is set by the panel that makes the card
+		RaidHostObject host = raid.RaidHostObjectPrefab.GetComponent<RaidHostObject>();
+		RaidMemberObject member = raid.RaidMemberObjectPrefab.GetComponent<RaidMemberObject>();
+		UnityEngine.Object.DestroyImmediate(host.parent.gameObject);
+		UnityEngine.Object.DestroyImmediate(member.parent.gameObject);
+		host.parent = member.parent = null;
 	}
 }

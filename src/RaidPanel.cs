@@ -614,8 +614,7 @@ public class RaidPanel : MonoBehaviour
             }
             else
             {
-                UnitSaveData unitSaveData = settingData.units[idxUD];
-                int unitID = unitSaveData.ID;
+                int unitID = playerDataList[idxUD].GetTeamList()[0];
 
                 UnitObject uo = playerDataList[idxUD].GetUnitObjByID(unitID);
 

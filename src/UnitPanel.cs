@@ -91,7 +91,7 @@ public class UnitPanel : MonoBehaviour {
 		// In co-op, only units a player controls get that player's avatar name. AI-owned or
 		// taken-over units get none. Outside co-op, only borrowed units show the ally avatar name.
 		if (sc.IsCoOp && !Owner.ownerUID.Equals("AI") && !Owner.aiTakeOver)
-			avatar = ClientData.instance.raidAvatarCache.Find(a => a.UID == Owner.ownerUID);
+			avatar = sc.GetCoOpAvatarObjWithUID(Owner.ownerUID);
 		else if (!sc.IsCoOp && Owner.isBorrowed)
 			avatar = ClientData.instance.allyAvatarCache;
 

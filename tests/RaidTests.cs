@@ -177,6 +177,37 @@ public class RaidTests
 		}
 	}
 
+	// the legacy lobby's raid panel: the room made there, the member who joins it, and the start that takes
+	// each player's team leader into the co-op stage
+	[Fact]
+	public void LegacyRaidPanelStartsTheCoOpStage()
+	{
+		using (Play p = new Play())
+		using (Member m = new Member(p.Port, "Ally"))
+		{
+			m.Call("CommitTeamData", new Dictionary<string, object> { { "team", "{\"t0\":[2001,0]}" }, { "teamCurrent", 0 } });
+			LobbySetup.SaveCache(p);
+			p.Do("load Base");
+			Assert.True(p.Until(() => Play.Shows(Caption.Get("DailyRewardTitle")), 30), string.Join("\n", p.Errors));
+			p.Do("press OKButton");
+			p.Wait(1);
+			p.Do("press LobbySwitchGuildButton");
+			p.Wait(2);
+			p.Do("press icon_raid");
+			p.Wait(2);
+			p.Do("call RaidPanel.createNewRaid");
+			Assert.True(p.Until(() => Play.Shows("Waiting") && !LobbyMode.instance.LoadingPanel.gameObject.activeSelf, 10), string.Join("\n", p.Errors));
+			string roomUID = ClientData.instance.raidCache.roomUID;
+			m.Connect(JsonMapper.ToObject(m.Call("JoinRoom", new Dictionary<string, object> { { "roomUID", roomUID } })));
+			Assert.True(p.Until(() => Program.Active<RaidMemberObject>().Any(c => c.UID == m.UID), 10), string.Join("\n", p.Errors));
+			p.Do("call RaidPanel.StartRaid");
+			Assert.True(p.Until(() => p.Find<StageMode>() != null && Play.Shows("Ally"), 30), string.Join("\n", p.Errors));
+			Assert.Equal(new[] { LobbySetup.UID + ":0", m.UID + ":2001" }, QuestPassData.multiData.units.Where(u => !u.IsAI()).Select(u => u.ownerUID + ":" + u.ID));
+			Assert.True((bool)JsonMapper.ToObject(Play.Rest("GetRoom", "roomUID", roomUID))["start"]);
+			p.NoErrors();
+		}
+	}
+
 	[Fact]
 	public void SearchedRoomJoinsTheMemberWhoCreatedIt()
 	{
