@@ -74,8 +74,7 @@ public static class LobbyRaid
 		// a room or member card's panel is set by the panel that makes the card
 		RaidHostObject host = raid.RaidHostObjectPrefab.GetComponent<RaidHostObject>();
 		RaidMemberObject member = raid.RaidMemberObjectPrefab.GetComponent<RaidMemberObject>();
-		UnityEngine.Object.DestroyImmediate(host.parent.gameObject);
-		UnityEngine.Object.DestroyImmediate(member.parent.gameObject);
-		host.parent = member.parent = null;
+		host.parent = Lobby.Unset(host.parent);
+		member.parent = Lobby.Unset(member.parent);
 	}
 }

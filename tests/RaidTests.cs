@@ -186,11 +186,7 @@ public class RaidTests
 		using (Member m = new Member(p.Port, "Ally"))
 		{
 			m.Call("CommitTeamData", new Dictionary<string, object> { { "team", "{\"t0\":[2001,0]}" }, { "teamCurrent", 0 } });
-			LobbySetup.SaveCache(p);
-			p.Do("load Base");
-			Assert.True(p.Until(() => Play.Shows(Caption.Get("DailyRewardTitle")), 30), string.Join("\n", p.Errors));
-			p.Do("press OKButton");
-			p.Wait(1);
+			LobbySetup.EnterBase(p);
 			p.Do("press LobbySwitchGuildButton");
 			p.Wait(2);
 			p.Do("press icon_raid");
