@@ -186,7 +186,7 @@ public class MultiplayController : MonoBehaviour {
 		{
 			idx = MiscUtilities.WrapInt(currentIdx + i, playerUIDs.Count);
 			Unit unit = sc.Units.Find(playerUnit => playerUnit.ownerUID == playerUIDs[idx]);
-			if (unit.Team == team && !unit.IsActived && (int)unit.HP > 0)
+			if (unit != null && unit.Team == team && !unit.IsActived && (int)unit.HP > 0)
 			{
 				break;
 			}
@@ -892,7 +892,7 @@ public class MultiplayController : MonoBehaviour {
 				skip = true;
 			}
 			// recv token from server
-			if (cmdQueue[cmdIdx].from == ClientData.instance.UserData.UID)
+			else if (cmdQueue[cmdIdx].from == ClientData.instance.UserData.UID)
 			{
 				tokenHolderUID = cmdQueue[cmdIdx].to;
 				skip = true;

@@ -986,6 +986,12 @@ public class SceneController : MonoBehaviour
 			u.IsActived = false;
 			u.lastGridPos = new Point(u.gridPos);
 		}
+		// in co-op the token passes over a player whose unit has fallen
+		if (IsCoOp)
+		{
+			MultiplayController mp = MultiplayController.GetInstance();
+			mp.tokenHolderUID = mp.GetNextAvailableUID(mp.tokenHolderUID);
+		}
 		gameState.ChangeTurn((int)GameState.Turn.Player);
 		while (panelInfo.turnChanging)
 		{
@@ -1135,19 +1141,29 @@ public class SceneController : MonoBehaviour
 
 	#region Commands
 
-	// A move waits until it is finalized: the player may still cancel it.
+	// A move waits until it is finalized: the player may still cancel it. In co-op a command replayed
+	// from another player is not recorded again.
 	public void EnqueueCommand(StageCommand cmd)
 	{
+		if (IsCoOp && MultiplayController.GetInstance().CmdDontRec)
+		{
+			return;
+		}
 		if (cmd.type == StageCommand.CommandType.Move)
 		{
 			pendingMove = cmd;
 			return;
 		}
+		Record(cmd);
+	}
+
+	private void Record(StageCommand cmd)
+	{
 		commands.Add(cmd);
-		// In co-op a unit's commands go to the others, with the token, once the unit has acted.
-		if (IsCoOp && cmd.type == StageCommand.CommandType.Activated && MultiplayController.GetInstance().IsMyTurn())
+		// In co-op a unit's commands of the players' turn go to the others, with the token, once the unit has acted.
+		MultiplayController mp = IsCoOp ? MultiplayController.GetInstance() : null;
+		if (IsCoOp && cmd.type == StageCommand.CommandType.Activated && mp.IsMyTurn() && mp.IsPlayerTurn())
 		{
-			MultiplayController mp = MultiplayController.GetInstance();
 			mp.SendCmds(commands.GetRange(sentCommands, commands.Count - sentCommands), mp.GetNextAvailableUID(ClientData.instance.UserData.UID));
 		}
 		if (IsCoOp && cmd.type == StageCommand.CommandType.Activated)
@@ -1164,7 +1180,7 @@ public class SceneController : MonoBehaviour
 		}
 		StageCommand cmd = pendingMove;
 		pendingMove = null;
-		EnqueueCommand(cmd);
+		Record(cmd);
 	}
 
 	public void ClearMoveCmd()

@@ -24,6 +24,8 @@ public class RaidTests
 		string sid, key;
 		int ack;
 		public string UID;
+		// the stage's command batches that the room brought this member
+		readonly List<PlayerCmdBatch> batches = new List<PlayerCmdBatch>();
 
 		public Member(int port, string name)
 		{
@@ -61,6 +63,32 @@ public class RaidTests
 			string p;
 			while (!(p = Receive()).StartsWith("43"))
 				;
+			Task.Run(Listen);
+		}
+
+		// what the room says, unwrapped as CustomAction does; a stage command batch is kept
+		void Listen()
+		{
+			while (ws.State == WebSocketState.Open)
+			{
+				byte[] buf = new byte[65536];
+				string f;
+				try { f = Encoding.UTF8.GetString(buf, 0, ws.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None).Result.Count); }
+				catch (AggregateException) { return; }
+				if (!f.StartsWith("42[\"talk\""))
+					continue;
+				JsonData talk = JsonMapper.ToObject(DeEncode.DecryptFast((string)JsonMapper.ToObject(f.Substring(2))[1]["res"], SocketKey));
+				JsonData inner = JsonMapper.ToObject(Encoding.UTF8.GetString(Convert.FromBase64String((string)talk["msg"])));
+				if ((string)inner["__DefinedType"] == "_cmd" && ((string)inner["msg"]).StartsWith("_CMd_"))
+					lock (batches)
+						batches.Add(JsonMapper.ToObject<PlayerCmdBatch>(((string)inner["msg"]).Substring(5)));
+			}
+		}
+
+		public bool Got(Func<PlayerCmdBatch, bool> batch)
+		{
+			lock (batches)
+				return batches.Any(batch);
 		}
 
 		// RaidWaitingPage's socket actions, wrapped by CustomAction into "talk"
@@ -149,12 +177,24 @@ public class RaidTests
 		using (Member m = new Member(p.Port, "Ally"))
 		{
 			Join(p, m, CreateRoom(p));
+			// the host's raid points carry the host bonus (per mille)
+			Assert.Equal("120", p.Find<RaidWaitingPage>().QuestRankPointLabel.text);
 			MeetsInTheWaitingRoom(p, m);
 		}
 	}
 
+	// a player's move and stay in the co-op stage: tap the unit, tap the cell beside it, stay
+	static void MoveAndStay(Play p, Unit u)
+	{
+		p.Do("press Cell_" + u.gridPos.X + "_" + u.gridPos.Y);
+		p.Wait(0.5f);
+		p.Do("press Cell_" + (u.gridPos.X + 1) + "_" + u.gridPos.Y);
+		p.Wait(2);
+		p.Do("call ActionList.Stay");
+	}
+
 	[Fact]
-	public void FullRoomStartsTheCoOpStage()
+	public void FullRoomStartsTheCoOpStageWhereAMembersMoveReachesTheHostsBoard()
 	{
 		using (Play p = new Play())
 		using (Member a = new Member(p.Port, "A"), b = new Member(p.Port, "B"), c = new Member(p.Port, "C"))
@@ -173,6 +213,29 @@ public class RaidTests
 			Assert.True(p.Until(() => p.Find<StageMode>() != null, 30), string.Join("\n", p.Errors));
 			Assert.True(QuestPassData.IsCoOp);
 			Assert.Equal(4, QuestPassData.multiData.playerData.Count);
+			// the host pays the AP its waiting page showed, and the started room is no longer listed
+			Assert.Equal(10, (int)float.Parse((string)LobbySetup.User(p)["AP"]));
+			Assert.Equal("[]", Play.Rest("ListRooms", "areaID", 101, "questID", 1, "difficulty", 0));
+			if (p.Until(() => p.Find<EventMode>() != null, 5))
+				p.Do("call EventMode.Skip");
+			Assert.True(p.Until(Play.Started, 30), string.Join("\n", p.Errors));
+			// the host holds the token first; its move and stay hand it to the next player
+			SceneController sc = SceneController.GetInstance();
+			MultiplayController mp = MultiplayController.GetInstance();
+			Unit own = sc.Units.Find(u => u.IsOwnUnitInCoOp());
+			MoveAndStay(p, own);
+			Assert.True(p.Until(() => mp.tokenHolderUID != LobbySetup.UID, 10), string.Join("\n", p.Errors));
+			// its batch brings the others its move, then its stay
+			Assert.True(p.Until(() => a.Got(h => h.from == LobbySetup.UID && h.cmds.Select(c => c.type).SequenceEqual(new[] { StageCommand.CommandType.Move,
+				StageCommand.CommandType.Activated }) && h.cmds[0].subUnitIdx == own.initIdx && h.cmds[0].objCellX == own.gridPos.X), 10));
+			// that member moves its unit one cell and stays: its batch moves the unit on the host's board
+			Member next = new[] { a, b, c }.First(m => m.UID == mp.tokenHolderUID);
+			Unit theirs = sc.Units.Find(u => u.ownerUID == next.UID);
+			Point to = new Point(theirs.gridPos.X + 1, theirs.gridPos.Y);
+			PlayerCmdBatch batch = new PlayerCmdBatch { from = next.UID, to = LobbySetup.UID, cmds = new List<StageCommand> {
+				StageCommand.BakeMoveCommand(theirs.initIdx, ref to, 1), StageCommand.BakeActivatedCommand(theirs.initIdx, 1) } };
+			next.Custom("_cmd", new Dictionary<string, string> { { "msg", "_CMd_" + JsonMapper.ToJson(batch) } });
+			Assert.True(p.Until(() => theirs.gridPos == to && theirs.IsActived, 20), string.Join("\n", p.Errors));
 			p.NoErrors();
 		}
 	}
@@ -270,6 +333,9 @@ public class RaidTests
 			p.Do("call RaidWaitingPage.SelectTarget RaidAllyCard[UID=" + m.UID + "]");
 			p.Do("call RaidWaitingPage.KickOutTeammate");
 			Assert.True(p.Until(() => Play.Shows("Ally已被請出房間。"), 10), string.Join("\n", p.Errors));
+			// the kicked member's game leaves the room, and its card leaves the host's
+			m.Dispose();
+			Assert.True(p.Until(() => !p.Find<RaidWaitingPage>().teammateList.Any(c => c.UID == m.UID), 10), string.Join("\n", p.Errors));
 			p.NoErrors();
 		}
 	}

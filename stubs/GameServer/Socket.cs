@@ -178,6 +178,7 @@ namespace GameServer
 				if (!server.Game.Rooms.TryGetValue(c.roomUID, out room))
 					return;
 				((IDictionary)room["member"]).Remove(c.UID);
+				((IDictionary)room["usedUnits"]).Remove(c.UID);
 				JsonData seq = new JsonData();
 				seq.SetJsonType(JsonType.Array);
 				foreach (JsonData s in room["sequence"])
