@@ -83,8 +83,7 @@ public static class LobbyCore
 			l.RaidPanel.SetActive(false);
 			// a PvP row's panel is set by the panel that makes the row
 			PVPObject row = l.PVPPanel.itemPrefab.GetComponent<PVPObject>();
-			Object.DestroyImmediate(row.parent.gameObject);
-			row.parent = null;
+			row.parent = Unset(row.parent);
 			l.CameraPositionBase = new[] { new Vector3(5, 8, -4) };
 			l.CameraRotationBase = new[] { new Vector3(45, 0, 0) };
 			l.CameraPositionGuild = new[] { new Vector3(-28, 8, -6) };

@@ -51,8 +51,7 @@ public static class LobbyUnits
 			{
 				UnitCard card = ((GameObject)o).GetComponent<UnitCard>();
 				FieldInfo node = typeof(UnitCard).GetField("node", BindingFlags.Instance | BindingFlags.NonPublic);
-				Object.DestroyImmediate(((Component)node.GetValue(card)).gameObject);
-				node.SetValue(card, card.GetComponent<UISelectorNode>());
+				node.SetValue(card, Unset((UISelectorNode)node.GetValue(card), card.GetComponent<UISelectorNode>()));
 			}
 			return o;
 		};
@@ -67,8 +66,7 @@ public static class LobbyUnits
 			TeamMode team = b.Find<TeamMode>();
 			UISelectorChar selector = team.charSelector;
 			UIStatusView status = selector.statusView;
-			Object.DestroyImmediate(status.parent.gameObject);
-			status.parent = selector;
+			status.parent = Unset(status.parent, selector);
 			status.StoryGroup.Detail.gameObject.AddComponent<BoxCollider>();
 			// the selector, the status view and its skill picker stand side by side, saved closed: each opens as another closes
 			status.transform.parent = status.skillPanel.transform.parent = team.transform;

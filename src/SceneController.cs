@@ -1161,13 +1161,13 @@ public class SceneController : MonoBehaviour
 	{
 		commands.Add(cmd);
 		// In co-op a unit's commands of the players' turn go to the others, with the token, once the unit has acted.
-		MultiplayController mp = IsCoOp ? MultiplayController.GetInstance() : null;
-		if (IsCoOp && cmd.type == StageCommand.CommandType.Activated && mp.IsMyTurn() && mp.IsPlayerTurn())
-		{
-			mp.SendCmds(commands.GetRange(sentCommands, commands.Count - sentCommands), mp.GetNextAvailableUID(ClientData.instance.UserData.UID));
-		}
 		if (IsCoOp && cmd.type == StageCommand.CommandType.Activated)
 		{
+			MultiplayController mp = MultiplayController.GetInstance();
+			if (mp.IsMyTurn() && mp.IsPlayerTurn())
+			{
+				mp.SendCmds(commands.GetRange(sentCommands, commands.Count - sentCommands), mp.GetNextAvailableUID(ClientData.instance.UserData.UID));
+			}
 			sentCommands = commands.Count;
 		}
 	}
