@@ -759,7 +759,8 @@ public class AI {
 									bestIdx = skillLoopCnt;
 								}
 								bestScore = tScore;
-								bestTarget = tp;
+								if (bestIdx == skillLoopCnt)
+									bestTarget = tp;
 							}
 						}
                     }
@@ -792,9 +793,11 @@ public class AI {
 									bestIdx = GetStrongerSkillIdx(ego, bestIdx, skillLoopCnt);
 								}
 								
+								if (score != bestScore)
+									bestIdx = skillLoopCnt;
 								bestScore = score;
-								bestIdx = skillLoopCnt;
-								bestTarget = temp;
+								if (bestIdx == skillLoopCnt)
+									bestTarget = temp;
 							}
 
 						}
@@ -834,9 +837,11 @@ public class AI {
 								bestIdx = GetStrongerSkillIdx(ego, bestIdx, skillLoopCnt);
 							}
 							
+							if (score2 != bestScore)
+								bestIdx = skillLoopCnt;
 							bestScore = score2;
-							bestIdx = skillLoopCnt;
-							bestTarget = targets[i];
+							if (bestIdx == skillLoopCnt)
+								bestTarget = targets[i];
 						}
 					}
                 break;
@@ -852,9 +857,11 @@ public class AI {
 							bestIdx = GetStrongerSkillIdx(ego, bestIdx, skillLoopCnt);
 						}
 						
-						bestIdx = skillLoopCnt;
+						if (flashScore != bestScore)
+							bestIdx = skillLoopCnt;
                         bestScore = flashScore;
-                        bestTarget = target;
+                        if (bestIdx == skillLoopCnt)
+                            bestTarget = target;
                     }
                 break;
                 default:
@@ -1531,11 +1538,13 @@ public class AI {
                     currentNote.moveTo = tempPt;
                     currentNote.skillTarget = targets[i].gridPos;
                     currentNote.skillToUseIndex = skillIdx;
-                    // This break only leaves the cell loop. The outer loop keeps going, so a later
-                    // and healthier ally can replace the planned heal.
+                    // This break leaves the cell loop. The outer loop then stops too, so the
+                    // most injured reachable ally keeps the planned heal.
                     break;
                 }
             }
+            if (currentNote.HasSkillTarget())
+                break;
         }
 
         return currentNote.HasSkillTarget();

@@ -292,4 +292,21 @@ public class RulesTests
 			Assert.Equal(weak.gridPos, sc.gameState.CurrentTargetGrid.pos);
 		}
 	}
+
+	[Fact]
+	public void HealerMovesToHealTheMostInjuredAllyBeforeANearerOne()
+	{
+		using (Play p = new Play(false))
+		{
+			// the healer on (0,5) heals 3 cells away and moves 4; the ally beside it is lightly hurt, the one on (4,5) badly
+			SceneController sc = Board(p, 2015, 0, 5, 0, 2001, 1, 4, 0, 2001, 4, 5, 0);
+			Unit healer = sc.Units[sc.Units.Count - 3], near = sc.Units[sc.Units.Count - 2], far = sc.Units[sc.Units.Count - 1];
+			near.HP = near.MaxHP * 8 / 10;
+			far.HP = far.MaxHP * 3 / 10;
+			AI.currentNote = AI.enemyNote;
+			Assert.True(AI.ConditionShouldHeal(healer));
+			Assert.Equal(far.gridPos, AI.currentNote.skillTarget);
+			Assert.True(AI.currentNote.HasMoveTarget() && far.gridPos.ManhattanDistance(AI.currentNote.moveTo) <= 3);
+		}
+	}
 }
