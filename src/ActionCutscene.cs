@@ -67,10 +67,7 @@ public class ActionCutscene
                 var attackerList = new List<Unit>();
                 Grid g = mc.Grids[attacker.gridPos.X, attacker.gridPos.Y];
                 attackerList.Add(attacker);
-                for (int i = 0; i < targets.Count; i++)
-                {
-                    PhysicalAttackActNoAnim(targets[specialCounterIndex], Skill.GetSkill(Skill.CounterSkillIndex), attackerList, g);
-                }
+                PhysicalAttackActNoAnim(targets[specialCounterIndex], Skill.GetSkill(Skill.CounterSkillIndex), attackerList, g);
             }
         }
         else
@@ -248,7 +245,7 @@ public class ActionCutscene
 
                     if (skill.SelfMove > 0)
                     {
-                        assultIndex = infos.Count;
+                        assultIndex = i;
                     }
 
                     infos.Add(new_info);
@@ -260,12 +257,9 @@ public class ActionCutscene
                 var attackerList = new List<Unit>();
                 Grid g = mc.Grids[attacker.gridPos.X, attacker.gridPos.Y];
                 attackerList.Add(attacker);
-                for (int i = 0; i < targets.Count; i++)
-                {
-                    IEnumerator e = PhysicalAttackAct(targets[specialCounterIndex], Skill.GetSkill(Skill.CounterSkillIndex), attackerList, g);
-                    while (e.MoveNext())
-                        yield return e.Current;
-                }
+                IEnumerator e = PhysicalAttackAct(targets[specialCounterIndex], Skill.GetSkill(Skill.CounterSkillIndex), attackerList, g);
+                while (e.MoveNext())
+                    yield return e.Current;
             }
         }
         else
