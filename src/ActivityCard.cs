@@ -57,7 +57,7 @@ public class ActivityCard : MonoBehaviour
 	
 	public void OpenWebViewForMore()
 	{
-		if(mParent != null && useMore)
+		if(mParent != null && useMore && bannerData != null)
         {
 			ButtonSFX.ins.Open();
            
