@@ -147,13 +147,14 @@ public class AllySelectPanel : MonoBehaviour {
             card.indexInList = i;
 
             AvatarObject ao = null;
-            // The avatar is looked up by UID and is used without a null check.
+            // The avatar is looked up by UID and may be missing, in which case face and name are left as is.
             ao = ClientData.GetAvatarFromListWithUID(ClientData.instance.friendAvatarCache, userData.UID);
 
-            if(UnitDataObject.IsMyMainUnit(leader.id))
+            if(ao != null && UnitDataObject.IsMyMainUnit(leader.id))
                 card.Face.Setup((int)ao.gender, ao.faceID, ao.hairID, ao.eyesColorID, ao.hairColorID, ao.skinColorID);
 
-            card.NameLabel.text = ao.name;
+            if (ao != null)
+                card.NameLabel.text = ao.name;
             card.LevelLabel.text = "Lv." + leader.lv;
             card.ClassLabel.text = Caption.Get("class_" + metaUnitData._class);
 

@@ -84,7 +84,8 @@ public class QuestDiffPanel : MonoBehaviour
 		ClientData.instance.allyAvatarCache = ClientData.GetAvatarFromListWithUID(ClientData.instance.friendAvatarCache, ally.UID);
 		QuestPassData.allyIsFriend = true;
 		QuestPassData.allyUID = ally.UID;
-		AllyLabel.text = ClientData.instance.allyAvatarCache.name;
+		if (ClientData.instance.allyAvatarCache != null)
+			AllyLabel.text = ClientData.instance.allyAvatarCache.name;
 	}
 
 	public void GoStage()

@@ -173,7 +173,7 @@ public class QuestInfoPage : UIFramePage
 			teammatesList[tempIdx].gameObject.SetActive(friendId > -1 && !string.IsNullOrEmpty(friendUID) && hasFriend);
 			if(friendId > -1 && !string.IsNullOrEmpty(friendUID) && hasFriend)
 			{
-				AvatarObject friendAvatar = ClientData.instance.friendAvatarCache.Find(x => x.UID.Equals(friendUID));
+				AvatarObject friendAvatar = ClientData.GetAvatarFromListWithUID(ClientData.instance.friendAvatarCache, friendUID);
 				teammatesList[tempIdx].Setup(friendId,
 				                             UnitCardType.fulldetail,false,false, friendUID, friendAvatar);
 				teammatesList[tempIdx].ResetName(friendAvatar);

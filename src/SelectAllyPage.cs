@@ -146,7 +146,7 @@ public class SelectAllyPage : UIFramePage{
             UnitObject uo = udo.GetLeader();                                        //取得隊伍的隊長
             UnitDataObject udobj = ClientData.GetUnitData(uo.id);
 
-            AvatarObject ao = ClientData.instance.friendAvatarCache.Find(x => x.UID.Equals(udo.UID));
+            AvatarObject ao = ClientData.GetAvatarFromListWithUID(ClientData.instance.friendAvatarCache, udo.UID);
 
             bool CreateCard = false;
             GameObject go = null;
