@@ -88,7 +88,8 @@ public class BackpackPage : UIFramePage {
 		openList(content);
 
         // The right page is opened before the list is built and base.OnOpen is called last.
-        RightPage.SetupPortraits(2048);
+        if(RightPage != null)
+            RightPage.SetupPortraits(2048);
 
         base.OnOpen(param);
 	}
@@ -310,6 +311,8 @@ public class BackpackPage : UIFramePage {
 		foreach(Transform t in TheGrid.transform)
 		{
 			StuffsCard sc	= t.GetComponent<StuffsCard>();
+			if(sc == null)
+				continue;
 			
 			// 取出排序代號
 			int sortIdx		= GetSkillSortIdx(sc.skillID, sortingKey);
