@@ -587,7 +587,7 @@ public class BaseLobbyMode : MonoBehaviour {
     private void AddTeammateToBase(int id, Transform trans, float animOffset = 0f) {
         UnityEngine.Object obj;
         UnitDataObject ud = ClientData.GetUnitData(id);
-        ClientData.ClassConfig cc = ClientData.instance.GetClassConfig(ud._class);
+        ClientData.ClassConfig cc = ud != null ? ClientData.instance.GetClassConfig(ud._class) : null;
         bool isAvatar = UnitDataObject.IsMyMainUnit(id);
 
         // Unit data and class config must both exist, or the unit is skipped.
