@@ -168,7 +168,7 @@ public class BattleLogic
         // A skill with no element of its own falls back to the attacker's element.
         if (elem == Unit.Element.None)
             elem = elementA;
-        var passiveEff = B.passiveSkills.getPSEffect(Unit.Faction.Enemy, PassiveSkill.TriggerTime.InBattle, PassiveSkill.Type.Element, PassiveSkill.TypeEffect.Immune);
+        var passiveEff = B.passiveSkills.getPSEffect(Unit.Faction.Enemy, PassiveSkill.TriggerTime.Attacked, PassiveSkill.Type.Element, PassiveSkill.TypeEffect.Immune);
         if (passiveEff != null && passiveEff.hasElement(elem) && passiveEff.GetOccurrence() >= 1000)
         {
             info.BPassiveSkillId = B.passiveSkills.id;
@@ -605,7 +605,7 @@ public class BattleLogic
         {
             ClassObject BClassData = ClientData.instance.GetUnitClassData(B.UnitID);
             UnitDataObject AUnitData = ClientData.GetUnitData(A.UnitID);
-            if (BClassData.predatorIDs != null && BClassData.predatorIDs.Contains(AUnitData._class))
+            if (BClassData != null && BClassData.predatorIDs != null && BClassData.predatorIDs.Contains(AUnitData._class))
             {
                 result = ClassesBonusRatio;
                 info.ClassesResult = BattleInfo.ClassesBalance.Overcome;
@@ -1131,7 +1131,7 @@ public class BattleLogic
         result.ObjectUnitIdx = scene.GetUnitIndex(B);
         if (isLifeSteal(skill))
         {
-            int heal2 = HealCalculator(A, B, skill, result);
+            int heal2 = HealProbe(A, B, skill, result);
             if (skill.IsMagic)
             {
                 result.Damage = MagicProbe(A, B, skill, result);
@@ -1140,12 +1140,12 @@ public class BattleLogic
             {
                 result.Damage = ValueProbe(A, B, skill, result);
             }
-            result.Damage = heal2;
+            result.StealHP = heal2;
             result.Result = BattleInfo.BattleResult.LifeSteal;
         }
         else if (isHealing(skill))
         {
-            int heal = HealCalculator(A, B, skill, result);
+            int heal = HealProbe(A, B, skill, result);
             result.Damage = heal;
             if (B.passiveSkills.PossibleHealGiveDamage(skill))
             {
@@ -1181,7 +1181,7 @@ public class BattleLogic
         }
         else
         {
-            int damage = skill.IsMagic ? MagicProbe(A, B, skill, result) : ValueProbe(A, B, skill, result);
+            int damage = skill.IsMagic || skill.skillType == Skill.Type.Alchemy ? MagicProbe(A, B, skill, result) : ValueProbe(A, B, skill, result);
             result.Damage = damage;
             result.Result = BattleInfo.BattleResult.Damage;
         }
@@ -1219,7 +1219,7 @@ public class BattleLogic
                 {
                     result.Damage = ValueCalculator(A, B, skill, result);
                 }
-                result.Damage = heal2;
+                result.StealHP = heal2;
                 result.Result = BattleInfo.BattleResult.LifeSteal;
             }
             else if (isHealing(skill))

@@ -270,6 +270,10 @@ public class RulesTests
 			Assert.Equal((int)(plain * 0.85f), cut.Damage);
 			Find(r => r < hit, r => r >= 300, r => r >= a.Critical, r => r >= b.Block, r => r >= b.CounterAtk)();
 			Assert.Equal(plain, BattleLogic.GetResult(a, b, skill).Damage);
+			// the preview of a heal on it rolls nothing, so the real results after it keep their rolls
+			int at = BattleLogic.GetCurrentRndIdx();
+			BattleLogic.ProbeResultValue(a, b, Skill.GetSkill(9), out probe);
+			Assert.Equal(at, BattleLogic.GetCurrentRndIdx());
 		}
 	}
 
