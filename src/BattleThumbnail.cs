@@ -97,7 +97,7 @@ public class BattleThumbnail : MonoBehaviour
 		// Safe to call before anything has been created; it sets up the empty list.
 		if(instances == null) { instances = new List<BattleThumbnail>(); }
 
-		instances.ForEach(bt =>{ Object.Destroy(bt.gameObject); });
+		instances.ForEach(bt =>{ if(bt != null) { Object.Destroy(bt.gameObject); } });
 		instances.Clear();
 	}
 
