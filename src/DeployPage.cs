@@ -124,7 +124,10 @@ public class DeployPage : UIFramePage
 		mySettingURL = "/questpage/" + section + "/" + stage + "#" + difficulty;
 
 		QuestGroupObject questGroup = QuestGroupObject.GetQuestArea(section);
-		TopTitleLabel.text = LanguageLoader.GetInstance ().GetCaption(questGroup.name);
+		if (questGroup != null)
+		{
+			TopTitleLabel.text = LanguageLoader.GetInstance ().GetCaption(questGroup.name);
+		}
 		if (sectionLabel != null && questGroup != null)
 		{
 			sectionLabel.text = LanguageLoader.GetInstance().GetCaption(questGroup.name);
@@ -647,9 +650,8 @@ public class DeployPage : UIFramePage
 
 				ClientData.instance.friendUserDataCache = udo;
 			}, null, ManageFriendsPage.friendIgnoreArr);
-		// Only the first step of each friend fetch is run and yielded; the rest of either
-		// enumerator is never driven here.
-		if (enu.MoveNext())
+		// Each friend fetch is driven to completion, yielding every step.
+		while (enu.MoveNext())
 		{
 			yield return enu.Current;
 		}
@@ -666,7 +668,7 @@ public class DeployPage : UIFramePage
 
 				ClientData.instance.friendAvatarCache = ao;
 			}, null);
-		if (enu2.MoveNext())
+		while (enu2.MoveNext())
 		{
 			yield return enu2.Current;
 		}
