@@ -34,6 +34,10 @@ public class EquipSkillPage : UIFramePage {
 
     public int skillCardIdx = -1;
 
+    private int commitPrevSkill1 = -1;
+    private int commitPrevSkill2 = -1;
+    private int commitPrevSkill3 = -1;
+
     private static string sortSkillURL = "/sortingpage/skills";
     private static string sortUnitURL = "/sortingpage/units";
 
@@ -456,6 +460,9 @@ public class EquipSkillPage : UIFramePage {
         {
             return uobj.id == targetUnitID;
         });
+        commitPrevSkill1 = targetUnit.skill1;
+        commitPrevSkill2 = targetUnit.skill2;
+        commitPrevSkill3 = targetUnit.skill3;
         if (skillIdx == 0)
             targetUnit.skill1 = skillID;
         else if (skillIdx == 1)
@@ -469,8 +476,8 @@ public class EquipSkillPage : UIFramePage {
 
     }
     /// <summary>
-    /// Sends the full skill set for the unit. The lists are rebuilt afterwards whether or not the
-    /// call failed, and the rebuild uses the local values already changed in UpdateSkill.
+    /// Sends the full skill set for the unit. On failure the previous skills are restored and an
+    /// error is shown; the lists are rebuilt afterwards either way.
     /// </summary>
     IEnumerator CommitSkill(UnitObject unit)
     {
@@ -485,7 +492,13 @@ public class EquipSkillPage : UIFramePage {
         yield return ServerUtil.RESTCall("CommitSkill", param, SRO);
         if (SRO.IsFailed)
         {
-
+            Debug.LogWarning("CommitSkill failed for unit [" + unit.id + "], local skills restored");
+            unit.skill1 = commitPrevSkill1;
+            unit.skill2 = commitPrevSkill2;
+            unit.skill3 = commitPrevSkill3;
+            if (isFixedUnit())
+                SetFixedUnit(unit.id);
+            BaseLobbyMode.instance.OpenMsg(Caption.Get("Error"), Caption.Get("error_WithCode", SRO.Result), null);
         }
 
         // The rebuild clears the selected slot and the picked id. The next equip then needs a new
