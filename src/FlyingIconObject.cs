@@ -93,6 +93,12 @@ public class FlyingIconObject : MonoBehaviour {
 		if(Owner == null){
 			return;
 		}
+		if(_Camera == null){
+			_Camera = NGUITools.FindCameraForLayer(Owner.layer);
+		}
+		if(_UICamera == null){
+			_UICamera = NGUITools.FindCameraForLayer(gameObject.layer);
+		}
 		// Projects the owner through the world camera into screen space, then back into UI space,
 		// so the icon tracks the owner on screen.
 		Vector3 newPos = _Camera.WorldToScreenPoint(Owner.transform.position);

@@ -35,4 +35,10 @@ public static class NGUITools
 	}
 
 	public static void SetActive(GameObject go, bool state) { go.SetActive(state); }
+
+	// the first camera that draws the layer
+	public static Camera FindCameraForLayer(int layer)
+	{
+		return System.Array.Find(Camera.allCameras, c => (c.cullingMask & (1 << layer)) != 0);
+	}
 }

@@ -76,6 +76,7 @@ namespace UnityEngine
 		public Transform transform { get { return mTransform; } }
 		public GameObject gameObject { get { return this; } }
 		public bool activeSelf { get { return active; } }
+		public int layer { get; set; }
 
 		public bool activeInHierarchy
 		{

@@ -11,6 +11,7 @@ namespace UnityEngine
 	{
 		float mAspect = -1f;
 		public float depth { get; set; }
+		public int cullingMask { get; set; } = -1;
 		public float fieldOfView { get; set; } = 60f;
 		public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
 		public float aspect { get { return mAspect > 0 ? mAspect : pixelWidth / pixelHeight; } set { mAspect = value; } }
