@@ -1127,7 +1127,7 @@ public class BaseLobbyMode : MonoBehaviour {
         UICamera.gameObject.SetActive(true);
         if(gachaPage != null && gachaPage.gameObject.activeSelf && gachaPage.gameObject.activeInHierarchy) {
             gachaPage.gachaShowWheel.OpenModel();
-            gachaPage.gachaShowWheel.StartCoroutine(gachaPage.gachaShowWheel._loop());
+            gachaPage.gachaShowWheel.StartCoroutine("_loop");
         }
         CloseLoadingPage();
         lottering = false;

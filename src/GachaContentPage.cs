@@ -72,7 +72,7 @@ public class GachaContentPage : UIFramePage
         // Stops any refresh that is still running by name before starting a new one, so only one
         // refresh fills the list.
         StopCoroutine("updateLotteryList");
-        StartCoroutine(updateLotteryList());
+        StartCoroutine("updateLotteryList");
     }
     public IEnumerator updateLotteryList()
     {
@@ -127,7 +127,7 @@ public class GachaContentPage : UIFramePage
             yield return null;//wait one frame
 
             gachaShowWheel.ModelFrame.SetVisibility(true);
-            gachaShowWheel.StartCoroutine(gachaShowWheel._loop());
+            gachaShowWheel.StartCoroutine("_loop");
             yield return new WaitForSeconds(.8f);
         }
 
@@ -257,6 +257,8 @@ public class GachaContentPage : UIFramePage
                 // destroyed before it is replaced, so textures from earlier loads do not pile up.
                 if (i >= GachaTextureList.Count)
                 {
+                    while (GachaTextureList.Count < i)
+                        GachaTextureList.Add(null);
                     GachaTextureList.Add(downloadImage.texture);
                 }
                 else
