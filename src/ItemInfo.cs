@@ -29,6 +29,7 @@ public class ItemInfo : MonoBehaviour
 	public bool isShopItem=false;
 	public bool IsSkillSelector;
 	public bool IsFragmentSkill;
+	private int[] previousSkills;
 	[HideInInspector]
 	public int MaxLimit = 6;
 	[HideInInspector]
@@ -116,6 +117,7 @@ public class ItemInfo : MonoBehaviour
 		{
 			int index = LobbyMode.instance.SkillSelector.SkillSlot;
 			UnitObject unitTemp = ClientData.instance.GetUnit( LobbyMode.instance.SkillSelector.UnitID);
+			previousSkills = new int[] { unitTemp.skill1, unitTemp.skill2, unitTemp.skill3 };
 			// Slots are 1 to 3. A skill already equipped in another slot is refused, but choosing
 			// the same skill again for its own slot is allowed. Any other slot index falls through
 			// to the message.
@@ -310,10 +312,11 @@ public class ItemInfo : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Sends all three slots for the unit. The response is not read.
+	/// Sends all three slots for the unit. On failure the previous slots are restored.
 	/// </summary>
 	private IEnumerator CommitSkill(UnitObject unit)
 	{
+		int[] previous = previousSkills;
 		Dictionary<string, object> param = new Dictionary<string, object>();
 		param.Add("skill1", unit.skill1);
 		param.Add("skill2", unit.skill2);
@@ -324,5 +327,33 @@ public class ItemInfo : MonoBehaviour
 		IEnumerator call = ServerUtil.RESTCall("CommitSkill", param, SRO);
 		while (call.MoveNext())
 			yield return call.Current;
+
+		if(SRO.IsFailed)
+		{
+			if(SRO.IsDisconnect)
+			{
+				LobbyMode.instance.MessageBox.Show(Caption.Get("Error"),Caption.Get("Net_Error"),delegate(GameObject go)
+				                                                                                 {
+				                                                                                    Application.LoadLevel(0);
+				                                                                                 },false);
+			}
+			else
+			{
+				LobbyMode.instance.MessageBox.Show( "Error", Caption.Get("error_WithCode", SRO.Result));
+			}
+		}
+		else if(SRO.Result.StartsWith("error_"))
+		{
+			LobbyMode.instance.MessageBox.Show(Caption.Get("Error"), Caption.Get(SRO.Result));
+		}
+		else
+		{
+			yield break;
+		}
+
+		unit.skill1 = previous[0];
+		unit.skill2 = previous[1];
+		unit.skill3 = previous[2];
+		TeamPanel.instance.UnitDetailInfo.SetUnitID(unit.id);
 	}
 }
