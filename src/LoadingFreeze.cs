@@ -23,6 +23,9 @@ public class LoadingFreeze : MonoBehaviour {
     public void Show(){
         StopCoroutine("Closing");
         gameObject.SetActive(true);
+        UIPanel p = (UIPanel)GetComponentInChildren(typeof(UIPanel));
+        HOTween.Kill(p);
+        p.alpha = 1.0f;
     }
     
     /// <summary>
@@ -34,7 +37,7 @@ public class LoadingFreeze : MonoBehaviour {
             return;
         }
         StopCoroutine("Closing");
-        StartCoroutine(Closing());
+        StartCoroutine("Closing");
     }
     
     IEnumerator Closing(){

@@ -37,7 +37,7 @@ namespace Holoville.HOTween
 			public ABSTweenPlugin plug;
 		}
 
-		object target;
+		internal object target;
 		float duration, elapsed, delay;
 		EaseType ease;
 		Action onComplete;
@@ -175,6 +175,9 @@ namespace Holoville.HOTween
 			tweens.Add(tw);
 			return tw;
 		}
+
+		// Ends the target's tweens where they stand; returns how many were running.
+		public static int Kill(object target) { return tweens.RemoveAll(tw => tw.target == target); }
 
 		// Advances every tween once a frame.
 		class Runner : MonoBehaviour
