@@ -67,7 +67,7 @@ public class LotteryPanel : MonoBehaviour {
 	
 	void UpdateLotteryList(){
 		StopCoroutine("updateLotteryList");
-		StartCoroutine(updateLotteryList());
+		StartCoroutine("updateLotteryList");
 	}
 	
     public IEnumerator updateLotteryList(){
@@ -274,6 +274,9 @@ public class LotteryPanel : MonoBehaviour {
                 // Textures are matched to existedTex by list index, and the old texture is
                 // destroyed before being replaced so it does not stay in memory.
                 if(i >= existedTex.Count){
+                    while(existedTex.Count < i){
+                        existedTex.Add(null);
+                    }
                     existedTex.Add(downloadImage.texture);
                 }
                 else{
