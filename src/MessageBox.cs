@@ -112,33 +112,36 @@ public class MessageBox : MonoBehaviour {
     public void OnOkCallback()
     {
 		SystemSFX.GetInstance().Play("SFX/System/add");
+        showing = false;
         if (Ok != null)
         {
-            // The callback runs before Close, so a callback that calls Show again is closed right
-            // away by the Close that follows.
+            // The callback runs before Close; if it calls Show again, the new box stays open
+            // and Close is skipped.
             Ok(gameObject);
         }
-        Close();
+        if (!showing) Close();
     }
 
     public void OnNoCallback()
     {
 		SystemSFX.GetInstance().Play("SFX/System/cancel");
+        showing = false;
         if (No != null)
         {
             No(gameObject);
         }
-        Close();
+        if (!showing) Close();
     }
 
     public void OnYesCallback()
     {
 		SystemSFX.GetInstance().Play("SFX/System/click");
+        showing = false;
         if (Yes != null)
         {
             Yes(gameObject);
         }
-        Close();
+        if (!showing) Close();
     }
     
 	// Use this for initialization
