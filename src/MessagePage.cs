@@ -158,7 +158,7 @@ public class MessagePage : UIFramePage
     }
     
     /// <summary>
-    /// Quantity variant: the OK button is left as the previous dialog set it. The count restarts at
+    /// Quantity variant: the OK button is hidden. The count restarts at
     /// 1 and is read back from useCount in the Yes callback.
     /// </summary>
     public void Setup(string title, string msg, Callback yes, Callback no, int maxUseCount){
@@ -171,6 +171,7 @@ public class MessagePage : UIFramePage
             SceneController.GetInstance().inEventMode = true;
         YesButton.gameObject.SetActive(true);
         NoButton.gameObject.SetActive(true);
+        OKButton.gameObject.SetActive(false);
         useCount = 1;
         RefreshCount();
         UIFrameManager.GoURL(URL);
