@@ -40,6 +40,7 @@ public class ModelRoot : MonoBehaviour
         if (UnitModel != null && UnitModel.gameObject.activeInHierarchy)
         {
             Destroy(UnitModel.gameObject);
+            UnitModel = null;
         }
     }
 
@@ -51,7 +52,7 @@ public class ModelRoot : MonoBehaviour
     {
         int classID = ClientData.GetUnitData(UnitID) != null ? ClientData.GetUnitData(UnitID)._class : -1;
 
-        if (classID == 2 || UnitID == 3000)//射手隱藏射手的武器避免手上出現兩隻了
+        if ((classID == 2 || UnitID == 3000) && UnitModel != null)//射手隱藏射手的武器避免手上出現兩隻了
         {
             WeaponSlot[] ws = UnitModel.GetComponentsInChildren<WeaponSlot>();
             
@@ -204,9 +205,11 @@ public class ModelRoot : MonoBehaviour
         Horse h = UnitModel.GetComponentInChildren<Horse>();
         if (h != null)
         {
-            // The horse is cloned and parented under the unit at zero local offset; the clone, not
-            // the prefab's own horse, is what the toggle hides.
+            // The horse is cloned and parented under the unit at zero local offset, and the prefab's
+            // own horse is removed; the clone is what the toggle hides.
             HorseModel = Instantiate(h.gameObject, Vector3.zero, Quaternion.identity) as GameObject;
+            h.gameObject.SetActive(false);
+            Destroy(h.gameObject);
             HorseModel.transform.parent = UnitModel.transform;
             MiscUtilities.ResetLocalTransformation(HorseModel.transform);
 
@@ -357,7 +360,7 @@ public class ModelRoot : MonoBehaviour
     public void PlayAnimation(string animName, bool loop = true, float crossFadeTime = 0.3f)
     {
         // Plays on the prefab unit when it is active, otherwise on the hero model.
-        GameObject targetUnit = UnitModel.activeSelf ? UnitModel : myUnit.gameObject;
+        GameObject targetUnit = UnitModel != null && UnitModel.activeSelf ? UnitModel : myUnit.gameObject;
 
         if (targetUnit == null || targetUnit.animation.GetClip(animName) == null)
         {
@@ -567,7 +570,7 @@ public class ModelRoot : MonoBehaviour
 
     public void SetSkillAnim(Skill sk)
     {
-        GameObject targetUnit = UnitModel.activeSelf ? UnitModel : myUnit.gameObject;
+        GameObject targetUnit = UnitModel != null && UnitModel.activeSelf ? UnitModel : myUnit.gameObject;
 
         if (targetUnit == null || sk == null)
         {
@@ -745,7 +748,8 @@ public class ModelRoot : MonoBehaviour
     {
         // Shows either the prefab unit or the selected hero, never both; both heroes are hidden
         // first so only myUnit ends up visible.
-        UnitModel.SetActive(!open);
+        if (UnitModel != null)
+            UnitModel.SetActive(!open);
         PreviewMode.instance.UnitPanel.CharUIButton.gameObject.SetActive(open);
         if (myUnit != null)
         {
