@@ -1052,10 +1052,16 @@ public class MultiplayController : MonoBehaviour {
 		}
 		syncing = true;
 		float syncStart = Time.realtimeSinceStartup;
-		while (syncQueue.Count == 0 || syncQueue[syncQueue.Count - 1].turn != sc.gameState.TurnCount ||
+		while ((syncQueue.Count == 0 || syncQueue[syncQueue.Count - 1].turn != sc.gameState.TurnCount) &&
 		       Time.realtimeSinceStartup - syncStart < syncTimeThreshold)
 		{
 			yield return null;
+		}
+		if (syncQueue.Count == 0 || syncQueue[syncQueue.Count - 1].turn != sc.gameState.TurnCount)
+		{
+			Log("Sync info not received!!", "red");
+			syncing = false;
+			yield break;
 		}
 		
 		StageSyncInfo info = syncQueue[syncQueue.Count - 1];
@@ -1083,6 +1089,7 @@ public class MultiplayController : MonoBehaviour {
 					if (unit == null)
 					{
 						Log("Fatal error!! Unit with initIdx " + info.units[i].initIdx.ToString() + " not found!!", "red");
+						syncing = false;
 						yield break;
 					}
 					Log("Out-of-sync:" + unit.initIdx.ToString() + " should be alive", "yellow");
