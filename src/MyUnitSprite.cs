@@ -36,7 +36,10 @@ public class MyUnitSprite : MonoBehaviour
         Hair.gameObject.SetActive(false);
         HairHighLight.gameObject.SetActive(false);
 
-        texture.mainTexture = null;
+        if (texture != null)
+        {
+            texture.mainTexture = null;
+        }
     }
 
     /// <summary>
@@ -51,7 +54,10 @@ public class MyUnitSprite : MonoBehaviour
         Eyeball.color = Eyeball.color * color;
         Hair.color = Hair.color * color;
         HairHighLight.color = HairHighLight.color * color;
-        texture.color = texture.color * color;
+        if (texture != null)
+        {
+            texture.color = texture.color * color;
+        }
     }
 
 
