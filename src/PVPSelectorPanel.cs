@@ -121,7 +121,7 @@ public class PVPSelectorPanel : MonoBehaviour
     public void UpdatePVPList()
     {
         StopCoroutine("updatePVPList");
-        StartCoroutine(updatePVPList());
+        StartCoroutine("updatePVPList");
     }
 
     /// <summary>
@@ -135,17 +135,18 @@ public class PVPSelectorPanel : MonoBehaviour
         int totalLv = 0;
         if (ClientData.instance.UserData.GetTeamList(-1) == null)
         {
-            // When there is no team list, this returns without closing the loading panel.
+            // When there is no team list, this closes the loading panel and returns.
+            LobbyMode.instance.LoadingPanel.Close();
             yield break;
         }
 
-        // The team list only sets the loop count. Its index i is matched against unit IDs, and
-        // only the first unit with each ID is counted.
+        // Each team member ID is matched against unit IDs, and only the first unit with each ID
+        // is counted.
         for (int i = 0; i < ClientData.instance.UserData.GetTeamList(-1).Count; i++)
         {
             for (int j = 0; j < ClientData.instance.UserData.units.Count; j++)
             {
-                if (ClientData.instance.UserData.units[j].id == i)
+                if (ClientData.instance.UserData.units[j].id == ClientData.instance.UserData.GetTeamList(-1)[i])
                 {
                     totalLv += ClientData.instance.UserData.units[j].lv;
                     break;
@@ -237,7 +238,7 @@ public class PVPSelectorPanel : MonoBehaviour
 
             // Main-unit leaders are drawn from the avatar. Other leaders were already drawn by
             // GenCard.
-            if (UnitDataObject.IsMyMainUnit(rankData.team[0]))
+            if (UnitDataObject.IsMyMainUnit(rankData.team[0]) && avatarIndex < count)
             {
                 AvatarObject avatar = ClientData.instance.PvPAvatarData[avatarIndex];
                 card.Face.Setup(avatar.gender, avatar.faceID, avatar.hairID, avatar.eyesColorID, avatar.hairColorID, avatar.skinColorID);
