@@ -648,11 +648,12 @@ public class PassiveSkill{
 		protoPassiveSkills.Clear();
 		idToSkill.Clear();
 		
-		// The description cache is not cleared, so a second Setup throws on the first Add of an id
-		// already cached.
+		// The description cache is cleared, so a second Setup rebuilds every id in the current
+		// language.
 		if(detailedDescCache == null){
 			detailedDescCache = new Dictionary<int, string>();
 		}
+		detailedDescCache.Clear();
 		
 		string fileName = "StaticData/PassiveSkill.txt";
 		string text = AssetManager.GetInstance().LoadTXT( fileName);
