@@ -208,7 +208,7 @@ public class DeployPage : UIFramePage
 			// }} 00217061: 介面介面-關卡選擇關：簡易模式介面 
 
 			RewardInfo reward = ClientData.GetRewardInfo(questObj.firstRewards[difficulty]);
-			bool hasReward = reward != null && reward.content.Count > 0;
+			bool hasReward = reward != null && reward.content != null && reward.content.Count > 0;
 			// The chest icon appears only once this difficulty has been cleared; before that a
 			// placeholder icon is shown, and the reward details can only be viewed after clearing.
 			bool isPassed = ClientData.instance.UserData.QuestPassed(section, stage, difficulty);

@@ -275,7 +275,7 @@ public class QuestStagePage : UIFramePage
 			if(i >= firstRewards.Count) continue; 
 
 			RewardInfo info = ClientData.GetRewardInfo(firstRewards[i]);
-			bool hasContect = info != null && info.content.Count > 0;
+			bool hasContect = info != null && info.content != null && info.content.Count > 0;
 
 			// Reward index i is treated as the difficulty when asking whether the stage was
 			// cleared.
