@@ -33,7 +33,7 @@ public class RaidAllyCard : MonoBehaviour {
 
             foreach (RaidBuffCard rbc in Buffs) {
 
-                RaidBuff rb = selfBuffCache.raidBuffs.Find((x) => {
+                RaidBuff rb = selfBuffCache.raidBuffs == null ? null : selfBuffCache.raidBuffs.Find((x) => {
                     return x.id == rbc.buffID;
                 });
 

@@ -1100,6 +1100,8 @@ public class RaidWaitingPage : UIFramePage
 			
 			foreach(RaidBuffCache rbc in cache)
 			{
+				if(rbc.raidBuffs == null)
+					continue;
 				foreach(RaidBuff rb in rbc.raidBuffs)
 				{
 					// Expired buffs are skipped. This runs every frame from Update, so counts drop
