@@ -186,9 +186,11 @@ public class RaidCreatePage : UIFramePage
 				yield return downloading.Current;
 			}
 			
-			// Indexing images throws if the download failed or if there were no activity infos,
-			// since DownloadingTex then adds nothing for this URL.
-			bossCard.Setup(quest.Value.id, regionId, quest.Value, images[group.imgUrl]);
+			// If the download failed or there were no activity infos, DownloadingTex adds nothing
+			// for this URL and the card is set up without a texture.
+			Texture2D bossTex;
+			images.TryGetValue(group.imgUrl, out bossTex);
+			bossCard.Setup(quest.Value.id, regionId, quest.Value, bossTex);
 			bossCard.SetChoose(false, false);
 			
 			bossList.Add(bossCard);
