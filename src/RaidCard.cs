@@ -46,8 +46,8 @@ public class RaidCard : MonoBehaviour
 
         TimeLabel.text = room.createdAt.ToLocalTime().ToString();
 
-        UserDataObject hostUser = ClientData.instance.raidUserDataCache.Find(uo => uo.UID == room.hostID);
-        AvatarObject hostAvatar = ClientData.instance.raidAvatarCache.Find(ao => ao.UID == room.hostID);
+        UserDataObject hostUser = ClientData.instance.raidUserDataCache == null ? null : ClientData.instance.raidUserDataCache.Find(uo => uo.UID == room.hostID);
+        AvatarObject hostAvatar = ClientData.GetAvatarFromListWithUID(ClientData.instance.raidAvatarCache, room.hostID);
 
         // The host portrait is drawn only if the host is in the raid user cache and has a team.
         // The first unit of team -1 is used as the portrait.

@@ -281,8 +281,9 @@ public class RaidSearchPage : UIFramePage
 		foreach(var room in raidRooms)
 		{
 			string hostid = room.hostID;
-			// This throws if raidUserDataCache is null, which happens when FetchUserData returned
-			// no users.
+			// raidUserDataCache is null when FetchUserData returned no users; such hosts are
+			// skipped.
+			if(ClientData.instance.raidUserDataCache == null) continue;
 			UserDataObject u = ClientData.instance.raidUserDataCache.Find (
 				(UserDataObject uo)=>{ return uo.UID == room.hostID;}
 			);
