@@ -509,8 +509,7 @@ public class RaidWaitingPage : UIFramePage
 			if(e.MoveNext()) yield return e.Current;
 			while(e.MoveNext()) yield return e.Current;
 			
-			// On failure this waits two seconds and loads the lobby scene. Nothing here ends the
-			// coroutine, so the lines below still run against the failed result.
+			// On failure this waits two seconds, loads the lobby scene and ends the coroutine.
 			if(SRO.IsFailed)
 			{
 				Debug.LogWarning("CreateStage Failed!");
@@ -518,6 +517,7 @@ public class RaidWaitingPage : UIFramePage
 				yield return new WaitForSeconds(2);
 				
 				Application.LoadLevel("UISystem");
+				yield break;
 			}
 			else if (SRO.Result == "not_enough_ap" || SRO.Result == "incorrect_time"){
 				Debug.Log(SRO.Result);
