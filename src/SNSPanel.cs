@@ -148,8 +148,8 @@ public class SNSPanel : MonoBehaviour {
 			co.UID = PostCache[i].userID;
 			co.Date.text = string.Format("{0:MMM d}", createDate) + " " + string.Format("{0:t}", createDate);
             // Naming cards by index keeps them in post order, since UIGrid sorts children by name.
-            // Past nine posts the string order puts "10" before "2".
-            co.gameObject.name = i.ToString();
+            // Indices are zero-padded to the same width so the string order matches the numeric order.
+            co.gameObject.name = i.ToString().PadLeft(count.ToString().Length, '0');
 		}
 		Grid.repositionNow = true;
 		ResetScrollPostion();
@@ -343,6 +343,7 @@ public class SNSPanel : MonoBehaviour {
 	
 	void OnEnable()
 	{
+		CurrentTargetUID = null;
 		UpdateRoom();
 		
 		RoomNumber.text = Caption.Get("Room") + ClientData.instance.UserData.room.ToString();
