@@ -49,7 +49,7 @@ public class SearchFriendsPage : UIFramePage {
         }
 
         StopCoroutine("getSuggestFriends");
-        StartCoroutine(getSuggestFriends());
+        StartCoroutine("getSuggestFriends");
         base.OnOpen(param);
     }
 
@@ -84,13 +84,13 @@ public class SearchFriendsPage : UIFramePage {
 
         ServerResponseObject SRO = new ServerResponseObject();
         yield return StartCoroutine(ServerUtil.RESTCall("SuggestFriends", param, SRO));
-        // On failure the connecting page is not closed here, so it stays up until another request
-        // closes it.
+        // On failure the result label is updated and the connecting page closed.
         hasResult = !SRO.IsFailed;
 
         if(SRO.IsFailed)
         {
             UpdateResultLabel();
+            BaseLobbyMode.instance.CloseConnectingPage();
             yield break;
         }
 
@@ -105,7 +105,7 @@ public class SearchFriendsPage : UIFramePage {
     {
         ButtonSFX.ins.Ok();
         StopCoroutine("searchFriend");
-        StartCoroutine(searchFriend(searchFirendInput.value));
+        StartCoroutine("searchFriend", searchFirendInput.value);
     }
 
     /// <summary>
@@ -179,14 +179,10 @@ public class SearchFriendsPage : UIFramePage {
         }
         foreach (UserDataObject udo in ClientData.instance.FetchUserDataCache)
         {
-            // One user without units ends the whole list as "no result", even if earlier cards
-            // were already built.
+            // A user without units is skipped; the other users still get cards.
             if (udo.units == null || udo.units.Count < 1)
             {
-                hasResult = false;
-                UpdateResultLabel();
-                BaseLobbyMode.instance.CloseConnectingPage();
-                yield break;
+                continue;
             }
 
             UpdateResultLabel();
@@ -214,6 +210,12 @@ public class SearchFriendsPage : UIFramePage {
                 fc.gameObject.SetActive(false);
                 Destroy(fc.gameObject);
             }
+        }
+
+        if (searchList.Count < 1)
+        {
+            hasResult = false;
+            UpdateResultLabel();
         }
 
         TheGrid.repositionNow = true;
@@ -272,7 +274,7 @@ public class SearchFriendsPage : UIFramePage {
         // Falls back to the default posting text when the dialog has no input box.
         string msg = (mp.InputBox != null) ? mp.InputBox.label.text : Caption.Get("AddFriendPosting");
         StopCoroutine("adding");
-        StartCoroutine(adding(msg));
+        StartCoroutine("adding", msg);
     }
 
     IEnumerator adding(string giveMsg = "")
@@ -338,7 +340,7 @@ public class SearchFriendsPage : UIFramePage {
     public void GetInviteCode()
     {
         StopCoroutine("gettingInviteCode");
-        StartCoroutine(gettingInviteCode());
+        StartCoroutine("gettingInviteCode");
     }
 
     IEnumerator gettingInviteCode()
