@@ -299,6 +299,10 @@ public class SelectAllyPage : UIFramePage{
                     {
                         foreach (Transform child in TheGrid.GetChildList())
                         {
+                            if (!child.gameObject.activeSelf)
+                            {
+                                continue;
+                            }
                             child.gameObject.SetActive(false);
                             child.gameObject.SetActive(true);
                         }
