@@ -922,8 +922,11 @@ public class SelectListPage : UIFramePage
 			}
 			
 			// Keep this 2 line: touch all widget can enable it directly
-			uc.gameObject.SetActive(false);
-			uc.gameObject.SetActive(true);
+			if (uc.gameObject.activeSelf)
+			{
+				uc.gameObject.SetActive(false);
+				uc.gameObject.SetActive(true);
+			}
 			
 			if (uc.IsNoShow || !uc.gameObject.activeSelf)
 			{
