@@ -96,6 +96,12 @@ public class ServerUtil
         return JsonMapper.ToJson(param);
     }
 
+    private static string RecordKey(Dictionary<string, object> param) {
+        Dictionary<string, object> copy = new Dictionary<string, object>(param);
+        copy.Remove("token");
+        return JsonBuilder(copy);
+    }
+
     public static IEnumerator RESTCall(string functionName, Dictionary<string, object> param, ServerResponseObject output) {
         if(!param.ContainsKey("UID"))
             param.Add("UID", ClientData.instance.LocalDataCache.seqID);
@@ -278,13 +284,13 @@ public class ServerUtil
 
             var isRecordMode = SystemConfig.instance.global["isRecordMode"] == "true";
             if(isRecordMode) {
-                ServerRecorder.Add(functionName, JsonBuilder(param), JsonMapper.ToJson(output));
+                ServerRecorder.Add(functionName, RecordKey(param), JsonMapper.ToJson(output));
             }
         }
     }
 
     public static IEnumerator RESTCallFake(string host, string functionName, Dictionary<string, object> param, ServerResponseObject output) {
-        string result = ServerRecorder.Get(functionName, JsonBuilder(param));
+        string result = ServerRecorder.Get(functionName, RecordKey(param));
 
         if(result == string.Empty) {
             output.IsFailed = true;
