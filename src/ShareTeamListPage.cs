@@ -237,12 +237,9 @@ public class ShareTeamListPage : MonoBehaviour
         {
             noAlly = false;
     
-            AvatarObject ao = ClientData.instance.allyAvatarCache;
-            
             QuestPassData.allyIsFriend = true;
-            // The UID comes from the avatar cache, which is looked up separately from the user
-            // cache.
-            QuestPassData.allyUID = ao.UID;
+            // The UID comes from the matched friend in the user cache.
+            QuestPassData.allyUID = ClientData.instance.allyUserCache.UID;
         }
     }
 
