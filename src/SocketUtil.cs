@@ -78,12 +78,14 @@ public class SocketUtil
             if(waitTime > 5)
             {
                 r.error = 10001;
+                SocketUtil.errorResult = r;
                 Debug.Log("connect fail");
                 yield break;
             }
         }
         Debug.Log("send room token res:" + JsonMapper.ToJson(r));
         if(r.error != 0) {
+            SocketUtil.errorResult = r;
          } else {
             SocketUtil.isConnected = true;
         }
