@@ -377,13 +377,15 @@ public class SpellPage : UIFramePage
         if (SRO.IsFailed)
         {
             Debug.LogError(SRO.Result);
-            // Unlike the single-spell harvests, a failure here returns at once, leaving the
-            // connecting page open and the callback uncalled.
-            yield break;
+            // As with the single-spell harvests, a failure still refreshes, closes the
+            // connecting page and calls the callback.
         }
-        sResult = JsonMapper.ToObject<SpellResult>(SRO.Result);
-        oldSkills = ClientData.instance.UserData.skills;
-        needUpdate = true;
+        else
+        {
+            sResult = JsonMapper.ToObject<SpellResult>(SRO.Result);
+            oldSkills = ClientData.instance.UserData.skills;
+            needUpdate = true;
+        }
         e = Fetch();
         while (e.MoveNext())
         {
