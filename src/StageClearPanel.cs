@@ -456,8 +456,8 @@ public class StageClearPanel : MonoBehaviour {
 
 	#region Helper
 	/// <summary>
-	/// Does nothing without user data. On a win it records StageID as the area's progress both
-	/// locally and in the request.
+	/// Does nothing without user data. On a win it sends StageID as the cleared stage and records
+	/// the higher of StageID and the stored progress as the area's progress locally.
 	/// </summary>
 	System.Collections.IEnumerator CommitResult()
 	{
@@ -482,12 +482,13 @@ public class StageClearPanel : MonoBehaviour {
 					areaProgress = 0;
 				}
 
+				areaProgress = Math.Max(areaProgress,QuestPassData.StageID);
 				param.Add("areaID",QuestPassData.AreaID);
 				param.Add("areaProgress",QuestPassData.StageID);
 
 				// Remove then Add replaces the entry. Add alone throws if the key already exists.
 				progress.Remove(QuestPassData.AreaID.ToString());
-				progress.Add(QuestPassData.AreaID.ToString(),QuestPassData.StageID);
+				progress.Add(QuestPassData.AreaID.ToString(),areaProgress);
 				ClientData.instance.UserData.questProgress = progress;
 				param.Add("difficulty",QuestPassData.difficulty);
 			} else {
