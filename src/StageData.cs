@@ -322,7 +322,7 @@ public class UnitSaveData
         ID = id;
         // A level already stored in the save data is kept; only zero or negative levels are taken
         // from the user's unit record.
-        if (Lv <= 0)
+        if (Lv <= 0 && UO != null)
         {
             Lv = UO.GetLv();
         }
