@@ -452,8 +452,8 @@ public class StuffsCard : MonoBehaviour
             return Caption.Get("SkillOccurCheckFormula");
         }
         // occur is in thousandths: 250 becomes 0.25, and P1 formats that as 25.0 % with the
-        // culture's percent sign, before a second "%" is appended.
-        return string.Format("{0,5:P1}%", occur / 1000.0f);
+        // culture's percent sign.
+        return string.Format("{0,5:P1}", occur / 1000.0f);
     }
 
     public void SetFixSkill(bool isFixed)
