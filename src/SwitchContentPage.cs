@@ -219,7 +219,8 @@ public class SwitchContentPage : UIFramePage
 	
 	public GameObject GetContent()
 	{
-		// Unlike the other members, this has no bounds check on ActiveIdx.
+		// Like the other members, this checks ActiveIdx against the array length.
+		if( ActiveIdx >= targetContent.Length ) return null;
 		return targetContent[ActiveIdx];
 	}
 }
