@@ -75,6 +75,7 @@ public class TextureAnimator : MonoBehaviour
         columnCount = column;
         rowCount = row;
         isRowMajor = rowMajor;
+        animRenderer.material.mainTexture = spriteSheet;
 
         // columnCount and rowCount must be nonzero, or the scale becomes infinite.
         scale = new Vector2(1f / columnCount, 1f / rowCount);
