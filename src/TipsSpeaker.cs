@@ -37,9 +37,9 @@ public class TipsSpeaker : MonoBehaviour
 
     private void OnDisable()
     {
-        // Speak was started from an IEnumerator, so stopping it by name does nothing. Unity stops
-        // it anyway when the object is disabled.
-        StopCoroutine("Speak");
+        // Speak was started from an IEnumerator, so it is stopped along with every coroutine of
+        // this component. OnEnable starts it again.
+        StopAllCoroutines();
         Popup.ClearAll();
     }
 
