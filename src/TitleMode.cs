@@ -748,6 +748,8 @@ public class TitleMode : MonoBehaviour
             Debug.Log("GetUserData Failed!");
             yield return new WaitForSeconds(2);
             Application.LoadLevel(0);
+            yield return null;
+            yield break;
         }
         else
         {
@@ -765,6 +767,7 @@ public class TitleMode : MonoBehaviour
             Debug.Log("GetAvatarData Failed!");
             yield return new WaitForSeconds(2);
             Application.LoadLevel(0);
+            yield return null;
         }
         else
         {
@@ -789,8 +792,8 @@ public class TitleMode : MonoBehaviour
         {
             Debug.LogWarning("Continue the battle!!");
             // User and avatar data are refreshed before the stage id check, so stageCache is read
-            // only after the server round trip. On failure that coroutine loads scene 0 and does
-            // not stop this one.
+            // only after the server round trip. On a failure that coroutine loads scene 0 and waits a
+            // frame for the load.
             IEnumerator e = UpdateUserDataAndAvatar();
             while (e.MoveNext()) yield return e.Current;
 
@@ -799,9 +802,8 @@ public class TitleMode : MonoBehaviour
             string keyString = ClientData.instance.saveString.Substring(0, ClientData.instance.saveString.IndexOf("\n"));
             int outKey = -1;
 
-            // On a mismatch the save is wiped and UISystem is requested, but execution falls
-            // through to the Stage load below after one frame, so the later LoadLevel call decides
-            // which scene runs.
+            // On a mismatch the save is wiped and UISystem is requested, and the coroutine ends
+            // there without loading Stage.
             if(int.TryParse(keyString, out outKey) && ClientData.instance.stageCache.id == outKey)
             {
                 ClientData.instance.saveString = ClientData.instance.saveString.Substring(ClientData.instance.saveString.IndexOf("\n") + 1);
@@ -813,6 +815,7 @@ public class TitleMode : MonoBehaviour
                 LocalFileHandler.instance.Save(string.Empty, "RC_TacticsSave");
                 Application.LoadLevel("UISystem");
                 yield return null;
+                yield break;
             }
             // parse done
 
@@ -902,8 +905,7 @@ public class TitleMode : MonoBehaviour
         }
         else
         {
-            // After an "err" result the code waits, requests scene 0, then carries on to the
-            // avatar fetch, because there is no yield break here.
+            // After an "err" result the code waits, requests scene 0 and stops there.
             if (SRO.Result.StartsWith("err"))
             {
                 string caption = Caption.Get(SRO.Result);
@@ -912,6 +914,7 @@ public class TitleMode : MonoBehaviour
                 serverRes.Message(caption, -1);
                 yield return new WaitForSeconds(2.0f);
                 Application.LoadLevel(0);
+                yield break;
             }
 
             // login was successful already
@@ -964,7 +967,7 @@ public class TitleMode : MonoBehaviour
     /// <summary>
     /// Records the device id and the new seqID in userDataCache before logging in. If the login
     /// then fails, the next attempt logs in with the saved seqID and does not ask for another id. A
-    /// failed login here only stops the coroutine and leaves no message on screen.
+    /// failed login here shows a retry message and reloads scene 0.
     /// </summary>
     IEnumerator GetFreeAccount()
     {
@@ -1016,6 +1019,10 @@ public class TitleMode : MonoBehaviour
             if (SRO2.IsFailed)
             {
                 Debug.Log("Error: Do GetFreeAccount() Again");
+                serverRes.Open();
+                serverRes.Message(Caption.Get("FailedToConnectRetrying"), -1);
+                yield return new WaitForSeconds(2.0f);
+                Application.LoadLevel(0);
                 yield break;
             }
 
