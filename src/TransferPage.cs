@@ -86,6 +86,8 @@ public class TransferPage : UIFramePage
        TheScroll.ResetPosition();
     
     UnitObject unit = ClientData.instance.GetUnit(unitID);
+    if(unit == null)
+      unit = UnitsCard.GetLvOneUnitObject(unitID);
     NowLvLabel.text = "Lv."+unit.GetLv().ToString();
     NowLimit.limit = unit.limit;
       
@@ -246,6 +248,8 @@ public class TransferPage : UIFramePage
     bool flg = true;
 
     UnitObject udata = ClientData.instance.UserData.GetUnitObjByID(unitID);
+    if(udata==null)
+      return false;
     
     // A main unit below its max level passes; every other case needs limit 6 or more.
     if(!(UnitDataObject.IsMyMainUnit(unitID) && udata.GetLv()!=udata.GetMaxLv()))
