@@ -126,7 +126,9 @@ public class UIAddExpCard : MonoBehaviour {
             }
             else {
                 ExpBar.value += delta_lvExpRate;
-                LevelUP.gameObject.SetActive(false);
+                if (!HOTween.IsTweening(LevelUP)) {
+                    LevelUP.gameObject.SetActive(false);
+                }
             }
         }
     }

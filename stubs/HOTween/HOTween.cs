@@ -179,6 +179,8 @@ namespace Holoville.HOTween
 		// Ends the target's tweens where they stand; returns how many were running.
 		public static int Kill(object target) { return tweens.RemoveAll(tw => tw.target == target); }
 
+		public static bool IsTweening(object target) { return tweens.Exists(tw => tw.target == target && !tw.isComplete); }
+
 		// Advances every tween once a frame.
 		class Runner : MonoBehaviour
 		{
