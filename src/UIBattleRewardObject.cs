@@ -51,9 +51,15 @@ public class UIBattleRewardObject : MonoBehaviour {
     /// earlier reward showing.
     /// </summary>
     public void SetupData(string type, int value, int amount) {
-        ItemPrefab.SetActive(false);
-        UnitPrefab.SetActive(false);
-        SkillPrefab.SetActive(false);
+        if (ItemPrefab != null) {
+            ItemPrefab.SetActive(false);
+        }
+        if (UnitPrefab != null) {
+            UnitPrefab.SetActive(false);
+        }
+        if (SkillPrefab != null) {
+            SkillPrefab.SetActive(false);
+        }
         if (NameLabel != null) {
             NameLabel.gameObject.SetActive(false);
         }
