@@ -41,6 +41,12 @@ public class UIFramePage : MonoBehaviour
     public virtual void OnOpen(string[] param)
     {
         isOK = true;
+        if (closingPending)
+        {
+            closingPending = false;
+            HOTween.Kill(this.GetComponent<UIPanel>());
+            this.show();
+        }
     }
     public virtual void OnClose()
     {
@@ -62,6 +68,8 @@ public class UIFramePage : MonoBehaviour
 
     IEnumerator closing()
     {
+        int ticket = ++closeTicket;
+        closingPending = true;
         UIPanel panel = this.GetComponent<UIPanel>();
         panel.alpha = 1.0f;
         var parms = new TweenParms();
@@ -71,6 +79,11 @@ public class UIFramePage : MonoBehaviour
 
         // Matches the 0.3 s tween, so the page is hidden only after it is fully transparent.
         yield return new WaitForSeconds(0.3f);
+        if (ticket != closeTicket || !closingPending)
+        {
+            yield break;
+        }
+        closingPending = false;
         this.gameObject.SetActive(false);
     }
 
@@ -117,4 +130,7 @@ public class UIFramePage : MonoBehaviour
 
     // Control loading.
     private bool isOK;
+
+    private bool closingPending;
+    private int closeTicket;
 }
