@@ -127,12 +127,16 @@ public class UIGacha : MonoBehaviour {
 	{
 		SystemSFX.GetInstance().Play("SFX/System/ok");
 
-		// The button only starts the reveal during LotteryShow. Releasing startShowLottery ends
-		// its wait loop.
+		// During LotteryShow, releasing startShowLottery ends its wait loop. Otherwise the button
+		// starts the envelope reveal.
 		if (islottery)
 		{
 			startShowLottery = true;
 			Button.SetActive(false);
+		}
+		else
+		{
+			StartCoroutine(_gacha());
 		}
 	}
 	private bool isClickBack = false;
@@ -200,6 +204,7 @@ public class UIGacha : MonoBehaviour {
 
 		canGoBack = true;
 		islottery = false;
+		isClickBack = false;
 
 		// Hands control back to whichever lobby is active, so the next queued unit can be shown.
 		if (LobbyMode.instance != null)
@@ -470,6 +475,10 @@ public class UIGacha : MonoBehaviour {
 				{
 					Limits.limit = ug.limit;
 					MaxLvLabel.text = (udo.GetMaxLv() + Limits.limit * 5).ToString();
+				}
+				else
+				{
+					Limits.limit = 0;
 				}
 				// The bar first shows one fewer break. _quickGacha then fills it up to
 				// limitBreakCount. ug is dereferenced here, so a positive limit assumes ug was

@@ -390,9 +390,12 @@ public class ShopTests
 			for (int i = 0; i < 5; i++)
 			{
 				Assert.True(p.Until(() => (g = p.Find<UIGacha>()) != null && (g.Button.activeSelf || g.BackButton.activeSelf), 20), Why(p));
-				// the first unit comes in its envelope
+				// the first unit comes in its envelope, which the tap opens
 				if (g.Button.activeSelf)
+				{
 					p.Do("call UIGacha.Gacha");
+					Assert.True(p.Until(() => g.CharPanel.gameObject.activeSelf, 20), Why(p));
+				}
 				Assert.True(p.Until(() => g.BackButton.activeSelf, 20), Why(p));
 				shown.Add(g.Label.text);
 				p.Do("call UIGacha.Back");
