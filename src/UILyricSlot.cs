@@ -51,6 +51,7 @@ public class UILyricSlot : MonoBehaviour {
 		label.text = spellObj.lyrics[lyricIdx];
 		gameObject.SetActive(true);
 		uncomplete.enabled = false;
+		label.enabled = true;
 		// itemID stays -1 for lyrics that are never lost. Refresh then returns early and the label
 		// remains shown.
 		itemID = -1;
