@@ -65,7 +65,8 @@ public class UIPassiveSkillActive : MonoBehaviour {
 	IEnumerator _closeSelf()
 	{
 		yield return new WaitForSeconds(0.2f);
-		gameObject.SetActive(false);
+		if (closed)
+			gameObject.SetActive(false);
 	}
 	
 
