@@ -257,7 +257,7 @@ public class UIStatusView : UIView {
     if (!pickingSkill) {
       int idx = GetCurrentIndex();
       if (idx >= 0) {
-        AssetManager.GetInstance().ReleaseLoadedUnitAssetBundle(ClientData.instance.UserData.units[idx].id);
+        AssetManager.GetInstance().ReleaseLoadedUnitAssetBundle(ID);
       }
     }
     pickingSkill = false;
