@@ -466,6 +466,15 @@ public class UnitDetailInfo : MonoBehaviour
 		}
 		
 		StopCoroutine("Closing");
+		if (gameObject.activeSelf)
+		{
+			// A close under way is cut short: its shrink and fade are undone.
+			UIPanel p = GetComponentInChildren<UIPanel>();
+			HOTween.Kill(transform);
+			HOTween.Kill(p);
+			transform.localScale = new Vector3(1,1,1);
+			p.alpha = 1;
+		}
 		gameObject.SetActive(true);
 		
 		if (LobbyMode.instance != null)
@@ -477,7 +486,7 @@ public class UnitDetailInfo : MonoBehaviour
 	
 	public void Close()
 	{
-		StartCoroutine(Closing());
+		StartCoroutine("Closing");
 		
 		SystemSFX.GetInstance().Play("SFX/System/cancel");
 		
