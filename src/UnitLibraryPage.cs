@@ -413,11 +413,15 @@ public class UnitLibraryPage : UIFramePage
     
     public void clearList()
     {
-        // Cards are only hidden, not destroyed, because unit cards are shared objects taken from
-        // unitCards.
+        // Unit cards are only hidden, not destroyed, because they are shared objects taken from
+        // unitCards; skill cards are made for each list and are destroyed.
         foreach (Transform t in TheGrid.transform)
         {
             t.gameObject.SetActive(false);
+            if(scPrefab != null)
+            {
+                Destroy(t.gameObject);
+            }
         }
         isAddingCard = false;
     }
