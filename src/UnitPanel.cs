@@ -163,9 +163,9 @@ public class UnitPanel : MonoBehaviour {
 			// Damage skills preview on units not friendly to the caster, heal skills on friendly
 			// ones; any other usage shows nothing.
 			if (Skill.UsageDamage( focusedSkill.usage )) {
-				disable = sih.FocusedUnit.IsFriendly(Owner);
+				disable |= sih.FocusedUnit.IsFriendly(Owner);
 			} else if (Skill.UsageHeal( focusedSkill.usage  )) {
-				disable = !sih.FocusedUnit.IsFriendly(Owner);
+				disable |= !sih.FocusedUnit.IsFriendly(Owner);
 			} else {
 				disable = true;
 			}
