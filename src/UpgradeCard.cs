@@ -213,7 +213,8 @@ public class UpgradeCard : MonoBehaviour
                     {
                         // Same trim as for units, but each item's worth is scaled by the element
                         // percentage of the skill.
-                        useCount = useCount - (int)(diff / (item.basicValue * item.effectType[skillConfig.Element] * 0.01f));
+                        float effect = skillConfig.Element < item.effectType.Count ? item.effectType[skillConfig.Element] * 0.01f : 1f;
+                        useCount = useCount - (int)(diff / (item.basicValue * effect));
                     }
                 }
                 tip = true;
