@@ -68,7 +68,7 @@ public class WebViewFrame : MonoBehaviour {
 		// url is empty unless ShowURL set it before calling Start.
 		webViewObject.LoadURL(url);
 
-		webViewObject.SetMargins(Max_X, Sub_Y, Width, Height);
+		webViewObject.SetMargins(Max_X, Sub_Y, Sub_X, Max_Y);
 	}
 	
 	public void ShowURL(string URL)
