@@ -3,7 +3,7 @@ using System.Collections.Generic;
 [System.Serializable]
 public class CharactorGen
 {
-		public int Gender = 0; //0: Male 1: female
+		public int Gender = 0; //0: female 1: male
 		public int HairID = 3;//make Head Material array index
 		public int FaceID = 2;//make Head Material array index
 		public int HairColorID = 3;
