@@ -268,26 +268,7 @@ public class ItemInfo : MonoBehaviour
 			yield return call.Current;
 		
 		
-		if(SRO.IsFailed)
-		{
-			// A disconnect reloads scene 0 once the player presses OK.
-			if(SRO.IsDisconnect)
-			{
-				LobbyMode.instance.MessageBox.Show(Caption.Get("Error"),Caption.Get("Net_Error"),delegate(GameObject go)
-				                                                                                 {
-				                                                                                    Application.LoadLevel(0);
-				                                                                                 },false);
-			}
-			else
-			{
-				LobbyMode.instance.MessageBox.Show( "Error", Caption.Get("error_WithCode", SRO.Result));
-			}
-		}
-		else if(SRO.Result.StartsWith("error_"))
-		{
-			LobbyMode.instance.MessageBox.Show(Caption.Get("Error"), Caption.Get(SRO.Result));
-		}
-		else
+		if(!ShowFailure(SRO))
 		{
 			// A successful result is the whole user data as JSON, and it replaces UserData.
 			ClientData.instance.UserData = JsonMapper.ToObject<UserDataObject>(SRO.Result);
@@ -328,8 +309,23 @@ public class ItemInfo : MonoBehaviour
 		while (call.MoveNext())
 			yield return call.Current;
 
+		if(!ShowFailure(SRO))
+			yield break;
+
+		unit.skill1 = previous[0];
+		unit.skill2 = previous[1];
+		unit.skill3 = previous[2];
+		TeamPanel.instance.UnitDetailInfo.SetUnitID(unit.id);
+	}
+
+	/// <summary>
+	/// Shows the error of a failed call or of an "error_" result, and returns whether there was one.
+	/// </summary>
+	private static bool ShowFailure(ServerResponseObject SRO)
+	{
 		if(SRO.IsFailed)
 		{
+			// A disconnect reloads scene 0 once the player presses OK.
 			if(SRO.IsDisconnect)
 			{
 				LobbyMode.instance.MessageBox.Show(Caption.Get("Error"),Caption.Get("Net_Error"),delegate(GameObject go)
@@ -341,19 +337,13 @@ public class ItemInfo : MonoBehaviour
 			{
 				LobbyMode.instance.MessageBox.Show( "Error", Caption.Get("error_WithCode", SRO.Result));
 			}
+			return true;
 		}
-		else if(SRO.Result.StartsWith("error_"))
+		if(SRO.Result.StartsWith("error_"))
 		{
 			LobbyMode.instance.MessageBox.Show(Caption.Get("Error"), Caption.Get(SRO.Result));
+			return true;
 		}
-		else
-		{
-			yield break;
-		}
-
-		unit.skill1 = previous[0];
-		unit.skill2 = previous[1];
-		unit.skill3 = previous[2];
-		TeamPanel.instance.UnitDetailInfo.SetUnitID(unit.id);
+		return false;
 	}
 }
