@@ -1993,6 +1993,18 @@ public class ActionCutscene
         sc.panelInfo.SetPassiveSkills(-1, -1);
     }
 
+    public static void SummonActionNoAnim()
+    {
+        SceneController sc = SceneController.GetInstance();
+        GameState gs = sc.gameState;
+        // As in SummonAction, summons go only to empty cells.
+        foreach (Grid g in gs.CurrentEffectedGrids)
+        {
+            if (sc.GetUnit(g.pos) == null)
+                SummonUnit(gs.CurrentUnit, gs.CurrentSkill.skill, g);
+        }
+    }
+
     static void SummonUnit(Unit caster, Skill skill, Grid targetCell)
     {
         // Only Summon type skills create units. Power is used as the unit identifier passed to

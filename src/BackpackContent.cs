@@ -223,11 +223,10 @@ public class BackpackContent : MonoBehaviour {
 	
 	IEnumerator CommitUseItem()
 	{
-		// The connecting page is opened before the guard, so an early break leaves it open.
-		BaseLobbyMode.instance.OpenConnectingPage();
-		
 		if(useCount<1 || useItemID<0)
 			yield break;
+		
+		BaseLobbyMode.instance.OpenConnectingPage();
 		
 		IEnumerator useRoutine	= BaseLobbyMode.instance.UseItem(useItemID, useCount, -1, -1);
 		while(useRoutine.MoveNext())

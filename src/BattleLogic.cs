@@ -844,16 +844,12 @@ public class BattleLogic
         return false;
     }
 
-    /// <summary>
-    /// The passive's occurrence is checked twice, so when it rolls, this consumes two random values
-    /// when it fires.
-    /// </summary>
     static bool isSpecialCounter(Unit B)
     {
         var passiveEff = B.passiveSkills.getSpecialEffect();
         if (passiveEff != null && passiveEff.isSente() && passiveEff.isOccurrence())
         {
-            return passiveEff.isOccurrence();
+            return true;
         }
         return false;
     }

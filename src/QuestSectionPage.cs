@@ -151,6 +151,11 @@ public class QuestSectionPage : UIFramePage
 			images.Add(temp.SectionID.ToString(), text);
 		}
 		temp.mapTextureSource = images[temp.SectionID.ToString()];
+		// The card may have started before the download ended, so its banner is filled here too.
+		if (temp.MapTexture!=null)
+			temp.MapTexture.mainTexture = temp.mapTextureSource;
+		if (temp.MapBorderSprite!=null)
+			temp.MapBorderSprite.gameObject.SetActive(temp.mapTextureSource==null);
 	}
 
 	public void clearList()

@@ -539,7 +539,7 @@ public class RaidPanel : MonoBehaviour
                 if (++memberIdx >= members.Count)
                 {
                     settingData.units.RemoveAt(idx);
-                    break;
+                    continue;
                 }
                 else
                 {

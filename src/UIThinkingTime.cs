@@ -5,7 +5,8 @@ public class UIThinkingTime : MonoBehaviour {
     public UILabel TimeLabelSec;
     public UILabel TimeLabelMs;
     /// <summary>
-    /// Start sets this to true, so the countdown runs from the first frame.
+    /// Awake sets this to true, so the countdown runs from the first frame and StageMode's Close in
+    /// its Start always takes the board away, whichever Start runs first.
     /// </summary>
     public bool isCounting;
     public float count = 30.0f;
@@ -65,7 +66,7 @@ public class UIThinkingTime : MonoBehaviour {
         label.text = string.Format(waitingString, name);
     }
 	// Use this for initialization
-	void Start () {
+	void Awake () {
         isCounting = true;
     }
 	

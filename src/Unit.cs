@@ -2274,6 +2274,10 @@ public class Unit : MonoBehaviour
 			{
 				ActionCutscene.MagicAttackNoAnim();
 			}
+			else if (skill.skillType == Skill.Type.Summon)
+			{
+				ActionCutscene.SummonActionNoAnim();
+			}
 			else
 			{
 				ActionCutscene.MeleeAttackNoAnim();

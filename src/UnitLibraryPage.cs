@@ -244,7 +244,7 @@ public class UnitLibraryPage : UIFramePage
                 if(UnitDataObject.IsMyMainUnit(uData[i].id))
                 {
                     // Main units are split by id at 1000 according to avatar gender; only the
-                    // matching half is listed.
+                    // matching half's first unit (0 or 1000) is listed.
                     if(isFemale && uData[i].id >= 1000)
                     {
                         continue;
@@ -255,7 +255,7 @@ public class UnitLibraryPage : UIFramePage
                         continue;
                     }
 
-                    if(uData[i].id > 0 || uData[i].id > 1000)
+                    if(uData[i].id > 0 && uData[i].id < 1000 || uData[i].id > 1000)
                     {
                         continue;
                     }

@@ -49,11 +49,20 @@ public class Window : MonoBehaviour
 
 	public void Open ()
 	{
-		// Cancels a running close so a reopened window is not deactivated by it, and can close again.
+		// Cancels a running close so a reopened window is not deactivated by it, and can close again;
+		// a window still shrinking is grown open again.
 		StopCoroutine("Closing");
+		bool shrinking = closing && gameObject.activeSelf;
 		closing = false;
 		SystemSFX.GetInstance().Play("SFX/System/tip");
 		gameObject.SetActive(true);
+		if (shrinking)
+		{
+			HOTween.Kill(window.transform);
+			if (BG != null)
+				HOTween.Kill(BG);
+			OnEnable();
+		}
 	}
 
 	public void Close ()

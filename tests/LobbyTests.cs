@@ -171,11 +171,14 @@ public class LobbyTests
 		using (Play p = new Play())
 		{
 			LobbySetup.EnterLobby(p);
+			// a male player's library holds the male main unit and not the female one
+			ClientData.instance.AvatarData.gender = 1;
 			UIFrameManager.GoURL("/librarypage/");
 			UnitLibraryPage units = Page<UnitLibraryPage>("/unitlibrarypage/");
 			Assert.True(p.Until(() => units.gameObject.activeSelf && units.TheGrid.transform.Cast<Transform>().Count(t => t.gameObject.activeSelf) > 4, 30), string.Join("\n", p.Errors));
 			// an owned unit's card is known and opens its detail page in the library's view
 			Assert.False(units.TheGrid.GetComponentsInChildren<UnitsCard>().First(c => c.unitID == 2004).IsNoShow);
+			Assert.Equal(new[] { 1000 }, units.TheGrid.GetComponentsInChildren<UnitsCard>().Select(c => c.unitID).Where(UnitDataObject.IsMyMainUnit));
 			p.Do("call UnitsCard[unitID=2004].onClick");
 			Assert.True(p.Until(() => LobbySetup.IsOpen("/forlibrary/"), 5), string.Join("\n", p.Errors));
 			Assert.Equal(2004, Page<UnitDetailPage>("/unitdetailpage/").unitID);

@@ -227,6 +227,11 @@ public class RulesTests
 			// the counter strike itself is never countered
 			counter();
 			Assert.Equal(BattleLogic.BattleInfo.BattleResult.Damage, BattleLogic.GetResult(a, b, skill, true).Result);
+			// a counter passive (special code 0) that fires on half of the rolls makes the counter special on one roll
+			b.passiveSkills = new PassiveSkill { property = new List<PassiveSkill.Effect> { new PassiveSkill.Effect {
+				effectType = PassiveSkill.Type.Special, occurrence = 500, param = new List<int> { 0 } } } };
+			Find(r => r < hit, r => r < a.Critical, r => r >= b.Block, r => r < b.CounterAtk, r => r < 500, r => r >= 500)();
+			Assert.Equal(BattleLogic.BattleInfo.BattleResult.SpecialCounter, BattleLogic.GetResult(a, b, skill).Result);
 		}
 	}
 
